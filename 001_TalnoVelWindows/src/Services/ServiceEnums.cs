@@ -1,0 +1,35 @@
+namespace TalnoVel.Windows.Services;
+
+public enum BridgeAudioDestination
+{
+    Reference,
+    LipSync,
+    Avatar,
+    VoiceCloneTarget
+}
+
+/// <summary>
+/// Describes how a generation cut off by a shutdown is handled on the next start. None means there
+/// is nothing to resume.
+/// </summary>
+public enum InterruptedGenerationDisposition
+{
+    None,
+    RecoverKnownTask,
+    ReviewSubmission,
+    PreparationInterrupted
+}
+
+public enum PreviewEntityRole
+{
+    Character,
+    Location,
+    Prop
+}
+
+public enum PromptReferenceKind
+{
+    Image,
+    Video,
+    Audio
+}
