@@ -26,11 +26,11 @@ public sealed record AudioGenerationOptions(
     string? Voice,
     string Language,
     string? StyleInstructions,
-    string? Emotion,
-    double Speed,
-    int Pitch,
-    double Stability,
-    double Temperature,
+    string? Emotion = null,
+    double Speed = 1,
+    int Pitch = 0,
+    double Stability = 0.5,
+    double Temperature = 1,
     AudioGenerationMode Mode = AudioGenerationMode.TextToSpeech,
     string? VoiceSampleUrl = null,
     string? SpeakerEmbeddingUrl = null,
@@ -49,3 +49,20 @@ public sealed record AudioGenerationOptions(
     double SoundDuration = 5,
     bool SoundLoop = false,
     SpeechGenerationOptions? Speech = null);
+
+/// <summary>
+/// The speech settings of the newer TTS models, passed by position as (own script, variety,
+/// gender code "auto"/"m"/"f", background music, expressiveness 0..1).
+/// </summary>
+public sealed record SpeechGenerationOptions(
+    bool OwnScript = true,
+    int Variety = 1,
+    string Gender = "auto",
+    bool BackgroundMusic = false,
+    double Expressiveness = 1);
+
+/// <summary>
+/// One insertable tag chip: the token put into the text, its label, and its colour. Compared by
+/// value, so a new colour makes a different option.
+/// </summary>
+public sealed record VoiceTagOption(string Token, string Label, string Color);

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text.Json.Serialization;
 namespace TalnoVel.Windows.Models;
-public sealed record FalQueueSubmission([property: JsonPropertyName("request_id")] string RequestId, [property: JsonPropertyName("response_url")] string ResponseUrl, [property: JsonPropertyName("status_url")] string StatusUrl, [property: JsonPropertyName("cancel_url")] string CancelUrl);
+public sealed record FalQueueSubmission([property: JsonPropertyName("request_id")] string RequestId, [property: JsonPropertyName("response_url")] string ResponseUrl, [property: JsonPropertyName("status_url")] string StatusUrl, [property: JsonPropertyName("cancel_url")] string? CancelUrl = null);
 public sealed record FalQueueLog([property: JsonPropertyName("message")] string Message);
 public sealed record FalQueueStatus([property: JsonPropertyName("status")] string Status, [property: JsonPropertyName("queue_position")] int? QueuePosition, [property: JsonPropertyName("response_url")] string ResponseUrl, [property: JsonPropertyName("logs")] IReadOnlyList<FalQueueLog> Logs)
 {

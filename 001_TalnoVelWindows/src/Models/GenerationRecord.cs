@@ -97,6 +97,27 @@ public sealed class GenerationRecord
     public int? Width { get; set; }
     public int? Height { get; set; }
     public bool IsFavorite { get; set; }
+    public List<string> RemoteUrls { get; set; } = [];
+    public string? TaskId { get; set; }
+    public string? ParentTaskId { get; set; }
+    public string? OutputFilePath { get; set; }
+    public int? OutputWidth { get; set; }
+    public int? OutputHeight { get; set; }
+    public int? OutputDurationSeconds { get; set; }
+    public GenerationOutputOrigin? OutputOrigin { get; set; }
+    public string? OutputWarning { get; set; }
+    public string? PromptJourneyJson { get; set; }
+    public string? ProviderMetricsJson { get; set; }
+    public string? JobState { get; set; }
+    public string? JobPolicy { get; set; }
+    public string? BillingUnit { get; set; }
+    public string? ContentVerificationState { get; set; }
+    public DateTimeOffset? QueuedAt { get; set; }
+    public DateTimeOffset? CompletedAt { get; set; }
+    public string? RemixOfGenerationId { get; set; }
+    public string? RemixRootGenerationId { get; set; }
+    public int? RemixVersion { get; set; }
+    public string? MatchedReferencesJson { get; set; }
 
     /// <summary>
     /// Returns a copy that can change independently of this record's list membership.
@@ -110,6 +131,7 @@ public sealed class GenerationRecord
         // lists untouched; the KlingShotInput items themselves are still shared.
         copy.StoryboardShots = StoryboardShots.ToList();
         copy.ReferencePaths = ReferencePaths.ToList();
+        copy.RemoteUrls = RemoteUrls.ToList();
 
         return copy;
     }

@@ -16,3 +16,8 @@ public sealed class PromptTemplate
     /// </summary>
     public DateTimeOffset CreatedAt { get; set; } = DateTimeOffset.UtcNow;
 }
+
+/// <summary>
+/// An image shown to the prompt improver as visual context: its role label and a data URI.
+/// </summary>
+public sealed record PromptVisualInput(string Role, string DataUri);

@@ -6,7 +6,6 @@ namespace TalnoVel.Windows.Models;
 
 public sealed record KiePricingRecord(string ModelDescription, double CreditPrice, string CreditUnit, double UsdPrice, DateTimeOffset? FetchedAt = null);
 public sealed record SunoLyricsCandidate(string Title, string Text);
-public enum UsageCategory { Audio, Video, Image, Tools }
 public sealed record UsageLineItem(DateTimeOffset? Date, string Endpoint, double Cost, string Currency)
 {
     /// <summary>

@@ -37,7 +37,7 @@ public sealed record SunoGenerationOptions(
 public sealed record SunoPersona(
     string Id,
     string Name,
-    string Description,
+    string Description = "",
     string TaskId = "",
     string AudioId = "",
     DateTimeOffset? CreatedAt = null)

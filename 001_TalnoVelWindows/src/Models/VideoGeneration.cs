@@ -12,7 +12,8 @@ public sealed record MediaGenerationRequest(
     string Extension);
 
 /// <summary>
-/// ActualCostUSD and SunoAudioId stay null unless the service reported them.
+/// ActualCostUSD and SunoAudioId stay null unless the service reported them. IsPrimary marks the
+/// track that fills the gallery item when one job returns several.
 /// </summary>
 public sealed record MediaGenerationOutcome(
     string Endpoint,
@@ -20,4 +21,5 @@ public sealed record MediaGenerationOutcome(
     string RemoteUrl,
     string LocalPath,
     double? ActualCostUSD = null,
-    string? SunoAudioId = null);
+    string? SunoAudioId = null,
+    bool IsPrimary = false);

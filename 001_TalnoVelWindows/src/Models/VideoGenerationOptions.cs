@@ -40,4 +40,8 @@ public sealed record VideoGenerationOptions(
     IReadOnlyDictionary<string, MediaSourceSelection>? InputSelections = null,
     double? ReferenceTokens = null,
     int ReferenceAudioPitchCents = 0,
-    Kling4Draft? Kling4 = null);
+    Kling4Draft? Kling4 = null,
+    bool IsContinuation = false,
+    string? SourceGenerationId = null,
+    string? RootGenerationId = null,
+    int? RemixVersion = null);

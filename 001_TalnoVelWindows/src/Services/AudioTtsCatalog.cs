@@ -69,7 +69,7 @@ public static class AudioTtsCatalog
         if (!AudioModelCatalog.ForMode(AudioGenerationMode.TextToSpeech).Any(x => x.Id == model)) throw new ArgumentException("Voice preview is available for Text to Speech models.");
         if (string.IsNullOrWhiteSpace(voice)) throw new ArgumentException("Choose a voice first.");
         language = NormalizeLanguage(model, language);
-        return new(model, PreviewText(model, language), voice, language, "Clear natural preview voice sample.", temperature: temperature, stability: stability);
+        return new(model, PreviewText(model, language), voice, language, "Clear natural preview voice sample.", Temperature: temperature, Stability: stability);
     }
 
     /// <summary>

@@ -32,7 +32,7 @@ public sealed record FalCatalogVideo(
         if (Get(model) is not { } local) return null;
         // A catalog entry with a blank Endpoint cannot be used on fal, so it counts as
         // unavailable.
-        if (provider == AIProvider.FalAI)
+        if (provider == AIProvider.Fal)
             return string.IsNullOrWhiteSpace(local.Endpoint) ? null : local;
         // Kie is supported only for the four Pixverse6Max variants that have a contract. Any other
         // provider or model yields null.

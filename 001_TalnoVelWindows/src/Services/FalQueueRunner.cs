@@ -24,7 +24,7 @@ public sealed class FalQueueRunner
             "submitting",
             "Submitting request to fal.ai…",
             new("", "", "", null),
-            EndpointId: endpoint)).ConfigureAwait(false);
+            Endpoint: endpoint)).ConfigureAwait(false);
         var submission = await _client.SubmitAsync(endpoint, payload, cancellationToken).ConfigureAwait(false);
         await NotifyAsync(onProgress, new FalQueueProgress(
             "queued",

@@ -28,7 +28,7 @@ public static class Kling4InputArrangement
     /// </summary>
     public static (VideoModelId, string)? BridgeTarget(AIProvider provider, VideoModelId model, string kind, string action)
     {
-        if (provider is not (AIProvider.Kie or AIProvider.KIE) || !Kling4Contract.IsKling4(model)
+        if (provider is not AIProvider.Kie || !Kling4Contract.IsKling4(model)
             || action.Equals("generate-image", StringComparison.OrdinalIgnoreCase)) return null;
         var standard = Kling4Contract.StandardMode(model);
         if (kind == "image")

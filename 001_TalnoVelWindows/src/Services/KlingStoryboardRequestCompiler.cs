@@ -14,7 +14,7 @@ public static class KlingStoryboardRequestCompiler
     public static IReadOnlyList<KlingShotInput> Compile(AIProvider provider, IReadOnlyList<KlingShotInput> drafts,
         string sharedPrompt, string? endImage = null)
     {
-        if (provider is not AIProvider.Kie and not AIProvider.KIE)
+        if (provider is not AIProvider.Kie)
             throw new ArgumentException("Multi-Shot is unavailable through this provider.", nameof(provider));
         if (drafts.Count is < 1 or > 6) throw new ArgumentException("Use 1–6 shots.", nameof(drafts));
         var shots = drafts.Select((draft, index) =>

@@ -44,6 +44,6 @@ internal static class LicenseTransportError
             $"{message}\nDetails: {exception.HttpRequestError}; {detail}",
             MaximumMessageLength,
             [request.LicenseKey, request.DeviceId, request.DeviceName]);
-        return new LicenseException(sanitized, inner: exception, error: exception.HttpRequestError);
+        return new LicenseException(sanitized, innerException: exception, transportError: exception.HttpRequestError);
     }
 }

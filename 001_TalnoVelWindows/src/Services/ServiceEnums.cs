@@ -24,7 +24,8 @@ public enum PreviewEntityRole
 {
     Character,
     Location,
-    Prop
+    Prop,
+    General
 }
 
 public enum PromptReferenceKind
@@ -32,4 +33,13 @@ public enum PromptReferenceKind
     Image,
     Video,
     Audio
+}
+
+/// <summary>
+/// Whether a result came from the provider or from a local fallback.
+/// </summary>
+public enum GenerationOutputOrigin
+{
+    Generated,
+    LocalFallback
 }

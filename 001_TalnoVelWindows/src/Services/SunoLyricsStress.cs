@@ -11,7 +11,7 @@ public sealed class SunoLyricsStressService(HttpClient http) {
   public async Task<SunoLyricsStressResult> AccentuateAsync(SunoLyricsTextTools.StressPlan plan, AIProvider provider, string key,
     CancellationToken cancellationToken = default) {
     bool isKie = provider == AIProvider.Kie;
-    if (!isKie && provider != AIProvider.FalAi)
+    if (!isKie && provider != AIProvider.Fal)
       throw new InvalidOperationException("Провайдер пока не поддерживает расстановку ударений.");
     using var request = new HttpRequestMessage(HttpMethod.Post,
       isKie ? "https://api.kie.ai/gemini-3-8-flash-openai/v1/chat/completions" : "https://fal.run/openrouter/router/openai/v1/chat/completions");

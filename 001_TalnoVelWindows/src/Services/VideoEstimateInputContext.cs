@@ -63,7 +63,7 @@ public static class VideoEstimateInputContext
 	public static bool SeedanceUsesSource(AIProvider provider, VideoModelId model, bool hasSource, string task) =>
 		hasSource && VideoGenerationRequestFactory.IsSeedance(model)
 		&& (model != VideoModelId.Seedance25 && model != VideoModelId.Seedance25Edit
-			|| model == VideoModelId.Seedance25Edit && provider is AIProvider.Fal or AIProvider.Wavespeed && task == "editing");
+			|| model == VideoModelId.Seedance25Edit && provider is AIProvider.Fal or AIProvider.WaveSpeed && task == "editing");
 
 	/// <summary>Duration that the provider actually bills.</summary>
 	public static int OutputDuration(AIProvider provider, VideoGenerationOptions options)
@@ -94,7 +94,7 @@ public static class VideoEstimateInputContext
 			return options.MultiPrompt.Sum(shot => shot.Duration);
 		if (options.Model == VideoModelId.Flux3Edit)
 			return options.Duration;
-		if (options.Model == VideoModelId.Seedance25Edit && (provider is AIProvider.Fal or AIProvider.Wavespeed || provider == AIProvider.Kie && options.RequestOptions?.SeedanceTask == "editing"))
+		if (options.Model == VideoModelId.Seedance25Edit && (provider is AIProvider.Fal or AIProvider.WaveSpeed || provider == AIProvider.Kie && options.RequestOptions?.SeedanceTask == "editing"))
 			return Seconds(options.SourceVideoMetadata?.DurationSeconds, options.Duration);
 		if (UsesMultiReferenceMedia(options.Model))
 			return options.Duration;

@@ -64,9 +64,9 @@ public sealed class ProviderKeyRowViewModel : ViewModelBase
     public bool HasSavedKey => !string.IsNullOrWhiteSpace(KeyInput);
     public bool IsActive => _isActive;
     public bool IsFal => Id == AIProvider.Fal;
-    public bool IsAdditional => Id != AIProvider.Fal && Id != AIProvider.KieAi;
+    public bool IsAdditional => Id != AIProvider.Fal && Id != AIProvider.Kie;
     public string Placeholder => ProviderModelCatalog.Get(Id).ApiKeyPlaceholder;
-    public string SaveLabel => Id switch { AIProvider.Fal => _isRussian ? "Сохранить fal.ai" : "Save fal.ai", AIProvider.KieAi => _isRussian ? "Сохранить KIE" : "Save KIE", _ => _isRussian ? "Сохранить" : "Save" };
+    public string SaveLabel => Id switch { AIProvider.Fal => _isRussian ? "Сохранить fal.ai" : "Save fal.ai", AIProvider.Kie => _isRussian ? "Сохранить KIE" : "Save KIE", _ => _isRussian ? "Сохранить" : "Save" };
     /// <summary>
     /// Every provider but fal.ai gets the KIE.ai label.
     /// </summary>

@@ -80,7 +80,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public bool ShowsCatalogExpansion => CatalogVideo?.Family == "h3Turbo";
     public bool ShowsCatalogExtension => CatalogVideo?.Has("output") ?? false;
     public bool ShowsCatalogFrameTiming => CatalogVideo?.Mode is "keyframes" or "keyframesSeconds";
-    public bool ShowsPixverseOptions => CurrentProvider == AIProvider.FalAi && CatalogVideo?.Family == "pixverse6Max";
+    public bool ShowsPixverseOptions => CurrentProvider == AIProvider.Fal && CatalogVideo?.Family == "pixverse6Max";
     public bool ShowsCatalogReferenceRate => CatalogVideo?.Key == "h3TurboReferences";
     public bool ShowsCatalogOptions => ShowsCatalogExpansion || ShowsCatalogReasoning || ShowsCatalogFrameTiming || ShowsCatalogExtension || ShowsPixverseOptions;
     public string[] PixverseThinkingOptions { get; } = { "off", "adaptive" };
@@ -362,7 +362,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var item = await CopyGalleryInputAsync(output);
         Mode = nameof(GenerationMode.Video);
         // Elements are always sent to the FalAi provider.
-        SelectedProvider = ProviderModelCatalog.Get(AIProvider.FalAi).DisplayName;
+        SelectedProvider = ProviderModelCatalog.Get(AIProvider.Fal).DisplayName;
         // Switches to Kling4Std for images, or VeedFabric for videos, when the Elements panel is
         // hidden or a video was sent while Kling4Std is selected.
         if (!ShowsKlingElementsPanel || (output.IsVideo && SelectedVideoModelId == VideoModelId.Kling4Std))

@@ -531,8 +531,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public bool IsMultiImagePasteTarget => ActiveMediaInputTarget == MediaInputTarget.VideoImageReferences;
     public bool IsMultiVideoPasteTarget => ActiveMediaInputTarget == MediaInputTarget.VideoVideoReferences;
     public bool IsMultiAudioPasteTarget => ActiveMediaInputTarget == MediaInputTarget.VideoAudioReferences;
-    public bool IsStartFramePasteTarget => ActiveMediaInputTarget == MediaInputTarget.StartFrame;
-    public bool IsEndFramePasteTarget => ActiveMediaInputTarget == MediaInputTarget.EndFrame;
+    public bool IsStartFramePasteTarget => ActiveMediaInputTarget == MediaInputTarget.VideoStartFrame;
+    public bool IsEndFramePasteTarget => ActiveMediaInputTarget == MediaInputTarget.VideoEndFrame;
     private bool UsesMultiReferenceInputRouting => ShowsSeedanceEditPanel &&
         SelectedVideoModelId != VideoModelId.Seedance20VideoEnhancer;
 

@@ -154,11 +154,11 @@ namespace TalnoVel.Windows.ViewModels
         }
 
         private VideoGenerationOptions CaptureKling4Options(VideoModelDefinition model, string prompt) => new(
-            model.Id, prompt, VideoDuration, AspectRatio, Resolution, GenerateAudio: true, Mode: null,
-            StartImagePath: null, EndImagePath: null, ReferenceUrls: null, ElementInputs: null, Voice: null,
-            ReferenceImageUrls: null, ReferenceVideoUrls: null, Multishot: false, ShotType: "Video",
-            ElementAccessAcknowledged: true, Shots: null, RequestOptions: null, "genshin_klee2", "en",
-            1d, true, KlingV4: _kling4);
+            model.Id, prompt, VideoDuration, AspectRatio, Resolution, NativeAudio: true, StartImageDataUri: null,
+            EndImageDataUri: null, SourceVideoUrl: null, ReferenceImageDataUris: null, Elements: null, SourceAudioUrl: null,
+            ReferenceVideoUrls: null, ReferenceAudioUrls: null, MultiShotEnabled: false, MotionCharacterOrientation: "Video",
+            MotionKeepOriginalSound: true, MultiPrompt: null, RequestOptions: null, "genshin_klee2", "en",
+            1d, true, Kling4: _kling4);
 
         private System.Collections.Generic.IReadOnlyDictionary<string, MediaSourceSelection> CaptureVideoSelections(VideoGenerationOptions options)
         {

@@ -46,14 +46,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
         var router = _providerRouter;
-        if (router?.IsConfigured(AIProvider.KIE) != true)
+        if (router?.IsConfigured(AIProvider.Kie) != true)
         {
             LyricsGenerationError = Localized("KIE.ai API key is required.", "Требуется API-ключ KIE.ai.");
             return;
         }
         // The router is pinned to the current KIE session, so a key change during polling cannot
         // redirect the request.
-        router = router.CaptureSession(AIProvider.KIE);
+        router = router.CaptureSession(AIProvider.Kie);
         var prompt = LyricsGenerationPrompt.Trim();
         if (!resume && prompt.Length == 0) return;
         var pending = _pendingLyricsJob;
@@ -161,7 +161,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     public bool UsesSeedance25Settings
-        => IsVideoMode && CurrentProvider <= AIProvider.KIE && SelectedVideoModelId is VideoModelId.Seedance25Pro or VideoModelId.Seedance25Fast;
+        => IsVideoMode && CurrentProvider <= AIProvider.Kie && SelectedVideoModelId is VideoModelId.Seedance25Pro or VideoModelId.Seedance25Fast;
 
     private bool UsesSourceDurationForDurationSelector
         => false;
@@ -249,7 +249,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (options.Contains(AudioVoice))
             return AudioVoice;
         // With KIE and an empty options list, the definition default is used.
-        return CurrentProvider == AIProvider.KIE && options.Count > 0 ? options[0] : definition.DefaultVoice;
+        return CurrentProvider == AIProvider.Kie && options.Count > 0 ? options[0] : definition.DefaultVoice;
     }
 
     private void InitializeAudioOptionPresentation()

@@ -413,7 +413,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     // so the token is chosen per model and provider.
     internal string MultiReferencePromptToken(string prefix, int index) =>
         IsWan3
-            ? CurrentProvider == AIProvider.FalAi ? $"{prefix}{index}" : $"{prefix} {index}"
+            ? CurrentProvider == AIProvider.Fal ? $"{prefix}{index}" : $"{prefix} {index}"
         : SelectedVideoModelId == VideoModelId.ByteDanceSeedance2Video
             ? CurrentProvider == AIProvider.Ark
                 ? prefix == "Audio" ? $"[reference_audio_{index}]" : $"[@reference_image_{index}]"

@@ -192,7 +192,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SunoPersonaSources.Clear();
         foreach (var item in GalleryItems
             .Where(x => x.IsAudio && x.Record.State == "completed" &&
-                x.Record.Provider == AIProvider.FalAI.ToString() &&
+                x.Record.Provider == AIProvider.Fal.ToString() &&
                 x.Record.SunoOperation != "sounds" &&
                 !string.IsNullOrWhiteSpace(x.Record.RequestId) &&
                 !string.IsNullOrWhiteSpace(x.Record.SunoAudioId) &&
@@ -243,12 +243,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private async Task CreateSunoPersonaAsync(bool recover = false)
     {
-        if (IsCreatingSunoPersona || CurrentProvider != AIProvider.FalAI || !IsProviderConfigured || !CanGenerate) return;
+        if (IsCreatingSunoPersona || CurrentProvider != AIProvider.Fal || !IsProviderConfigured || !CanGenerate) return;
         if (!recover && SunoPersonaValidation() is { } validation) { ActivityText = validation; return; }
         var request = recover ? _pendingSunoPersonaRequest : CurrentSunoPersonaRequest;
         if (request is null) return;
         IProviderGenerationRouter router;
-        try { router = RequireProviderRouter(AIProvider.FalAI).CaptureSession(AIProvider.FalAI); }
+        try { router = RequireProviderRouter(AIProvider.Fal).CaptureSession(AIProvider.Fal); }
         catch (Exception exception) { ActivityText = exception.Message; return; }
         using var _ = TrackProviderInvocation();
         IsCreatingSunoPersona = true;

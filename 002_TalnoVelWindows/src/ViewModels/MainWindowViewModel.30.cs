@@ -109,7 +109,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             var prepared = definition.Id == ImageModelId.Layerize
                 ? await WindowsImageInputPreparer.PrepareLayerizeAsync(path, PreparedImagesDirectory, ct)
                 : await WindowsImageInputPreparer.PrepareReferenceAsync(path, PreparedImagesDirectory, ct);
-            references.Add(provider == AIProvider.KieAi
+            references.Add(provider == AIProvider.Kie
                 ? await router.UploadFileAsync(provider, prepared.Path, ct)
                 : await ImageReferenceEncoder.EncodeFileAsDataUriAsync(prepared.Path, ct));
         }
@@ -140,7 +140,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (provider == AIProvider.Fal && options.Model is VideoModelId.KlingO3Element or VideoModelId.Kling26Element or VideoModelId.Kling30Element && duration > 0 && duration < 3.0)
             throw new ArgumentException("Kling Element video must be at least 3 seconds. Use Trim to extend the selection.");
         path = await WindowsMediaSelectionPreparer.PrepareAsync(_mediaTrimService, path, selection, provider, options.Model, true, ct);
-        if (provider == AIProvider.KieAi && (duration < 3.0 || duration > 8.0 || new FileInfo(path).Length > 209_715_200L))
+        if (provider == AIProvider.Kie && (duration < 3.0 || duration > 8.0 || new FileInfo(path).Length > 209_715_200L))
             throw new ArgumentException("KIE.ai Kling video elements require 3–8 seconds and at most 200 MB. Use Trim.");
 
         if (provider == AIProvider.Fal)

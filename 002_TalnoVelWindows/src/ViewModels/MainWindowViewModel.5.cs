@@ -202,7 +202,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                                            IsVideoMode && (SelectedVideoModelId is VideoModelId.Kling4 ||
                                                            SelectedVideoModelId is VideoModelId.Kling4Pro);
     public bool ShowsKlingLipSyncPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.Kling26LipSyncAudio or VideoModelId.Kling26LipSyncText or VideoModelId.KlingLipSyncO3;
-    public bool ShowsKlingMotionPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.KlingMotion3 or VideoModelId.ByteDanceMotion || IsVideoMode && SelectedVideoModelId is VideoModelId.Wan22AnimateMovement;
+    public bool ShowsKlingMotionPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.KlingMotion3 or VideoModelId.ByteDanceMotion || IsVideoMode && SelectedVideoModelId is VideoModelId.Wan22AnimateMove;
     /// <summary>
     /// Catalog models use their HasReferencePanel flag. Otherwise Wan3 in "references" mode and all
     /// Seedance variants share this reference panel.

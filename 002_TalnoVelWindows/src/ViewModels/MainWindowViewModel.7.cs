@@ -496,7 +496,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     // but switch to a model that is still available.
                     definition = VideoModelCatalog.FindByDisplayName(
                                      ModelOptions.FirstOrDefault() ?? "Kling O3") ??
-                                 VideoModelCatalog.Get(VideoModelId.Kling_O3);
+                                 VideoModelCatalog.Get(VideoModelId.KlingO3);
                 }
                 SelectedModel = definition.DisplayName;
                 RestoreSharedGenerationSettings(record);

@@ -205,7 +205,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// rate must be finite and positive, which excludes 0, NaN and infinity.
     /// </summary>
     private bool UsesCustomCurrencyFor(string currency) =>
-        CurrentProvider != AIProvider.KieAi && CustomCurrencyEnabled && double.IsFinite(CustomCurrencyRate)
+        CurrentProvider != AIProvider.Kie && CustomCurrencyEnabled && double.IsFinite(CustomCurrencyRate)
         && CustomCurrencyRate > 0 && currency.Equals("USD", StringComparison.OrdinalIgnoreCase);
 
     /// <summary>

@@ -93,7 +93,7 @@ public sealed partial class MainWindowViewModel
         var language = AudioLanguage;
         // With the KIE.ai provider, voice design gets no style instructions; every other provider
         // and model keeps them.
-        var instructions = CurrentProvider == AIProvider.KieAi && definition.Id == AudioModelId.ElevenLabsVoiceDesign ? "" : AudioStyleInstructions;
+        var instructions = CurrentProvider == AIProvider.Kie && definition.Id == AudioModelId.ElevenLabsVoiceDesign ? "" : AudioStyleInstructions;
         var emotion = AudioEmotion;
         var speed = AudioSpeed;
         var pitch = AudioPitch;
@@ -237,7 +237,7 @@ public sealed partial class MainWindowViewModel
         // while the prompt is blank; RaiseLyricsCommandState must run whenever any of these
         // changes.
         GenerateLyricsCommand = new RelayCommand(() => _ = RunLyricsAsync(), () => !IsGeneratingLyrics && !RequiresLyricsSubmissionReview && !string.IsNullOrWhiteSpace(LyricsGenerationPrompt));
-        OpenLyricsProviderHistoryCommand = new RelayCommand(() => _ = OpenUriAsync(ProviderModelCatalog.Get(AIProvider.KieAi).ApiKeysUrl));
+        OpenLyricsProviderHistoryCommand = new RelayCommand(() => _ = OpenUriAsync(ProviderModelCatalog.Get(AIProvider.Kie).ApiKeysUrl));
         AcknowledgeLyricsSubmissionReviewCommand = new RelayCommand(() =>
         {
             // Acts only when review is pending and nothing is running, so an active job is never

@@ -154,7 +154,7 @@ public sealed partial class MainWindowViewModel
             // They must not invalidate or duplicate the stored source WAV.
             return SpeechIdentity(new AudioGenerationOptions(
                 AudioModelId.FalZyphraVoiceCloning, "", "", "", "", "", 1, 0, 0.5, 1,
-                AudioGenerationMode.VoiceCloning,
+                AudioGenerationMode.VoiceClone,
                 SourceAudioUrl: SpeechSourceItem.Record.LocalPath,
                 SourceAudioSelection: SpeechSourceItem.Record.SourceSelection,
                 SpeechCleanupEnabled: true,

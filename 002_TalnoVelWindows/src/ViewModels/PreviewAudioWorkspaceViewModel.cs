@@ -184,7 +184,7 @@ public sealed class PreviewAudioWorkspaceViewModel : ViewModelBase
     public async Task SeparateAsync(CancellationToken ct)
     {
         if (StemSource is null) throw new ArgumentException("Choose an audio file, including a downloaded Suno generation.");
-        var kie = _router(AIProvider.KIE).CaptureSession(AIProvider.KIE);
+        var kie = _router(AIProvider.Kie).CaptureSession(AIProvider.Kie);
         var projectId = _project();
         // The cache key covers the file contents, the mode and, for advanced splits only, the
         // instrument. Changing the instrument in other modes reuses the same job.
@@ -196,16 +196,16 @@ public sealed class PreviewAudioWorkspaceViewModel : ViewModelBase
         // falls through to recovery of the existing task rather than a new upload.
         if (job.Files.Count > 0 && job.Files.All(x => x.LocalPath is not null && File.Exists(x.LocalPath)))
         { StemFiles = job.Files; Status = "Loaded cached stems. No new paid request."; return; }
-        if (job.SubmissionStarted && job.Account != _account(AIProvider.KIE)) throw new InvalidOperationException("Recover stems with the same KIE account used to submit them.");
+        if (job.SubmissionStarted && job.Account != _account(AIProvider.Kie)) throw new InvalidOperationException("Recover stems with the same KIE account used to submit them.");
         if (job.SubmissionStarted && job.Submission is null) throw new InvalidOperationException("Last separation has no confirmed task ID. Check KIE task history; TalnoVel will not silently charge for a duplicate.");
         // Upload and build the request only for a fresh job. A resumed job reuses the saved
         // request and remote URL.
         if (job.Submission is null)
         {
             Status = "Uploading source for Suno Stems…";
-            string url = await kie.UploadFileAsync(AIProvider.KIE, StemSource, ct);
+            string url = await kie.UploadFileAsync(AIProvider.Kie, StemSource, ct);
             job.Request = PreviewAudioContract.StemsRequest(job.Mode, job.Instrument, url);
-            job.SubmissionStarted = true; job.Account = _account(AIProvider.KIE); job.ProjectId = projectId;
+            job.SubmissionStarted = true; job.Account = _account(AIProvider.Kie); job.ProjectId = projectId;
             PreviewAudioContract.Save(job, jobPath);
         }
         if (job.Request is null) throw new InvalidOperationException("Saved separation has no request metadata.");
@@ -217,7 +217,7 @@ public sealed class PreviewAudioWorkspaceViewModel : ViewModelBase
         IReadOnlyList<MediaGenerationOutcome> outcomes;
         try
         {
-            outcomes = await kie.GenerateAudioRequestVariationsAsync(AIProvider.KIE, job.Request, job.Submission, async update => await Dispatcher.UIThread.InvokeAsync(() =>
+            outcomes = await kie.GenerateAudioRequestVariationsAsync(AIProvider.Kie, job.Request, job.Submission, async update => await Dispatcher.UIThread.InvokeAsync(() =>
             { if (!string.IsNullOrWhiteSpace(update.Submission.RequestId)) job.Submission = update.Submission; Status = update.Message; PreviewAudioContract.Save(job, jobPath); }).GetTask(),ct);
         }
         catch (ProviderApiException ex) when (DefinitivelyRejected(ex) && job.Submission is null)
@@ -227,7 +227,7 @@ public sealed class PreviewAudioWorkspaceViewModel : ViewModelBase
         StemFiles = job.Files;
         // Files are built from outcomes in the same order, so index i lines up in both lists. Only
         // the first artifact carries the true flag.
-        for (int i=0;i<outcomes.Count;i++) ArtifactReady?.Invoke(new(outcomes[i], AIProvider.KIE, AudioModelId.Mureka8, Path.GetFileName(StemSource)!, StemMode, "", "Suno Stems · " + job.Files[i].Label, true, i==0, job.ProjectId));
+        for (int i=0;i<outcomes.Count;i++) ArtifactReady?.Invoke(new(outcomes[i], AIProvider.Kie, AudioModelId.Mureka8, Path.GetFileName(StemSource)!, StemMode, "", "Suno Stems · " + job.Files[i].Label, true, i==0, job.ProjectId));
         Status = $"{job.Files.Count} stems saved. Reopening uses local files without a new charge.";
     }
 

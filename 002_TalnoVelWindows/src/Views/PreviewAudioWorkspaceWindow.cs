@@ -100,7 +100,7 @@ public sealed class PreviewAudioWorkspaceWindow : Window
             // falls back to that provider's default TTS model. The voice is then reset, because
             // the old voice may not exist for the new model; an empty voice list falls back to the
             // catalog's default voice.
-            panel.Children.Add(Choice("Provider", new[] { AIProvider.FalAi, AIProvider.KieAi }, speaker.Provider, p => p == AIProvider.KieAi ? "KIE.ai" : "fal.ai", value => { speaker.Provider = value; if (!ProviderModelCatalog.Supports(value, speaker.Model)) speaker.Model = value == AIProvider.KieAi ? AudioModelId.KieVibevoice : AudioModelId.MiniMaxSpeech26Official; speaker.Voice = Voices(speaker).FirstOrDefault() ?? AudioModelCatalog.Get(speaker.Model).DefaultVoice; _model.Changed(); Refresh(); }));
+            panel.Children.Add(Choice("Provider", new[] { AIProvider.Fal, AIProvider.Kie }, speaker.Provider, p => p == AIProvider.Kie ? "KIE.ai" : "fal.ai", value => { speaker.Provider = value; if (!ProviderModelCatalog.Supports(value, speaker.Model)) speaker.Model = value == AIProvider.Kie ? AudioModelId.KieVibevoice : AudioModelId.MiniMaxSpeech26Official; speaker.Voice = Voices(speaker).FirstOrDefault() ?? AudioModelCatalog.Get(speaker.Model).DefaultVoice; _model.Changed(); Refresh(); }));
             var models = AudioModelCatalog.ForMode(AudioGenerationMode.Tts)
                 .Where(x => ProviderModelCatalog.Supports(speaker.Provider, x.Id))
                 .Select(x => x.Id).ToArray();
@@ -235,7 +235,7 @@ public sealed class PreviewAudioWorkspaceWindow : Window
     /// KIE.ai voices come from its catalog per model; fal.ai voices are fixed lists per model, and
     /// an unknown model gets no voices.
     /// </summary>
-    private static IReadOnlyList<string> Voices(PreviewDialogueSpeaker speaker) => speaker.Provider == AIProvider.KieAi
+    private static IReadOnlyList<string> Voices(PreviewDialogueSpeaker speaker) => speaker.Provider == AIProvider.Kie
         ? KieAudioVoiceCatalog.Voices(speaker.Model)
         : speaker.Model switch
         {
