@@ -8,7 +8,7 @@ public sealed record ImageModelDefinition(
     ImageModelId Id,
     string DisplayName,
     string TextEndpoint,
-    string EditEndpoint,
+    string? EditEndpoint,
     bool UsesQueue,
     bool RequiresReference,
     int MaxReferenceCount,

@@ -72,13 +72,9 @@ public sealed class FalUsageService : IFalUsageService
             }
 
             // An empty token is handled like a missing one, and this result is not cached.
-            if (await _secrets.GetTokenAsync().ConfigureAwait(false) is not { Length: > 0 } token)
+            if (_secrets.GetFalApiKey() is not { Length: > 0 } token)
             {
-                return new(
-                    start,
-                    end,
-                    [],
-                    0,
+                throw new UsageServiceException(
                     UsageServiceState.MissingToken,
                     "The fal.ai account token is not configured.");
             }
@@ -111,11 +107,7 @@ public sealed class FalUsageService : IFalUsageService
                 {
                     // Error results return before the cache is touched, so a failed fetch never
                     // replaces a good cached report.
-                    return new(
-                        start,
-                        end,
-                        [],
-                        0,
+                    throw new UsageServiceException(
                         UsageServiceState.ServiceUnavailable,
                         exception.Message);
                 }
@@ -123,31 +115,19 @@ public sealed class FalUsageService : IFalUsageService
                 {
                     if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized || response.StatusCode == System.Net.HttpStatusCode.Forbidden)
                     {
-                        return new(
-                            start,
-                            end,
-                            [],
-                            0,
+                        throw new UsageServiceException(
                             UsageServiceState.AuthenticationFailed,
                             "fal.ai rejected the account token.");
                     }
                     if (response.StatusCode == System.Net.HttpStatusCode.TooManyRequests)
                     {
-                        return new(
-                            start,
-                            end,
-                            [],
-                            0,
+                        throw new UsageServiceException(
                             UsageServiceState.RateLimited,
                             "fal.ai rate limit reached.");
                     }
                     if (!response.IsSuccessStatusCode)
                     {
-                        return new(
-                            start,
-                            end,
-                            [],
-                            0,
+                        throw new UsageServiceException(
                             UsageServiceState.ServiceUnavailable,
                             "fal.ai usage service error: " + (int)response.StatusCode);
                     }
@@ -157,11 +137,7 @@ public sealed class FalUsageService : IFalUsageService
                     // Content-Length skips this check.
                     if (contentLength is < 0 or > 16L * 1024 * 1024)
                     {
-                        return new(
-                            start,
-                            end,
-                            [],
-                            0,
+                        throw new UsageServiceException(
                             UsageServiceState.ServiceUnavailable,
                             "fal.ai returned an unreadable usage response.");
                     }
@@ -264,22 +240,15 @@ public sealed class FalUsageService : IFalUsageService
                 .ThenBy(group => group.Endpoint, StringComparer.Ordinal)
                 .ToList();
 
-            UsageReport report;
-            // An empty period still returns Ready and is cached, with an explanatory message.
-            if (ordered.Count == 0)
-            {
-                report = new(
-                    start,
-                    end,
-                    [],
-                    totalCost,
-                    UsageServiceState.Ready,
-                    "The selected period has no usage data.");
-            }
-            else
-            {
-                report = new(start, end, ordered, totalCost, UsageServiceState.Ready, null);
-            }
+            // Dated rows give the days and categories; the per-endpoint totals are the line items.
+            var report = UsageReport.Make(
+                buckets.SelectMany(bucket => UsageReportParser.Extract(bucket)).ToArray(),
+                ordered.Select(group => new UsageLineItem(null, group.Endpoint, group.DisplayCost, "USD")).ToArray(),
+                start,
+                end,
+                now,
+                _zone,
+                "USD");
 
             _cache![key] = new(now, report);
             // Expired entries are pruned on each write so the file keeps only reports younger than
@@ -301,11 +270,7 @@ public sealed class FalUsageService : IFalUsageService
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
         {
-            return new(
-                start,
-                end,
-                [],
-                0,
+            throw new UsageServiceException(
                 UsageServiceState.ServiceUnavailable,
                 "fal.ai returned an unreadable usage response.");
         }
@@ -334,6 +299,17 @@ public sealed class FalUsageService : IFalUsageService
         {
             _cache = new Dictionary<string, CacheEntry>();
         }
+    }
+
+    /// <summary>
+    /// The account's spend from the first of this month (local time) until now.
+    /// </summary>
+    public async Task<double> LoadCurrentMonthUsd(CancellationToken cancellationToken = default)
+    {
+        var now = TimeZoneInfo.ConvertTime(_clock.GetUtcNow(), _zone);
+        var monthStart = new DateTimeOffset(now.Year, now.Month, 1, 0, 0, 0, _zone.GetUtcOffset(new DateTime(now.Year, now.Month, 1)));
+        var report = await GetReportAsync(monthStart, now, cancellationToken: cancellationToken).ConfigureAwait(false);
+        return report.TotalCost;
     }
 
     private string LocalDay(DateTimeOffset value)
@@ -381,3 +357,31 @@ public sealed class FalUsageService : IFalUsageService
 
     private sealed record CacheEntry(DateTimeOffset FetchedAt, UsageReport Report);
 }
+
+public enum UsageServiceState
+{
+    MissingToken,
+    AuthenticationFailed,
+    RateLimited,
+    ServiceUnavailable
+}
+
+/// <summary>
+/// Why the account usage could not be read; the message is shown to the user.
+/// </summary>
+public sealed class UsageServiceException(UsageServiceState state, string message) : Exception(message)
+{
+    public UsageServiceState State { get; } = state;
+}
+
+public enum GeneratedMediaType
+{
+    Image,
+    Video,
+    Other
+}
+
+/// <summary>
+/// One endpoint's usage over the period: its display name, endpoint, kind, requests and cost.
+/// </summary>
+public sealed record ModelUsageSummary(string DisplayName, string Endpoint, GeneratedMediaType MediaType, double RequestCount, double DisplayCost);

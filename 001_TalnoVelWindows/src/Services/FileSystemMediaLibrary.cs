@@ -227,6 +227,14 @@ public sealed class FileSystemMediaLibrary : IMediaLibrary
         }
     }
 
+    public Task<MediaImportResult> ImportReferenceFileAsync(
+        string sourcePath,
+        CancellationToken cancellationToken = default) =>
+        IsSupportedImage(sourcePath) ? ImportImageFileAsync(sourcePath, cancellationToken)
+        : IsSupportedVideo(sourcePath) ? ImportVideoFileAsync(sourcePath, cancellationToken)
+        : IsSupportedAudio(sourcePath) ? ImportAudioFileAsync(sourcePath, cancellationToken)
+        : Task.FromResult(MediaImportResult.Failure("Choose a supported image, video or audio file."));
+
     /// <summary>
     /// Returns false rather than throwing for an unmanaged, missing or undeletable path, so callers
     /// cannot delete files outside the library through this call.

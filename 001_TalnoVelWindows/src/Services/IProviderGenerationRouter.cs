@@ -41,6 +41,33 @@ public interface IProviderGenerationRouter
     /// </summary>
     Task<string> UploadKlingVideoAsync(string path, CancellationToken cancellationToken) => UploadFileAsync(AIProvider.Kie, path, cancellationToken);
     Task<string> UploadFileAsync(AIProvider provider, string path, CancellationToken cancellationToken = default);
+    /// <summary>
+    /// The provider this router sends to; a captured session keeps the provider it was captured
+    /// for.
+    /// </summary>
+    AIProvider ActiveProvider { get; }
+    /// <summary>
+    /// Uploads each file in order and returns the hosted URLs in the same order.
+    /// </summary>
+    async Task<IReadOnlyList<string>> UploadSunoMediaAsync(AIProvider provider, IReadOnlyList<string> paths, CancellationToken cancellationToken = default)
+    {
+        var urls = new List<string>(paths.Count);
+        foreach (var path in paths) urls.Add(await UploadFileAsync(provider, path, cancellationToken).ConfigureAwait(false));
+        return urls;
+    }
+    /// <summary>
+    /// A local file is uploaded to the active provider and the asset points at its URL; a missing
+    /// asset or one that is already remote comes back unchanged.
+    /// </summary>
+    async Task<Kling4Asset?> ResolveFrameAsync(Kling4Asset? asset, CancellationToken cancellationToken = default) =>
+        asset is null || !File.Exists(asset.Path) ? asset
+            : asset with { Path = await UploadFileAsync(ActiveProvider, asset.Path, cancellationToken).ConfigureAwait(false) };
+    async Task<Kling4Asset[]> ResolveImagesAsync(IReadOnlyList<Kling4Asset> assets, CancellationToken cancellationToken = default)
+    {
+        var resolved = new Kling4Asset[assets.Count];
+        for (var index = 0; index < assets.Count; index++) resolved[index] = (await ResolveFrameAsync(assets[index], cancellationToken).ConfigureAwait(false))!;
+        return resolved;
+    }
     Task<ProviderBillingInfo?> GetBillingAsync(AIProvider provider, CancellationToken cancellationToken = default);
     /// <summary>
     /// Inputs are optional and may be null.

@@ -1,3 +1,4 @@
+using System.Text.Json.Serialization;
 using TalnoVel.Windows.Models;
 
 namespace TalnoVel.Windows.Services;
@@ -55,7 +56,7 @@ public static class KieRequestEncoder
             // never reach ApplySafetyDefaults below.
             case ImageModelId.Flux3Klein:
             case ImageModelId.MinimaxH3Image:
-                input["prompt"] = ModernImageContract.ProviderPrompt(options.Prompt, options.Model, includeSafetyTerms: true);
+                input["prompt"] = ModernImageContract.ProviderPrompt(options.Prompt, options.Model, kie: true);
                 // "jpg" is normalised to "jpeg"; only Klein also allows webp.
                 var fluxFormat = options.OutputFormat.ToLowerInvariant() == "jpg" ? "jpeg" : options.OutputFormat.ToLowerInvariant();
                 if (!(options.Model == ImageModelId.Flux3Klein ? new[] { "png", "jpeg", "webp" } : new[] { "png", "jpeg" }).Contains(fluxFormat)) throw new ArgumentException("Unsupported output format.");
@@ -131,7 +132,7 @@ public static class KieRequestEncoder
     public static MediaGenerationRequest Speech(AudioGenerationOptions options)
     {
         var model = KieModelContract.Get(options.Model) ?? throw new ArgumentException("This audio model is unavailable through KIE.ai.");
-        if (options.Mode != AudioMode.TextToSpeech) throw new ArgumentException("KIE.ai supports Text to Speech for this model; voice cloning is unavailable.");
+        if (options.Mode != AudioGenerationMode.TextToSpeech) throw new ArgumentException("KIE.ai supports Text to Speech for this model; voice cloning is unavailable.");
         if (options.Model == AudioModelId.SunoSpeech) return Wrap(model.ModelID, Release262Audio.SunoInput(options), "audio", ".mp3");
         // Gemini TTS models allow 10000 characters and ElevenLabs allows 5000. Suno returns
         // earlier without this check.
@@ -387,3 +388,14 @@ public static class KieRequestEncoder
     /// </summary>
     private static MediaGenerationRequest Wrap(string endpoint, Dictionary<string, object?> input, string kind, string extension) => new(endpoint, new Dictionary<string, object?> { ["model"] = endpoint, ["input"] = input }, kind, extension);
 }
+
+/// <summary>One turn of a KIE.ai Gemini dialogue: the speaker, the words and their style.</summary>
+public sealed record KieGeminiSpeechTurn(
+    [property: JsonPropertyName("speaker_id")] string SpeakerId,
+    [property: JsonPropertyName("text")] string Text,
+    [property: JsonPropertyName("style")] string Style);
+
+/// <summary>One turn of a KIE.ai ElevenLabs dialogue: the words and the voice id.</summary>
+public sealed record KieElevenLabsSpeechTurn(
+    [property: JsonPropertyName("text")] string Text,
+    [property: JsonPropertyName("voice")] string? Voice);

@@ -35,9 +35,9 @@ public static class Kling4InputArrangement
         {
             if (standard is Kling4Keyframes or Kling4References) return (model, "first");
             // A text-only model has no image slot, so an image import switches to the matching
-            // audio-angles model, keeping the flash or non-flash variant.
+            // references model, keeping the flash or non-flash variant.
             if (standard == Kling4Text)
-                model = Kling4Contract.IsFlash(model) ? Kling4AudioFlashAngles : Kling4AudioAngles;
+                model = Kling4Contract.IsFlash(model) ? Kling4FlashReferences : Kling4References;
             return (model, "images");
         }
         if (kind == "video" && standard is Kling4References or Kling4Edit)

@@ -180,7 +180,7 @@ public static class ProviderCostEstimator
   if(input<=0&&(Release262Video.IsKieCatalog(o.Model)||Release262Video.IsKieOmni(o.Model)))input=VideoEstimateInputContext.InputDuration(o);
   // Per-second live prices add input footage to the output length for Seedance (apart from
   // Seedance15Pro), MinimaxH3 and Wan3 "references" mode. Per-request prices bill a single unit.
-  if(live!=null){var perSecond=live.Unit.Contains("second",StringComparison.OrdinalIgnoreCase);var liveDuration=perSecond?o.Duration:1;if(perSecond){if((VideoGenerationRequestFactory.IsSeedance(o.Model)&&o.Model!=VideoModelId.Seedance15Pro)||o.Model==VideoModelId.MinimaxH3||Wan3Contract.Mode(o.Model)=="references")liveDuration+=Math.Max(0,input);}if(perSecond&&o.Model==VideoModelId.TopazVideoEnhance){if(input<=0)return null;liveDuration=input;}
+  if(live!=null){var perSecond=live.Unit.Contains("second",StringComparison.OrdinalIgnoreCase);double liveDuration=perSecond?o.Duration:1;if(perSecond){if((VideoGenerationRequestFactory.IsSeedance(o.Model)&&o.Model!=VideoModelId.Seedance15Pro)||o.Model==VideoModelId.MinimaxH3||Wan3Contract.Mode(o.Model)=="references")liveDuration+=Math.Max(0,input);}if(perSecond&&o.Model==VideoModelId.TopazVideoEnhance){if(input<=0)return null;liveDuration=input;}
    if(perSecond&&o.Model==VideoModelId.KlingO3Edit){if(input<=0)return null;liveDuration=input;}
    if(perSecond&&(o.Model==VideoModelId.KieVideoUpscale||(Release262Video.IsKieOmni(o.Model)&&(o.SourceVideoUrl!=null||o.ReferenceVideoUrls?.Count>0))))
     {if(input<=0)return null;liveDuration=input;}

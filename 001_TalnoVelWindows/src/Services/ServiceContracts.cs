@@ -117,6 +117,10 @@ public interface IMediaLibrary
     Task<MediaImportResult> ImportVideoFileAsync(string sourcePath, CancellationToken cancellationToken = default);
     Task<MediaImportResult> ImportAudioFileAsync(string sourcePath, CancellationToken cancellationToken = default);
     /// <summary>
+    /// Imports an image, video or audio reference, chosen by the file's extension.
+    /// </summary>
+    Task<MediaImportResult> ImportReferenceFileAsync(string sourcePath, CancellationToken cancellationToken = default);
+    /// <summary>
     /// The returned flag reports whether a managed file was deleted.
     /// </summary>
     Task<bool> DeleteManagedFileAsync(string path, CancellationToken cancellationToken = default);

@@ -795,6 +795,13 @@ public static class VideoGenerationRequestFactory
             or VideoModelId.Seedance20FastEdit or VideoModelId.Seedance20Edit or VideoModelId.Seedance20MiniEdit
             or VideoModelId.Seedance25 or VideoModelId.Seedance25Edit;
 
+    /// <summary>
+    /// The Kling Omni (O-series) models, which take the prompt as written.
+    /// </summary>
+    public static bool IsOmni(VideoModelId model) =>
+        model is VideoModelId.KlingO3 or VideoModelId.KlingO3Edit or VideoModelId.KlingO3ProEdit or VideoModelId.KlingO1Edit
+            or VideoModelId.KlingO1Elements or VideoModelId.KlingO3Elements or VideoModelId.KlingO3Elements4K;
+
     public static bool IsSeedanceEdit(VideoModelId model) =>
         model is VideoModelId.Seedance20FastEdit or VideoModelId.Seedance20Edit
             or VideoModelId.Seedance20MiniEdit or VideoModelId.Seedance25Edit;

@@ -50,6 +50,26 @@ public sealed class WorkspaceTaskRegistry
         });
     }
 
+    /// <summary>
+    /// Runs the work under the id unless a run of that id is already in flight; the result says
+    /// whether it ran. CancelAsync(id) cancels the token the work receives.
+    /// </summary>
+    public async Task<bool> TryRun(string id, Func<CancellationToken, Task> work)
+    {
+        using var cancellation = new CancellationTokenSource();
+        using var lease = TryAcquire(id, cancellation, () => { cancellation.Cancel(); return Task.CompletedTask; });
+        if (lease is null) return false;
+        try
+        {
+            await work(cancellation.Token).ConfigureAwait(false);
+        }
+        catch (OperationCanceledException) when (cancellation.IsCancellationRequested)
+        {
+            // A cancelled run ends quietly.
+        }
+        return true;
+    }
+
     public Task CancelAsync(string id)
     {
         Func<Task>? cancel;
