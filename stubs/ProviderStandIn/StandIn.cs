@@ -73,6 +73,7 @@ public sealed class StandInHost : IAsyncDisposable
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         var app = builder.Build();
         FalRoutes.Map(app, state);
+        KieRoutes.Map(app, state);
         LicenseRoutes.Map(app);
         await app.StartAsync();
         var backendPort = new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First()).Port;
