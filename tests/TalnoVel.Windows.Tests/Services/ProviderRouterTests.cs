@@ -55,6 +55,20 @@ public class ProviderRouterTests(StandInFixture standIn)
     {
         var router = Router();
         var request = ProviderRequestFactory.CreateVideo(provider, new VideoGenerationOptions(VideoModelId.Wan3Text, "Rain", 2, "16:9", "720p", false));
+        var saved = await SubmitOnlyAsync(router, provider, request);
+        var jobs = standIn.Host.State.Jobs.Count;
+        var recovered = await router.RecoverAsync(provider, request, saved);
+        Assert.True(File.Exists(recovered.LocalPath));
+        Assert.Equal(jobs, standIn.Host.State.Jobs.Count);
+
+        var another = await SubmitOnlyAsync(router, provider, request);
+        await router.CancelAsync(provider, another);
+        await Assert.ThrowsAnyAsync<Exception>(() => router.RecoverAsync(provider, request, another));
+    }
+
+    /// <summary>Submits the job and stops waiting once it is queued, as a closed window would.</summary>
+    private static async Task<FalQueueSubmission> SubmitOnlyAsync(IProviderGenerationRouter router, AIProvider provider, MediaGenerationRequest request)
+    {
         FalQueueSubmission? saved = null;
         using var stop = new CancellationTokenSource();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => router.GenerateRequestAsync(provider, request, progress =>
@@ -62,20 +76,7 @@ public class ProviderRouterTests(StandInFixture standIn)
             if (progress.Stage == "queued") { saved = progress.Submission; stop.Cancel(); }
             return Task.CompletedTask;
         }, stop.Token));
-        var jobs = standIn.Host.State.Jobs.Count;
-        var recovered = await router.RecoverAsync(provider, request, saved!);
-        Assert.True(File.Exists(recovered.LocalPath));
-        Assert.Equal(jobs, standIn.Host.State.Jobs.Count);
-
-        FalQueueSubmission? another = null;
-        using var stopAgain = new CancellationTokenSource();
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => router.GenerateRequestAsync(provider, request, progress =>
-        {
-            if (progress.Stage == "queued") { another = progress.Submission; stopAgain.Cancel(); }
-            return Task.CompletedTask;
-        }, stopAgain.Token));
-        await router.CancelAsync(provider, another!);
-        await Assert.ThrowsAnyAsync<Exception>(() => router.RecoverAsync(provider, request, another!));
+        return saved!;
     }
 
     [Fact]
