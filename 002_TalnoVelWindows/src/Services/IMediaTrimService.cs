@@ -28,3 +28,8 @@ public interface IMediaTrimService
         IProgress<double>? progress = null,
         CancellationToken cancellationToken = default);
 }
+
+/// <summary>
+/// The range of a source file to export, and the source's full length for checking the range.
+/// </summary>
+public sealed record TrimExportRequest(string SourcePath, TimeSpan Start, TimeSpan End, bool IsVideo, TimeSpan SourceDuration);
