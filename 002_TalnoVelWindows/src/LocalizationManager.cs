@@ -18,6 +18,9 @@ public static class LocalizationManager
     /// </summary>
     public static IReadOnlyList<string> LanguageNames { get; } = new[] { "English", "Русский" };
 
+    /// <summary>Whether the language applied last is Russian.</summary>
+    public static bool IsRussian { get; private set; }
+
     /// <summary>
     /// Any name other than the exact Russian display name selects English, including null, an empty
     /// string, a different casing or an unknown language. Calling this again with the same name
@@ -35,7 +38,8 @@ public static class LocalizationManager
 
         // The comparison is ordinal and case-sensitive, so only the exact string in LanguageNames
         // matches.
-        var values = languageName == "Русский" ? Russian : English;
+        IsRussian = languageName == "Русский";
+        var values = IsRussian ? Russian : English;
         // Each key is set through the indexer, which adds a missing key and replaces an existing
         // one without throwing. Keys already in the resources but absent from the chosen table are
         // left untouched.

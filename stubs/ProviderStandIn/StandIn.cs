@@ -75,6 +75,7 @@ public sealed class StandInHost : IAsyncDisposable
         FalRoutes.Map(app, state);
         KieRoutes.Map(app, state);
         LicenseRoutes.Map(app);
+        UpdateRoutes.Map(app, state);
         await app.StartAsync();
         var backendPort = new Uri(app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>()!.Addresses.First()).Port;
 

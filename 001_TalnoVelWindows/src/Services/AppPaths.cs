@@ -32,5 +32,8 @@ public sealed class AppPaths
     public string KiePricingCacheFilePath => Path.Combine(DataDirectory, "kie-pricing-cache.json");
     public string UsageCacheFilePath => Path.Combine(DataDirectory, "fal-usage-cache.json");
     public string BridgeImportRequestsDirectory => Path.Combine(DataDirectory, "premiere-bridge", "import-requests");
+    public string BridgeInboxDirectory => Path.Combine(DataDirectory, "premiere-bridge", "inbox");
+    public string BridgeHotkeyRequestsDirectory => Path.Combine(DataDirectory, "premiere-bridge", "hotkey-requests");
+    public string BridgeConfigurationFilePath => Path.Combine(DataDirectory, "premiere-bridge", "bifrost-config.json");
     public string PremiereHeartbeatFilePath => Path.Combine(DataDirectory, "premiere-bridge", "premiere-heartbeat.json");
 }

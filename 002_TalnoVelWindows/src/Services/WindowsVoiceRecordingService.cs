@@ -3,7 +3,6 @@ using System.Diagnostics.CodeAnalysis;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
-using TalnoVel.Windows.Core.Projects;
 
 namespace TalnoVel.Windows.Services;
 
@@ -233,8 +232,8 @@ public sealed class WindowsVoiceRecordingService : IAsyncDisposable
                     Marshal.Copy(buffer.Data, buffer.Managed, 0, length);
                     var meter = writer.Append(buffer.Managed.AsSpan(0, length));
                     Interlocked.Exchange(ref elapsedTicks, writer.Elapsed.Ticks);
-                    Volatile.Write(ref clipping, meter.Clipping ? 1 : 0);
-                    Notify(MeterChanged, meter.Peak); Notify(ElapsedChanged, writer.Elapsed); Notify(ClippingChanged, meter.Clipping);
+                    Volatile.Write(ref clipping, meter.Clipped ? 1 : 0);
+                    Notify(MeterChanged, meter.Peak); Notify(ElapsedChanged, writer.Elapsed); Notify(ClippingChanged, meter.Clipped);
                     captured += length;
                 }
                 // The done flag and byte count are cleared before requeueing so the next pass does

@@ -22,9 +22,7 @@ using Avalonia.Input;
 using Avalonia.Media;
 using Avalonia.Platform.Storage;
 using Avalonia.Threading;
-using TalnoVel.Windows.LyricsViewModels;
 using TalnoVel.Windows.Models;
-using TalnoVel.Windows.PromptViewModels;
 using TalnoVel.Windows.Services;
 using SkiaSharp;
 

@@ -1,7 +1,6 @@
 using Avalonia;
 using Avalonia.Media;
 using TalnoVel.Windows.Models;
-using TalnoVel.Windows.Models.Bridge;
 using TalnoVel.Windows.Services;
 using System.Text.Json;
 
