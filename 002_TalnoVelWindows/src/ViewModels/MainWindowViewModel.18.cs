@@ -312,14 +312,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 "generation",
                 failed ? "error" : "info",
                 record.MediaType,
-                DiagnosticSanitizer.Text(record.Model, 300, secrets, paths) ?? "",
-                DiagnosticSanitizer.Text(record.Endpoint, 500, secrets, paths) ?? "",
+                DiagnosticsPrivacy.Sanitize(record.Model, 300, secrets, paths) ?? "",
+                DiagnosticsPrivacy.Sanitize(record.Endpoint, 500, secrets, paths) ?? "",
                 failed ? "failed" : "success",
-                DiagnosticSanitizer.Text(record.Prompt, 4_000, secrets, paths),
-                DiagnosticSanitizer.Text(record.CompiledPrompt, 6_000, secrets, paths),
-                DiagnosticSanitizer.Text(record.Error, 3_000, secrets, paths),
+                DiagnosticsPrivacy.Sanitize(record.Prompt, 4_000, secrets, paths),
+                DiagnosticsPrivacy.Sanitize(record.CompiledPrompt, 6_000, secrets, paths),
+                DiagnosticsPrivacy.Sanitize(record.Error, 3_000, secrets, paths),
                 record.ElapsedSeconds is { } elapsed && double.IsFinite(elapsed) && elapsed >= 0 ? elapsed : null,
-                DiagnosticSanitizer.Text($"{record.Model} · {record.VideoDurationSeconds}s · {record.Resolution} · {record.AspectRatio}", 1_000, secrets, paths),
+                DiagnosticsPrivacy.Sanitize($"{record.Model} · {record.VideoDurationSeconds}s · {record.Resolution} · {record.AspectRatio}", 1_000, secrets, paths),
                 Environment.OSVersion.VersionString);
             // Fire and forget: generation completion never waits on or fails because of
             // diagnostics. The surrounding catch swallows only synchronous failures from building
