@@ -76,7 +76,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             return;
         }
         // Taken before the await so the face-grid reference reflects the inputs at submit time.
-        FaceGridReferenceSnapshot? faceGridSnapshot = CaptureFaceGridSnapshot(model.Id);
+        FaceGridSnapshot? faceGridSnapshot = CaptureFaceGridSnapshot(model.Id);
         var endpoint = ProviderRequestFactory.CreateVideo(provider, options).Endpoint;
         // A live estimate is preferred; the static estimator below only fills in when none was
         // captured.
