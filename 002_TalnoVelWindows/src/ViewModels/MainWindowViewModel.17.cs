@@ -8,7 +8,6 @@ namespace TalnoVel.Windows.ViewModels;
 
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
-    private string _defaultEditingApplication = DefaultEditingApplication.NormalizePreference(null);
     private PreviewBridgeStore? _previewBridgeStore;
     private PreviewBridgeState _previewBridge = PreviewBridgeState.CreateDefault();
     private PreviewLibraryStore? _previewLibraryStore;
@@ -23,10 +22,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private PreviewEntityRole _previewRole = PreviewEntityRole.General;
     private bool _previewBusy;
 
-    public ObservableCollection<GalleryItemViewModel> GalleryItems { get; } = [];
-    public ObservableCollection<GalleryItemViewModel> FilteredGalleryItems { get; } = [];
-    public VlcPlaybackController Playback { get; }
-public string PremiereReturnMode { get; set; } = "project";
 /// <summary>
 /// With the preview runtime on, only two options are listed, so index 2 ("playhead") has no entry
 /// in the picker even though the setter still accepts it.

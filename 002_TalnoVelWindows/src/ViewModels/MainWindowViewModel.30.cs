@@ -23,7 +23,7 @@ namespace TalnoVel.Windows.ViewModels;
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
     private void CommitBridgeFrameDelivery(
-        BridgeImportCommand command,
+        BridgeCommand command,
         (AIProvider Provider, VideoModelId Model) snapshot,
         (VideoModelId Model, string Slot)? kling4Target,
         string contentHash,

@@ -1,5 +1,6 @@
 using System.Collections.ObjectModel;
 using System.ComponentModel;
+using LicenseManager = TalnoVel.Windows.Services.LicenseManager;
 using System.Globalization;
 using System.IO.Compression;
 using System.Net.Http;
@@ -321,7 +322,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     BifrostHotkeyBinding _bifrostImageToImageHotkey;
     BifrostHotkeyBinding _bifrostImageToVideoHotkey;
     BifrostHotkeyBinding _bifrostVideoToVideoHotkey;
-    string _defaultEditingApplication;
     GalleryItemViewModel? _sourceVideoItem;
     GalleryItemViewModel? _sourceAudioItem;
     GalleryItemViewModel? _videoStartFrameItem;
@@ -421,20 +421,6 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     LicenseActivation? _licenseActivation;
     bool _videoFramesExpanded;
     PreviewAudioWorkspaceViewModel? _previewAudio;
-    PreviewBridgeStore? _previewBridgeStore;
-    PreviewBridgeState? _previewBridge;
-    PreviewLibraryStore? _previewLibraryStore;
-    PreviewLibraryDocument? _previewLibrary;
-    PreviewSessionAdoption? _previewAdoption;
-    PreviewProject? _previewProject;
-    PreviewProject? _previewManagedProject;
-    PreviewTaskPreset? _previewPreset;
-    PreviewEntity? _previewEntity;
-    string _previewName;
-    string _previewNotes;
-    string _previewStatus;
-    PreviewEntityRole _previewRole;
-    bool _previewBusy;
     bool _preparingShortReferences;
     bool _previewSeedanceDraftEnabled;
     string _previewPriceBreakdown = "";
