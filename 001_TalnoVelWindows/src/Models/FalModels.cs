@@ -26,4 +26,9 @@ public sealed record FalGeneratedImage(string Url, int? Width, int? Height);
 /// QueuePosition, Endpoint and RecoveryContextJson default to null, so callers reporting a plain
 /// stage need only pass Stage, Message and Submission.
 /// </summary>
-public sealed record FalQueueProgress(string Stage, string Message, FalQueueSubmission Submission, int? QueuePosition = null, string? Endpoint = null, string? RecoveryContextJson = null);
+public sealed record FalQueueProgress(string Stage, string Message, FalQueueSubmission Submission, int? QueuePosition = null, string? Endpoint = null, string? RecoveryContextJson = null, double? Progress = null)
+{
+    /// <summary>The message shown for this step.</summary>
+    public string Status => Message;
+    public string? RequestId => string.IsNullOrEmpty(Submission.RequestId) ? null : Submission.RequestId;
+}

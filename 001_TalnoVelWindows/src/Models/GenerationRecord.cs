@@ -80,6 +80,8 @@ public sealed class GenerationRecord
     /// </summary>
     public bool SubmissionStarted { get; set; }
     public bool RequiresSubmissionReview { get; set; }
+    /// <summary>The provider's last progress message for a running job.</summary>
+    public string? ProviderProgress { get; set; }
     public string? RecoveryContextJson { get; set; }
     public string? RecoveryMediaType { get; set; }
     public string? RecoveryExtension { get; set; }

@@ -22,4 +22,8 @@ public sealed record MediaGenerationOutcome(
     string LocalPath,
     double? ActualCostUSD = null,
     string? SunoAudioId = null,
-    bool IsPrimary = false);
+    bool IsPrimary = false)
+{
+    /// <summary>Which track of a job this is: the provider's track id, else its result URL.</summary>
+    public string Id => SunoAudioId ?? RemoteUrl;
+}

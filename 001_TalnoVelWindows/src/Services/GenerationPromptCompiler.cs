@@ -33,7 +33,7 @@ public static class GenerationPromptCompiler
         return CameraPresetCatalog.Compile(value, camera, lens, focal, depth, false);
     }
 
-    public static string CameraMovement(string movementValue, string speedValue, bool includeNegative)
+    public static string CameraMovement(string movementValue, string speedValue, bool includeNegative = false)
     {
         var movement = Presets.Movements.FirstOrDefault(x => x.Id == movementValue || x.Label == movementValue);
         // The "default" movement, or an unknown value, adds no camera text.

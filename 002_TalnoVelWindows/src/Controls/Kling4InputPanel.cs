@@ -272,7 +272,7 @@ public sealed class Kling4InputPanel : UserControl
         box.Children.Add(media);
         if (asset.Kind == "video") _ = LoadVideoPreview(item, media);
         var play = Button(asset.Kind == "image" ? "" : "▶", () => Preview(asset)); play.HorizontalAlignment = HorizontalAlignment.Left; play.VerticalAlignment = VerticalAlignment.Top; play.Background = Brushes.Transparent; box.Children.Add(play);
-        var remove = Button("×", remove); remove.HorizontalAlignment = HorizontalAlignment.Right; remove.VerticalAlignment = VerticalAlignment.Top; remove.Margin = new Thickness(2); remove.MinWidth = 18; remove.MinHeight = 18; remove.Padding = new Thickness(3, 0); remove.Background = new SolidColorBrush(Color.FromArgb(180, 0, 0, 0)); box.Children.Add(remove);
+        var removeButton = Button("×", remove); removeButton.HorizontalAlignment = HorizontalAlignment.Right; removeButton.VerticalAlignment = VerticalAlignment.Top; removeButton.Margin = new Thickness(2); removeButton.MinWidth = 18; removeButton.MinHeight = 18; removeButton.Padding = new Thickness(3, 0); removeButton.Background = new SolidColorBrush(Color.FromArgb(180, 0, 0, 0)); box.Children.Add(removeButton);
         var stack = new StackPanel { Width = 122, Spacing = 3 }; stack.Children.Add(box);
         var codeRow = new DockPanel();
         var code = Button(token, () => _vm?.InsertReferenceTokenCommand.Execute(token));

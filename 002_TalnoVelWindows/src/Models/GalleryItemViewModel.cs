@@ -171,6 +171,16 @@ public sealed class GalleryItemViewModel : ViewModelBase
             RaisePropertyChanged(nameof(IsFavorite));
         }
     }
+    /// <summary>The length or status text shown on the card.</summary>
+    public string DurationText
+    {
+        get => Record.DurationText;
+        set { Record.DurationText = value; RaisePropertyChanged(); RefreshProgressPresentation(); }
+    }
+    /// <summary>The file's content hash: the one taken at import, else read from the file once.</summary>
+    public string? ContentSha256 => _contentSha256 ??= Record.ImportedContentSha256
+        ?? (HasLocalFile ? Convert.ToHexStringLower(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(Record.LocalPath!))) : null);
+    private string? _contentSha256;
     public bool IsSelected { get => _isSelected; set => SetProperty(ref _isSelected, value); }
     public bool IsReference { get => _isReference; set => SetProperty(ref _isReference, value); }
 

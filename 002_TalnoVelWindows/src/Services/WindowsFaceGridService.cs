@@ -26,10 +26,10 @@ public static class WindowsFaceGridService
             throw new ArgumentException("The face grid PNG needs transparent areas, or it would hide the whole picture.");
     }
 
-    public static async Task<FaceGridPrepared> PrepareImageAsync(string path, FaceGridSnapshot grid, string directory, CancellationToken cancellationToken = default)
+    public static async Task<FaceGridPrepared> PrepareImageAsync(string path, FaceGridSnapshot? grid, string directory, CancellationToken cancellationToken = default)
     {
         if (!File.Exists(path)) throw new FileNotFoundException("Image input is unavailable.", path);
-        if (!Applies(grid)) return new FaceGridPrepared(path, 0);
+        if (grid is null || !Applies(grid)) return new FaceGridPrepared(path, 0);
         var png = Path.GetExtension(path).Equals(".png", StringComparison.OrdinalIgnoreCase);
         var output = await PreparedReferenceCache.GetOrCreateAsync(path, directory, Recipe("image", grid), png ? ".png" : ".jpg", staging => Task.Run(() =>
         {
@@ -42,10 +42,10 @@ public static class WindowsFaceGridService
         return new FaceGridPrepared(output, 1);
     }
 
-    public static async Task<FaceGridPrepared> PrepareVideoAsync(string path, FaceGridSnapshot grid, string directory, CancellationToken cancellationToken = default)
+    public static async Task<FaceGridPrepared> PrepareVideoAsync(string path, FaceGridSnapshot? grid, string directory, CancellationToken cancellationToken = default)
     {
         if (!File.Exists(path)) throw new FileNotFoundException("Video input is unavailable.", path);
-        if (!Applies(grid)) return new FaceGridPrepared(path, 0);
+        if (grid is null || !Applies(grid)) return new FaceGridPrepared(path, 0);
         var info = await WindowsInputMetadataReader.VideoAsync(path, cancellationToken)
             ?? throw new InvalidDataException("The video could not be read.");
         var output = await PreparedReferenceCache.GetOrCreateAsync(path, directory, Recipe("video", grid), ".mp4", async staging =>

@@ -196,7 +196,7 @@ public sealed partial class MainWindowViewModel
         });
         // InitializeParityCommands only assigns the commands above; the remaining commands are set
         // up by the calls below it.
-        CycleCameraPresetCommand = new RelayCommand<string>(CycleCameraPreset);
+        CycleCameraPresetCommand = new RelayCommand<string>(CyclePreset);
         InitializePromptActions();
         InitializeProviderCommands();
         InitializeStoryboardCommands();

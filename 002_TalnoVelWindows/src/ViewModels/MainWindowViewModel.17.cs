@@ -9,9 +9,9 @@ namespace TalnoVel.Windows.ViewModels;
 public sealed partial class MainWindowViewModel : ViewModelBase
 {
     private PreviewBridgeStore? _previewBridgeStore;
-    private PreviewBridgeState _previewBridge = PreviewBridgeState.CreateDefault();
+    private PreviewBridgeState _previewBridge = new();
     private PreviewLibraryStore? _previewLibraryStore;
-    private PreviewLibraryDocument _previewLibrary = PreviewLibraryDocument.CreateDefault();
+    private PreviewLibraryDocument _previewLibrary = new();
     private PreviewProject? _previewProject;
     private PreviewProject? _previewManagedProject;
     private PreviewTaskPreset? _previewPreset;

@@ -95,9 +95,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     x.Token + " · " +
                     (x.Asset.Record.MediaType.Equals("audio", StringComparison.OrdinalIgnoreCase)
                         ? "Reference audio"
-                        : "Reference image") + (ReferenceEntries.ElementAtOrDefault(x.ReferenceIndex)?.IsSourceVideoFrame == true
-                            ? $" · source video frame at {ReferenceEntries.ElementAtOrDefault(x.ReferenceIndex)?.FrameTime}"
-                            : ""),
+                        : "Reference image"),
                     x.Asset)));
                 // In Veo references mode, reference videos are left out of the enhancer inputs.
                 if (!VeoReferencesMode) inputs.AddRange(ReferenceVideoTokenRows.Select(x => (x.Token, x.Asset)));

@@ -103,7 +103,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             ActivityText = GenerationValidationMessage ?? Localized("Check generation inputs.", "Проверьте данные для генерации.");
             return;
         }
-        ProviderGenerationSession sendingRouter;
+        IProviderGenerationRouter sendingRouter;
         // The session is captured once up front, so every job in this batch is sent through the
         // same router even if settings change mid-loop.
         try { sendingRouter = RequireProviderRouter(provider).CaptureSession(provider); }
@@ -167,7 +167,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // A job the user cancelled while an earlier one ran is skipped before any request is
             // created or sent.
             if (item.Record.State == "cancelled") continue; // cancellation predates provider creation.
-            await ExecuteProviderJobAsync(item, ct => ProviderRequestFactory.CreateImage(provider, childOptions with { ReferenceDataUris = paths }).SubmitAsync(sendingRouter, ct), sendingRouter);
+            await ExecuteProviderJobAsync(item, ct => SubmitImageJobAsync(definition, sendingRouter, provider, paths, childOptions, item, ct), sendingRouter);
         }
     }
 

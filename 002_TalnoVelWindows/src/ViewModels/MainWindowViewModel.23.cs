@@ -391,7 +391,7 @@ public sealed partial class MainWindowViewModel
                 }, localCancellation.Token);
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
-                    ApplyImageOutcome(item, outcome, recoveryTimer.Elapsed);
+                    ApplyCompletedOutcome(item, outcome, recoveryTimer.Elapsed);
                 });
             }
             else if (record.MediaType == "audio" && !string.IsNullOrWhiteSpace(record.RecoveryContextJson))
@@ -594,14 +594,14 @@ public sealed partial class MainWindowViewModel
                     {
                         SetKling4(advancedInputs);
                     }
-                    VideoStartFrameItem = RestoreVideoInputItem(inputs.StartImageDataUri);
-                    VideoEndFrameItem = RestoreVideoInputItem(inputs.EndImageDataUri);
-                    SourceVideoItem = RestoreVideoInputItem(inputs.SourceVideoUrl);
-                    SourceAudioItem = RestoreVideoInputItem(inputs.SourceAudioUrl);
-                    RestoreVideoInputItems(VideoReferenceImages, inputs.ReferenceImageDataUris ?? []);
-                    RestoreVideoInputItems(VideoReferenceVideos, inputs.ReferenceVideoUrls ?? []);
-                    RestoreVideoInputItems(VideoReferenceAudios, inputs.ReferenceAudioUrls ?? []);
-                    RestoreVideoInputItems(VideoElements, (inputs.Elements ?? []).Select(x => x.ImageDataUri ?? x.VideoUrl));
+                    VideoStartFrameItem = FindGalleryItemByPath(inputs.StartImageDataUri);
+                    VideoEndFrameItem = FindGalleryItemByPath(inputs.EndImageDataUri);
+                    SourceVideoItem = FindGalleryItemByPath(inputs.SourceVideoUrl);
+                    SourceAudioItem = FindGalleryItemByPath(inputs.SourceAudioUrl);
+                    FillWithGalleryItems(VideoReferenceImages, inputs.ReferenceImageDataUris ?? []);
+                    FillWithGalleryItems(VideoReferenceVideos, inputs.ReferenceVideoUrls ?? []);
+                    FillWithGalleryItems(VideoReferenceAudios, inputs.ReferenceAudioUrls ?? []);
+                    FillWithGalleryItems(VideoElements, (inputs.Elements ?? []).Select(x => x.ImageDataUri ?? x.VideoUrl));
                     RaiseVideoInputProperties();
                 }
             }

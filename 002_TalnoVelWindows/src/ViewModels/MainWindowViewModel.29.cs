@@ -61,7 +61,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
     /// </summary>
     internal static bool IsShorterThanMinimum(Kling4Asset? asset, double? min) => asset is not null && (asset.Selection?.DurationSeconds ?? asset.Seconds) is > 0 and var seconds && min is not null && seconds < min.Value;
 
-    void CollectPaddingInput(PaddingSlot slot, int index, GalleryItemViewModel? item, string? model, ICollection<PaddingInput> items) {
+    void CollectPaddingInput(PaddingSlot slot, int index, GalleryItemViewModel? item, VideoModelId model, ICollection<PaddingInput> items) {
         var p = item?.Record.LocalPath;
         // Items with no local file, or where the provider and model set no minimum, need no
         // padding.

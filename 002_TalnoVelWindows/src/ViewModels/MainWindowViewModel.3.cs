@@ -25,7 +25,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 				case BridgeFrameBank.Images:
 					if (ReferenceImages.Any(item => SameBridgeSource(item.Record.LocalPath, frame.Item.Record.LocalPath))) break;
 					if (!CanAddImageReference) continue;
-					AddReference(frame.Item, preserveWorkspace: true);
+					AddReference(frame.Item, scheduleSave: false);
 					break;
 				case BridgeFrameBank.KlingPhotos:
 					if (_kling4.Images.Any(asset => asset.Path == frame.Asset.Path)) break;

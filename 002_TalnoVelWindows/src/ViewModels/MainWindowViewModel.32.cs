@@ -42,9 +42,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 voicePath,
                 Path.Combine(ReferencesDirectory, "Derived", "Audio"),
                 ct,
-                selection: options.VoiceSampleSelection,
-                allowMixConversion: true,
-                patchTrailingSilence: false);
+                selection: options.VoiceSampleSelection);
             options = options with
             {
                 VoiceSampleUrl = await router.UploadFileAsync(provider, preparedVoice.Path, ct),
@@ -53,7 +51,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         if (options.Model == AudioModelId.Suno && options.Suno is { } sunoOptions)
         {
-            var preparedSuno = await PrepareSunoReferencesAsync(router, sunoOptions, ct);
+            var preparedSuno = await ResolveSunoMediaAsync(sunoOptions, router, ct);
             options = options with { Suno = preparedSuno };
         }
         // Recovery context is serialized after all uploads so it holds provider URLs rather than

@@ -89,8 +89,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 derivedAudioDirectory,
                 cancellationToken,
                 SelectionFor(options, options.SourceAudioUrl),
-                leaveToProvider: false,
-                trustLocalProbe: options.Model == VideoModelId.ViduQ4);
+                preserveUnselectedFormat: false);
         var preparedReferenceAudios = new List<PreparedAudioInput>();
         foreach (var reference in options.ReferenceAudioUrls ?? [])
         {
@@ -99,13 +98,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 derivedAudioDirectory,
                 cancellationToken,
                 SelectionFor(options, reference),
-                leaveToProvider: !Wan3Contract.IsWan3(options.Model)
+                preserveUnselectedFormat: !Wan3Contract.IsWan3(options.Model)
                     && (provider != AIProvider.Kie
                         || options.Model != VideoModelId.Omni4
-                        && !VideoGenerationRequestFactory.IsSeedance(options.Model)),
-                trustLocalProbe: ViduQ4Contract.IsVidu(options.Model)));
+                        && !VideoGenerationRequestFactory.IsSeedance(options.Model))));
         }
         var derivedAudioPitchDirectory = Path.Combine(ReferencesDirectory, "Derived", "AudioPitch");
+        Task<PreparedAudioInput> RePitch(PreparedAudioInput input) => ShiftReferenceAudioPitchAsync(input, derivedAudioPitchDirectory, options, cancellationToken);
         // Re-pitching covers the source audio and every reference audio together, so they all stay
         // at the same pitch offset.
         if (options.ReferenceAudioPitchCents != 0)
@@ -139,6 +138,21 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // change its metadata.
         VideoMediaReferenceMetadata? preparedSourceVideoMetadata = options.SourceVideoMetadata;
         var prepareKling = provider == AIProvider.Kie && KieKlingUpload.Applies(options.Model);
+        var inputs = new ProviderInputPreparation
+        {
+            cut = this, o = options, ct = cancellationToken, provider = provider, router = router, faceGrid = faceGrid,
+            faceGridDirectory = faceGridDirectory, pitchDirectory = derivedAudioPitchDirectory, prepareKling = prepareKling,
+            preparedSourceVideoMetadata = preparedSourceVideoMetadata,
+        };
+        Task<string?> ToLocalUriAsync(string? path) => inputs.PreparePrimaryImageForProviderAsync(path);
+        Task<string?> ToLocalElementImageUriAsync(string? path) => inputs.PrepareReferenceImageForProviderAsync(path);
+        Task<string?> ToLocalElementVideoUriAsync(string? path) => ToLocalVideoUriAsync(path);
+        async Task<string?> ToLocalVideoUriAsync(string? path)
+        {
+            var url = await inputs.PreparePrimaryVideoForProviderAsync(path);
+            preparedSourceVideoMetadata = inputs.preparedSourceVideoMetadata;
+            return url;
+        }
 
         var localImages = new List<string>();
         foreach (var image in options.ReferenceImageDataUris ?? [])

@@ -56,7 +56,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // case throws at the top.
         pendingItem.Record.EstimatedCost = taskTotalCost.HasValue ? taskTotalCost.Value / outcome.Images.Count : null;
         // Keep the pending timer so the card's elapsed display is not reset by this refresh.
-        pendingItem.RefreshFromRecord(preservePendingTimer: true);
+        pendingItem.RefreshFromRecord(reloadPreview: true);
 
         // Insert siblings in reverse so they keep the provider's output order
         // immediately after the original generation card.
@@ -73,7 +73,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 if (!existing.HasLocalFile)
                 {
                     ApplyImageToRecord(existing.Record, image, elapsed);
-                    existing.RefreshFromRecord(preservePendingTimer: true);
+                    existing.RefreshFromRecord(reloadPreview: true);
                 }
                 existing.Record.TaskTotalCost = taskTotalCost;
                 continue;
@@ -242,7 +242,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         QueueSave();
     }
 
-    private void AddReference(TalnoVel.Windows.Models.GalleryItemViewModel item, bool scheduleSave)
+    private void AddReference(TalnoVel.Windows.Models.GalleryItemViewModel item, bool scheduleSave = true)
     {
         // Adding an item already present is a no-op, so repeated drops do not duplicate a
         // reference.

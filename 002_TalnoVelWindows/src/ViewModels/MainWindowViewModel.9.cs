@@ -310,7 +310,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             if (change.PropertyName == nameof(Prompt) && !_publishingEditorInput) RaisePropertyChanged(nameof(EditorPrompt));
         };
         // The playhead is only re-raised while the trim editor is open.
-        Playback.PropertyChanged += (_, args) => { if (IsTrimEditorOpen && args.PropertyName is nameof(MediaPlaybackModel.Position) or nameof(MediaPlaybackModel.IsPlaying)) RaisePropertyChanged(nameof(TrimPlayheadProgress)); };
+        Playback.PropertyChanged += (_, args) => { if (IsTrimEditorOpen && args.PropertyName is nameof(VlcPlaybackController.Position) or nameof(VlcPlaybackController.IsPlaying)) RaisePropertyChanged(nameof(TrimPlayheadProgress)); };
         VideoReferenceImages.CollectionChanged += (_, _) =>
         {
             // Projection rewrites VideoReferenceImages itself. Without this guard, the handler
@@ -381,19 +381,19 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // kind, which goes into the currently active slot.
         if (state is not null)
         {
-            _videoSourceSlots["edit"] = Asset(state.EditSourceVideoId, "video"); _videoSourceSlots["lip-sync"] = Asset(state.LipSyncSourceVideoId, "video"); _videoSourceSlots["motion"] = Asset(state.MotionReferenceVideoId, "video");
-            _audioSourceSlots["lip-sync"] = Asset(state.LipSyncAudioId, "audio"); _audioSourceSlots["avatar"] = Asset(state.AvatarAudioId, "audio"); _audioSourceSlots["voice-sample"] = Asset(state.VoiceSampleId, "audio");
-            _imageSourceSlots["frames"] = Asset(state.StartFrameId, "image"); _imageSourceSlots["motion"] = Asset(state.MotionCharacterImageId, "image"); _imageSourceSlots["avatar"] = Asset(state.AvatarImageId, "image");
+            _videoSourceSlots["edit"] = FindLocalGalleryItem(state.EditSourceVideoId, "video"); _videoSourceSlots["lip-sync"] = FindLocalGalleryItem(state.LipSyncSourceVideoId, "video"); _videoSourceSlots["motion"] = FindLocalGalleryItem(state.MotionReferenceVideoId, "video");
+            _audioSourceSlots["lip-sync"] = FindLocalGalleryItem(state.LipSyncAudioId, "audio"); _audioSourceSlots["avatar"] = FindLocalGalleryItem(state.AvatarAudioId, "audio"); _audioSourceSlots["voice-sample"] = FindLocalGalleryItem(state.VoiceSampleId, "audio");
+            _imageSourceSlots["frames"] = FindLocalGalleryItem(state.StartFrameId, "image"); _imageSourceSlots["motion"] = FindLocalGalleryItem(state.MotionCharacterImageId, "image"); _imageSourceSlots["avatar"] = FindLocalGalleryItem(state.AvatarImageId, "image");
             _klingImageReferences.Clear(); _multiImageReferences.Clear();
             // Ids that no longer resolve to an asset are skipped.
-            foreach (var id in state.KlingImageReferenceIds ?? []) if (Asset(id, "image") is { } item) _klingImageReferences.Add(item);
-            foreach (var id in state.MultiImageReferenceIds ?? []) if (Asset(id, "image") is { } item) _multiImageReferences.Add(item);
+            foreach (var id in state.KlingImageReferenceIds ?? []) if (FindLocalGalleryItem(id, "image") is { } item) _klingImageReferences.Add(item);
+            foreach (var id in state.MultiImageReferenceIds ?? []) if (FindLocalGalleryItem(id, "image") is { } item) _multiImageReferences.Add(item);
         }
         else
         {
-            _videoSourceSlots[_activeVideoSourceSlot] = Asset(settings.SourceVideoId, "video"); _audioSourceSlots[_activeAudioSourceSlot] = Asset(settings.SourceAudioId, "audio"); _imageSourceSlots[_activeImageSourceSlot] = Asset(settings.VideoStartFrameId, "image");
+            _videoSourceSlots[_activeVideoSourceSlot] = FindLocalGalleryItem(settings.SourceVideoId, "video"); _audioSourceSlots[_activeAudioSourceSlot] = FindLocalGalleryItem(settings.SourceAudioId, "audio"); _imageSourceSlots[_activeImageSourceSlot] = FindLocalGalleryItem(settings.VideoStartFrameId, "image");
             var references = _activeMultiReferences ? _multiImageReferences : _klingImageReferences;
-            references.Clear(); foreach (var id in settings.VideoReferenceImageIds ?? []) if (Asset(id, "image") is { } item) references.Add(item);
+            references.Clear(); foreach (var id in settings.VideoReferenceImageIds ?? []) if (FindLocalGalleryItem(id, "image") is { } item) references.Add(item);
         }
         // Guarded so the refill is not written back as a user edit.
         _isProjectingWorkflowInputs = true;

@@ -94,13 +94,13 @@ public sealed partial class MainWindowViewModel
     {
         if (!IsKling4References && !IsKling4Edit) return false;
         var minimum = TalnoVel.Windows.Services.PreviewReferencePadding.MinimumSeconds(CurrentProvider, model, true);
-        if (_kling4.Videos.Any(video => IsShortVideo(video, minimum))) return true;
+        if (_kling4.Videos.Any(video => IsShorterThanMinimum(video, minimum))) return true;
         // Element clips use a fixed three-second minimum rather than the provider minimum used for
         // plain videos.
         if ((IsKling4References || model == VideoModelId.KlingFlashEdit)
-            && _kling4.Elements.Any(element => IsShortVideo(element.Video, 3)))
+            && _kling4.Elements.Any(element => IsShorterThanMinimum(element.Video, 3)))
             return true;
-        return model == VideoModelId.KlingFlashEdit && IsShortVideo(_kling4.FlashEditSource, minimum);
+        return model == VideoModelId.KlingFlashEdit && IsShorterThanMinimum(_kling4.FlashEditSource, minimum);
     }
 
     private List<PaddingInput> PaddingInputs(VideoModelId model)
@@ -116,19 +116,19 @@ public sealed partial class MainWindowViewModel
         var usesSource = CatalogVideo is { } catalog
             ? catalog.Source
             : UsesSourceVideo || ShowsKlingMotionPanel || ShowsKlingLipSyncPanel || ShowsSeedanceEditPanel;
-        if (usesSource) AddPaddingInput(items, model, PaddingSlot.SourceVideo, 0, SourceVideoItem);
-        if (ShowsAvatarAudioPanel || ShowsLipSyncAudioSlot) AddPaddingInput(items, model, PaddingSlot.SourceAudio, 0, SourceAudioItem);
+        if (usesSource) CollectPaddingInput(PaddingSlot.SourceVideo, 0, SourceVideoItem, model, items);
+        if (ShowsAvatarAudioPanel || ShowsLipSyncAudioSlot) CollectPaddingInput(PaddingSlot.SourceAudio, 0, SourceAudioItem, model, items);
         if (CatalogVideo is { } videoCatalog
                 ? videoCatalog.MaxVideoRefs > 0
                 : ShowsSeedanceEditPanel || model == VideoModelId.Seedance2Reference)
         {
             for (var index = 0; index < VideoReferenceVideos.Count; index++)
-                AddPaddingInput(items, model, PaddingSlot.Video, index, VideoReferenceVideos[index]);
+                CollectPaddingInput(PaddingSlot.Video, index, VideoReferenceVideos[index], model, items);
         }
         if (CatalogVideo is { } audioCatalog ? audioCatalog.MaxAudioRefs > 0 : ShowsSeedanceEditPanel)
         {
             for (var index = 0; index < VideoReferenceAudios.Count; index++)
-                AddPaddingInput(items, model, PaddingSlot.Audio, index, VideoReferenceAudios[index]);
+                CollectPaddingInput(PaddingSlot.Audio, index, VideoReferenceAudios[index], model, items);
         }
         return items;
     }
@@ -163,7 +163,7 @@ public sealed partial class MainWindowViewModel
         if (_preparingShortReferences || !IsVideoMode || SelectedVideoModelId is not { } model) return;
         _preparingShortReferences = true;
         RefreshPaddingState();
-        try { await PrepareShortReferencesAsync(model); }
+        try { await PrepareKnownPaddingReferencesAsync(model); }
         catch (Exception error) { PreviewLibraryStatus = error.Message; }
         finally
         {

@@ -236,7 +236,7 @@ public sealed partial class MainWindowViewModel
         // Blocked while a run is active, while a possibly accepted submission awaits review, or
         // while the prompt is blank; RaiseLyricsCommandState must run whenever any of these
         // changes.
-        GenerateLyricsCommand = new RelayCommand(() => _ = RunLyricsAsync(), () => !IsGeneratingLyrics && !RequiresLyricsSubmissionReview && !string.IsNullOrWhiteSpace(LyricsGenerationPrompt));
+        GenerateLyricsCommand = new RelayCommand(() => _ = RunLyricsAsync(resume: false), () => !IsGeneratingLyrics && !RequiresLyricsSubmissionReview && !string.IsNullOrWhiteSpace(LyricsGenerationPrompt));
         OpenLyricsProviderHistoryCommand = new RelayCommand(() => _ = OpenUriAsync(ProviderModelCatalog.Get(AIProvider.Kie).ApiKeysUrl));
         AcknowledgeLyricsSubmissionReviewCommand = new RelayCommand(() =>
         {

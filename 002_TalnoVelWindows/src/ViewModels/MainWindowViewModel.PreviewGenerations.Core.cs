@@ -67,7 +67,7 @@ public sealed partial class MainWindowViewModel
             }
             ApplyCompletedMediaOutcome(item, outcome, TimeSpan.FromSeconds(item.Record.ElapsedSeconds ?? 0));
             PreviewCostPolicy.ApplyFinalCost(item.Record, outcome.ActualCostUSD);
-            item.RefreshFromRecord(updateLocalization: false);
+            item.RefreshFromRecord(reloadPreview: true);
             // Maps the final request to the gallery item so later lookups by provider and request
             // id find this item.
             _previewBridge.RequestRecordIds[provider + ":" + outcome.Submission.RequestId] = item.Id;

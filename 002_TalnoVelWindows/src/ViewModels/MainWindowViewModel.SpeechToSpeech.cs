@@ -195,7 +195,7 @@ public sealed partial class MainWindowViewModel
     /// </summary>
     private async Task<PreparedAudioInput> PrepareSpeechSourceAsync(AudioGenerationOptions options, IProviderGenerationRouter router, CancellationToken token)
     {
-        var prepared = await WindowsAudioInputPreparer.PrepareAsync(options.SourceAudioUrl ?? throw new ArgumentException("Add the source recording."), Path.Combine(ReferencesDirectory, "Derived", "Speech"), token, options.SourceAudioSelection, normalizeLoudness: true);
+        var prepared = await WindowsAudioInputPreparer.PrepareAsync(options.SourceAudioUrl ?? throw new ArgumentException("Add the source recording."), Path.Combine(ReferencesDirectory, "Derived", "Speech"), token, options.SourceAudioSelection);
         SpeechToSpeechContract.ValidateDuration(prepared.Metadata.DurationSeconds, options.SpeechCleanupEnabled);
         if (!options.SpeechCleanupEnabled) return prepared;
         // 536870912 bytes is 512 MiB.
@@ -268,8 +268,8 @@ public sealed partial class MainWindowViewModel
     private void RestoreSpeechToSpeechOptions(AudioGenerationOptions options)
     {
         SelectedModel = AudioModelCatalog.Get(AudioModelId.FalZyphraVoiceCloning).DisplayName;
-        SpeechSourceItem = ImportedGalleryItem(options.SourceAudioUrl, options.SourceAudioSelection);
-        SourceAudioItem = ImportedGalleryItem(options.VoiceSampleUrl, options.VoiceSampleSelection);
+        SpeechSourceItem = ImportSelectedAudio(options.SourceAudioUrl, options.SourceAudioSelection);
+        SourceAudioItem = ImportSelectedAudio(options.VoiceSampleUrl, options.VoiceSampleSelection);
         SpeechCleanupEnabled = options.SpeechCleanupEnabled;
         SpeechCleanupStrength = options.SpeechCleanupStrength;
         RaiseSpeechProperties();

@@ -119,7 +119,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Holds one display name per SunoModel value, in the enum's declaration order. Adding an enum
     /// member adds an option automatically.
     /// </summary>
-    public ObservableCollection<string> SunoModelVersionOptions { get; } = new(Enum.GetValues<SunoModel>().Select(SunoSongModel.DisplayName));
+    public ObservableCollection<string> SunoModelVersionOptions { get; }
     /// <summary>
     /// These exact strings are the only values SunoVocalGender accepts.
     /// </summary>
@@ -322,6 +322,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     BifrostHotkeyBinding _bifrostImageToImageHotkey;
     BifrostHotkeyBinding _bifrostImageToVideoHotkey;
     BifrostHotkeyBinding _bifrostVideoToVideoHotkey;
+    string _defaultEditingApplication;
     GalleryItemViewModel? _sourceVideoItem;
     GalleryItemViewModel? _sourceAudioItem;
     GalleryItemViewModel? _videoStartFrameItem;
@@ -454,7 +455,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     System.Windows.Input.ICommand? _installUpdateCommand;
     string _lastInstallError = "";
     string _preparedUpdateVersion = "";
-    PromptEnhancementService _promptEnhancementService = new();
+    PromptEnhancementService? _promptEnhancementService;
     bool _isPromptReviewOpen;
     bool _isImprovingPrompt;
     string _improvedPrompt = "";
@@ -468,7 +469,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// <summary>
     /// Saves captured state through one queue so writes are applied in order.
     /// </summary>
-    readonly CapturedStateSaveQueue _capturedStateSaves = new();
+    readonly CapturedStateSaveQueue _capturedStateSaves;
     CancellationTokenSource? _promptCostDebounce;
     System.Windows.Input.ICommand? _toggleExpandedPromptCommand;
     System.Windows.Input.ICommand? _closeExpandedPromptCommand;
@@ -609,7 +610,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     string _sunoPersonaName = "";
     string _sunoPersonaDescription = "";
     SunoPersona? _selectedSunoPersona;
-    SunoSourceChoice _sunoPersonaSource = SunoSourceChoice.Audio;
+    SunoSourceChoice? _sunoPersonaSource;
     SunoPersonaRequest? _pendingSunoPersonaRequest;
     FalQueueSubmission? _pendingSunoPersonaSubmission;
     bool _isAccentuatingSunoLyrics;

@@ -505,4 +505,116 @@ public sealed partial class MainWindowViewModel
             _isRefreshingBilling = false;
         }
     }
+
+    // The video and speech job bodies of MainWindowViewModel.Generation.cs, written against that
+    // program's provider session (CreateVideoAsync, CreateSpeechAsync, published result lists).
+    private async Task OtherProgramGenerationJobs()
+    {
+        await ExecuteProviderJobAsync(item, async ct =>
+        {
+            var submittedAt = DateTimeOffset.UtcNow;
+            // Remote inputs are resolved inside the job so uploads run under its cancellation
+            // token.
+            var input = await ResolveVideoInputsAsync(options, ct);
+            var isContinuation = options.IsContinuation || input.SourceVideoUrl is not null;
+            var mediaResult = await InvokeBoundProviderAsync(
+                (IProviderGenerationRouter generated, CancellationToken generatedToken) => generated.CreateVideoAsync(options, input, generatedToken), ct);
+            var isOmni = VideoGenerationRequestFactory.IsOmni(options.Model);
+            // The prompt shown in history depends on the mode. A continuation uses the trimmed raw
+            // prompt or falls back to the captured one. Omni keeps the raw prompt. All other modes
+            // use the compiled prompt, recomputed at this point.
+            var currentEffectivePrompt = isContinuation
+                ? continuationText(options, prompt)
+                : isOmni
+                    ? prompt
+                    : CompiledPrompt(prompt);
+            var actualRedactedReasoning = TalnoVel.Windows.Services.AIPromptEnhancer.ActualGenerationPrompt(currentEffectivePrompt, effectivePrompt);
+            var faceGridReference = await PersistVideoFaceGridSnapshotAsync(faceGridSnapshot, model.Id, prompt, actualRedactedReasoning, mediaResult, ct);
+            // The returned callback applies the results to the item and record; everything above
+            // it runs in the job.
+            return () =>
+            {
+                item.OutputFilePath = mediaResult.LocalPath;
+                item.OutputHeight = mediaResult.Height;
+                var currentPrompt = prompt;
+                record.OutputFilePath = mediaResult.LocalPath;
+                record.OutputWidth = mediaResult.Width;
+                record.OutputHeight = mediaResult.Height;
+                // Duration is rounded half away from zero, so 4.5 s is stored as 5. A missing
+                // duration is stored as 0, not null.
+                record.OutputDurationSeconds = (int?)Math.Round(mediaResult.DurationSeconds ?? 0, MidpointRounding.AwayFromZero);
+                record.PromptJourneyJson = TalnoVel.Windows.Services.GenerationPromptJourneySerializer.CreateSerialized(currentPrompt, currentEffectivePrompt, actualRedactedReasoning);
+                // Distinct prevents a second copy of the face-grid path when it is already among
+                // the references.
+                if (faceGridReference is not null) record.ReferencePaths = record.ReferencePaths.Concat(new[] { faceGridReference }).Distinct().ToList();
+                // Any mode other than "generated" is recorded as a local fallback.
+                record.OutputOrigin = mediaResult.Mode == "generated" ? GenerationOutputOrigin.Generated : GenerationOutputOrigin.LocalFallback;
+                record.OutputWarning = mediaResult.Message;
+                record.CompletedAt = DateTimeOffset.UtcNow;
+                // Cost, metrics and job state are replaced only when the provider reported usage.
+                // Otherwise the pre-submit estimate stays in place.
+                if ((provider == AIProvider.Fal || mediaResult.Usage is not null) && mediaResult.Usage is not null)
+                {
+                    record.EstimatedCost = ProviderCostEstimator.EstimateVideo(provider, options, mediaResult.Usage.Value, null).Total;
+                    record.Currency = "USD";
+                    record.ElapsedSeconds = mediaResult.Usage is null
+                        ? mediaResult.ProviderElapsedSeconds ?? record.CompletedAt.Value.Subtract(submittedAt).TotalSeconds
+                        : record.CompletedAt.Value.Subtract(submittedAt).TotalSeconds;
+                    record.ProviderMetricsJson = JsonSerializer.Serialize(mediaResult.VideoUsage ?? mediaResult.Usage, GenerationJsonOptions);
+                    record.JobState = "completed";
+                    record.QueuedAt = submittedAt;
+                }
+                if (isOmni)
+                {
+                    record.RemixOfGenerationId = options.SourceGenerationId;
+                    record.RemixRootGenerationId = options.RootGenerationId;
+                    record.RemixVersion = options.RemixVersion;
+                    var matched = KlingOmniVersioning.MatchedReferences(options);
+                    record.MatchedReferencesJson = matched.Count == 0 ? null : JsonSerializer.Serialize(matched, GenerationJsonOptions);
+                }
+                // The new result is selected by pointing at the index it will take once appended.
+                item.SelectedPosition = item.Results.Count;
+                item.TimestampMultiplier = 1;
+                PublishResult(item, mediaResult.PreviewUrl, fallback: false, record: record);
+            };
+        }, providerRouter);
+        string? continuationText(VideoGenerationOptions captured, string rawPrompt)
+        {
+            return string.IsNullOrWhiteSpace(rawPrompt) ? captured.Prompt : rawPrompt.Trim();
+        }
+        await ExecuteProviderJobAsync(item, async ct =>
+        {
+            var submittedAt = DateTimeOffset.UtcNow;
+            var mediaResult = await InvokeBoundProviderAsync(
+                (IProviderGenerationRouter generated, CancellationToken generatedToken) => generated.CreateSpeechAsync(options, generatedToken), ct);
+            return () =>
+            {
+                item.OutputFilePath = mediaResult.LocalPath;
+                // The audio track cache is prepared before the result is published.
+                EnsureAudioTrackCache(item, mediaResult.LocalPath);
+                record.OutputFilePath = mediaResult.LocalPath;
+                record.OutputDurationSeconds = (int?)Math.Round(mediaResult.DurationSeconds ?? 0, MidpointRounding.AwayFromZero);
+                record.OutputOrigin = mediaResult.OutputOrigin;
+                record.OutputWarning = mediaResult.Message;
+                record.CompletedAt = DateTimeOffset.UtcNow;
+                if ((provider == AIProvider.Fal || mediaResult.Usage is not null) && mediaResult.Usage is not null)
+                {
+                    record.EstimatedCost = ProviderCostEstimator.EstimateAudio(provider, options, mediaResult.Usage).Total;
+                    record.Currency = "USD";
+                    record.ElapsedSeconds = mediaResult.Usage is null
+                        ? mediaResult.ProviderElapsedSeconds ?? record.CompletedAt.Value.Subtract(submittedAt).TotalSeconds
+                        : record.CompletedAt.Value.Subtract(submittedAt).TotalSeconds;
+                    record.ProviderMetricsJson = JsonSerializer.Serialize(mediaResult.Usage, GenerationJsonOptions);
+                    record.JobState = "completed";
+                    record.QueuedAt = submittedAt;
+                    if (mediaResult.JobPolicy is not null) record.JobPolicy = mediaResult.JobPolicy;
+                    if (mediaResult.BillingUnit is not null) record.BillingUnit = mediaResult.BillingUnit;
+                    if (mediaResult.ContentVerificationState is not null) record.ContentVerificationState = mediaResult.ContentVerificationState;
+                }
+                item.SelectedPosition = item.Results.Count;
+                item.TimestampMultiplier = 1;
+                PublishResult(item, mediaResult.PreviewUrl, fallback: false, record);
+            };
+        }, providerRouter);
+    }
 }

@@ -245,7 +245,7 @@ public sealed class PreviewAudioWorkspaceViewModel : ViewModelBase
     private async Task PlayAsync(string path)
     {
         // Opening the loaded file again toggles play and pause instead of reloading it.
-        try { _playback ??= new(); if (_playback.LoadedPath == path) { _playback.Toggle(); return; } await _playback.LoadAsync(path); _playback.Toggle(); }
+        try { _playback ??= new(); if (_playback.LoadedPath == path) { _playback.Toggle(); return; } await _playback.LoadAsync(path, false); _playback.Toggle(); }
         catch (Exception ex) { Error = ex.Message; }
     }
 
