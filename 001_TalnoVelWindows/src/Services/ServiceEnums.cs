@@ -43,3 +43,11 @@ public enum GenerationOutputOrigin
     Generated,
     LocalFallback
 }
+
+/// <summary>The studio's three workspaces; their names are the values of the view model's Mode.</summary>
+public enum GenerationMode
+{
+    Image,
+    Video,
+    Audio
+}

@@ -57,7 +57,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private static void StoreRequest(GenerationRecord record, MediaGenerationRequest request)
     {
         record.Endpoint = request.Endpoint;
-        record.RequestPayloadJson = ProviderPayloadSerializer.Serialize(request.Payload);
+        record.RequestPayloadJson = JsonSerializer.Serialize(request.Payload, GenerationJsonOptions);
         record.RecoveryMediaType = request.MediaType;
         record.RecoveryExtension = request.Extension;
     }

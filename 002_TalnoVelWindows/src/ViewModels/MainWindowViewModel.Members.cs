@@ -135,7 +135,7 @@ public sealed partial class MainWindowViewModel
         {
             var start = Math.Clamp(double.IsFinite(value) ? value : 0, 0, Math.Max(0, _trimEndSeconds - .1));
             if (!SetProperty(ref _trimStartSeconds, start)) return;
-            RaiseTrimSelection();
+            RaiseTrimTimeProperties();
         }
     }
 
@@ -146,28 +146,17 @@ public sealed partial class MainWindowViewModel
         {
             var end = Math.Clamp(double.IsFinite(value) ? value : _trimDurationSeconds, Math.Min(_trimDurationSeconds, _trimStartSeconds + .1), _trimDurationSeconds);
             if (!SetProperty(ref _trimEndSeconds, end)) return;
-            RaiseTrimSelection();
+            RaiseTrimTimeProperties();
         }
     }
 
-    public string TrimStartText => FormatTrimTime(TrimStartSeconds);
-    public string TrimEndText => FormatTrimTime(TrimEndSeconds);
-    public string TrimSelectionText => Localized($"Selected {FormatTrimTime(TrimEndSeconds - TrimStartSeconds)} of {FormatTrimTime(TrimDurationSeconds)}",
-        $"Выбрано {FormatTrimTime(TrimEndSeconds - TrimStartSeconds)} из {FormatTrimTime(TrimDurationSeconds)}");
+    public string TrimStartText => FormatMediaTime(TrimStartSeconds);
+    public string TrimEndText => FormatMediaTime(TrimEndSeconds);
+    public string TrimSelectionText => Localized($"Selected {FormatMediaTime(TrimEndSeconds - TrimStartSeconds)} of {FormatMediaTime(TrimDurationSeconds)}",
+        $"Выбрано {FormatMediaTime(TrimEndSeconds - TrimStartSeconds)} из {FormatMediaTime(TrimDurationSeconds)}");
 
     /// <summary>Where the player stands within the clip, from 0 to 1.</summary>
     public double TrimPlayheadProgress => TrimDurationSeconds > 0 ? Math.Clamp(Playback.Position, 0, 1) : 0;
-
-    private void RaiseTrimSelection()
-    {
-        foreach (var name in new[] { nameof(TrimStartText), nameof(TrimEndText), nameof(TrimSelectionText) }) RaisePropertyChanged(name);
-    }
-
-    private static string FormatTrimTime(double seconds)
-    {
-        var time = TimeSpan.FromSeconds(Math.Max(0, double.IsFinite(seconds) ? seconds : 0));
-        return time.TotalHours >= 1 ? time.ToString(@"h\:mm\:ss\.f", CultureInfo.InvariantCulture) : time.ToString(@"m\:ss\.f", CultureInfo.InvariantCulture);
-    }
 
     public bool IsFeaturedGalleryLayout => GalleryLayout == "detail";
     public bool IsGridGalleryLayout => GalleryLayout == "grid";

@@ -231,14 +231,14 @@ public sealed partial class MainWindowViewModel
             // Progress is mapped into 0.2–0.95, e.g. provider progress 0.5 gives 0.2 + 0.375 =
             // 0.575; 1.0 is left for completion.
             if (recovered is not null)
-                outcome = await router.RecoverAsync(AIProvider.Fal, request, recovered, async progress => await RunOnUiThreadAsync(() => { SpeechProgress = Math.Clamp(0.2 + (progress.Progress ?? 0) * 0.75, 0, 0.95); GenerationStatus = AIGenerationService.FalProgressMessage(progress.Status, progress.QueuePosition); }), token);
+                outcome = await router.RecoverAsync(AIProvider.Fal, request, recovered, async progress => await RunOnUiThreadAsync(() => { SpeechProgress = Math.Clamp(0.2 + (progress.Progress ?? 0) * 0.75, 0, 0.95); SpeechStatus = AIGenerationService.FalProgressMessage(progress.Status, progress.QueuePosition); }), token);
             else
             {
                 // Submitted is saved before the request goes out, so a crash mid-request leaves a
                 // checkpoint that blocks a blind resubmit.
                 checkpoint.Submitted = true;
                 await SaveNowAsync(token);
-                outcome = await router.GenerateRequestAsync(AIProvider.Fal, request, async progress => await RunOnUiThreadAsync(() => { SpeechProgress = Math.Clamp(0.2 + (progress.Progress ?? 0) * 0.75, 0, 0.95); GenerationStatus = AIGenerationService.FalProgressMessage(progress.Status, progress.QueuePosition); }), token);
+                outcome = await router.GenerateRequestAsync(AIProvider.Fal, request, async progress => await RunOnUiThreadAsync(() => { SpeechProgress = Math.Clamp(0.2 + (progress.Progress ?? 0) * 0.75, 0, 0.95); SpeechStatus = AIGenerationService.FalProgressMessage(progress.Status, progress.QueuePosition); }), token);
             }
             var metadata = await WindowsInputMetadataReader.AudioAsync(outcome.LocalPath, token) ?? throw new IOException("The cleaned audio is unreadable.");
             var after = metadata.DurationSeconds;

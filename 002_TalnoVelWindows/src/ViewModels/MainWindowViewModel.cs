@@ -402,7 +402,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     readonly Dictionary<string, GalleryItemViewModel> _selectionProjectionOwners = [];
     static readonly Dictionary<string, string[]> SelectionProjectionNames;
-    string _interfaceDesign = InterfaceDesigns.Modern;
+    string _interfaceDesign = "New";
     double _uiScale;
     string _cameraPreset = "Photo Sony FX6 + Sigma Cine EF 40mm";
     string _lensPreset = "40mm";
@@ -621,7 +621,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     string _sunoLyricsStressProvider = "";
     string _sunoLyricsStressCost = "";
     string _sunoLyricsStressUnresolved = "";
-    string _sync3DurationMode = FalSync3DurationMode.Source;
+    string _sync3DurationMode = "cut_off";
     Dictionary<string, string[]> _favoriteAudioVoices = [];
     bool _refreshingFavoriteVoices;
     /// <summary>
