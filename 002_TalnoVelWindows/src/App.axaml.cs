@@ -32,6 +32,12 @@ public partial class App : Avalonia.Application
         ThemeManager.Apply("Bifrost");
     }
 
+    /// <summary>Another workspace window sharing this session's services (Ctrl+N).</summary>
+    internal void OpenWorkspaceWindow() => _workspaceRuntime?.CreateWindow(applyStartupView: false);
+
+    /// <summary>Registers or suspends the global hotkeys after a window starts or stops recording one.</summary>
+    internal void RefreshHotkeys() => _workspaceRuntime?.RefreshHotkeys();
+
     public override void OnFrameworkInitializationCompleted()
     {
         if (ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
@@ -174,9 +180,9 @@ public partial class App : Avalonia.Application
             _hotkeys = OperatingSystem.IsWindows() ? new WindowsGlobalHotkeyService() : new NoopGlobalHotkeyService();
             _bridge = new(_paths);
             _inbox = new(_paths, typeof(App).Assembly.GetName().Version?.ToString() ?? "windows-beta");
-            // Offline mode passes an empty gateway list, so license calls have no endpoint to
-            // reach.
-            _license = new(new LicenseClient(_licenseHttp, licenseUrls: offline ? [] : [new Uri("https://license-gateway.example")]), new CredentialActivationStore(_secrets),
+            // In offline mode the license client's handler answers every call itself, so license
+            // calls never reach the gateway.
+            _license = new(new LicenseClient(_licenseHttp, baseUri: new Uri("https://license-gateway.example")), new CredentialActivationStore(_secrets),
                 new("MFkwEwMDPoMEmx5CEIPTUzKDtq2BQXtPRxLXj68bgil2tOuazc7EV1tBBeAqccE4qNPfp6PoGpIT2vbD/n/U2mxmzQzgrGRhMteNn1029sg4PuayvI3aklG8zq==", "api.license-issuer.example"), _secretProvider, new(_paths), typeof(App).Assembly.GetName().Version?.ToString() ?? "windows-beta");
 
             // Windows are closed explicitly by CloseAll, and ShutdownAsync ends the process after
@@ -325,25 +331,21 @@ public partial class App : Avalonia.Application
             }
         }
 
+        internal void RefreshHotkeys() => ApplyHotkeys();
+
         internal MainWindow CreateWindow(bool applyStartupView)
         {
-            var state = new WindowStateSession(_state);
+            var state = _state.CreateSession();
             var playback = new VlcPlaybackController();
             var sound = new VlcPlaybackController();
-            var model = new MainWindowViewModel(state, _images, _tasks, _media, _license, _expenses, trim: _trim,
-                apiKeys: new SettingsApiKeyInventory(_secrets), audioPlayback: sound,
-                saveNowAsync: async (cancellationToken) =>
-                {
-                    await _durableState.SaveNowAsync(cancellationToken);
-                    // After an explicit save, bindings are loaded back from durable state and
-                    // registered. This goes straight to _hotkeys and skips ApplyHotkeys.
-                    _hotkeys.ApplyBindings((await _durableState.LoadAsync(cancellationToken)).WorkspaceHotkeyBindings);
-                }, pricing: _pricing,
-                revealMediaAsync: path => _integration.RevealInFileManagerAsync(path),
-                openMediaWithDefaultAppAsync: path => _integration.OpenWithDefaultAppAsync(path),
-                bridge: _bridge, downloads: _router, generation: _generation,
-                enhancement: _enhancement, updates: new WindowsUpdateService(),
-                installUpdateAsync: (release, installer) => InstallUpdateAsync(release, installer));
+            var model = new MainWindowViewModel(state, _media, _images, _generation, _fal, _pricing, _license, _secrets, _integration,
+                playback, sound, _trim, _hotkeys, _bridge, _inbox, ThemeManager.Apply, LocalizationManager.Apply, _storage, _paths.MediaDirectory);
+            model.ConfigureWindowSession(state, _tasks);
+            model.ConfigureProviders(_router);
+            model.ConfigureExpenseService(_expenses);
+            model.ConfigurePromptEnhancement(_enhancement);
+            model.ConfigureUpdateInstaller((release, installer) => InstallUpdateAsync(release, installer));
+            model.ConfigureOfflineFixture(_offline);
             var window = new MainWindow(model, playback, sound, new AvaloniaWindowsDialogService(),
                 bifrostHandoff: new BifrostHandoff(), desktopIntegration: _integration);
             var entry = new WindowEntry(window, model, state, playback, sound);
@@ -364,7 +366,7 @@ public partial class App : Avalonia.Application
                 _ = model.InitializeAsync(_offline ? _lifetime.Token : default, applyStartupState: _offline || applyStartupView);
             };
             window.Closed += (_, _) => OnWindowClosed(entry);
-            model.ApiKeysChanged += () =>
+            model.WorkspaceSecretsChanged += () =>
             {
                 // The snapshot via ToArray keeps the handler working if a window is removed while
                 // others refresh.

@@ -27,6 +27,8 @@ public sealed class Kling4InputPanel : UserControl
     private MainWindowViewModel? _vm;
     private bool _editing;
 
+    public Kling4InputPanel() => DataContextChanged += OnDataContextChanged;
+
     private void Attach()
     {
         // Unsubscribing from the previous view model first keeps a DataContext swap from leaving

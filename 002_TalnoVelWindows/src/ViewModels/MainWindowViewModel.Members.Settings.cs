@@ -161,3 +161,53 @@ public sealed partial class MainWindowViewModel
         QueueSave();
     }
 }
+
+public sealed partial class MainWindowViewModel
+{
+    /// <summary>New results go to the folder the user chose.</summary>
+    public async Task UseGenerationStorageAsync(string folder)
+    {
+        try
+        {
+            Directory.CreateDirectory(folder);
+            _generationStorageProvider.UseDirectory(folder);
+            RaisePropertyChanged(nameof(StoragePathText));
+            ActivityText = Localized("New results are saved to ", "Новые результаты сохраняются в ") + folder;
+            await SaveNowAsync();
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or ArgumentException)
+        {
+            ActivityText = exception.Message;
+        }
+    }
+
+    /// <summary>The editor extension exports its still frames to the folder the user chose.</summary>
+    public async Task UsePremiereFramesFolderAsync(string folder)
+    {
+        _premiereFramesPath = folder;
+        RaisePropertyChanged(nameof(PremiereFramesPathText));
+        await WriteBifrostConfigurationAsync();
+        await SaveNowAsync();
+    }
+
+    /// <summary>The user's own file for the send, complete or error sound.</summary>
+    public void UseNotificationSound(string kind, string path)
+    {
+        switch (kind)
+        {
+            case "send": _sendSoundPath = path; RaisePropertyChanged(nameof(SendSoundName)); break;
+            case "complete": _completeSoundPath = path; RaisePropertyChanged(nameof(CompleteSoundName)); break;
+            default: _errorSoundPath = path; RaisePropertyChanged(nameof(ErrorSoundName)); break;
+        }
+        QueueSave();
+    }
+
+    /// <summary>A key combination the window recorded for a Bifrost action, kept like a reset one.</summary>
+    public void RecordBifrostHotkey(BifrostHotkeyAction action, BifrostHotkeyBinding binding)
+    {
+        SetHotkey(action, binding);
+        ApplyBifrostHotkeys();
+        _ = WriteBifrostConfigurationAsync();
+        QueueSave();
+    }
+}

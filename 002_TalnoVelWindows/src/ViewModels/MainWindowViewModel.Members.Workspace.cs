@@ -140,3 +140,38 @@ public sealed partial class MainWindowViewModel
         RaiseVideoInputProperties();
     }
 }
+
+public sealed partial class MainWindowViewModel
+{
+    private double? _monthExpensesUsd;
+
+    /// <summary>This month's fal.ai spending as the usage service reports it; empty until read.</summary>
+    public string MonthExpensesText => _monthExpensesUsd is { } usd ? Localized("This month: ", "В этом месяце: ") + FormatMoney(usd, "USD") : "";
+
+    /// <summary>Takes the month's spending from the provider's usage report; without a key or a connection it stays unknown.</summary>
+    public async Task SetAuthoritativeExpensesAsync(Task<double> monthUsd)
+    {
+        try
+        {
+            _monthExpensesUsd = await monthUsd;
+            RaisePropertyChanged(nameof(MonthExpensesText));
+        }
+        catch (Exception exception) when (exception is UsageServiceException or HttpRequestException or IOException or System.Text.Json.JsonException or OperationCanceledException)
+        {
+        }
+    }
+
+    /// <summary>Reads the live price of the current settings again.</summary>
+    public Task RefreshPricingCatalogAsync(CancellationToken cancellationToken = default) => RefreshCostEstimateAsync(cancellationToken);
+
+    /// <summary>Stops the window's timers, jobs and background work before the window is released.</summary>
+    public void Shutdown()
+    {
+        _licenseRefreshTimer.Stop();
+        _generationProgressTimer.Stop();
+        ShutdownWorkspaceSession();
+        ShutdownProviderExecution();
+        ShutdownAudioFeatures();
+        _productServicesCancellation.Cancel();
+    }
+}

@@ -401,7 +401,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Maps a selection slot name to the gallery item that currently fills it.
     /// </summary>
     readonly Dictionary<string, GalleryItemViewModel> _selectionProjectionOwners = [];
-    static readonly Dictionary<string, string[]> SelectionProjectionNames;
+    static readonly Dictionary<string, string[]> SelectionProjectionNames = typeof(MainWindowViewModel).GetProperties()
+        .Where(property => property.Name.Contains('_')).GroupBy(property => property.Name[..property.Name.IndexOf('_')])
+        .ToDictionary(group => group.Key, group => group.Select(property => property.Name).ToArray());
     string _interfaceDesign = "New";
     double _uiScale;
     string _cameraPreset = "Photo Sony FX6 + Sigma Cine EF 40mm";

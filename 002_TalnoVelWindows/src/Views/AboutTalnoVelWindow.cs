@@ -16,6 +16,32 @@ internal sealed class AboutTalnoVelWindow : Window
     private Image icon;
     private Bitmap bitmap;
 
+    /// <summary>The About box: icon, name and version at the window's zoom; Esc or Ctrl+W closes it, Ctrl+Shift+W closes every window, Ctrl+N opens a new one.</summary>
+    public AboutTalnoVelWindow(MainWindowViewModel model, Action closeAll, Action newWindow)
+    {
+        this.model = model;
+        this.closeAll = closeAll;
+        this.newWindow = newWindow;
+        Title = "About TalnoVel";
+        CanResize = false;
+        WindowStartupLocation = WindowStartupLocation.CenterOwner;
+        Width = 284d * model.UiScale;
+        Height = 148d * model.UiScale;
+        bitmap = new Bitmap(Avalonia.Platform.AssetLoader.Open(new Uri("avares://TalnoVel.Windows/Assets/app-icon.png")));
+        icon = new Image { Source = bitmap, Width = 64, Height = 64 };
+        transform = new ScaleTransform(model.UiScale, model.UiScale);
+        var text = new StackPanel { Spacing = 4, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
+        text.Children.Add(new TextBlock { Text = "TalnoVel", FontSize = 20, FontWeight = FontWeight.SemiBold });
+        text.Children.Add(new TextBlock { Text = "Version " + model.AppVersionText, Opacity = 0.7 });
+        var row = new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 16, Margin = new Avalonia.Thickness(20) };
+        row.Children.Add(icon);
+        row.Children.Add(text);
+        Content = new LayoutTransformControl { LayoutTransform = transform, Child = row };
+        KeyDown += OnKeyDown;
+        Closed += OnClosed;
+        model.PropertyChanged += OnModelPropertyChanged;
+    }
+
     private void OnKeyDown(object sender, KeyEventArgs args)
     {
         // The Escape check stands alone; Ctrl+W must carry no other modifier, so Ctrl+Shift+W

@@ -1,0 +1,190 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.ApplicationLifetimes;
+using Avalonia.Input;
+using Avalonia.Interactivity;
+using TalnoVel.Windows.Models;
+using TalnoVel.Windows.Services;
+using TalnoVel.Windows.ViewModels;
+
+namespace TalnoVel.Windows.Views;
+
+/// <summary>
+/// The studio window: the workspace on the left, the gallery and player on the right, and the
+/// overlays the view model opens. The code here does what markup can't: pickers, drags out to the
+/// editors, hotkey recording, the other windows and the keyboard shortcuts.
+/// </summary>
+public partial class MainWindow : Window
+{
+    private static readonly string[] SettingsPanes = ["account", "providers", "generation", "balance", "updates", "appearance", "sounds", "editors"];
+
+    private readonly MainWindowViewModel _model;
+    private readonly AvaloniaWindowsDialogService _dialogs;
+    private readonly BifrostHandoff _bifrostHandoff;
+    private readonly IDesktopIntegration _desktopIntegration;
+    private BifrostHotkeyAction? _recordingAction;
+
+    /// <summary>For the designer only.</summary>
+    public MainWindow() : this(null!, null!, null!, new AvaloniaWindowsDialogService(), new BifrostHandoff(), null!)
+    {
+    }
+
+    public MainWindow(MainWindowViewModel model, VlcPlaybackController playback, VlcPlaybackController sound,
+        AvaloniaWindowsDialogService dialogs, BifrostHandoff bifrostHandoff, IDesktopIntegration desktopIntegration)
+    {
+        _model = model;
+        _dialogs = dialogs;
+        _bifrostHandoff = bifrostHandoff;
+        _desktopIntegration = desktopIntegration;
+        Playback = playback;
+        Sound = sound;
+        DataContext = model;
+        InitializeComponent();
+        if (model is null) return;
+        model.PreviewLibraryRequested += OpenPreviewLibrary;
+        model.PreviewAudioRequested += OpenPreviewAudio;
+        model.ReferenceTokenInsertionRequested += InsertIntoPrompt;
+        model.LyricsTextReplacementRequested += ReplaceLyricsText;
+        model.PropertyChanged += (_, args) =>
+        {
+            if (args.PropertyName == nameof(MainWindowViewModel.SelectedSettingsPane)) ShowSettingsPane();
+        };
+        SettingsTabs.SelectionChanged += (_, _) =>
+        {
+            if (SettingsTabs.SelectedIndex is var index and >= 0 && index < SettingsPanes.Length && model.SelectedSettingsPane != SettingsPanes[index])
+                model.SelectSettingsPaneCommand.Execute(SettingsPanes[index]);
+        };
+        KeyDown += OnKeyDown;
+        Closed += (_, _) =>
+        {
+            model.PreviewLibraryRequested -= OpenPreviewLibrary;
+            model.PreviewAudioRequested -= OpenPreviewAudio;
+            model.ReferenceTokenInsertionRequested -= InsertIntoPrompt;
+            model.LyricsTextReplacementRequested -= ReplaceLyricsText;
+        };
+        ShowSettingsPane();
+    }
+
+    /// <summary>The window's video player, bound by the player surface.</summary>
+    public VlcPlaybackController Playback { get; }
+
+    /// <summary>The notification and preview sound player.</summary>
+    public VlcPlaybackController Sound { get; }
+
+    /// <summary>True while the window waits for a key combination for a Bifrost hotkey.</summary>
+    public bool IsHotkeyRecording => _recordingAction is not null;
+
+    private void ShowSettingsPane()
+    {
+        var index = Array.IndexOf(SettingsPanes, _model.SelectedSettingsPane);
+        SettingsTabs.SelectedIndex = index < 0 ? 0 : index;
+    }
+
+    private void OnKeyDown(object? sender, KeyEventArgs args)
+    {
+        if (_recordingAction is { } action)
+        {
+            args.Handled = true;
+            if (args.Key == Key.Escape) { StopHotkeyRecording(); return; }
+            if (args.Key is Key.LeftCtrl or Key.RightCtrl or Key.LeftAlt or Key.RightAlt or Key.LeftShift or Key.RightShift or Key.LWin or Key.RWin) return;
+            var key = args.Key is >= Key.D0 and <= Key.D9 ? ((int)(args.Key - Key.D0)).ToString() : args.Key.ToString();
+            _model.RecordBifrostHotkey(action, new BifrostHotkeyBinding
+            {
+                Key = key,
+                Control = args.KeyModifiers.HasFlag(KeyModifiers.Control),
+                Alt = args.KeyModifiers.HasFlag(KeyModifiers.Alt),
+                Shift = args.KeyModifiers.HasFlag(KeyModifiers.Shift),
+                Windows = args.KeyModifiers.HasFlag(KeyModifiers.Meta),
+            });
+            StopHotkeyRecording();
+            return;
+        }
+        if (args.Key == Key.N && args.KeyModifiers == KeyModifiers.Control)
+        {
+            (Application.Current as App)?.OpenWorkspaceWindow();
+            args.Handled = true;
+        }
+        else if (args.Key == Key.W && args.KeyModifiers == KeyModifiers.Control)
+        {
+            Close();
+            args.Handled = true;
+        }
+    }
+
+    private void StopHotkeyRecording()
+    {
+        _recordingAction = null;
+        HotkeyRecordingText.IsVisible = false;
+        (Application.Current as App)?.RefreshHotkeys();
+    }
+
+    private void OnRecordHotkey(object? sender, RoutedEventArgs args)
+    {
+        if (sender is not Control { Tag: string name } || !Enum.TryParse<BifrostHotkeyAction>(name, out var action)) return;
+        _recordingAction = action;
+        HotkeyRecordingText.IsVisible = true;
+        (Application.Current as App)?.RefreshHotkeys();
+        Focus();
+    }
+
+    private async void OnAddReferenceFiles(object? sender, RoutedEventArgs args)
+    {
+        var target = sender is Control { Tag: string name } && Enum.TryParse<MediaInputTarget>(name, out var parsed) ? parsed : MediaInputTarget.Automatic;
+        var paths = await _dialogs.PickMediaFilesAsync(this, "Add media");
+        if (paths.Count > 0) await _model.ImportMediaFilesAsync(target, paths);
+    }
+
+    private async void OnChooseStorageFolder(object? sender, RoutedEventArgs args)
+    {
+        if (await _dialogs.PickFolderAsync(this, "Folder for new results") is { } folder) await _model.UseGenerationStorageAsync(folder);
+    }
+
+    private async void OnChooseFramesFolder(object? sender, RoutedEventArgs args)
+    {
+        if (await _dialogs.PickFolderAsync(this, "Folder for exported editor frames") is { } folder) await _model.UsePremiereFramesFolderAsync(folder);
+    }
+
+    private async void OnChooseSound(object? sender, RoutedEventArgs args)
+    {
+        if (sender is Control { Tag: string kind } && await _dialogs.PickSoundFileAsync(this, "Choose a sound") is { } path) _model.UseNotificationSound(kind, path);
+    }
+
+    /// <summary>Pressing on a card's frame starts a drag that carries its file out to an editor.</summary>
+    private async void OnGalleryItemPointerPressed(object? sender, PointerPressedEventArgs args)
+    {
+        if (sender is not Control { DataContext: GalleryItemViewModel item } || !args.GetCurrentPoint(this).Properties.IsLeftButtonPressed
+            || item.Record.LocalPath is not { } path || !item.HasLocalFile) return;
+        await _bifrostHandoff.DragFileAsync(args, this, path);
+    }
+
+    private void OnOpenAbout(object? sender, RoutedEventArgs args) =>
+        new AboutTalnoVelWindow(_model, () => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.TryShutdown(),
+            () => (Application.Current as App)?.OpenWorkspaceWindow()).Show(this);
+
+    private void OnNewWindow(object? sender, RoutedEventArgs args) => (Application.Current as App)?.OpenWorkspaceWindow();
+
+    private void OpenPreviewLibrary() => new PreviewLibraryWindow { DataContext = _model }.Show(this);
+
+    private void OpenPreviewAudio(PreviewAudioWorkspaceViewModel workspace) => new PreviewAudioWorkspaceWindow(workspace).Show(this);
+
+    private void InsertIntoPrompt(string token)
+    {
+        var caret = Math.Clamp(PromptBox.CaretIndex, 0, _model.Prompt.Length);
+        _model.Prompt = _model.Prompt.Insert(caret, token);
+        PromptBox.CaretIndex = caret + token.Length;
+        PromptBox.Focus();
+    }
+
+    /// <summary>The lyrics box shows the new text in place of the old, keeping the caret near where it was.</summary>
+    private void ReplaceLyricsText(string oldText, string newText)
+    {
+        var caret = LyricsBox.CaretIndex;
+        LyricsBox.Text = newText;
+        LyricsBox.CaretIndex = Math.Min(caret, newText.Length);
+    }
+
+    private async void OnCopyActivity(object? sender, RoutedEventArgs args)
+    {
+        if (!string.IsNullOrWhiteSpace(_model.ActivityText)) await _desktopIntegration.CopyTextAsync(_model.ActivityText);
+    }
+}
