@@ -1,6 +1,6 @@
 using Avalonia;
-using Avalonia.Headless;
 using Avalonia.Media;
+using TalnoVel.Windows.Tests.Support;
 using TalnoVel.Windows.Themes;
 using TalnoVel.Windows.ViewModels;
 
@@ -8,17 +8,10 @@ namespace TalnoVel.Windows.Tests.Views;
 
 public class UiFoundationTests
 {
-    private static readonly Application App;
-
-    // A static constructor, so the application exists before the first test of the class runs.
-    static UiFoundationTests()
-    {
-        AppBuilder.Configure<Application>().UseHeadless(new AvaloniaHeadlessPlatformOptions()).SetupWithoutStarting();
-        App = Application.Current!;
-    }
+    private static Application App => Application.Current!;
 
     [Fact]
-    public void ThemesSwitchTheApplicationBrushes()
+    public Task ThemesSwitchTheApplicationBrushes() => HeadlessApp.Run(() =>
     {
         Assert.Contains("Bifrost", ThemeManager.ThemeNames);
         foreach (var theme in ThemeManager.ThemeNames)
@@ -29,10 +22,10 @@ public class UiFoundationTests
         }
         ThemeManager.Apply("No such theme");
         Assert.Equal(ThemeManager.AccentColor("Graphite"), ((ISolidColorBrush)App.Resources["Brush.Accent"]!).Color);
-    }
+    });
 
     [Fact]
-    public void LanguagesSwitchTheTextResources()
+    public Task LanguagesSwitchTheTextResources() => HeadlessApp.Run(() =>
     {
         LocalizationManager.Apply("Русский");
         Assert.True(LocalizationManager.IsRussian);
@@ -41,7 +34,7 @@ public class UiFoundationTests
         Assert.False(LocalizationManager.IsRussian);
         Assert.Equal("Send target", App.Resources["Text.SendTarget"]);
         Assert.NotEqual(russian, App.Resources["Text.SendTarget"]);
-    }
+    });
 
     [Fact]
     public void CommandsAskBoundControlsToCheckAgainAndRefuseWhenTheyCannotRun()
