@@ -33,7 +33,7 @@ public sealed partial class MainWindowViewModel
                 SelectGalleryItem(selected, updateInputs: false);
             RaiseActiveJobsProperties();
             RaiseExpenseProperties();
-            if (load.RecoveryWarning is { Length: > 0 } warning) ActivityText = warning;
+            ActivityText = load.RecoveryWarning is { Length: > 0 } warning ? warning : Localized("Ready", "Готово");
             if (applyStartupState) ApplyStartupPresentation(Environment.GetCommandLineArgs());
             WriteFixturePresentationReport();
             if (migrated) await SaveNowAsync(cancellationToken);
