@@ -54,6 +54,9 @@ public partial class MainWindow : Window
             if (SettingsTabs.SelectedIndex is var index and >= 0 && index < SettingsPanes.Length && model.SelectedSettingsPane != SettingsPanes[index])
                 model.SelectSettingsPaneCommand.Execute(SettingsPanes[index]);
         };
+        // Refilling the model list drops the box's selection while the view model keeps its model,
+        // so the box is pointed at it again once the list has settled.
+        model.ModelOptions.CollectionChanged += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => ModelCombo.SelectedItem = model.SelectedModel);
         KeyDown += OnKeyDown;
         Closed += (_, _) =>
         {

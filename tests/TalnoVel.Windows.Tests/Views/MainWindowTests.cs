@@ -25,6 +25,8 @@ public class MainWindowTests
         Assert.True(window.FindControl<Border>("LicenseGate")!.IsVisible);
         Assert.False(model.GenerateCommand.CanExecute(null));
         Assert.Contains(model.SelectedModel, model.ModelOptions);
+        await Task.Delay(200);
+        Assert.Equal(model.SelectedModel, window.FindControl<ComboBox>("ModelCombo")!.SelectedItem);
         window.Close();
     });
 }
