@@ -182,9 +182,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public ICommand CancelGenerationCommand { get; private set; } = null!;
     /// <summary>
-    /// Generation needs a ready workspace plus an active licence or the offline fixture.
+    /// Generation needs a ready workspace plus an active licence; the offline fixture is no licence.
     /// </summary>
-    public bool CanGenerate => IsWorkspaceReady && (_isLicenseActive || _isOfflineFixture);
+    public bool CanGenerate => IsWorkspaceReady && _isLicenseActive;
 
     private void RestoreProviderExecutionSettings(AppSettings settings)
     {

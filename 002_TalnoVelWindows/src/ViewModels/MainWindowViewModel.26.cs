@@ -102,12 +102,11 @@ public sealed partial class MainWindowViewModel
     public bool HasSeenWelcome => _hasSeenWelcome;
     public bool IsWelcomeOpen { get => _isWelcomeOpen; private set => SetProperty(ref _isWelcomeOpen, value); }
     public bool IsLicenseActive => _isLicenseActive;
-    public bool IsProviderExecutionLicensed => _isLicenseActive || _isOfflineFixture;
+    public bool IsProviderExecutionLicensed => _isLicenseActive;
     /// <summary>
-    /// The gate hides for an active licence or the offline fixture, unless the fixture forces it
-    /// visible.
+    /// The gate hides only for an active licence; the offline fixture can also force it visible.
     /// </summary>
-    public bool IsLicenseGateVisible => _forceLicenseFixtureVisibility || (!_isLicenseActive && !_isOfflineFixture);
+    public bool IsLicenseGateVisible => _forceLicenseFixtureVisibility || !_isLicenseActive;
     /// <summary>
     /// The reset link is offered only when the status text mentions the device limit, in either the
     /// underscored or the spaced spelling.

@@ -101,4 +101,19 @@ public class MainViewModelTests(StandInFixture standIn)
         Assert.StartsWith(workspace.Paths.MediaDirectory, result.Record.LocalPath);
         model.Shutdown();
     });
+
+    [Fact]
+    public Task OfflineFixtureLeavesTheLicenceGateInPlace() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new Workspace(standIn.Http());
+        var model = workspace.Build();
+        model.ConfigureOfflineFixture(true);
+        await model.InitializeAsync();
+        Assert.True(model.IsLicenseGateVisible);
+        Assert.False(model.CanGenerate);
+        Assert.False(model.IsProviderExecutionLicensed);
+        model.OnLicenseStatusChanged(true);
+        Assert.True(model.CanGenerate);
+        model.Shutdown();
+    });
 }
