@@ -363,7 +363,13 @@ public partial class App : Avalonia.Application
                 ApplyHotkeys();
                 // The initialization token is tied to _lifetime only in offline mode. Offline mode
                 // also always applies the startup state.
-                _ = model.InitializeAsync(_offline ? _lifetime.Token : default, applyStartupState: _offline || applyStartupView);
+                _ = StartAsync();
+                async Task StartAsync()
+                {
+                    await model.InitializeAsync(_offline ? _lifetime.Token : default, applyStartupState: _offline || applyStartupView);
+                    // The first window also takes the dialog switches the program was started with.
+                    if (applyStartupView) ApplyStartupView(model);
+                }
             };
             window.Closed += (_, _) => OnWindowClosed(entry);
             model.WorkspaceSecretsChanged += () =>
