@@ -212,7 +212,7 @@ public sealed partial class MainWindowViewModel
         try
         {
             await Task.Delay(400, cancellationToken);
-            await SaveNowAsync(cancellationToken);
+            await SaveSnapshotAsync(CancellationToken.None);
         }
         catch (OperationCanceledException)
         {
@@ -227,9 +227,13 @@ public sealed partial class MainWindowViewModel
     public Task SaveNowAsync(CancellationToken cancellationToken = default)
     {
         _saveDebounce?.Cancel();
-        if (!_isInitialized || _workspaceShutdown && _windowSession is null) return Task.CompletedTask;
-        return SaveCapturedSnapshotAsync(CreateSnapshot(), cancellationToken);
+        return SaveSnapshotAsync(cancellationToken);
     }
+
+    private Task SaveSnapshotAsync(CancellationToken cancellationToken) =>
+        !_isInitialized || _workspaceShutdown && _windowSession is null
+            ? Task.CompletedTask
+            : SaveCapturedSnapshotAsync(CreateSnapshot(), cancellationToken);
 }
 
 public sealed partial class MainWindowViewModel
