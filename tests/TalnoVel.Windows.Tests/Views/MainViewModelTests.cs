@@ -71,6 +71,13 @@ public class MainViewModelTests(StandInFixture standIn)
         model.SelectVideoCommand.Execute(null);
         model.Prompt = "A lighthouse at dusk";
         model.Theme = "Deep Blue";
+        model.PromptTemplateName = "Dusk";
+        model.SavePromptTemplateCommand.Execute(null);
+        model.SelectImageCommand.Execute(null);
+        var image = Path.Combine(first.Paths.DataDirectory, "input.png");
+        File.WriteAllBytes(image, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.Image, [image]));
+        model.SelectVideoCommand.Execute(null);
         await model.SaveNowAsync();
         model.Shutdown();
 
@@ -78,6 +85,10 @@ public class MainViewModelTests(StandInFixture standIn)
         var restored = second.Build();
         await restored.InitializeAsync();
         Assert.Equal(("Video", "A lighthouse at dusk", "Deep Blue"), (restored.Mode, restored.Prompt, restored.Theme));
+        Assert.Equal("Dusk", Assert.Single(restored.PromptTemplates).Name);
+        var input = Assert.Single(restored.GalleryItems);
+        Assert.True(input.Record.IsInputAsset && input.HasLocalFile);
+        Assert.Same(input, Assert.Single(restored.ReferenceImages));
         restored.Shutdown();
     });
 
