@@ -70,10 +70,13 @@ public sealed partial class MainWindowViewModel
             return;
         }
         await PresentProviderEstimateAsync(revision, configuration, endpoint, estimate(null));
-        if (provider != AIProvider.Fal || !IsProviderConfigured || _isOfflineFixture) return;
+        if (!IsProviderConfigured || _isOfflineFixture || _providerRouter is null && provider != AIProvider.Fal) return;
         try
         {
-            var live = await _pricingService.GetPricingAsync(endpoint, false, cancellationToken);
+            // fal.ai prices come through the pricing cache; KIE.ai prices from the account's price list.
+            var live = provider == AIProvider.Fal
+                ? await _pricingService.GetPricingAsync(endpoint, false, cancellationToken)
+                : await _providerRouter!.GetPricingAsync(provider, endpoint, null, cancellationToken);
             if (estimate(live) is { } priced) await PresentProviderEstimateAsync(revision, configuration, endpoint, priced with { UsesLivePricing = true });
         }
         catch (OperationCanceledException)

@@ -10,62 +10,10 @@ namespace TalnoVel.Windows.Tests.Views;
 [Collection("stand-in")]
 public class MainViewModelTests(StandInFixture standIn)
 {
-    private sealed class Workspace : IDisposable
-    {
-        public readonly AppPaths Paths = new(Directory.CreateTempSubdirectory("talnovel-workspace-").FullName);
-        public readonly InMemorySecretStore Secrets = new();
-        private readonly JsonAppStateStore _durable;
-        private readonly WorkspaceStateStore _state;
-        private readonly List<IDisposable> _owned = [];
-
-        public Workspace(HttpClient http, AppPaths? paths = null, InMemorySecretStore? secrets = null)
-        {
-            Paths = paths ?? Paths;
-            Secrets = secrets ?? Secrets;
-            _durable = new JsonAppStateStore(Paths);
-            _state = new WorkspaceStateStore(_durable);
-            Http = http;
-        }
-
-        public HttpClient Http { get; }
-
-        public MainWindowViewModel Build()
-        {
-            var storage = new GenerationStorageProvider(Paths.DefaultGenerationStorageDirectory);
-            var media = new FileSystemMediaLibrary(Paths, storage);
-            var secretProvider = new SecretStoreProvider(Secrets);
-            var fal = new FalApiClient(Http, secretProvider.GetFalApiKey);
-            var queue = new FalQueueRunner(fal);
-            var assets = new FileSystemGeneratedAssetStore(storage);
-            var router = new ProviderGenerationRouter(Http, secretProvider, fal, queue, assets, cache: new(Paths.KiePricingCacheFilePath));
-            var license = new LicenseManager(new LicenseClient(Http, baseUri: new Uri("https://license-gateway.example")), new CredentialActivationStore(Secrets),
-                new LicenseTokenVerifier(), secretProvider, new DeviceIdentityProvider(Paths), "1.0.0");
-            var session = _state.CreateSession();
-            var playback = new VlcPlaybackController();
-            var sound = new VlcPlaybackController();
-            _owned.AddRange([session, playback, sound]);
-            var model = new MainWindowViewModel(session, media, new FalImageGenerationService(fal, queue, assets, secretProvider), new FalMediaGenerationService(queue, fal, assets),
-                fal, new FalPricingService(fal, Paths), license, Secrets, new AvaloniaDesktopIntegration(), playback, sound,
-                new WindowsMediaTrimService(Path.Combine(Paths.ReferenceDirectory, "Derived", "Trim")), new NoopGlobalHotkeyService(),
-                new FileSystemBifrostBridgeClient(Paths), new FileSystemBridgeInbox(Paths, "1.0.0"), ThemeManager.Apply, LocalizationManager.Apply, storage, Paths.MediaDirectory);
-            model.ConfigureWindowSession(session, new WorkspaceTaskRegistry());
-            model.ConfigureProviders(router);
-            model.ConfigureOfflineFixture(false);
-            return model;
-        }
-
-        public void Dispose()
-        {
-            foreach (var owned in _owned) owned.Dispose();
-            _state.Dispose();
-            _durable.Dispose();
-        }
-    }
-
     [Fact]
     public Task WorkspaceIsSavedAndRestored() => HeadlessApp.Run(async () =>
     {
-        using var first = new Workspace(standIn.Http());
+        using var first = new ViewModelWorkspace(standIn.Http());
         var model = first.Build();
         await model.InitializeAsync();
         model.SelectVideoCommand.Execute(null);
@@ -81,7 +29,7 @@ public class MainViewModelTests(StandInFixture standIn)
         await model.SaveNowAsync();
         model.Shutdown();
 
-        using var second = new Workspace(standIn.Http(), first.Paths, first.Secrets);
+        using var second = new ViewModelWorkspace(standIn.Http(), first.Paths, first.Secrets);
         var restored = second.Build();
         await restored.InitializeAsync();
         Assert.Equal(("Video", "A lighthouse at dusk", "Deep Blue"), (restored.Mode, restored.Prompt, restored.Theme));
@@ -95,7 +43,7 @@ public class MainViewModelTests(StandInFixture standIn)
     [Fact]
     public Task ImageRequestBecomesAGalleryItemWithItsFile() => HeadlessApp.Run(async () =>
     {
-        using var workspace = new Workspace(standIn.Http());
+        using var workspace = new ViewModelWorkspace(standIn.Http());
         workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
         var model = workspace.Build();
         await model.InitializeAsync();
@@ -116,7 +64,7 @@ public class MainViewModelTests(StandInFixture standIn)
     [Fact]
     public Task OfflineFixtureLeavesTheLicenceGateInPlace() => HeadlessApp.Run(async () =>
     {
-        using var workspace = new Workspace(standIn.Http());
+        using var workspace = new ViewModelWorkspace(standIn.Http());
         var model = workspace.Build();
         model.ConfigureOfflineFixture(true);
         await model.InitializeAsync();

@@ -1,0 +1,58 @@
+using TalnoVel.Windows.Services;
+using TalnoVel.Windows.Themes;
+using TalnoVel.Windows.ViewModels;
+
+namespace TalnoVel.Windows.Tests.Support;
+
+/// <summary>A view model built from the services the way App builds them, over its own data folder.</summary>
+internal sealed class ViewModelWorkspace : IDisposable
+{
+    public readonly AppPaths Paths = new(Directory.CreateTempSubdirectory("talnovel-workspace-").FullName);
+    public readonly InMemorySecretStore Secrets = new();
+    private readonly JsonAppStateStore _durable;
+    private readonly WorkspaceStateStore _state;
+    private readonly List<IDisposable> _owned = [];
+
+    public ViewModelWorkspace(HttpClient http, AppPaths? paths = null, InMemorySecretStore? secrets = null)
+    {
+        Paths = paths ?? Paths;
+        Secrets = secrets ?? Secrets;
+        _durable = new JsonAppStateStore(Paths);
+        _state = new WorkspaceStateStore(_durable);
+        Http = http;
+    }
+
+    public HttpClient Http { get; }
+
+    public MainWindowViewModel Build()
+    {
+        var storage = new GenerationStorageProvider(Paths.DefaultGenerationStorageDirectory);
+        var media = new FileSystemMediaLibrary(Paths, storage);
+        var secretProvider = new SecretStoreProvider(Secrets);
+        var fal = new FalApiClient(Http, secretProvider.GetFalApiKey);
+        var queue = new FalQueueRunner(fal);
+        var assets = new FileSystemGeneratedAssetStore(storage);
+        var router = new ProviderGenerationRouter(Http, secretProvider, fal, queue, assets, cache: new(Paths.KiePricingCacheFilePath));
+        var license = new LicenseManager(new LicenseClient(Http, baseUri: new Uri("https://license-gateway.example")), new CredentialActivationStore(Secrets),
+            new LicenseTokenVerifier(), secretProvider, new DeviceIdentityProvider(Paths), "1.0.0");
+        var session = _state.CreateSession();
+        var playback = new VlcPlaybackController();
+        var sound = new VlcPlaybackController();
+        _owned.AddRange([session, playback, sound]);
+        var model = new MainWindowViewModel(session, media, new FalImageGenerationService(fal, queue, assets, secretProvider), new FalMediaGenerationService(queue, fal, assets),
+            fal, new FalPricingService(fal, Paths), license, Secrets, new AvaloniaDesktopIntegration(), playback, sound,
+            new WindowsMediaTrimService(Path.Combine(Paths.ReferenceDirectory, "Derived", "Trim")), new NoopGlobalHotkeyService(),
+            new FileSystemBifrostBridgeClient(Paths), new FileSystemBridgeInbox(Paths, "1.0.0"), ThemeManager.Apply, LocalizationManager.Apply, storage, Paths.MediaDirectory);
+        model.ConfigureWindowSession(session, new WorkspaceTaskRegistry());
+        model.ConfigureProviders(router);
+        model.ConfigureOfflineFixture(false);
+        return model;
+    }
+
+    public void Dispose()
+    {
+        foreach (var owned in _owned) owned.Dispose();
+        _state.Dispose();
+        _durable.Dispose();
+    }
+}

@@ -1,0 +1,98 @@
+using System.Text.Json;
+using TalnoVel.Windows.Models;
+using TalnoVel.Windows.Services;
+using TalnoVel.Windows.Tests.Support;
+using TalnoVel.Windows.ViewModels;
+
+namespace TalnoVel.Windows.Tests.Views;
+
+/// <summary>Choosing what to generate and the image jobs, behind the licence gate (the test switches the licence on).</summary>
+[Collection("stand-in")]
+public class ImageJobTests(StandInFixture standIn)
+{
+    private static async Task<GalleryItemViewModel> GenerateAsync(MainWindowViewModel model)
+    {
+        model.GenerateCommand.Execute(null);
+        var deadline = DateTime.UtcNow.AddSeconds(60);
+        while (DateTime.UtcNow < deadline && !model.GalleryItems.Any(item => !item.Record.IsInputAsset && item.Record.State is "completed" or "failed"))
+            await Task.Delay(100);
+        var result = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+        Assert.True(result.HasLocalFile, $"{result.Record.State}: {result.Record.Error} / {model.ActivityText}");
+        return result;
+    }
+
+    private static async Task<MainWindowViewModel> LicensedAsync(ViewModelWorkspace workspace)
+    {
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.OnLicenseStatusChanged(true);
+        return model;
+    }
+
+    [Fact]
+    public Task ProviderAndModelChoicesAreSavedAndRepriced() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedAsync(workspace);
+        model.SelectedProvider = "KIE.ai";
+        var chosen = model.ModelOptions.Last();
+        model.SelectedModel = chosen;
+        Assert.True(await AppRuntime.Until(() => model.CurrentEndpointText is { Length: > 0 } && model.EstimatedCostText != "—"));
+        var pricedEndpoint = model.CurrentEndpointText;
+        await model.SaveNowAsync();
+        var settings = JsonDocument.Parse(File.ReadAllText(workspace.Paths.StateFilePath)).RootElement.GetProperty("settings");
+        Assert.Equal(("Kie", chosen), (settings.GetProperty("provider").GetString(), settings.GetProperty("selectedImageModel").GetString()));
+
+        model.SelectedModel = model.ModelOptions.First(option => option != chosen);
+        Assert.True(await AppRuntime.Until(() => model.CurrentEndpointText != pricedEndpoint));
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task ImageWithAReferenceOnKieLandsInTheGalleryAndTheJournal() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedAsync(workspace);
+        model.SelectedProvider = "KIE.ai";
+        model.SelectedModel = model.ModelOptions.First(option => ImageModelCatalog.FindByDisplayName(option) is { } image
+            && ProviderModelCatalog.ImageReferenceLimit(AIProvider.Kie, image.Id) > 0);
+        var reference = Path.Combine(workspace.Paths.DataDirectory, "reference.png");
+        File.WriteAllBytes(reference, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.Image, [reference]));
+
+        model.Prompt = "";
+        Assert.False(model.GenerateCommand.CanExecute(null));
+        Assert.NotNull(model.GenerationValidationMessage);
+
+        model.Prompt = "The same cat, now in a spacesuit";
+        var result = await GenerateAsync(model);
+        Assert.Equal("Kie", result.Record.Provider);
+        Assert.Single(result.Record.ReferencePaths);
+        var journal = Path.Combine(workspace.Paths.DataDirectory, "generation-task-journal.json");
+        Assert.True(await AppRuntime.Until(() => File.Exists(journal) && File.ReadAllText(journal).Contains(result.Record.RequestId!)));
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task CameraPresetsAreAppliedCycledResetAndCompiledIntoThePrompt() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedAsync(workspace);
+        model.OpenCameraBuilderCommand.Execute(null);
+        model.CameraBuilderDraftCamera = CameraPresetCatalog.Get("Camera")[0].Label;
+        model.ApplyCameraBuilderCommand.Execute(null);
+        Assert.Equal(CameraPresetCatalog.Get("Camera")[0].Label, model.CameraPreset);
+        model.CycleCameraPresetCommand.Execute("Camera:1");
+        Assert.Equal(CameraPresetCatalog.Get("Camera")[1].Label, model.CameraPreset);
+
+        model.Prompt = "A street market at night";
+        var result = await GenerateAsync(model);
+        Assert.Contains("CAMERA:", result.Record.CompiledPrompt);
+
+        model.ResetCameraBuilderCommand.Execute(null);
+        Assert.Equal("Default", model.CameraPreset);
+        model.Shutdown();
+    });
+}
