@@ -118,7 +118,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var compiled = definition.Id == ImageModelId.TopazImageUpscale ? "" : definition.Id == ImageModelId.ImageUpscale ? originalPrompt : CompiledPrompt(originalPrompt);
         var paths = ExistingPaths(ReferenceImages);
         if (paths.Length > ImageReferenceLimit) { ActivityText = $"{definition.DisplayName}: maximum {ImageReferenceLimit} reference images."; return; }
-        var options = new ImageGenerationOptions(definition.Id, compiled, definition.Id == ImageModelId.TopazImageUpscale ? 1 : ImageCount, AspectRatio, Resolution, OutputFormat, ImageQuality, [], null);
+        var options = new ImageGenerationOptions(definition.Id, compiled, definition.Id == ImageModelId.TopazImageUpscale ? 1 : ImageCount, AspectRatio, Resolution, OutputFormat, ImageQuality, [], definition.Id == ImageModelId.FluxInpaint ? InpaintMaskPath : null);
         if (definition.Id == ImageModelId.TopazImageUpscale)
         {
             // Only the first reference image is used as the upscale source. With no references,
@@ -145,6 +145,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var estimate = CaptureLiveEstimate(imageEndpoint, ImagePriceConfiguration(provider, pricingOptions)) ?? ProviderCostEstimator.EstimateImage(provider, pricingOptions);
         prototype.EstimatedCost = estimate?.Total; prototype.Currency = estimate?.Currency ?? "USD";
         prototype.ReferencePaths = paths.ToList();
+        prototype.MaskPath = options.MaskDataUri;
         prototype.GenerationOptionsJson = JsonSerializer.Serialize(options, GenerationJsonOptions);
         // OpenAI always gets one job per picture; Fal does too, except for GptImage with no
         // reference images, which can return the whole batch from one request.

@@ -114,7 +114,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 : await ImageReferenceEncoder.EncodeFileAsDataUriAsync(prepared.Path, ct));
         }
 
-        childOptions = childOptions with { ReferenceDataUris = references };
+        // The mask goes the way the references go: uploaded to KIE.ai, inline for fal.ai.
+        var mask = childOptions.MaskDataUri is { } maskPath && File.Exists(maskPath)
+            ? provider == AIProvider.Kie ? await router.UploadFileAsync(provider, maskPath, ct) : await ImageReferenceEncoder.EncodeFileAsDataUriAsync(maskPath, ct)
+            : childOptions.MaskDataUri;
+        childOptions = childOptions with { ReferenceDataUris = references, MaskDataUri = mask };
         var request = ProviderRequestFactory.CreateImage(provider, childOptions);
         StoreRequest(item.Record, request);
         item.Record.GenerationOptionsJson = JsonSerializer.Serialize(childOptions, GenerationJsonOptions);

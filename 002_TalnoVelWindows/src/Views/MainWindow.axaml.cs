@@ -186,6 +186,62 @@ public partial class MainWindow : Window
         LyricsBox.CaretIndex = Math.Min(caret, newText.Length);
     }
 
+    private const double MaskBrushRadius = 18;
+    private readonly List<Point> _maskPoints = [];
+
+    private void OnOpenMaskEditor(object? sender, RoutedEventArgs args)
+    {
+        if (!_model.OpenInpaintMaskEditor() || _model.InpaintSourcePath is not { } source) return;
+        MaskSource.Source = new Avalonia.Media.Imaging.Bitmap(source);
+        OnClearMask(sender, args);
+    }
+
+    private void OnMaskPointerPressed(object? sender, PointerPressedEventArgs args) => PaintMask(args.GetPosition(MaskCanvas));
+
+    private void OnMaskPointerMoved(object? sender, PointerEventArgs args)
+    {
+        if (args.GetCurrentPoint(MaskCanvas).Properties.IsLeftButtonPressed) PaintMask(args.GetPosition(MaskCanvas));
+    }
+
+    private void PaintMask(Point point)
+    {
+        _maskPoints.Add(point);
+        var dot = new Avalonia.Controls.Shapes.Ellipse { Width = MaskBrushRadius * 2, Height = MaskBrushRadius * 2, Fill = new Avalonia.Media.SolidColorBrush(Avalonia.Media.Color.FromArgb(140, 255, 64, 64)) };
+        Canvas.SetLeft(dot, point.X - MaskBrushRadius);
+        Canvas.SetTop(dot, point.Y - MaskBrushRadius);
+        MaskCanvas.Children.Add(dot);
+    }
+
+    private void OnClearMask(object? sender, RoutedEventArgs args)
+    {
+        _maskPoints.Clear();
+        MaskCanvas.Children.Clear();
+    }
+
+    private void OnCancelMask(object? sender, RoutedEventArgs args) => _model.CloseInpaintMaskEditor();
+
+    /// <summary>The painted area becomes a white-on-black PNG of the source image's size.</summary>
+    private void OnCommitMask(object? sender, RoutedEventArgs args)
+    {
+        if (MaskSource.Source is not Avalonia.Media.Imaging.Bitmap source || _maskPoints.Count == 0) return;
+        var (width, height) = (source.PixelSize.Width, source.PixelSize.Height);
+        // The image is drawn uniformly scaled and centred in the canvas; painted points map back through that.
+        var scale = Math.Min(MaskCanvas.Bounds.Width / width, MaskCanvas.Bounds.Height / height);
+        var offset = new Point((MaskCanvas.Bounds.Width - width * scale) / 2, (MaskCanvas.Bounds.Height - height * scale) / 2);
+        using var mask = new SkiaSharp.SKBitmap(width, height);
+        using (var canvas = new SkiaSharp.SKCanvas(mask))
+        using (var white = new SkiaSharp.SKPaint { Color = SkiaSharp.SKColors.White, IsAntialias = true })
+        {
+            canvas.Clear(SkiaSharp.SKColors.Black);
+            foreach (var point in _maskPoints)
+                canvas.DrawCircle((float)((point.X - offset.X) / scale), (float)((point.Y - offset.Y) / scale), (float)(MaskBrushRadius / scale), white);
+        }
+        var path = _model.CreateInpaintMaskFilePath();
+        using (var data = mask.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100))
+            File.WriteAllBytes(path, data.ToArray());
+        _model.CommitInpaintMask(path);
+    }
+
     private async void OnCopyActivity(object? sender, RoutedEventArgs args)
     {
         if (!string.IsNullOrWhiteSpace(_model.ActivityText)) await _desktopIntegration.CopyTextAsync(_model.ActivityText);

@@ -12,11 +12,13 @@ public class ImageJobTests(StandInFixture standIn)
 {
     private static async Task<GalleryItemViewModel> GenerateAsync(MainWindowViewModel model)
     {
+        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
         model.GenerateCommand.Execute(null);
         var deadline = DateTime.UtcNow.AddSeconds(60);
         while (DateTime.UtcNow < deadline && !model.GalleryItems.Any(item => !item.Record.IsInputAsset && item.Record.State is "completed" or "failed"))
             await Task.Delay(100);
-        var result = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+        var result = model.GalleryItems.FirstOrDefault(item => !item.Record.IsInputAsset);
+        Assert.True(result is not null, model.ActivityText);
         Assert.True(result.HasLocalFile, $"{result.Record.State}: {result.Record.Error} / {model.ActivityText}");
         return result;
     }
@@ -93,6 +95,52 @@ public class ImageJobTests(StandInFixture standIn)
 
         model.ResetCameraBuilderCommand.Execute(null);
         Assert.Equal("Default", model.CameraPreset);
+        model.Shutdown();
+    });
+
+    private static async Task AddReferenceAsync(ViewModelWorkspace workspace, MainWindowViewModel model)
+    {
+        var reference = Path.Combine(workspace.Paths.DataDirectory, "reference.png");
+        using (var bitmap = new SkiaSharp.SKBitmap(64, 48))
+        {
+            bitmap.Erase(SkiaSharp.SKColors.SteelBlue);
+            File.WriteAllBytes(reference, bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
+        }
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.Image, [reference]));
+    }
+
+    [Fact]
+    public Task UpscaleTakesTheFirstReference() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedAsync(workspace);
+        model.SelectedProvider = "KIE.ai";
+        model.SelectedModel = "Topaz Image Enhance";
+        Assert.False(model.GenerateCommand.CanExecute(null));
+        await AddReferenceAsync(workspace, model);
+        model.Prompt = "Sharper, twice the size";
+        var result = await GenerateAsync(model);
+        Assert.Equal("Kie", result.Record.Provider);
+        Assert.Single(result.Record.ReferencePaths);
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task InpaintMaskIsDrawnOnlyOverAReferenceAndKept() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedAsync(workspace);
+        model.SelectedModel = "Flux Inpaint";
+        Assert.False(model.OpenInpaintMaskEditor());
+        Assert.Equal("Add a reference image before drawing a mask.", model.ActivityText);
+        await AddReferenceAsync(workspace, model);
+        Assert.True(model.OpenInpaintMaskEditor());
+        var mask = model.CreateInpaintMaskFilePath();
+        File.WriteAllBytes(mask, [137, 80, 78, 71]);
+        model.CommitInpaintMask(mask);
+        Assert.True(model.HasInpaintMask && !model.IsMaskEditorOpen);
+        await model.SaveNowAsync();
+        Assert.Contains(Path.GetFileName(mask), File.ReadAllText(workspace.Paths.StateFilePath));
         model.Shutdown();
     });
 }
