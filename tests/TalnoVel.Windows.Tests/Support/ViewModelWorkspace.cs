@@ -45,6 +45,7 @@ internal sealed class ViewModelWorkspace : IDisposable
             new FileSystemBifrostBridgeClient(Paths), new FileSystemBridgeInbox(Paths, "1.0.0"), ThemeManager.Apply, LocalizationManager.Apply, storage, Paths.MediaDirectory);
         model.ConfigureWindowSession(session, new WorkspaceTaskRegistry());
         model.ConfigureProviders(router);
+        model.ConfigurePromptEnhancement(new PromptEnhancementService(Http, secretProvider.GetFalApiKey));
         model.ConfigureOfflineFixture(false);
         return model;
     }

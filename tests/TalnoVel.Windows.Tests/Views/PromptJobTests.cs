@@ -1,0 +1,80 @@
+using TalnoVel.Windows.Services;
+using TalnoVel.Windows.Tests.Support;
+
+namespace TalnoVel.Windows.Tests.Views;
+
+/// <summary>The prompt library, saving prompts, the prompt helpers and prompt improvement.</summary>
+[Collection("stand-in")]
+public class PromptJobTests(StandInFixture standIn)
+{
+    [Fact]
+    public Task LibraryKeepsSearchesInsertsClonesAndDeletesPrompts() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        Assert.False(model.OpenSavePromptCommand.CanExecute(null));
+        model.Prompt = "Golden hour over the harbour";
+        model.OpenSavePromptCommand.Execute(null);
+        model.SavedPromptDraftName = "Harbour";
+        model.CommitSavedPromptCommand.Execute(null);
+        model.Prompt = "Neon rain on a city street";
+        model.PromptTemplateName = "City";
+        model.SavePromptTemplateCommand.Execute(null);
+
+        model.PromptLibrarySearch = "harbour";
+        var row = Assert.Single(model.PromptTemplateRows);
+        model.ClonePromptTemplateCommand.Execute(row.Template);
+        model.Prompt = "";
+        model.InsertPromptTemplateCommand.Execute(row.Template);
+        Assert.Equal("Golden hour over the harbour", model.Prompt);
+        model.DeletePromptTemplateCommand.Execute(model.PromptTemplates.Single(template => template.Name == "City"));
+        await model.SaveNowAsync();
+
+        var saved = File.ReadAllText(workspace.Paths.StateFilePath);
+        Assert.Contains("Harbour copy", saved);
+        Assert.DoesNotContain("Neon rain", saved);
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task ImprovedPromptComesBackForReviewAndIsApplied() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.Prompt = "cat   on a  sofa";
+        model.ImprovePromptCommand.Execute(null);
+        Assert.Equal("Activate your TalnoVel license first.", model.ActivityText);
+
+        model.OnLicenseStatusChanged(true);
+        model.ImprovePromptCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.IsPromptReviewOpen, 30), model.ActivityText);
+        Assert.False(string.IsNullOrWhiteSpace(model.ImprovedPrompt));
+        model.ApplyPromptEnhancementCommand.Execute(null);
+        Assert.Equal(model.ImprovedPrompt, model.Prompt);
+        Assert.False(model.IsPromptReviewOpen);
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task EnhancerGuideAndMasterModeAreSaved() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.MasterModeEnabled = true;
+        model.PromptEnhancerSystemPrompt = "Keep every answer under forty words.";
+        model.SavePromptEnhancerGuideCommand.Execute(null);
+        await model.SaveNowAsync();
+        model.Shutdown();
+
+        using var again = new ViewModelWorkspace(standIn.Http(), workspace.Paths, workspace.Secrets);
+        var restored = again.Build();
+        await restored.InitializeAsync();
+        Assert.True(restored.MasterModeEnabled);
+        Assert.Equal("Keep every answer under forty words.", restored.PromptEnhancerSystemPrompt);
+        restored.Shutdown();
+    });
+}
