@@ -50,9 +50,10 @@ public sealed partial class MainWindowViewModel
         }
     }
 
-    public bool IsSettingsOpen { get => _isSettingsOpen; set => SetProperty(ref _isSettingsOpen, value); }
+    public bool IsSettingsOpen { get => _isSettingsOpen; set { if (SetProperty(ref _isSettingsOpen, value) && value && IsBalanceSettingsPane) _ = RefreshExpensesAsync(); } }
     public bool IsPromptLibraryOpen { get => _isPromptLibraryOpen; set => SetProperty(ref _isPromptLibraryOpen, value); }
-    public bool IsExpensesOpen { get => _isExpensesOpen; set => SetProperty(ref _isExpensesOpen, value); }
+    /// <summary>Opening the expenses view reads the report (ConfigureExpenseService waits for this).</summary>
+    public bool IsExpensesOpen { get => _isExpensesOpen; set { if (SetProperty(ref _isExpensesOpen, value) && value) _ = RefreshExpensesAsync(); } }
     public bool IsTrimEditorOpen { get => _isTrimEditorOpen; set => SetProperty(ref _isTrimEditorOpen, value); }
     public bool IsMaskEditorOpen { get => _isMaskEditorOpen; set => SetProperty(ref _isMaskEditorOpen, value); }
     public bool IsAudioStudioOpen { get => _isAudioStudioOpen; set => SetProperty(ref _isAudioStudioOpen, value); }
@@ -64,7 +65,7 @@ public sealed partial class MainWindowViewModel
         {
             if (!SetProperty(ref _selectedSettingsPane, string.IsNullOrWhiteSpace(value) ? "account" : value.Trim().ToLowerInvariant())) return;
             foreach (var name in new[] { nameof(IsGenerationSettingsPane), nameof(IsBalanceSettingsPane), nameof(IsUpdatesSettingsPane) }) RaisePropertyChanged(name);
-            if (IsBalanceSettingsPane) _ = RefreshExpensesAsync();
+            if (IsBalanceSettingsPane && IsSettingsOpen) _ = RefreshExpensesAsync();
         }
     }
 

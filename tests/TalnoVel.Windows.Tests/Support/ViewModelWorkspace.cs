@@ -46,6 +46,7 @@ internal sealed class ViewModelWorkspace : IDisposable
         model.ConfigureWindowSession(session, new WorkspaceTaskRegistry());
         model.ConfigureProviders(router);
         model.ConfigurePromptEnhancement(new PromptEnhancementService(Http, secretProvider.GetFalApiKey));
+        model.ConfigureExpenseService(new FalUsageService(Http, secretProvider, Paths.UsageCacheFilePath));
         model.ConfigureOfflineFixture(false);
         return model;
     }

@@ -1,0 +1,73 @@
+using TalnoVel.Windows.Models;
+using TalnoVel.Windows.Services;
+using TalnoVel.Windows.Tests.Support;
+
+namespace TalnoVel.Windows.Tests.Views;
+
+/// <summary>Balance, expenses and the settings panes, against the stand-in.</summary>
+[Collection("stand-in")]
+public class SettingsJobTests(StandInFixture standIn)
+{
+    [Fact]
+    public Task KeySavedInSettingsBringsTheBalanceAndRemovingItAsksForOne() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        Assert.False(model.HasBillingAmount);
+        var row = model.ProviderKeyRows.Single(row => row.Id == AIProvider.Fal);
+        row.KeyInput = "fal-settings-key";
+        row.SaveCommand.Execute(null);
+        Assert.Equal("fal-settings-key", workspace.Secrets.Read(SecretKeys.FalApiKey));
+        Assert.True(await AppRuntime.Until(() => model.HasBillingAmount), model.BillingError);
+        Assert.StartsWith("US$", model.BalanceText);
+
+        model.RemoveProviderApiKeyCommand.Execute(null);
+        Assert.Null(workspace.Secrets.Read(SecretKeys.FalApiKey));
+        Assert.Equal("API key", model.BalanceText);
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task ExpensesComeFromTheUsageReportAndTheMonthsSpend() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.OpenExpensesCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.ExpenseTodayText != "—" && !model.IsRefreshingExpenses), model.ExpenseError);
+        Assert.Equal("", model.ExpenseError);
+
+        var usage = new FalUsageService(workspace.Http, new SecretStoreProvider(workspace.Secrets), workspace.Paths.UsageCacheFilePath);
+        await model.SetAuthoritativeExpensesAsync(usage.LoadCurrentMonthUsd());
+        Assert.StartsWith("This month: ", model.MonthExpensesText);
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task StorageSoundsAndEditorChoicesAreKept() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        var folder = Path.Combine(workspace.Paths.DataDirectory, "Results elsewhere");
+        await model.UseGenerationStorageAsync(folder);
+        Assert.Equal(folder, model.StoragePathText);
+        var sound = Path.Combine(workspace.Paths.DataDirectory, "ding.wav");
+        File.WriteAllBytes(sound, [0]);
+        model.UseNotificationSound("complete", sound);
+        Assert.Equal("ding.wav", model.CompleteSoundName);
+        model.DefaultEditingApplication = "DaVinci";
+        await model.SaveNowAsync();
+
+        var saved = File.ReadAllText(workspace.Paths.StateFilePath);
+        Assert.Contains("Results elsewhere", saved);
+        Assert.Contains("\"davinci\"", saved);
+        model.ResetCompleteSoundCommand.Execute(null);
+        model.ResetGenerationStorageCommand.Execute(null);
+        Assert.Equal("Default", model.CompleteSoundName);
+        Assert.Equal(workspace.Paths.MediaDirectory, model.StoragePathText);
+        model.Shutdown();
+    });
+}
