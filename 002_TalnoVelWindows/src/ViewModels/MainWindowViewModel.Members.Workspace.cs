@@ -41,6 +41,7 @@ public sealed partial class MainWindowViewModel
             _ = WriteBifrostConfigurationAsync();
             _ = RefreshCostEstimateAsync();
             _ = InitializeProviderRecoveryAsync(_workspaceInitialization.Token);
+            _ = InitializeProductServicesAsync();
         }
         catch (OperationCanceledException)
         {
