@@ -55,4 +55,33 @@ public class GalleryJobTests(StandInFixture standIn)
         Assert.Empty(model.GalleryItems);
         model.Shutdown();
     });
+
+    [Fact]
+    public Task InterruptedGenerationIsRecoveredFromTheProvider() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        // A job the program had submitted before it was closed: the provider still holds it.
+        var payload = new Dictionary<string, object?> { ["prompt"] = "A kite over the dunes", ["num_images"] = 1 };
+        var submission = await new FalApiClient(workspace.Http, () => "fal-test-key").SubmitAsync("fal-ai/nano-banana-pro", payload);
+        using (var store = new JsonAppStateStore(workspace.Paths))
+            await store.SaveAsync(new AppStateSnapshot
+            {
+                Gallery = [new GenerationRecord
+                {
+                    Id = "interrupted", MediaType = "image", Provider = "Fal", Model = "Nano Banana Pro", Prompt = "A kite over the dunes",
+                    Endpoint = "fal-ai/nano-banana-pro", RequestId = submission.RequestId, StatusUrl = submission.StatusUrl, ResponseUrl = submission.ResponseUrl,
+                    RequestPayloadJson = System.Text.Json.JsonSerializer.Serialize(payload), State = "running", SubmissionStarted = true, CreatedAt = DateTimeOffset.UtcNow,
+                }],
+            });
+
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        var item = Assert.Single(model.GalleryItems);
+        Assert.True(item.IsPending);
+        model.OnLicenseStatusChanged(true);
+        model.RecoverGenerationsCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => item.HasLocalFile && item.Record.State == "completed", 60), $"{item.Record.State} {item.Record.Error} {model.ActivityText}");
+        model.Shutdown();
+    });
 }
