@@ -67,5 +67,14 @@ public class BridgeJobTests
             : "";
         Assert.True(await AppRuntime.Until(() => Accelerator() == "Control+Alt+7"), Accelerator());
         Assert.False(string.IsNullOrWhiteSpace(model.HotkeyStatusText));
+
+        var frames = Directory.CreateDirectory(Path.Combine(runtime.DataDirectory, "Exported frames")).FullName;
+        await model.UsePremiereFramesFolderAsync(frames);
+        Assert.Contains("Exported frames", File.ReadAllText(paths.BridgeConfigurationFilePath));
+        Frame(frames, "still.png");
+        model.ClearPremiereFramesCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => Directory.GetFiles(frames).Length == 0));
+        model.ResetPremiereFramesCommand.Execute(null);
+        Assert.NotEqual(frames, model.PremiereFramesPathText);
     });
 }
