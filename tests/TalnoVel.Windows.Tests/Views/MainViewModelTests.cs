@@ -75,4 +75,24 @@ public class MainViewModelTests(StandInFixture standIn)
         Assert.True(model.CanGenerate);
         model.Shutdown();
     });
+
+    [Fact]
+    public Task LegacyReferencesMoveIntoTheReferencesFolderAtStart() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var legacy = Path.Combine(Directory.CreateTempSubdirectory("talnovel-legacy-").FullName, "reference-old.png");
+        File.WriteAllBytes(legacy, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        using (var store = new JsonAppStateStore(workspace.Paths))
+            await store.SaveAsync(new AppStateSnapshot
+            {
+                Gallery = [new GenerationRecord { Id = "old", MediaType = "image", IsInputAsset = true, State = "completed", LocalPath = legacy, PreviewPath = legacy }],
+            });
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        var moved = Assert.Single(model.GalleryItems).Record;
+        Assert.StartsWith(workspace.Paths.ReferenceDirectory, moved.LocalPath);
+        Assert.Equal(moved.LocalPath, moved.PreviewPath);
+        Assert.Contains("References", File.ReadAllText(workspace.Paths.StateFilePath));
+        model.Shutdown();
+    });
 }
