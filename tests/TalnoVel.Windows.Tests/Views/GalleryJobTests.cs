@@ -84,4 +84,38 @@ public class GalleryJobTests(StandInFixture standIn)
         Assert.True(await AppRuntime.Until(() => item.HasLocalFile && item.Record.State == "completed", 60), $"{item.Record.State} {item.Record.Error} {model.ActivityText}");
         model.Shutdown();
     });
+
+    [Fact]
+    public Task SelectedResultOpensInDetailsAndFullScreen() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var (model, result) = await WithResultAsync(workspace);
+        model.SelectGalleryItemCommand.Execute(result);
+        Assert.Same(result, model.SelectedGalleryItem);
+        Assert.True(result.IsSelected);
+        model.OpenGalleryDetailsCommand.Execute(result);
+        Assert.True(model.IsGalleryDetailsOpen);
+        Assert.Contains($"Request ID: {result.Record.RequestId}", model.GalleryDetailsText);
+        model.CloseGalleryDetailsCommand.Execute(null);
+        model.OpenFullscreenCommand.Execute(result);
+        Assert.True(model.IsFullscreenOpen);
+        model.CloseFullscreenCommand.Execute(null);
+        Assert.False(model.IsFullscreenOpen);
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task ResultIsReusedAsAReferenceAndAsTheStartOfAVideo() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var (model, result) = await WithResultAsync(workspace);
+        model.AddToReferencesCommand.Execute(result);
+        Assert.True(await AppRuntime.Until(() => model.ReferenceImages.Count == 1));
+        Assert.NotEqual(result.Record.LocalPath, model.ReferenceImages[0].Record.LocalPath);
+
+        model.GenerateVideoFromGalleryCommand.Execute(result);
+        Assert.True(await AppRuntime.Until(() => model.Mode == "Video" && model.VideoStartFrameItem is not null), model.ActivityText);
+        Assert.Equal("A paper boat on a pond", model.Prompt);
+        model.Shutdown();
+    });
 }
