@@ -70,4 +70,23 @@ public class SettingsJobTests(StandInFixture standIn)
         Assert.Equal(workspace.Paths.MediaDirectory, model.StoragePathText);
         model.Shutdown();
     });
+
+    [Fact]
+    public Task LanguageScaleAndPromptOptionsAreAppliedAndSaved() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.AppLanguage = "Русский";
+        Assert.True(model.IsRussianLanguage);
+        Assert.Equal("Сохранено · 0", model.SavedPromptCountText);
+        model.UiScale = 1.25;
+        model.RawPromptEnabled = true;
+        model.DiagnosticsEnabled = false;
+        await model.SaveNowAsync();
+        var settings = System.Text.Json.JsonDocument.Parse(File.ReadAllText(workspace.Paths.StateFilePath)).RootElement.GetProperty("settings");
+        Assert.Equal(("ru", 1.25, true, false), (settings.GetProperty("language").GetString(), settings.GetProperty("uiScale").GetDouble(),
+            settings.GetProperty("rawPromptEnabled").GetBoolean(), settings.GetProperty("diagnosticsEnabled").GetBoolean()));
+        model.Shutdown();
+    });
 }
