@@ -1,0 +1,30 @@
+using TalnoVel.Windows.Services;
+using TalnoVel.Windows.Tests.Support;
+
+namespace TalnoVel.Windows.Tests.Views;
+
+/// <summary>A video job through the stand-in, behind the licence gate.</summary>
+[Collection("stand-in")]
+public class VideoJobTests(StandInFixture standIn)
+{
+    [Fact]
+    public Task TextToVideoBecomesAGalleryVideo() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.OnLicenseStatusChanged(true);
+        model.SelectVideoCommand.Execute(null);
+        model.Prompt = "A slow pan across a misty forest";
+        var candidates = model.ModelOptions.ToArray();
+        var runnable = candidates.FirstOrDefault(option => { model.SelectedModel = option; return model.GenerateCommand.CanExecute(null); });
+        Assert.True(runnable is not null, model.GenerationValidationMessage);
+        model.GenerateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => item.Record.State is "completed" or "failed"), 90), model.ActivityText);
+        var video = Assert.Single(model.GalleryItems);
+        Assert.True(video.IsVideo && video.HasLocalFile, $"{runnable}: {video.Record.State} {video.Record.Error}");
+        Assert.Equal(runnable, video.Record.Model);
+        model.Shutdown();
+    });
+}
