@@ -1,0 +1,35 @@
+using TalnoVel.Windows.Models;
+using TalnoVel.Windows.Tests.Support;
+
+namespace TalnoVel.Windows.Tests.Views;
+
+/// <summary>Reference media: recent files found on disk and favourites kept across starts.</summary>
+[Collection("stand-in")]
+public class ReferenceJobTests(StandInFixture standIn)
+{
+    [Fact]
+    public Task RecentFilesAreOfferedAndFavouritesSurviveARestart() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        Directory.CreateDirectory(workspace.Paths.ReferenceDirectory);
+        var dropped = Path.Combine(workspace.Paths.ReferenceDirectory, "reference-street.png");
+        File.WriteAllBytes(dropped, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+
+        var recent = await model.LoadRecentReferenceItemsAsync(MediaInputTarget.Image);
+        var item = Assert.Single(recent, candidate => candidate.Record.LocalPath == dropped);
+        Assert.True(await model.ToggleReferenceFavoriteAsync(item));
+        Assert.True(model.IsReferenceFavorite(item));
+        model.Shutdown();
+
+        using var again = new ViewModelWorkspace(standIn.Http(), workspace.Paths, workspace.Secrets);
+        var restored = again.Build();
+        await restored.LoadRecentReferenceItemsAsync(MediaInputTarget.Image);
+        var favourite = Assert.Single(restored.FavoriteReferenceItems(MediaInputTarget.Image));
+        Assert.True(File.Exists(favourite.Record.LocalPath));
+        Assert.Equal(1, await restored.ImportMediaFilesAsync(MediaInputTarget.Image, [favourite.Record.LocalPath!]));
+        Assert.Single(restored.ReferenceImages);
+        restored.Shutdown();
+    });
+}
