@@ -1,4 +1,5 @@
 using TalnoVel.Windows.Models;
+using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
 
 namespace TalnoVel.Windows.Tests.Views;
@@ -31,5 +32,29 @@ public class ReferenceJobTests(StandInFixture standIn)
         Assert.Equal(1, await restored.ImportMediaFilesAsync(MediaInputTarget.Image, [favourite.Record.LocalPath!]));
         Assert.Single(restored.ReferenceImages);
         restored.Shutdown();
+    });
+
+    [Fact]
+    public Task ReorderingReferencesRenumbersTheirPromptTokens() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.SelectedProvider = "KIE.ai";
+        model.SelectedModel = model.ModelOptions.First(option => ImageModelCatalog.FindByDisplayName(option) is { } image
+            && ProviderModelCatalog.ImageReferenceLimit(AIProvider.Kie, image.Id) > 1);
+        var red = Path.Combine(workspace.Paths.DataDirectory, "red.png");
+        var blue = Path.Combine(workspace.Paths.DataDirectory, "blue.png");
+        File.WriteAllBytes(red, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        File.WriteAllBytes(blue, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGNgYPgPAAEDAQAIicLsAAAAAElFTkSuQmCC"));
+        Assert.Equal(2, await model.ImportMediaFilesAsync(MediaInputTarget.Image, [red, blue]));
+        var (first, second) = (model.MultiReferencePromptToken("Image", 1), model.MultiReferencePromptToken("Image", 2));
+        model.Prompt = $"The cat from {first} on the sofa from {second}";
+        var (redId, blueId) = (model.ReferenceImages[0].Id, model.ReferenceImages[1].Id);
+
+        Assert.True(model.ReorderReference(MediaInputTarget.Image, blueId, redId));
+        Assert.Equal([blueId, redId], model.ReferenceImages.Select(item => item.Id));
+        Assert.Equal($"The cat from {second} on the sofa from {first}", model.Prompt);
+        Assert.False(model.ReorderReference(MediaInputTarget.Image, "missing", redId));
     });
 }
