@@ -47,6 +47,8 @@ public class ReferenceJobTests(StandInFixture standIn)
         var blue = Path.Combine(workspace.Paths.DataDirectory, "blue.png");
         File.WriteAllBytes(red, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
         File.WriteAllBytes(blue, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGNgYPgPAAEDAQAIicLsAAAAAElFTkSuQmCC"));
+        Assert.Equal(0, await model.ImportMediaFilesAsync(MediaInputTarget.Image, [MediaFiles.Tone(workspace.Paths.DataDirectory, 1)]));
+        Assert.Equal("This input cannot accept the supplied media.", model.ActivityText);
         Assert.Equal(2, await model.ImportMediaFilesAsync(MediaInputTarget.Image, [red, blue]));
         var (first, second) = (model.MultiReferencePromptToken("Image", 1), model.MultiReferencePromptToken("Image", 2));
         model.Prompt = $"The cat from {first} on the sofa from {second}";
