@@ -1,3 +1,4 @@
+using System.Reflection;
 using System.Text.Json;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
@@ -141,6 +142,30 @@ public class ImageJobTests(StandInFixture standIn)
         Assert.True(model.HasInpaintMask && !model.IsMaskEditorOpen);
         await model.SaveNowAsync();
         Assert.Contains(Path.GetFileName(mask), File.ReadAllText(workspace.Paths.StateFilePath));
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task FinishedJobSendsItsDiagnosticsWithoutTheKeys() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedAsync(workspace);
+        // The program's diagnostics client goes out through the machine's proxy; here through the stand-in's.
+        typeof(MainWindowViewModel).GetField("_diagnosticsClient", BindingFlags.NonPublic | BindingFlags.Instance)!
+            .SetValue(model, new DiagnosticsClient(workspace.Http));
+        model.OnLicenseActivationChanged(new LicenseActivation("TV-1111-2222-3333-4444", "Pro", null, null, 2, 1, "activation-token", 2, DateTimeOffset.UtcNow));
+        model.DiagnosticsEnabled = true;
+        model.SelectedProvider = "fal.ai";
+        model.Prompt = "A fox at dawn, key fal-test-key";
+        var result = await GenerateAsync(model);
+
+        var kept = Path.Combine(standIn.Directory, "stand-in", "diagnostics.jsonl");
+        bool Sent() => File.Exists(kept) && File.ReadLines(kept).Any(line => line.Contains("A fox at dawn"));
+        Assert.True(await AppRuntime.Until(Sent));
+        var sent = File.ReadLines(kept).Last(line => line.Contains("A fox at dawn"));
+        Assert.Contains(result.Record.Endpoint!, sent);
+        Assert.DoesNotContain("fal-test-key", sent);
+        Assert.DoesNotContain("TV-1111-2222-3333-4444", sent);
         model.Shutdown();
     });
 }

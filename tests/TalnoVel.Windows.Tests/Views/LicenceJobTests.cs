@@ -1,3 +1,4 @@
+using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
 
 namespace TalnoVel.Windows.Tests.Views;
@@ -22,5 +23,63 @@ public class LicenceJobTests(StandInFixture standIn)
         Assert.True(model.IsLicenseGateVisible);
         Assert.False(model.CanGenerate);
         model.Shutdown();
+    });
+
+    [Fact]
+    public Task StartUpCheckAndRetryAskTheGatewayAndKeepTheGate() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        // The key TALNOVEL_LICENSE_KEY gives the program on this machine.
+        workspace.Secrets.Write(SecretKeys.LicenseKey, "TV-1111-2222-3333");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        Assert.True(await AppRuntime.Until(() => model.LicenseStatusText.Contains("not valid")), model.LicenseStatusText);
+        Assert.True(model.IsLicenseGateVisible);
+
+        workspace.Secrets.Remove(SecretKeys.LicenseKey);
+        model.RetryLicenseCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.LicenseStatusText == "License key required"), model.LicenseStatusText);
+        Assert.False(model.IsLicenseActive);
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task RemovalTheGatewayRefusesKeepsTheKeyAndTheLicenceLinksOpen() => HeadlessApp.Run(async () =>
+    {
+        using var opener = new LinkOpener();
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        Assert.True(await AppRuntime.Until(() => model.LicenseStatusText == "License key required"), model.LicenseStatusText);
+
+        workspace.Secrets.Write(SecretKeys.LicenseKey, "TV-1111-2222-3333");
+        model.RemoveLicenseCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.LicenseStatusText.Contains("not valid")), model.LicenseStatusText);
+        workspace.Secrets.Remove(SecretKeys.LicenseKey);
+        model.RemoveLicenseCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.LicenseStatusText == "License removed from this device"), model.LicenseStatusText);
+
+        model.ResetLicenseDevicesCommand.Execute(null);
+        model.OpenLicensePurchaseCommand.Execute(null);
+        Assert.Equal(["https://licensing.example/reset-devices", "https://licensing.example/"], await opener.OpenedAsync(2));
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task SupportAndLegalLinksOpenAndTheMailDraftCarriesTheVersion() => HeadlessApp.Run(async () =>
+    {
+        using var opener = new LinkOpener();
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = workspace.Build();
+        foreach (var command in new[] { model.OpenHelpCommand, model.OpenPrivacyCommand, model.OpenTermsCommand, model.OpenFeedbackCommand })
+        {
+            command.Execute(null);
+            await opener.OpenedAsync(1);
+        }
+        var opened = await opener.OpenedAsync(4);
+        Assert.Equal(["https://app.example/", "https://app.example/privacy-policy", "https://app.example/terms-of-use"], opened[..3]);
+        var mail = new Uri(opened[3]);
+        Assert.Equal("mailto:support@helpdesk.example", mail.GetLeftPart(UriPartial.Path));
+        Assert.Equal("?subject=TalnoVel%20feedback&body=" + Uri.EscapeDataString("App version: " + model.AppVersionText + "\n\nFeedback:\n"), mail.Query);
     });
 }
