@@ -1,9 +1,14 @@
+using System.Reflection;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
+using TalnoVel.Windows.ViewModels;
 
 namespace TalnoVel.Windows.Tests.Views;
 
-/// <summary>The licence as the user meets it: the gateway stand-in refuses every key and the gate stays.</summary>
+/// <summary>
+/// The licence as the user meets it (the gateway stand-in refuses every key and the gate stays),
+/// updates, diagnostics and the support links.
+/// </summary>
 [Collection("stand-in")]
 public class LicenceJobTests(StandInFixture standIn)
 {
@@ -81,5 +86,28 @@ public class LicenceJobTests(StandInFixture standIn)
         var mail = new Uri(opened[3]);
         Assert.Equal("mailto:support@helpdesk.example", mail.GetLeftPart(UriPartial.Path));
         Assert.Equal("?subject=TalnoVel%20feedback&body=" + Uri.EscapeDataString("App version: " + model.AppVersionText + "\n\nFeedback:\n"), mail.Query);
+    });
+
+    [Fact]
+    public Task UpdateIsFoundDownloadedAndItsInstallRefusedHereOnceTheStateIsSaved() => HeadlessApp.Run(async () =>
+    {
+        var runtime = new AppRuntime();
+        var model = (MainWindowViewModel)runtime.Open(first: true).DataContext!;
+        Assert.True(await AppRuntime.Until(() => model.IsWorkspaceReady && model.CanCheckUpdates));
+        // The program's update client goes out through the machine's proxy; here through the stand-in's.
+        typeof(MainWindowViewModel).GetField("_releaseClient", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(model,
+            new WindowsUpdateClient(standIn.Http(), UpdateFeedConfiguration.PublicKeyPem, UpdateFeedConfiguration.AllowedDownloadHosts));
+
+        model.CheckUpdatesCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.CanDownloadUpdate), model.ReleaseStatusText);
+        model.DownloadUpdateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.CanInstallUpdate), model.ReleaseStatusText);
+        Assert.Single(Directory.GetFiles(Path.Combine(runtime.DataDirectory, "Updates")));
+
+        model.Prompt = "Kept before the update";
+        model.InstallUpdateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.ReleaseStatusText.Contains("requires Windows")), model.ReleaseStatusText);
+        var restorePoint = Assert.Single(Directory.GetFiles(Path.Combine(runtime.DataDirectory, "Updates"), "state-before-*.json"));
+        Assert.Contains("Kept before the update", File.ReadAllText(restorePoint));
     });
 }
