@@ -1,5 +1,6 @@
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
+using TalnoVel.Windows.ViewModels;
 
 namespace TalnoVel.Windows.Tests.Views;
 
@@ -55,6 +56,12 @@ public class PromptJobTests(StandInFixture standIn)
         model.ApplyPromptEnhancementCommand.Execute(null);
         Assert.Equal(model.ImprovedPrompt, model.Prompt);
         Assert.False(model.IsPromptReviewOpen);
+
+        model.Prompt = "кот на диване";
+        model.TranslatePromptCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => !model.IsImprovingPrompt, 30), model.ActivityText);
+        Assert.False(model.IsPromptReviewOpen);
+        Assert.Equal("Кот на диване.", model.Prompt);
         model.Shutdown();
     });
 
@@ -76,5 +83,26 @@ public class PromptJobTests(StandInFixture standIn)
         Assert.True(restored.MasterModeEnabled);
         Assert.Equal("Keep every answer under forty words.", restored.PromptEnhancerSystemPrompt);
         restored.Shutdown();
+    });
+
+    [Fact]
+    public Task PromptHelpersRepairExpandClearAndInsertReferenceTokensAtTheCaret() => HeadlessApp.Run(async () =>
+    {
+        var window = new AppRuntime().Open(first: true);
+        var model = (MainWindowViewModel)window.DataContext!;
+        Assert.True(await AppRuntime.Until(() => model.IsWorkspaceReady));
+        model.Prompt = "A lighthouse at dusk @removed_image2";
+        Assert.Equal("A lighthouse at dusk ", model.Prompt);
+        model.CameraPreset = CameraPresetCatalog.Get("Camera")[1].Label;
+        Assert.Contains("CAMERA:", model.FinalCompiledPrompt);
+
+        window.PromptBox.CaretIndex = model.Prompt.Length;
+        model.InsertReferenceTokenCommand.Execute("@image1");
+        Assert.Equal("A lighthouse at dusk @image1", model.Prompt);
+        model.ToggleExpandedPromptCommand.Execute(null);
+        Assert.True(model.IsPromptEditorExpanded);
+        model.CloseExpandedPromptCommand.Execute(null);
+        model.ClearPromptCommand.Execute(null);
+        Assert.Equal(("", false), (model.Prompt, model.IsPromptEditorExpanded));
     });
 }
