@@ -1,3 +1,4 @@
+using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
 using TalnoVel.Windows.ViewModels;
@@ -50,9 +51,17 @@ public class PromptJobTests(StandInFixture standIn)
         Assert.Equal("Activate your TalnoVel license first.", model.ActivityText);
 
         model.OnLicenseStatusChanged(true);
+        var reference = Path.Combine(workspace.Paths.DataDirectory, "sofa.png");
+        File.WriteAllBytes(reference, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.Image, [reference]));
         model.ImprovePromptCommand.Execute(null);
         Assert.True(await AppRuntime.Until(() => model.IsPromptReviewOpen, 30), model.ActivityText);
-        Assert.False(string.IsNullOrWhiteSpace(model.ImprovedPrompt));
+        Assert.Equal("Cat on a sofa.", model.ImprovedPrompt);
+        Assert.EndsWith("1 images / video stills", model.PromptReviewContextText);
+        model.CancelPromptEnhancementCommand.Execute(null);
+        Assert.Equal("cat   on a  sofa", model.Prompt);
+        model.RetryPromptEnhancementCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.IsPromptReviewOpen, 30), model.ActivityText);
         model.ApplyPromptEnhancementCommand.Execute(null);
         Assert.Equal(model.ImprovedPrompt, model.Prompt);
         Assert.False(model.IsPromptReviewOpen);
