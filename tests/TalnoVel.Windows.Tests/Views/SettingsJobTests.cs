@@ -68,6 +68,10 @@ public class SettingsJobTests(StandInFixture standIn)
         model.ResetGenerationStorageCommand.Execute(null);
         Assert.Equal("Default", model.CompleteSoundName);
         Assert.Equal(workspace.Paths.MediaDirectory, model.StoragePathText);
+        model.TestCompleteSoundCommand.Execute(null);
+        var tone = Path.Combine(AppPaths.ForCurrentUser().DataDirectory, "Sounds", "complete.wav");
+        Assert.True(await AppRuntime.Until(() => File.Exists(tone)));
+        Assert.Equal("RIFF", System.Text.Encoding.ASCII.GetString(File.ReadAllBytes(tone), 0, 4));
         model.Shutdown();
     });
 
@@ -83,10 +87,68 @@ public class SettingsJobTests(StandInFixture standIn)
         model.UiScale = 1.25;
         model.RawPromptEnabled = true;
         model.DiagnosticsEnabled = false;
+        model.SelectedInterfaceDesign = "Classic";
+        model.IdentityRealismLockEnabled = true;
+        Assert.Equal("ВЫКЛ", model.IdentityRealismLockStatus);
         await model.SaveNowAsync();
         var settings = System.Text.Json.JsonDocument.Parse(File.ReadAllText(workspace.Paths.StateFilePath)).RootElement.GetProperty("settings");
         Assert.Equal(("ru", 1.25, true, false), (settings.GetProperty("language").GetString(), settings.GetProperty("uiScale").GetDouble(),
             settings.GetProperty("rawPromptEnabled").GetBoolean(), settings.GetProperty("diagnosticsEnabled").GetBoolean()));
+        Assert.Equal(("Classic", true), (settings.GetProperty("interfaceDesign").GetString(), settings.GetProperty("identityRealismLockEnabled").GetBoolean()));
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task PriceAndBalanceShowInTheCustomCurrencyAndTheBalanceFollowsAJob() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.RefreshBalanceCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.EstimatedCostText.StartsWith("US$") && model.HasBillingAmount), model.BillingError);
+        var price = double.Parse(model.EstimatedCostText[3..], System.Globalization.CultureInfo.CurrentCulture);
+
+        (model.CustomCurrencyCode, model.CustomCurrencySymbol, model.CustomCurrencyRate, model.CustomCurrencyEnabled) = ("EUR", "€", 2, true);
+        Assert.Equal((price * 2).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture) + " €", model.EstimatedCostText);
+        Assert.EndsWith(" €", model.BalanceText);
+        model.CustomCurrencyEnabled = false;
+
+        var before = model.BalanceText;
+        model.OnLicenseStatusChanged(true);
+        model.Prompt = "A paper boat on a pond";
+        model.GenerateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.BalanceText != before, 60), model.ActivityText);
+        Assert.StartsWith("US$", model.BalanceText);
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task SettingsPanesOpenAndTheProviderPagesFolderAndIntegrationStatusFollow() => HeadlessApp.Run(async () =>
+    {
+        using var opener = new LinkOpener();
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.OpenSettingsCommand.Execute(null);
+        model.SelectSettingsPaneCommand.Execute("updates");
+        Assert.True(model.IsSettingsOpen && model.IsUpdatesSettingsPane);
+        model.SelectSettingsPaneCommand.Execute("balance");
+        Assert.True(model.IsBalanceSettingsPane);
+        model.CloseSettingsCommand.Execute(null);
+        Assert.False(model.IsSettingsOpen);
+
+        model.ProviderKeyRows.Single(row => row.Id == AIProvider.Kie).OpenKeysCommand.Execute(null);
+        await opener.OpenedAsync(1);
+        model.OpenFalBillingCommand.Execute(null);
+        await opener.OpenedAsync(2);
+        model.OpenGenerationStorageCommand.Execute(null);
+        Assert.Equal([ProviderModelCatalog.Get(AIProvider.Kie).ApiKeysUrl, ProviderModelCatalog.Get(AIProvider.Fal).BillingUrl, model.StoragePathText],
+            await opener.OpenedAsync(3));
+        Assert.False(model.ProviderKeyRows.First(row => row.IsComingSoon).OpenKeysCommand.CanExecute(null));
+
+        model.RefreshIntegrationsCommand.Execute(null);
+        Assert.Equal(("Not running", "Not running"), (model.PremiereProcessStatus, model.DavinciProcessStatus));
         model.Shutdown();
     });
 }
