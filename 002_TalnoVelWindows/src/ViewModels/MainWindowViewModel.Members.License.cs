@@ -65,9 +65,15 @@ public sealed partial class MainWindowViewModel
         }
     }
 
-    /// <summary>Resumes, at start, every job that was still running with the provider when the program closed.</summary>
+    /// <summary>
+    /// Resumes, at start, every job that was still running with the provider when the program
+    /// closed; one the task journal kept but the saved gallery lost comes back to the gallery first.
+    /// </summary>
     private async Task RecoverPendingGenerationsAsync(CancellationToken cancellationToken)
     {
+        foreach (var record in RecoveryJournal.Read(DateTimeOffset.UtcNow.AddHours(-48)).Reverse())
+            if (GalleryItems.All(item => item.Id != record.Id) && CreateGalleryItemViewModel(record) is { IsPending: true } lost)
+                GalleryItems.Insert(0, lost);
         foreach (var item in GalleryItems.Where(item => item.IsPending && CanRecoverGalleryItem(item)).ToArray())
         {
             cancellationToken.ThrowIfCancellationRequested();
