@@ -4,7 +4,10 @@ using TalnoVel.Windows.ViewModels;
 
 namespace TalnoVel.Windows.Tests.Support;
 
-/// <summary>A view model built from the services the way App builds them, over its own data folder.</summary>
+/// <summary>
+/// View models built from the services the way App builds them, over their own data folder; those
+/// built from one workspace share its state and task list, as App's windows do.
+/// </summary>
 internal sealed class ViewModelWorkspace : IDisposable
 {
     public readonly AppPaths Paths = new(Directory.CreateTempSubdirectory("talnovel-workspace-").FullName);
@@ -12,6 +15,7 @@ internal sealed class ViewModelWorkspace : IDisposable
     private readonly JsonAppStateStore _durable;
     private readonly WorkspaceStateStore _state;
     private readonly List<IDisposable> _owned = [];
+    private readonly WorkspaceTaskRegistry _tasks = new();
 
     public ViewModelWorkspace(HttpClient http, AppPaths? paths = null, InMemorySecretStore? secrets = null)
     {
@@ -43,7 +47,7 @@ internal sealed class ViewModelWorkspace : IDisposable
             fal, new FalPricingService(fal, Paths), license, Secrets, new AvaloniaDesktopIntegration(), playback, sound,
             new WindowsMediaTrimService(Path.Combine(Paths.ReferenceDirectory, "Derived", "Trim")), new NoopGlobalHotkeyService(),
             new FileSystemBifrostBridgeClient(Paths), new FileSystemBridgeInbox(Paths, "1.0.0"), ThemeManager.Apply, LocalizationManager.Apply, storage, Paths.MediaDirectory);
-        model.ConfigureWindowSession(session, new WorkspaceTaskRegistry());
+        model.ConfigureWindowSession(session, _tasks);
         model.ConfigureProviders(router);
         model.ConfigurePromptEnhancement(new PromptEnhancementService(Http, secretProvider.GetFalApiKey));
         model.ConfigureExpenseService(new FalUsageService(Http, secretProvider, Paths.UsageCacheFilePath));

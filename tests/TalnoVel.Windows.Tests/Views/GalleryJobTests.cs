@@ -36,6 +36,13 @@ public class GalleryJobTests(StandInFixture standIn)
         Assert.Same(result, Assert.Single(model.FilteredGalleryItems));
         model.ShowGridGalleryCommand.Execute(null);
         Assert.True(model.IsGridGalleryLayout && !model.IsFeaturedGalleryLayout);
+
+        model.ClearHistoryCommand.Execute(null);
+        Assert.Same(result, Assert.Single(model.GalleryItems));
+        model.ToggleFavoriteCommand.Execute(result);
+        model.ClearHistoryCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count == 0));
+        Assert.True(File.Exists(result.Record.LocalPath));
         model.Shutdown();
     });
 
@@ -57,31 +64,38 @@ public class GalleryJobTests(StandInFixture standIn)
     });
 
     [Fact]
-    public Task InterruptedGenerationIsRecoveredFromTheProvider() => HeadlessApp.Run(async () =>
+    public Task InterruptedGenerationsAreRecoveredPerItemAndFromTheTaskJournal() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
         workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        // A job the program had submitted before it was closed: the provider still holds it.
-        var payload = new Dictionary<string, object?> { ["prompt"] = "A kite over the dunes", ["num_images"] = 1 };
-        var submission = await new FalApiClient(workspace.Http, () => "fal-test-key").SubmitAsync("fal-ai/nano-banana-pro", payload);
-        using (var store = new JsonAppStateStore(workspace.Paths))
-            await store.SaveAsync(new AppStateSnapshot
+        // Jobs the program had submitted before it was closed: the provider still holds them. The
+        // second one reached only the task journal before the program stopped.
+        async Task<GenerationRecord> SubmittedAsync(string id, string prompt)
+        {
+            var payload = new Dictionary<string, object?> { ["prompt"] = prompt, ["num_images"] = 1 };
+            var submission = await new FalApiClient(workspace.Http, () => "fal-test-key").SubmitAsync("fal-ai/nano-banana-pro", payload);
+            return new GenerationRecord
             {
-                Gallery = [new GenerationRecord
-                {
-                    Id = "interrupted", MediaType = "image", Provider = "Fal", Model = "Nano Banana Pro", Prompt = "A kite over the dunes",
-                    Endpoint = "fal-ai/nano-banana-pro", RequestId = submission.RequestId, StatusUrl = submission.StatusUrl, ResponseUrl = submission.ResponseUrl,
-                    RequestPayloadJson = System.Text.Json.JsonSerializer.Serialize(payload), State = "running", SubmissionStarted = true, CreatedAt = DateTimeOffset.UtcNow,
-                }],
-            });
+                Id = id, MediaType = "image", Provider = "Fal", Model = "Nano Banana Pro", Prompt = prompt, Endpoint = "fal-ai/nano-banana-pro",
+                RequestId = submission.RequestId, StatusUrl = submission.StatusUrl, ResponseUrl = submission.ResponseUrl,
+                RequestPayloadJson = System.Text.Json.JsonSerializer.Serialize(payload), State = "running", SubmissionStarted = true, CreatedAt = DateTimeOffset.UtcNow,
+            };
+        }
+        using (var store = new JsonAppStateStore(workspace.Paths))
+            await store.SaveAsync(new AppStateSnapshot { Gallery = [await SubmittedAsync("interrupted", "A kite over the dunes")] });
+        await new GenerationTaskJournal(Path.Combine(workspace.Paths.DataDirectory, "generation-task-journal.json"))
+            .UpsertAsync([await SubmittedAsync("journalled", "A heron at the river")]);
 
         var model = workspace.Build();
         await model.InitializeAsync();
         var item = Assert.Single(model.GalleryItems);
         Assert.True(item.IsPending);
+        Assert.False(model.RecoverGalleryItemCommand.CanExecute(item));
         model.OnLicenseStatusChanged(true);
-        model.RecoverGenerationsCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => item.HasLocalFile && item.Record.State == "completed", 60), $"{item.Record.State} {item.Record.Error} {model.ActivityText}");
+        model.RecoverGalleryItemCommand.Execute(item);
+        await model.ResumePendingProviderTasksAsync();
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count == 2 && model.GalleryItems.All(item => item.HasLocalFile && item.Record.State == "completed"), 60),
+            string.Join(", ", model.GalleryItems.Select(item => $"{item.Id} {item.Record.State} {item.Record.Error}")) + " " + model.ActivityText);
         model.Shutdown();
     });
 
@@ -97,6 +111,14 @@ public class GalleryJobTests(StandInFixture standIn)
         Assert.True(model.IsGalleryDetailsOpen);
         Assert.Contains($"Request ID: {result.Record.RequestId}", model.GalleryDetailsText);
         model.CloseGalleryDetailsCommand.Execute(null);
+        using (var opener = new LinkOpener())
+        {
+            model.OpenGalleryFileCommand.Execute(result);
+            await opener.OpenedAsync(1);
+            model.RevealGalleryFileCommand.Execute(result);
+            Assert.Equal([result.Record.LocalPath!, Path.GetDirectoryName(result.Record.LocalPath)!], await opener.OpenedAsync(2));
+            Assert.Equal("Shown in File Explorer", model.ActivityText);
+        }
         model.OpenFullscreenCommand.Execute(result);
         Assert.True(model.IsFullscreenOpen);
         model.CloseFullscreenCommand.Execute(null);
@@ -117,5 +139,29 @@ public class GalleryJobTests(StandInFixture standIn)
         Assert.True(await AppRuntime.Until(() => model.Mode == "Video" && model.VideoStartFrameItem is not null), model.ActivityText);
         Assert.Equal("A paper boat on a pond", model.Prompt);
         model.Shutdown();
+    });
+
+    [Fact]
+    public Task RunningJobIsCancelledFromAnotherWindowThroughItsOwner() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        var owner = workspace.Build();
+        var other = workspace.Build();
+        await owner.InitializeAsync();
+        await other.InitializeAsync();
+        owner.OnLicenseStatusChanged(true);
+        owner.Prompt = "A lantern in the fog";
+        owner.GenerateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => owner.GalleryItems.Any(item => item.IsPending && item.Record.RequestId is not null)), owner.ActivityText);
+        var running = owner.GalleryItems.Single(item => item.IsPending);
+        Assert.True(await AppRuntime.Until(() => other.GalleryItems.Any(item => item.Id == running.Id)));
+
+        other.CancelGenerationCommand.Execute(other.GalleryItems.Single(item => item.Id == running.Id));
+        Assert.True(await AppRuntime.Until(() => running.Record.State == "cancelled"), $"{running.Record.State} {owner.ActivityText}");
+        await Task.Delay(12_000);
+        Assert.Equal(("cancelled", false), (running.Record.State, running.HasLocalFile));
+        owner.Shutdown();
+        other.Shutdown();
     });
 }

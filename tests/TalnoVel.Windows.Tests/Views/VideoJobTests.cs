@@ -25,6 +25,12 @@ public class VideoJobTests(StandInFixture standIn)
         var video = Assert.Single(model.GalleryItems);
         Assert.True(video.IsVideo && video.HasLocalFile, $"{runnable}: {video.Record.State} {video.Record.Error}");
         Assert.Equal(runnable, video.Record.Model);
+
+        // The embedded player is the Windows build's; here the video goes to the default application.
+        using var opener = new LinkOpener();
+        model.ToggleGalleryPlaybackCommand.Execute(video);
+        Assert.Same(video, model.SelectedGalleryItem);
+        Assert.Equal([video.Record.LocalPath!], await opener.OpenedAsync(1));
         model.Shutdown();
     });
 }
