@@ -363,10 +363,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         Mode = nameof(GenerationMode.Video);
         // Elements are always sent to the FalAi provider.
         SelectedProvider = ProviderModelCatalog.Get(AIProvider.Fal).DisplayName;
-        // Switches to Kling4Std for images, or VeedFabric for videos, when the Elements panel is
-        // hidden or a video was sent while Kling4Std is selected.
-        if (!ShowsKlingElementsPanel || (output.IsVideo && SelectedVideoModelId == VideoModelId.Kling4Std))
-            SelectedModel = VideoModelCatalog.Get(output.IsVideo ? VideoModelId.VeedFabric : VideoModelId.Kling4Std).DisplayName;
+        // Switches to Kling O3 Elements, which takes image and video elements, when the Elements
+        // panel is hidden or a video was sent while Kling O1 Elements (images only) is selected.
+        if (!ShowsKlingElementsPanel || (output.IsVideo && SelectedVideoModelId == VideoModelId.KlingO1Elements))
+            SelectedModel = VideoModelCatalog.Get(VideoModelId.KlingO3Elements).DisplayName;
 
         // The media has already been copied by this point, so the imported copy remains even when
         // the limit rejects it.

@@ -196,9 +196,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public bool ShowsVideoEditPanel => IsVideoMode && IsVideoEdit(SelectedVideoModelId) && !ShowsVideoEnhancePanel;
     /// <summary>
     /// &amp;&amp; binds tighter than ||, so each half is checked separately against video mode;
-    /// Kling4 and Kling4Pro share the elements panel with KlingElements.
+    /// Kling4 and Kling4Pro share the elements panel with KlingElements and the Kling Elements family.
     /// </summary>
-    public bool ShowsKlingElementsPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.KlingElements ||
+    public bool ShowsKlingElementsPanel => IsVideoMode && (SelectedVideoModelId is VideoModelId.KlingElements || VideoModelCatalog.ForGroup(VideoModelGroupId.KlingElements).Any(model => model.Id == SelectedVideoModelId)) ||
                                            IsVideoMode && (SelectedVideoModelId is VideoModelId.Kling4 ||
                                                            SelectedVideoModelId is VideoModelId.Kling4Pro);
     public bool ShowsKlingLipSyncPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.Kling26LipSyncAudio or VideoModelId.Kling26LipSyncText or VideoModelId.KlingLipSyncO3;
