@@ -143,7 +143,7 @@ public partial class App : Avalonia.Application
         {
             _paths = AppPaths.ForCurrentUser();
             _tasks = new();
-            _integration = new();
+            _integration = new(desktop);
             _desktop = desktop;
             _offline = offline;
             _durableState = new(_paths);

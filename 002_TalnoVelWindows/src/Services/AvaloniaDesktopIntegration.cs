@@ -10,11 +10,12 @@ namespace TalnoVel.Windows.Services;
 /// <summary>
 /// The desktop around the program: the clipboard of the main window, and opening files, folders
 /// and links with the system's default applications (Explorer on Windows, xdg-open elsewhere).
+/// The main window is the given desktop's, else the running application's.
 /// </summary>
-public sealed class AvaloniaDesktopIntegration : IDesktopIntegration
+public sealed class AvaloniaDesktopIntegration(IClassicDesktopStyleApplicationLifetime? desktop = null) : IDesktopIntegration
 {
-    private static TopLevel? MainTopLevel =>
-        Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime { MainWindow: { } window } ? window : null;
+    private TopLevel? MainTopLevel =>
+        (desktop ?? Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.MainWindow;
 
     public Task CopyTextAsync(string text, CancellationToken cancellationToken = default) =>
         Dispatcher.UIThread.InvokeAsync(async () =>

@@ -1,3 +1,4 @@
+using Avalonia.Input.Platform;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
@@ -95,7 +96,7 @@ public class PromptJobTests(StandInFixture standIn)
     });
 
     [Fact]
-    public Task PromptHelpersRepairExpandClearAndInsertReferenceTokensAtTheCaret() => HeadlessApp.Run(async () =>
+    public Task PromptHelpersCopyRepairExpandClearAndInsertReferenceTokensAtTheCaret() => HeadlessApp.Run(async () =>
     {
         var window = new AppRuntime().Open(first: true);
         var model = (MainWindowViewModel)window.DataContext!;
@@ -104,6 +105,10 @@ public class PromptJobTests(StandInFixture standIn)
         Assert.Equal("A lighthouse at dusk ", model.Prompt);
         model.CameraPreset = CameraPresetCatalog.Get("Camera")[1].Label;
         Assert.Contains("CAMERA:", model.FinalCompiledPrompt);
+        model.CopyCurrentPromptCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => window.Clipboard!.TryGetTextAsync().Result == "A lighthouse at dusk "));
+        model.CopyFinalPromptCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => window.Clipboard!.TryGetTextAsync().Result == model.FinalCompiledPrompt));
 
         window.PromptBox.CaretIndex = model.Prompt.Length;
         model.InsertReferenceTokenCommand.Execute("@image1");
