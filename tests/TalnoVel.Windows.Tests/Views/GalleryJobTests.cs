@@ -21,6 +21,13 @@ public class GalleryJobTests(StandInFixture standIn)
         return (model, model.GalleryItems.Single(item => !item.Record.IsInputAsset));
     }
 
+    /// <summary>A gallery action that arrives while the last one is still saving is ignored, so it is sent until it lands.</summary>
+    private static Task<bool> SendUntilLandedAsync(Action send, Func<bool> landed) => AppRuntime.Until(() =>
+    {
+        if (!landed()) send();
+        return landed();
+    });
+
     [Fact]
     public Task FiltersLayoutsAndFavouritesSortTheGallery() => HeadlessApp.Run(async () =>
     {
@@ -135,9 +142,10 @@ public class GalleryJobTests(StandInFixture standIn)
         Assert.True(await AppRuntime.Until(() => model.ReferenceImages.Count == 1));
         Assert.NotEqual(result.Record.LocalPath, model.ReferenceImages[0].Record.LocalPath);
 
-        model.GenerateVideoFromGalleryCommand.Execute(result);
-        Assert.True(await AppRuntime.Until(() => model.Mode == "Video" && model.VideoStartFrameItem is not null), model.ActivityText);
+        Assert.True(await SendUntilLandedAsync(() => model.GenerateVideoFromGalleryCommand.Execute(result), () => model.Mode == "Video" && model.VideoStartFrameItem is not null), model.ActivityText);
         Assert.Equal("A paper boat on a pond", model.Prompt);
+        Assert.True(await SendUntilLandedAsync(() => model.SendGalleryItemToElementsCommand.Execute(result), () => model.VideoElements.Count == 1), model.ActivityText);
+        Assert.True(model.ShowsKlingElementsPanel);
         model.Shutdown();
     });
 

@@ -31,6 +31,16 @@ public class VideoJobTests(StandInFixture standIn)
         model.ToggleGalleryPlaybackCommand.Execute(video);
         Assert.Same(video, model.SelectedGalleryItem);
         Assert.Equal([video.Record.LocalPath!], await opener.OpenedAsync(1));
+
+        model.SetAsSourceVideoCommand.Execute(video);
+        Assert.True(await AppRuntime.Until(() => model.SourceVideoItem is not null), model.ActivityText);
+        Assert.NotEqual(video.Record.LocalPath, model.SourceVideoItem!.Record.LocalPath);
+        // A gallery action that arrives while the last one is still saving is ignored, so it is sent until it lands.
+        Assert.True(await AppRuntime.Until(() =>
+        {
+            if (model.SelectedModel == runnable) model.EnhanceGalleryVideoCommand.Execute(video);
+            return model.SelectedModel != runnable && model.SourceVideoItem is not null;
+        }), model.ActivityText);
         model.Shutdown();
     });
 }
