@@ -418,7 +418,6 @@ public enum VideoModelId
     Seedance2Fast,
     Kling26Motion,
     Kling4,
-    KlingAvatar,
     MinimaxVideoUpscaler,
     Seedance1Pro,
     ByteDanceOmniHuman,
@@ -644,5 +643,7 @@ public enum VideoModelId
     Wan3,
     Wan3Turbo,
     WanVideoEdit,
-    klingExtend
+    klingExtend,
+    /// <summary>Kling Avatar Standard, under the name some callers use.</summary>
+    KlingAvatar = KlingAvatarStandard
 }

@@ -36,7 +36,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         var audioInput = await CopyGalleryInputAsync(output);
         Mode = "Video";
-        SelectedProvider = ProviderModelCatalog.Get(AIProvider.Muapi).DisplayName;
+        SelectedProvider = ProviderModelCatalog.Get(AIProvider.Fal).DisplayName;
         SelectedModel = VideoModelCatalog.Get(model).DisplayName;
         SourceAudioItem = audioInput;
         ActivityText = Localized("Audio selected.", "Аудио выбрано.");

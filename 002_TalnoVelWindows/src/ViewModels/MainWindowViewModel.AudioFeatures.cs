@@ -269,7 +269,7 @@ public sealed partial class MainWindowViewModel
             _ = RunGalleryInputActionAsync(() => SendGalleryElementsAsync(item)),
             item => item.HasLocalFile && (item.IsImage || item.IsVideo));
         SendAudioToLipSyncCommand = new RelayCommand<GalleryItemViewModel>(item =>
-            _ = RunGalleryInputActionAsync(() => SetGalleryAudioTargetAsync(item, VideoModelId.KlingV3Avatar)),
+            _ = RunGalleryInputActionAsync(() => SetGalleryAudioTargetAsync(item, VideoModelId.KlingLipSyncAudio)),
             item => item.IsAudio && item.HasLocalFile);
         SendAudioToAvatarCommand = new RelayCommand<GalleryItemViewModel>(item =>
             _ = RunGalleryInputActionAsync(() => SetGalleryAudioTargetAsync(item, VideoModelId.KlingAvatar)),
