@@ -23,6 +23,17 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => item.Record.State is "completed" or "failed"), 90), model.ActivityText);
         var track = model.GalleryItems.First(item => !item.Record.IsInputAsset);
         Assert.True(track.IsAudio && track.HasLocalFile, $"{runnable}: {track.Record.State} {track.Record.Error}");
+
+        // The track is handed on as the speech of an avatar, then of a lip-sync.
+        model.SendAudioToAvatarCommand.Execute(track);
+        Assert.True(await AppRuntime.Until(() => model.SourceAudioItem is not null), model.ActivityText);
+        Assert.Equal(("Video", "fal.ai", "Kling Avatar Standard"), (model.Mode, model.SelectedProvider, model.SelectedModel));
+        var avatarAudio = model.SourceAudioItem;
+        Assert.True(await AppRuntime.Until(() =>
+        {
+            if (ReferenceEquals(model.SourceAudioItem, avatarAudio)) model.SendAudioToLipSyncCommand.Execute(track);
+            return model.SelectedModel == "Kling Lip Sync Audio" && !ReferenceEquals(model.SourceAudioItem, avatarAudio);
+        }), model.ActivityText);
         model.Shutdown();
     });
 }
