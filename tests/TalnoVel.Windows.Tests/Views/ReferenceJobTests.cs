@@ -4,7 +4,7 @@ using TalnoVel.Windows.Tests.Support;
 
 namespace TalnoVel.Windows.Tests.Views;
 
-/// <summary>Reference media: recent files found on disk and favourites kept across starts.</summary>
+/// <summary>Reference media: recent files and favourites, arranging inputs, the kind a slot takes, padding short ones.</summary>
 [Collection("stand-in")]
 public class ReferenceJobTests(StandInFixture standIn)
 {
@@ -58,5 +58,26 @@ public class ReferenceJobTests(StandInFixture standIn)
         Assert.Equal([blueId, redId], model.ReferenceImages.Select(item => item.Id));
         Assert.Equal($"The cat from {second} on the sofa from {first}", model.Prompt);
         Assert.False(model.ReorderReference(MediaInputTarget.Image, "missing", redId));
+    });
+
+    [Fact]
+    public Task ShortSourceVideoIsPaddedToTheModelsMinimumAndTheOriginalKept() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.SelectVideoCommand.Execute(null);
+        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.H3TurboExtend).DisplayName;
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceVideo, [MediaFiles.Video(workspace.Paths.DataDirectory, 1)]));
+        var original = model.SourceVideoItem!.Record.LocalPath!;
+        Assert.True(model.ShowsPrepareShortReferences);
+
+        model.PreparePreviewShortReferencesCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.SourceVideoItem?.Record.LocalPath != original, 30), model.ActivityText);
+        var padded = model.SourceVideoItem!.Record.LocalPath!;
+        Assert.True(File.Exists(original));
+        Assert.InRange((await WindowsInputMetadataReader.VideoAsync(padded))!.Metadata.DurationSeconds!.Value, 1.625, 1.8);
+        Assert.False(model.ShowsPrepareShortReferences);
+        model.Shutdown();
     });
 }
