@@ -105,7 +105,6 @@ public enum AudioModelId
     MiniMaxSpeech26HdFal,
     MiniMaxSpeech28,
     MiniMaxSpeechHd25,
-    Mureka8,
     None,
     QwenVoiceCloning,
     SeedVRVideoUpscale,

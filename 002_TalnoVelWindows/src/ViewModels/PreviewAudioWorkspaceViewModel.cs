@@ -227,7 +227,7 @@ public sealed class PreviewAudioWorkspaceViewModel : ViewModelBase
         StemFiles = job.Files;
         // Files are built from outcomes in the same order, so index i lines up in both lists. Only
         // the first artifact carries the true flag.
-        for (int i=0;i<outcomes.Count;i++) ArtifactReady?.Invoke(new(outcomes[i], AIProvider.Kie, AudioModelId.Mureka8, Path.GetFileName(StemSource)!, StemMode, "", "Suno Stems · " + job.Files[i].Label, true, i==0, job.ProjectId));
+        for (int i=0;i<outcomes.Count;i++) ArtifactReady?.Invoke(new(outcomes[i], AIProvider.Kie, AudioModelId.Suno, Path.GetFileName(StemSource)!, StemMode, "", "Suno Stems · " + job.Files[i].Label, true, i==0, job.ProjectId));
         Status = $"{job.Files.Count} stems saved. Reopening uses local files without a new charge.";
     }
 
