@@ -59,7 +59,47 @@ public class PreviewJobTests(StandInFixture standIn)
         Assert.Contains("Launch film, cut 2", saved);
         Assert.Contains("Hero", saved);
         Assert.DoesNotContain("\"Coast\"", saved);
-        Assert.Empty(model.PreviewProjectOptions.Where(project => project.Name == "Launch film, cut 2"));
+        Assert.DoesNotContain(model.PreviewProjectOptions, project => project.Name == "Launch film, cut 2");
         window.Close();
+    });
+
+    [Fact]
+    public Task AudioWorkspaceVoicesADialogueFitsItAndSeparatesStems() => HeadlessApp.Run(async () =>
+    {
+        using var preview = new PreviewEdition();
+        using var workspace = new ViewModelWorkspace(standIn.Http(), new AppPaths(preview.DataDirectory));
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        PreviewAudioWorkspaceViewModel? opened = null;
+        model.PreviewAudioRequested += workspaceModel => opened = workspaceModel;
+        model.OpenPreviewAudioCommand.Execute(null);
+        var audio = Assert.IsType<PreviewAudioWorkspaceViewModel>(opened);
+        var (first, second) = (audio.Document.Lines[0], audio.Document.Lines[1]);
+        (first.Text, second.Text) = ("Where were you last night?", "At the harbour, waiting for the boat.");
+        var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => audio.GenerateLineAsync(first, default));
+        Assert.Equal("Activate TalnoVel before submitting provider requests.", failure.Message);
+
+        model.OnLicenseStatusChanged(true);
+        await audio.GenerateLineAsync(first, default);
+        await audio.GenerateLineAsync(second, default);
+        Assert.True(File.Exists(first.AudioPath) && File.Exists(second.AudioPath));
+        Assert.Equal(2, model.GalleryItems.Count(item => item.IsAudio && item.HasLocalFile));
+        audio.MoveLine(second, -1);
+        Assert.Same(second, audio.Document.Lines[0]);
+        await audio.ExportDialogueAsync(default);
+        var header = File.ReadAllBytes(audio.LastOutput!)[..36];
+        Assert.Equal((48_000, (short)24), (BitConverter.ToInt32(header, 24), BitConverter.ToInt16(header, 34)));
+
+        audio.TargetDuration = Math.Round(audio.OriginalDuration * 1.25, 2);
+        await audio.FitAsync(default);
+        Assert.InRange((await WindowsInputMetadataReader.AudioAsync(audio.LastOutput!))!.DurationSeconds!.Value, audio.TargetDuration - 0.1, audio.TargetDuration + 0.1);
+
+        audio.StemSource = MediaFiles.Tone(preview.DataDirectory, 2);
+        await audio.SeparateAsync(default);
+        Assert.NotEmpty(audio.StemFiles);
+        Assert.All(audio.StemFiles, stem => Assert.True(File.Exists(stem.LocalPath)));
+        model.Shutdown();
     });
 }
