@@ -431,7 +431,6 @@ public enum VideoModelId
     Kling4Std,
     KlingElements,
     KlingV3Pro,
-    Seedance25Pro,
     Seedance2UltraFast,
     VeoReference,
     ViduQ3Image,
@@ -475,7 +474,6 @@ public enum VideoModelId
     RunwayVideoToVideoAlpha,
     Seedance2,
     Seedance20Reference,
-    Seedance25Fast,
     Seedance2StandardEditFast,
     SeedanceV25Fast,
     SeedanceV25Pro,
@@ -644,5 +642,9 @@ public enum VideoModelId
     WanVideoEdit,
     klingExtend,
     /// <summary>Kling Avatar Standard, under the name some callers use.</summary>
-    KlingAvatar = KlingAvatarStandard
+    KlingAvatar = KlingAvatarStandard,
+    /// <summary>Seedance 2.5 References / Edit, under the name some callers use.</summary>
+    Seedance25Pro = Seedance25Edit,
+    /// <summary>Seedance 2.5, under the name some callers use.</summary>
+    Seedance25Fast = Seedance25
 }
