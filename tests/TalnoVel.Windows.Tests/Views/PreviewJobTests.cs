@@ -102,4 +102,31 @@ public class PreviewJobTests(StandInFixture standIn)
         Assert.All(audio.StemFiles, stem => Assert.True(File.Exists(stem.LocalPath)));
         model.Shutdown();
     });
+
+    [Fact]
+    public Task SeedanceDraftIsRequestedAt480p() => HeadlessApp.Run(async () =>
+    {
+        using var preview = new PreviewEdition();
+        using var workspace = new ViewModelWorkspace(standIn.Http(), new AppPaths(preview.DataDirectory));
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.OnLicenseStatusChanged(true);
+        model.SelectVideoCommand.Execute(null);
+        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Seedance25).DisplayName;
+        Assert.True(model.ShowsPreviewSeedanceDraft);
+        model.Resolution = "1080p";
+        model.PreviewSeedanceDraftEnabled = true;
+        Assert.Equal("480p", model.Resolution);
+
+        model.Prompt = "A paper lantern drifting over a lake";
+        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
+        model.GenerateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => item.Record.State is "completed" or "failed"), 60), model.ActivityText);
+        var draft = Assert.Single(model.GalleryItems);
+        Assert.True(draft.HasLocalFile, $"{draft.Record.State} {draft.Record.Error}");
+        var payload = System.Text.Json.JsonDocument.Parse(draft.Record.RequestPayloadJson!).RootElement;
+        Assert.Equal((true, "480p"), (payload.GetProperty("draft").GetBoolean(), payload.GetProperty("resolution").GetString()));
+        model.Shutdown();
+    });
 }
