@@ -169,12 +169,30 @@ public static class FalRoutes
         {
             case MediaKind.Video:
             {
+                // A Seedance draft is remembered under its draft id; completing it renders the
+                // draft's settings again at the resolution asked for.
+                if (Media.Text(input, "draft_id") is { Length: > 0 } draftId && endpoint.EndsWith("/draft/complete"))
+                {
+                    if (!state.Jobs.TryGetValue("draft:" + draftId, out var kept) || kept is not JsonObject draftInput)
+                        throw new ArgumentException("Unknown draft_id.");
+                    var resolution = Media.Text(input, "resolution");
+                    input = (JsonObject)draftInput.DeepClone();
+                    input.Remove("draft");
+                    input["resolution"] = resolution;
+                }
                 var seconds = Math.Clamp(Media.Seconds(input, 5), 1, 60);
                 var (width, height) = Media.VideoSize(input);
                 var (path, url) = state.NewFile(MediaHost, "video.mp4");
                 await Media.WriteVideoAsync(path, width, height, seconds);
                 state.Charge("fal", endpoint, price * seconds);
-                return new JsonObject { ["video"] = new JsonObject { ["url"] = url, ["content_type"] = "video/mp4", ["width"] = width, ["height"] = height, ["duration"] = seconds } };
+                var video = new JsonObject { ["video"] = new JsonObject { ["url"] = url, ["content_type"] = "video/mp4", ["width"] = width, ["height"] = height, ["duration"] = seconds } };
+                if (input["draft"]?.GetValueKind() == JsonValueKind.True)
+                {
+                    var id = Guid.NewGuid().ToString("N");
+                    state.Jobs["draft:" + id] = input.DeepClone();
+                    video["draft_id"] = id;
+                }
+                return video;
             }
             case MediaKind.Audio:
             {
