@@ -121,11 +121,14 @@ public sealed partial class MainWindowViewModel
         VideoGenerationOptions options, FaceGridSnapshot? faceGrid, CancellationToken ct)
     {
         var prepared = await PrepareVideoReferencesAsync(options, faceGrid, provider, router, ct);
-        StoreRequest(record, ProviderRequestFactory.CreateVideo(provider, prepared));
+        var request = ProviderRequestFactory.CreateVideo(provider, prepared);
+        StoreRequest(record, request);
         record.RecoveryContextJson = System.Text.Json.JsonSerializer.Serialize(prepared, GenerationJsonOptions);
         record.SubmissionStarted = true;
         await SaveNowAsync(ct);
         var outcome = await router.GenerateVideoAsync(provider, prepared, progress => PersistGenerationProgressAsync(item, progress), ct);
+        if (PreviewRuntime.IsEnabled && PreviewSeedanceDraftStore.IsDraftRequest(request))
+            await RememberPreviewSeedanceDraftAsync(provider, outcome, ct);
         return () =>
         {
             ApplyCompletedMediaOutcome(item, outcome, DateTimeOffset.UtcNow - record.CreatedAt);

@@ -26,6 +26,78 @@ public sealed partial class MainWindowViewModel
     public IReadOnlyList<PreviewSeedanceDraft> ReadPreviewSeedanceDrafts()
         => PreviewSeedanceDraftStore.Current.Read();
 
+    /// <summary>Completes the selected 480p draft at 1080p; offered for a draft not yet completed.</summary>
+    public System.Windows.Input.ICommand CompletePreviewSeedanceDraftCommand => _completePreviewSeedanceDraftCommand ??=
+        new RelayCommand<GalleryItemViewModel>(item => _ = CompletePreviewSeedanceDraftAsync(item!), item => PreviewSeedanceDraftOf(item) is not null);
+    private System.Windows.Input.ICommand? _completePreviewSeedanceDraftCommand;
+
+    private PreviewSeedanceDraft? PreviewSeedanceDraftOf(GalleryItemViewModel? item) =>
+        item is null || !PreviewRuntime.IsEnabled ? null
+            : ReadPreviewSeedanceDrafts().FirstOrDefault(draft => draft.Provider.ToString() == item.Record.Provider && draft.Id == item.Record.RequestId && draft.FinalPath is null);
+
+    /// <summary>
+    /// A finished draft is kept with the draft id its result carries, so it can be completed
+    /// later by the same account.
+    /// </summary>
+    private async Task RememberPreviewSeedanceDraftAsync(AIProvider provider, MediaGenerationOutcome outcome, CancellationToken cancellationToken)
+    {
+        var result = await _falClient.GetQueueResultAsync(outcome.Submission.ResponseUrl, cancellationToken);
+        PreviewSeedanceDraftStore.Current.Save(new PreviewSeedanceDraft(outcome.Submission.RequestId, provider,
+            PreviewSeedanceDraftStore.AccountHash(_secretStore.Read(SecretKeys.ForProvider(provider)) ?? ""), DateTimeOffset.UtcNow,
+            PreviewSeedanceDraftStore.ExtractDraftId(result), outcome.LocalPath));
+    }
+
+    /// <summary>
+    /// Submits the draft's completion once (a started completion is recovered rather than paid
+    /// for again), then records the final video against the draft's request.
+    /// </summary>
+    private async Task CompletePreviewSeedanceDraftAsync(GalleryItemViewModel item)
+    {
+        if (PreviewSeedanceDraftOf(item) is not { } draft) return;
+        if (!CanGenerate)
+        {
+            ActivityText = Localized("Activate your TalnoVel license first.", "Сначала активируйте лицензию TalnoVel.");
+            return;
+        }
+        var completion = PreviewSeedanceDraftStore.CompletionLock(draft);
+        if (!await completion.WaitAsync(0)) return;
+        try
+        {
+            var store = PreviewSeedanceDraftStore.Current;
+            var request = PreviewSeedanceDraftStore.FinalRequest(draft);
+            var router = RequireProviderRouter(draft.Provider).CaptureSession(draft.Provider);
+            ActivityText = Localized("Completing the draft at 1080p…", "Завершаем черновик в 1080p…");
+            MediaGenerationOutcome outcome;
+            if (draft.CompletionStarted && draft.Completion is null)
+                throw new InvalidOperationException(Localized("The last completion has no confirmed task ID. Check the provider's history before paying for another.",
+                    "У прошлого завершения нет подтверждённого ID задачи. Проверьте историю провайдера, прежде чем платить снова."));
+            if (draft.Completion is { } started)
+                outcome = await router.RecoverAsync(draft.Provider, request, started, null, _productServicesCancellation.Token);
+            else
+            {
+                store.Save(draft = draft with { CompletionStarted = true });
+                outcome = await router.GenerateRequestAsync(draft.Provider, request, progress =>
+                {
+                    if (draft.Completion is null && !string.IsNullOrEmpty(progress.Submission.RequestId))
+                        store.Save(draft = draft with { Completion = progress.Submission });
+                    return Task.CompletedTask;
+                }, _productServicesCancellation.Token);
+            }
+            store.Save(draft = draft with
+            {
+                Completion = outcome.Submission, FinalPath = outcome.LocalPath, FinalCostUSD = outcome.ActualCostUSD,
+                FinalRemoteURL = outcome.RemoteUrl, FinalEndpoint = outcome.Endpoint
+            });
+            await RecordPreviewSeedanceFinalAsync(draft, outcome);
+            ActivityText = Localized("Final version added to the gallery", "Финальная версия добавлена в галерею");
+        }
+        catch (Exception exception) when (exception is ProviderApiException or HttpRequestException or InvalidOperationException or IOException)
+        {
+            ActivityText = exception.Message;
+        }
+        finally { completion.Release(); }
+    }
+
     /// <summary>
     /// Records the final output of a draft in the gallery on the UI thread, reusing an existing
     /// item for the final request if present; otherwise it creates one that copies prompt and
