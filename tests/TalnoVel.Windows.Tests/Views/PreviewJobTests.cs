@@ -104,7 +104,7 @@ public class PreviewJobTests(StandInFixture standIn)
     });
 
     [Fact]
-    public Task SeedanceDraftIsRequestedAt480p() => HeadlessApp.Run(async () =>
+    public Task SeedanceDraftAt480pIsCompletedAt1080pAgainstItsRequest() => HeadlessApp.Run(async () =>
     {
         using var preview = new PreviewEdition();
         using var workspace = new ViewModelWorkspace(standIn.Http(), new AppPaths(preview.DataDirectory));
@@ -127,6 +127,16 @@ public class PreviewJobTests(StandInFixture standIn)
         Assert.True(draft.HasLocalFile, $"{draft.Record.State} {draft.Record.Error}");
         var payload = System.Text.Json.JsonDocument.Parse(draft.Record.RequestPayloadJson!).RootElement;
         Assert.Equal((true, "480p"), (payload.GetProperty("draft").GetBoolean(), payload.GetProperty("resolution").GetString()));
+
+        Assert.True(model.CompletePreviewSeedanceDraftCommand.CanExecute(draft));
+        model.CompletePreviewSeedanceDraftCommand.Execute(draft);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count == 2 && model.GalleryItems[0].HasLocalFile, 60), model.ActivityText);
+        var final = model.GalleryItems[0].Record;
+        Assert.Equal(("1080p", draft.Record.Prompt), (final.Resolution, final.Prompt));
+        Assert.True(final.PreviewCostPending);
+        var kept = Assert.Single(model.ReadPreviewSeedanceDrafts());
+        Assert.Equal((draft.Record.RequestId, final.LocalPath), (kept.Id, kept.FinalPath));
+        Assert.False(model.CompletePreviewSeedanceDraftCommand.CanExecute(draft));
         model.Shutdown();
     });
 }
