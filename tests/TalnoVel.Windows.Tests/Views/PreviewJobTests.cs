@@ -86,6 +86,11 @@ public class PreviewJobTests(StandInFixture standIn)
         await audio.GenerateLineAsync(second, default);
         Assert.True(File.Exists(first.AudioPath) && File.Exists(second.AudioPath));
         Assert.Equal(2, model.GalleryItems.Count(item => item.IsAudio && item.HasLocalFile));
+        var firstTake = first.AudioPath;
+        audio.NewTake(first);
+        await audio.GenerateLineAsync(first, default);
+        Assert.NotEqual(firstTake, first.AudioPath);
+        Assert.True(File.Exists(firstTake));
         audio.MoveLine(second, -1);
         Assert.Same(second, audio.Document.Lines[0]);
         await audio.ExportDialogueAsync(default);
@@ -100,6 +105,12 @@ public class PreviewJobTests(StandInFixture standIn)
         await audio.SeparateAsync(default);
         Assert.NotEmpty(audio.StemFiles);
         Assert.All(audio.StemFiles, stem => Assert.True(File.Exists(stem.LocalPath)));
+        await audio.SeparateAsync(default);
+        Assert.Equal("Loaded cached stems. No new paid request.", audio.Status);
+
+        using var opener = new LinkOpener();
+        audio.OpenFile(audio.LastOutput!, reveal: true);
+        Assert.Equal([Path.GetDirectoryName(audio.LastOutput)!], await opener.OpenedAsync(1));
         model.Shutdown();
     });
 
