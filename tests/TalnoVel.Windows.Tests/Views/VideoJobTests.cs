@@ -1,3 +1,4 @@
+using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
 
@@ -41,6 +42,32 @@ public class VideoJobTests(StandInFixture standIn)
             if (model.SelectedModel == runnable) model.EnhanceGalleryVideoCommand.Execute(video);
             return model.SelectedModel != runnable && model.SourceVideoItem is not null;
         }), model.ActivityText);
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task EveryVideoModelOfBothProvidersIsCheckedWithoutFailing() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.OnLicenseStatusChanged(true);
+        model.SelectVideoCommand.Execute(null);
+        model.Prompt = "A slow pan across a misty forest";
+        foreach (var provider in new[] { "fal.ai", "KIE.ai" })
+        {
+            model.SelectedProvider = provider;
+            foreach (var option in model.ModelOptions.ToArray())
+            {
+                model.SelectedModel = option;
+                // Availability is worked out on the UI thread after each choice; a model whose
+                // request can't be built must say why rather than fail there.
+                await Task.Delay(1);
+                Assert.True(model.GenerateCommand.CanExecute(null) || !string.IsNullOrWhiteSpace(model.GenerationValidationMessage), $"{provider} {option}");
+            }
+        }
         model.Shutdown();
     });
 }
