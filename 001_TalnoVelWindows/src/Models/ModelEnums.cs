@@ -424,7 +424,6 @@ public enum VideoModelId
     GeminiEdit,
     Kling3,
     VeoVideoExtend,
-    Kling26LipSyncAudio,
     Kling30Pro,
     Kling3Pro,
     Kling40Fast,
@@ -449,7 +448,6 @@ public enum VideoModelId
     KieKling3Omni,
     KieO3RefVideo,
     KieViduQ3Pro,
-    Kling26LipSyncText,
     Kling30Hd,
     Kling30Motion,
     Kling40Elements,
@@ -485,8 +483,6 @@ public enum VideoModelId
     WanSpeech2Video,
     WanV27Pro,
     AgiAiVideo2Video,
-    AvatarPro,
-    AvatarStandard,
     AvatarVideo,
     ByteDanceMotion,
     ByteDanceSeedance2Video,
@@ -646,5 +642,13 @@ public enum VideoModelId
     /// <summary>Seedance 2.5 References / Edit, under the name some callers use.</summary>
     Seedance25Pro = Seedance25Edit,
     /// <summary>Seedance 2.5, under the name some callers use.</summary>
-    Seedance25Fast = Seedance25
+    Seedance25Fast = Seedance25,
+    /// <summary>Kling Avatar Standard, under the name some callers use.</summary>
+    AvatarStandard = KlingAvatarStandard,
+    /// <summary>Kling Avatar Pro, under the name some callers use.</summary>
+    AvatarPro = KlingAvatarPro,
+    /// <summary>Kling Lip Sync Audio, under the name some callers use.</summary>
+    Kling26LipSyncAudio = KlingLipSyncAudio,
+    /// <summary>Kling Lip Sync Text, under the name some callers use.</summary>
+    Kling26LipSyncText = KlingLipSyncText
 }
