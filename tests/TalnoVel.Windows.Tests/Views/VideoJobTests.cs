@@ -70,4 +70,41 @@ public class VideoJobTests(StandInFixture standIn)
         }
         model.Shutdown();
     });
+
+    [Fact]
+    public Task AvatarFromAPortraitAndLipSyncFromAFilmedFaceTakeTheSpeech() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.OnLicenseStatusChanged(true);
+        model.SelectVideoCommand.Execute(null);
+        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.KlingAvatarStandard).DisplayName;
+        var portrait = Path.Combine(workspace.Paths.DataDirectory, "portrait.png");
+        File.WriteAllBytes(portrait, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoAvatarImage, [portrait]));
+        Assert.False(model.GenerateCommand.CanExecute(null));
+        Assert.Equal("Talking image requires a portrait image and an audio file.", model.GenerationValidationMessage);
+
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoAvatarAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 2)]));
+        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
+        model.GenerateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => !item.Record.IsInputAsset && item.Record.State is "completed" or "failed"), 60), model.ActivityText);
+        var avatar = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+        Assert.True(avatar.IsVideo && avatar.HasLocalFile, $"{avatar.Record.State} {avatar.Record.Error}");
+        Assert.Equal("fal-ai/kling-video/ai-avatar/v2/standard", avatar.Record.Endpoint);
+
+        // The same speech moves the lips of a filmed face.
+        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.KlingLipSyncAudio).DisplayName;
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoLipSourceVideo, [MediaFiles.Video(workspace.Paths.DataDirectory, 3)]));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoLipAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 2, name: "speech.flac")]));
+        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
+        model.GenerateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && item.Record.State is "completed" or "failed") == 2, 60), model.ActivityText);
+        var lipSync = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+        Assert.True(lipSync.IsVideo && lipSync.HasLocalFile, $"{lipSync.Record.State} {lipSync.Record.Error}");
+        Assert.Equal("Kling Lip Sync Audio", lipSync.Record.Model);
+        model.Shutdown();
+    });
 }
