@@ -107,4 +107,44 @@ public class VideoJobTests(StandInFixture standIn)
         Assert.Equal("Kling Lip Sync Audio", lipSync.Record.Model);
         model.Shutdown();
     });
+
+    [Fact]
+    public Task FramesAreSwappedAndClearedAndAFramedVideoIsMadeOnEachProvider() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.OnLicenseStatusChanged(true);
+        model.SelectVideoCommand.Execute(null);
+        var (start, end) = (Path.Combine(workspace.Paths.DataDirectory, "start.png"), Path.Combine(workspace.Paths.DataDirectory, "end.png"));
+        File.WriteAllBytes(start, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        File.WriteAllBytes(end, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGNgYPgPAAEDAQAIicLsAAAAAElFTkSuQmCC"));
+        model.Prompt = "The tide comes in over the rocks";
+        foreach (var (provider, family) in new[] { ("fal.ai", VideoModelId.Veo31Fast), ("KIE.ai", VideoModelId.Kling21Pro) })
+        {
+            model.SelectedProvider = provider;
+            model.SelectedModel = VideoModelCatalog.Get(family).DisplayName;
+            Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoStartFrame, [start]));
+            Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoEndFrame, [end]));
+            var (first, last) = (model.VideoStartFrameItem, model.VideoEndFrameItem);
+            model.SwapVideoFramesCommand.Execute(null);
+            Assert.Equal((last, first), (model.VideoStartFrameItem, model.VideoEndFrameItem));
+            model.ClearVideoStartFrameCommand.Execute(null);
+            Assert.False(model.GenerateCommand.CanExecute(null), provider);
+            Assert.False(string.IsNullOrWhiteSpace(model.GenerationValidationMessage));
+            model.ClearVideoEndFrameCommand.Execute(null);
+            Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoStartFrame, [start]));
+            Assert.True(model.GenerateCommand.CanExecute(null), $"{provider}: {model.GenerationValidationMessage}");
+            var before = model.GalleryItems.Count(item => !item.Record.IsInputAsset);
+            model.GenerateCommand.Execute(null);
+            Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && item.Record.State is "completed" or "failed") > before, 60), model.ActivityText);
+            var video = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+            Assert.True(video.IsVideo && video.HasLocalFile, $"{provider}: {video.Record.State} {video.Record.Error}");
+            Assert.Single(video.Record.ReferencePaths);
+            model.ClearVideoStartFrameCommand.Execute(null);
+        }
+        model.Shutdown();
+    });
 }
