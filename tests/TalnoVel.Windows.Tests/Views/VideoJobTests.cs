@@ -1,6 +1,7 @@
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
+using TalnoVel.Windows.ViewModels;
 
 namespace TalnoVel.Windows.Tests.Views;
 
@@ -8,15 +9,23 @@ namespace TalnoVel.Windows.Tests.Views;
 [Collection("stand-in")]
 public class VideoJobTests(StandInFixture standIn)
 {
-    [Fact]
-    public Task TextToVideoBecomesAGalleryVideo() => HeadlessApp.Run(async () =>
+    /// <summary>A view model in video mode with both providers' keys, the licence switched on by the test.</summary>
+    private static async Task<MainWindowViewModel> LicensedVideoAsync(ViewModelWorkspace workspace)
     {
-        using var workspace = new ViewModelWorkspace(standIn.Http());
         workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
         var model = workspace.Build();
         await model.InitializeAsync();
         model.OnLicenseStatusChanged(true);
         model.SelectVideoCommand.Execute(null);
+        return model;
+    }
+
+    [Fact]
+    public Task TextToVideoBecomesAGalleryVideo() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedVideoAsync(workspace);
         model.Prompt = "A slow pan across a misty forest";
         var candidates = model.ModelOptions.ToArray();
         var runnable = candidates.FirstOrDefault(option => { model.SelectedModel = option; return model.GenerateCommand.CanExecute(null); });
@@ -49,12 +58,7 @@ public class VideoJobTests(StandInFixture standIn)
     public Task EveryVideoModelOfBothProvidersIsCheckedWithoutFailing() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.OnLicenseStatusChanged(true);
-        model.SelectVideoCommand.Execute(null);
+        var model = await LicensedVideoAsync(workspace);
         model.Prompt = "A slow pan across a misty forest";
         foreach (var provider in new[] { "fal.ai", "KIE.ai" })
         {
@@ -75,11 +79,7 @@ public class VideoJobTests(StandInFixture standIn)
     public Task AvatarFromAPortraitAndLipSyncFromAFilmedFaceTakeTheSpeech() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.OnLicenseStatusChanged(true);
-        model.SelectVideoCommand.Execute(null);
+        var model = await LicensedVideoAsync(workspace);
         model.SelectedModel = VideoModelCatalog.Get(VideoModelId.KlingAvatarStandard).DisplayName;
         var portrait = Path.Combine(workspace.Paths.DataDirectory, "portrait.png");
         File.WriteAllBytes(portrait, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
@@ -112,12 +112,7 @@ public class VideoJobTests(StandInFixture standIn)
     public Task FramesAreSwappedAndClearedAndAFramedVideoIsMadeOnEachProvider() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.OnLicenseStatusChanged(true);
-        model.SelectVideoCommand.Execute(null);
+        var model = await LicensedVideoAsync(workspace);
         var (start, end) = (Path.Combine(workspace.Paths.DataDirectory, "start.png"), Path.Combine(workspace.Paths.DataDirectory, "end.png"));
         File.WriteAllBytes(start, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
         File.WriteAllBytes(end, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGNgYPgPAAEDAQAIicLsAAAAAElFTkSuQmCC"));
