@@ -108,10 +108,11 @@ public enum AudioModelId
     None,
     QwenVoiceCloning,
     SeedVRVideoUpscale,
-    SpeechToSpeechQwenVtbase,
     TextToSpeechHeygenPro,
     TextToSpeechHeygenTurbo,
-    TextToSpeechSunoV4
+    TextToSpeechSunoV4,
+    /// <summary>ChatterboxHD Speech-to-Speech, under the name some callers use.</summary>
+    SpeechToSpeechQwenVtbase = ChatterboxHdSpeechToSpeech
 }
 
 public enum BifrostHotkeyAction
