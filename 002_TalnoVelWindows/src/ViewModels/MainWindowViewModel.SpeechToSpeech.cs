@@ -131,7 +131,12 @@ public sealed partial class MainWindowViewModel
             var metadata = await WindowsInputMetadataReader.AudioAsync(path);
             // Writes the duration only if the source is still the same file, since the user may
             // switch sources while metadata is being read.
-            if (SpeechSourceItem?.Record.LocalPath == path) SpeechSourceItem.DurationText = WindowsInputMetadataReader.FormatDuration(metadata?.DurationSeconds, metadata?.DurationSeconds);
+            // A source without a selected fragment takes its length from the file.
+            if (SpeechSourceItem?.Record.LocalPath == path)
+            {
+                SpeechSourceItem.DurationText = WindowsInputMetadataReader.FormatDuration(metadata?.DurationSeconds, metadata?.DurationSeconds);
+                _speechSourceDuration ??= metadata?.DurationSeconds;
+            }
             RaiseSpeechProperties();
         }
         catch { }
