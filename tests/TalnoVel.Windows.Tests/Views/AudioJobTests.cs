@@ -1,3 +1,4 @@
+using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
 
@@ -34,6 +35,50 @@ public class AudioJobTests(StandInFixture standIn)
             if (ReferenceEquals(model.SourceAudioItem, avatarAudio)) model.SendAudioToLipSyncCommand.Execute(track);
             return model.SelectedModel == "Kling Lip Sync Audio" && !ReferenceEquals(model.SourceAudioItem, avatarAudio);
         }), model.ActivityText);
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task SoundEffectsSpeechToSpeechAndSunoMusicBecomeTracks() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.OnLicenseStatusChanged(true);
+        model.SelectAudioCommand.Execute(null);
+        async Task<GalleryItemViewModel> TrackAsync()
+        {
+            var before = model.GalleryItems.Count(item => !item.Record.IsInputAsset);
+            Assert.True(model.GenerateCommand.CanExecute(null), $"{model.SelectedModel}: {model.GenerationValidationMessage}");
+            model.GenerateCommand.Execute(null);
+            Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) > before, 60), model.ActivityText);
+            var track = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+            Assert.True(track.IsAudio && track.HasLocalFile, $"{model.SelectedModel}: {track.Record.State} {track.Record.Error}");
+            return track;
+        }
+
+        model.SelectedAudioGenerationMode = "Sound Effects";
+        model.Prompt = "Rain on a tin roof";
+        Assert.Equal("ElevenLabs Sound Effects V3", (await TrackAsync()).Record.Model);
+
+        model.SelectedAudioGenerationMode = "Voice Clone";
+        model.Prompt = "Good evening, and welcome to the show.";
+        Assert.True(model.IsSpeechToSpeechMode);
+        Assert.Equal("Record or import the source performance.", model.GenerationValidationMessage);
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.S2sSourceAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 4, 220, "performance.flac")]));
+        Assert.False(model.GenerateCommand.CanExecute(null));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 6, name: "voice.flac")]));
+        await TrackAsync();
+
+        model.SelectedProvider = "KIE.ai";
+        model.SelectedAudioGenerationMode = "Music";
+        model.Prompt = "A song about the last ferry home";
+        Assert.False(model.GenerateCommand.CanExecute(null));
+        model.SunoStyle = "slow folk, acoustic guitar";
+        model.Prompt = "A song about the last ferry home.";
+        Assert.Equal("Suno Music", (await TrackAsync()).Record.Model);
         model.Shutdown();
     });
 }
