@@ -81,4 +81,38 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.Equal("Suno Music", (await TrackAsync()).Record.Model);
         model.Shutdown();
     });
+
+    [Fact]
+    public Task LyricsAreWrittenOnKieAndAppliedAndAVoicePreviewIsPaidOnce() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.OnLicenseStatusChanged(true);
+        model.SelectAudioCommand.Execute(null);
+
+        model.OpenLyricsGeneratorCommand.Execute(null);
+        Assert.False(model.GenerateLyricsCommand.CanExecute(null));
+        model.LyricsGenerationPrompt = "The last ferry home, late autumn";
+        model.GenerateLyricsCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.HasLyricsCandidates, 60), model.LyricsGenerationError);
+        var candidate = model.LyricsCandidates[0];
+        model.ApplyLyricsCandidateCommand.Execute(candidate);
+        Assert.Equal((candidate.Text, "Own lyrics", false), (model.Prompt, model.SelectedSunoCreationMode, model.IsLyricsGeneratorOpen));
+
+        model.SelectedProvider = "fal.ai";
+        model.SelectedAudioGenerationMode = "Text to Speech";
+        Assert.True(model.PreviewSelectedTtsVoiceCommand.CanExecute(null));
+        var charged = standIn.Host.State.Spending("fal").Length;
+        await model.PreviewSelectedTtsVoiceAsync();
+        Assert.Equal(charged + 1, standIn.Host.State.Spending("fal").Length);
+        // The embedded player is the Windows build's, so the kept preview can't play here; asking
+        // again reuses it rather than paying for another.
+        await model.PreviewSelectedTtsVoiceAsync();
+        Assert.Equal(charged + 1, standIn.Host.State.Spending("fal").Length);
+        Assert.StartsWith("The saved voice preview could not be played.", model.TtsVoicePreviewStateText);
+        model.Shutdown();
+    });
 }
