@@ -110,9 +110,7 @@ public enum AudioModelId
     SeedVRVideoUpscale,
     TextToSpeechHeygenPro,
     TextToSpeechHeygenTurbo,
-    TextToSpeechSunoV4,
-    /// <summary>ChatterboxHD Speech-to-Speech, under the name some callers use.</summary>
-    SpeechToSpeechQwenVtbase = ChatterboxHdSpeechToSpeech
+    TextToSpeechSunoV4
 }
 
 public enum BifrostHotkeyAction
@@ -426,7 +424,6 @@ public enum VideoModelId
     Kling3,
     VeoVideoExtend,
     Kling30Pro,
-    Kling3Pro,
     Kling40Fast,
     Kling4Std,
     KlingElements,
@@ -638,18 +635,5 @@ public enum VideoModelId
     Wan3Turbo,
     WanVideoEdit,
     klingExtend,
-    /// <summary>Kling Avatar Standard, under the name some callers use.</summary>
-    KlingAvatar = KlingAvatarStandard,
-    /// <summary>Seedance 2.5 References / Edit, under the name some callers use.</summary>
-    Seedance25Pro = Seedance25Edit,
-    /// <summary>Seedance 2.5, under the name some callers use.</summary>
-    Seedance25Fast = Seedance25,
-    /// <summary>Kling Avatar Standard, under the name some callers use.</summary>
-    AvatarStandard = KlingAvatarStandard,
-    /// <summary>Kling Avatar Pro, under the name some callers use.</summary>
-    AvatarPro = KlingAvatarPro,
-    /// <summary>Kling Lip Sync Audio, under the name some callers use.</summary>
-    Kling26LipSyncAudio = KlingLipSyncAudio,
-    /// <summary>Kling Lip Sync Text, under the name some callers use.</summary>
-    Kling26LipSyncText = KlingLipSyncText
+    KlingAvatar
 }

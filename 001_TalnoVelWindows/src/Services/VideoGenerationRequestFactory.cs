@@ -742,7 +742,7 @@ public static class VideoGenerationRequestFactory
             if (string.IsNullOrWhiteSpace(options.Prompt)) { payload.Remove("prompt"); }
             return new("fal-ai/bytedance/omnihuman/v1.5", payload, "video", ".mp4");
         }
-        if (model is VideoModelId.KlingAvatar or VideoModelId.KlingAvatarPro or VideoModelId.SyncLipSyncV3Image)
+        if (model is VideoModelId.KlingAvatarStandard or VideoModelId.KlingAvatarPro or VideoModelId.SyncLipSyncV3Image)
         {
             if (!hasInitialImage || string.IsNullOrWhiteSpace(options.SourceAudioUrl))
             {

@@ -159,13 +159,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     public bool UsesSeedance25Settings
-        => IsVideoMode && CurrentProvider <= AIProvider.Kie && SelectedVideoModelId is VideoModelId.Seedance25Pro or VideoModelId.Seedance25Fast;
+        => IsVideoMode && CurrentProvider <= AIProvider.Kie && SelectedVideoModelId is VideoModelId.Seedance25Edit or VideoModelId.Seedance25;
 
     private bool UsesSourceDurationForDurationSelector
         => false;
 
     private bool Seedance25EditingSelection
-        => SelectedVideoModelId == VideoModelId.Seedance25Pro
+        => SelectedVideoModelId == VideoModelId.Seedance25Edit
            && SeedanceTiming.UsesEdit(SeedanceTask, SourceVideoItem is not null, Prompt);
 
     private string TopazSourceDurationValue
@@ -179,7 +179,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 && SourceVideoItem is { } source
                 && _videoAvailabilityOptions!.SourceVideoUrl == source.Record.LocalPath)
             {
-                if (SeedanceUsesSourceDuration && SelectedVideoModelId is not (VideoModelId.Seedance25Pro or VideoModelId.Seedance25Fast))
+                if (SeedanceUsesSourceDuration && SelectedVideoModelId is not (VideoModelId.Seedance25Edit or VideoModelId.Seedance25))
                     seconds = Math.Max(4, Math.Ceiling(seconds));
                 return seconds.ToString("0.##", CultureInfo.InvariantCulture);
             }

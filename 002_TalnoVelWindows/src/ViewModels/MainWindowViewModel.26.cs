@@ -260,7 +260,7 @@ public sealed partial class MainWindowViewModel
     // -- User voice capture ------------------------------------------------
     public ObservableCollection<RecordingInputDevice> SpeechRecordingDevices { get; } = [];
     public bool IsSpeechToSpeechMode => IsAudioMode && IsVoiceCloneMode
-        && AudioModelCatalog.FindByDisplayName(SelectedModel)?.Id == AudioModelId.SpeechToSpeechQwenVtbase;
+        && AudioModelCatalog.FindByDisplayName(SelectedModel)?.Id == AudioModelId.ChatterboxHdSpeechToSpeech;
 
     public GalleryItemViewModel? SpeechSourceItem
     {

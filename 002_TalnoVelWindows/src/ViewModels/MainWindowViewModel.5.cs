@@ -201,7 +201,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public bool ShowsKlingElementsPanel => IsVideoMode && (SelectedVideoModelId is VideoModelId.KlingElements || VideoModelCatalog.ForGroup(VideoModelGroupId.KlingElements).Any(model => model.Id == SelectedVideoModelId)) ||
                                            IsVideoMode && (SelectedVideoModelId is VideoModelId.Kling4 ||
                                                            SelectedVideoModelId is VideoModelId.Kling4Pro);
-    public bool ShowsKlingLipSyncPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.Kling26LipSyncAudio or VideoModelId.Kling26LipSyncText or VideoModelId.KlingLipSyncO3;
+    public bool ShowsKlingLipSyncPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.KlingLipSyncAudio or VideoModelId.KlingLipSyncText or VideoModelId.KlingLipSyncO3;
     public bool ShowsKlingMotionPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.KlingMotion3 or VideoModelId.ByteDanceMotion || IsVideoMode && SelectedVideoModelId is VideoModelId.Wan22AnimateMove;
     /// <summary>
     /// Catalog models use their HasReferencePanel flag. Otherwise Wan3 in "references" mode and all
@@ -243,12 +243,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Unlike the neighbouring flags, this one is not limited to video mode, so it can be true for
     /// a remembered video model while another mode is active.
     /// </summary>
-    public bool ShowsLipSyncAudioSlot => SelectedVideoModelId is VideoModelId.Kling26LipSyncAudio or VideoModelId.KlingLipSyncO3;
+    public bool ShowsLipSyncAudioSlot => SelectedVideoModelId is VideoModelId.KlingLipSyncAudio or VideoModelId.KlingLipSyncO3;
     /// <summary>
     /// Fal and Kie list the same Kling models; other providers never show the multi-shot panel.
     /// </summary>
-    public bool ShowsKlingMultiShotPanel => IsVideoMode && (CurrentProvider == AIProvider.Fal && SelectedVideoModelId is VideoModelId.Kling3 or VideoModelId.Kling3Pro or VideoModelId.Kling4 or VideoModelId.Kling4Pro or VideoModelId.Kling4MultiShot ||
-                                            CurrentProvider == AIProvider.Kie && SelectedVideoModelId is VideoModelId.Kling3 or VideoModelId.Kling3Pro or VideoModelId.Kling4 or VideoModelId.Kling4Pro or VideoModelId.Kling4MultiShot);
+    public bool ShowsKlingMultiShotPanel => IsVideoMode && (CurrentProvider == AIProvider.Fal && SelectedVideoModelId is VideoModelId.Kling3 or VideoModelId.Kling30 or VideoModelId.Kling4 or VideoModelId.Kling4Pro or VideoModelId.Kling4MultiShot ||
+                                            CurrentProvider == AIProvider.Kie && SelectedVideoModelId is VideoModelId.Kling3 or VideoModelId.Kling30 or VideoModelId.Kling4 or VideoModelId.Kling4Pro or VideoModelId.Kling4MultiShot);
     public bool ShowsKlingEditMultiShot => false;
     public bool HasVideoStartFrame => VideoStartFrameItem != null;
     public bool HasVideoEndFrame => VideoEndFrameItem != null;
@@ -272,8 +272,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public string VideoElementCountText => $"{VideoReferenceCount}/{VideoReferenceLimit}";
     public string VideoToolDescription => SelectedVideoModelId switch
     {
-        VideoModelId.Kling26LipSyncAudio => Localized("Generates realistic lip movement from a source video and an audio file.", "Создаёт реалистичное движение губ в исходном видео по добавленному аудиофайлу."),
-        VideoModelId.Kling26LipSyncText => Localized("Generates speech and lip movement from a source video and text.", "Создаёт речь и движение губ в исходном видео по тексту."),
+        VideoModelId.KlingLipSyncAudio => Localized("Generates realistic lip movement from a source video and an audio file.", "Создаёт реалистичное движение губ в исходном видео по добавленному аудиофайлу."),
+        VideoModelId.KlingLipSyncText => Localized("Generates speech and lip movement from a source video and text.", "Создаёт речь и движение губ в исходном видео по тексту."),
         VideoModelId.KlingMotion3 => Localized("Transfers motion from the reference video to the selected character image.", "Переносит движение из видео на выбранное фото персонажа."),
         VideoModelId.IdeogramVideoUpscale => Localized("Enhances and upscales the source video with Topaz Video AI.", "Улучшает и апскейлит исходное видео с Topaz Video AI."),
         _ => Localized("Edits the source video using the selected model and references.", "Редактирует исходное видео выбранной моделью с учётом референсов.")
@@ -281,14 +281,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// <summary>
     /// Catalog entries win outright; otherwise Wan3 is fixed at 10, then Kie contract limits, then
     /// per-model defaults. With Kie and a KieModelContract entry, VeoReference or WanVideoToVideo
-    /// drop to 5 once a source video or any reference video is attached; Kling3Pro, Kling4 and
+    /// drop to 5 once a source video or any reference video is attached; Kling30, Kling4 and
     /// Kling4Pro drop to 4 when a source video, a reference video or a video element is present,
     /// and otherwise use the contract's MaxImageReferences.
     /// </summary>
     public int VideoReferenceLimit => CatalogVideo != null ? CatalogVideo.MaxImages : (IsWan3 ? 10 : CurrentProvider == AIProvider.Kie && SelectedVideoModelId is VideoModelId modelId && KieModelContract.Get(modelId) is { } kieModel
         ? modelId is VideoModelId.VeoReference or VideoModelId.WanVideoToVideo && (SourceVideoItem != null || VideoReferenceVideos.Count > 0)
             ? 5
-            : modelId is not (VideoModelId.Kling3Pro or VideoModelId.Kling4 or VideoModelId.Kling4Pro) || SourceVideoItem == null && VideoReferenceVideos.Count <= 0 &&
+            : modelId is not (VideoModelId.Kling30 or VideoModelId.Kling4 or VideoModelId.Kling4Pro) || SourceVideoItem == null && VideoReferenceVideos.Count <= 0 &&
               !VideoElements.Any(element => element.IsVideo)
                 ? kieModel.MaxImageReferences
                 : 4

@@ -296,7 +296,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         _prompt = ModePrompt(Mode);
         // The Avatar model's speech text falls back to the shared prompt in the same way.
         _lipSyncText = settings.LipSyncText
-            ?? (Mode == "Video" && settings.SelectedVideoModel == VideoModelCatalog.Get(VideoModelId.KlingAvatar).DisplayName
+            ?? (Mode == "Video" && settings.SelectedVideoModel == VideoModelCatalog.Get(VideoModelId.KlingAvatarStandard).DisplayName
                 ? settings.Prompt ?? "" : "");
     }
 
@@ -326,7 +326,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private bool UsesMultiImageStore => EditorVideoModel is { } model && VideoEstimateInputContext.UsesMultiReferenceMedia(model);
     private string VideoSourceSlot => EditorVideoModel switch
     {
-        VideoModelId.KlingTranslationLipSync or VideoModelId.VeedLipSync or VideoModelId.KlingAvatar => "lip-sync",
+        VideoModelId.KlingTranslationLipSync or VideoModelId.VeedLipSync or VideoModelId.KlingAvatarStandard => "lip-sync",
         VideoModelId.KlingMotionControl or VideoModelId.KlingMotionControlPro or VideoModelId.KlingMotionControlV3 => "motion",
         _ => "edit"
     };

@@ -272,7 +272,7 @@ public sealed partial class MainWindowViewModel
             _ = RunGalleryInputActionAsync(() => SetGalleryAudioTargetAsync(item, VideoModelId.KlingLipSyncAudio)),
             item => item.IsAudio && item.HasLocalFile);
         SendAudioToAvatarCommand = new RelayCommand<GalleryItemViewModel>(item =>
-            _ = RunGalleryInputActionAsync(() => SetGalleryAudioTargetAsync(item, VideoModelId.KlingAvatar)),
+            _ = RunGalleryInputActionAsync(() => SetGalleryAudioTargetAsync(item, VideoModelId.KlingAvatarStandard)),
             item => item.IsAudio && item.HasLocalFile);
         LyricsCandidates.CollectionChanged += (_, _) =>
         {
