@@ -197,7 +197,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     // trimming, so "12" passes while "1.5" or "abc" is rejected.
                     if (ShowsVideoSeed && !string.IsNullOrWhiteSpace(VideoSeed) && !int.TryParse(VideoSeed.Trim(), out var _))
                         return Localized("Seed must be a whole number or empty.", "Seed должен быть целым числом или пустым.");
-                    var options = CaptureVideoOptions(video, CompiledPrompt(Prompt), Prompt);
+                    // The storyboard compiler reports its problems (a blank shot, too many shots,
+                    // a provider without shots) by throwing; they are this check's answer.
+                    VideoGenerationOptions options;
+                    try { options = CaptureVideoOptions(video, CompiledPrompt(Prompt), Prompt); }
+                    catch (ArgumentException exception) { return exception.Message.Split(" (Parameter")[0]; }
                     // Media metadata probed by the last estimate is reused only when the price
                     // configuration still matches the current options. Stale durations from
                     // different inputs are never applied.
