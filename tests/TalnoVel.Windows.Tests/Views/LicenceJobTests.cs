@@ -65,6 +65,7 @@ public class LicenceJobTests(StandInFixture standIn)
         Assert.True(await AppRuntime.Until(() => model.LicenseStatusText == "License removed from this device"), model.LicenseStatusText);
 
         model.ResetLicenseDevicesCommand.Execute(null);
+        await opener.OpenedAsync(1);
         model.OpenLicensePurchaseCommand.Execute(null);
         Assert.Equal(["https://licensing.example/reset-devices", "https://licensing.example/"], await opener.OpenedAsync(2));
         model.Shutdown();
@@ -76,10 +77,11 @@ public class LicenceJobTests(StandInFixture standIn)
         using var opener = new LinkOpener();
         using var workspace = new ViewModelWorkspace(standIn.Http());
         var model = workspace.Build();
-        foreach (var command in new[] { model.OpenHelpCommand, model.OpenPrivacyCommand, model.OpenTermsCommand, model.OpenFeedbackCommand })
+        var commands = new[] { model.OpenHelpCommand, model.OpenPrivacyCommand, model.OpenTermsCommand, model.OpenFeedbackCommand };
+        for (var index = 0; index < commands.Length; index++)
         {
-            command.Execute(null);
-            await opener.OpenedAsync(1);
+            commands[index].Execute(null);
+            await opener.OpenedAsync(index + 1);
         }
         var opened = await opener.OpenedAsync(4);
         Assert.Equal(["https://app.example/", "https://app.example/privacy-policy", "https://app.example/terms-of-use"], opened[..3]);

@@ -142,4 +142,39 @@ public class VideoJobTests(StandInFixture standIn)
         }
         model.Shutdown();
     });
+
+    [Fact]
+    public Task StoryboardShotsAreArrangedAndSentAsOneKlingGeneration() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedVideoAsync(workspace);
+        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Kling30).DisplayName;
+        Assert.True(model.ShowsKlingMultiShotPanel);
+        model.SelectedKlingShotMode = "Manual";
+        model.OpenStoryboardCommand.Execute(null);
+        model.StoryboardShots[0].Prompt = "A lighthouse keeper wakes before dawn";
+        model.AddStoryboardShotCommand.Execute(null);
+        model.StoryboardShots[1].Prompt = "He climbs the spiral stairs";
+        model.StoryboardShots[1].Duration = 4;
+        model.DuplicateStoryboardShotCommand.Execute(null);
+        Assert.Equal(3, model.StoryboardShots.Count);
+        model.StoryboardShots[2].Prompt = "The lamp turns over the sea";
+        model.MoveStoryboardShotEarlierCommand.Execute(null);
+        Assert.Equal(["A lighthouse keeper wakes before dawn", "The lamp turns over the sea", "He climbs the spiral stairs"], model.StoryboardShots.Select(shot => shot.Prompt));
+        model.CloseStoryboardCommand.Execute(null);
+
+        model.Prompt = "";
+        Assert.False(model.GenerateCommand.CanExecute(null));
+        Assert.Equal("Multi-Shot is unavailable through this provider.", model.GenerationValidationMessage);
+        model.SelectedProvider = "KIE.ai";
+        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Kling30).DisplayName;
+        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
+        model.GenerateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => item.Record.State is "completed" or "failed"), 60), model.ActivityText);
+        var video = Assert.Single(model.GalleryItems);
+        Assert.True(video.HasLocalFile, $"{video.Record.State} {video.Record.Error}");
+        var payload = System.Text.Json.JsonDocument.Parse(video.Record.RequestPayloadJson!).RootElement;
+        Assert.Equal(3, payload.GetProperty("input").GetProperty("multi_prompt").GetArrayLength());
+        model.Shutdown();
+    });
 }
