@@ -176,7 +176,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public bool ShowsReferenceAudioPitch => CatalogVideo is { } catalog ? catalog.Source || catalog.MaxVideoRefs > 0 || catalog.MaxAudioRefs > 0 : IsVideoMode && SelectedVideoModelId is { } model && !ViduQ4Contract.IsVidu(model) && (VideoEstimateInputContext.UsesMultiReferenceMedia(model) || ShowsKlingEditReferences || model == VideoModelId.Wan21FalVideoEdit || VideoModelCatalog.Get(model).RequiresSourceVideo);
     public bool ShowsReferencePitchOnlyAdvanced => ShowsReferenceAudioPitch && !ShowsStandardVideoParameters;
     public bool ShowsVideoAdvancedOptions => IsVideoMode && (ShowsReferenceAudioPitch || SelectedVideoModelId is { } model && (VideoGenerationRequestFactory.IsSeedance(model) || model is VideoModelId.Pollo11 or VideoModelId.Pollo15 or VideoModelId.KieViduQ3Pro or VideoModelId.Kling26Motion or VideoModelId.Kling30Motion));
-    public bool ShowsAvatarAudioPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.KlingAvatarStandard or VideoModelId.KlingAvatarPro or VideoModelId.AvatarVideo or VideoModelId.KieStandardAvatar or VideoModelId.KieProAvatar or VideoModelId.KieAvatarIV;
+    public bool ShowsAvatarAudioPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.KlingAvatarStandard or VideoModelId.KlingAvatarPro or VideoModelId.OmniHuman15 or VideoModelId.OmniHuman2 or VideoModelId.SyncLipSyncV3Image or VideoModelId.Wan22Speech;
 
     public bool ShowsVideoAudioReferencePanel => ShowsAvatarAudioPanel || ShowsKlingLipSyncPanel || ShowsSeedanceEditPanel;
 

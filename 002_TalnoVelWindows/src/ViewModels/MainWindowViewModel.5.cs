@@ -201,8 +201,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public bool ShowsKlingElementsPanel => IsVideoMode && (SelectedVideoModelId is VideoModelId.KlingElements || VideoModelCatalog.ForGroup(VideoModelGroupId.KlingElements).Any(model => model.Id == SelectedVideoModelId)) ||
                                            IsVideoMode && (SelectedVideoModelId is VideoModelId.Kling4 ||
                                                            SelectedVideoModelId is VideoModelId.Kling4Pro);
-    public bool ShowsKlingLipSyncPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.KlingLipSyncAudio or VideoModelId.KlingLipSyncText or VideoModelId.KlingLipSyncO3;
-    public bool ShowsKlingMotionPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.KlingMotion3 or VideoModelId.ByteDanceMotion || IsVideoMode && SelectedVideoModelId is VideoModelId.Wan22AnimateMove;
+    public bool ShowsKlingLipSyncPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.KlingLipSyncAudio or VideoModelId.KlingLipSyncText or VideoModelId.SyncLipSyncV3;
+    public bool ShowsKlingMotionPanel => IsVideoMode && SelectedVideoModelId is VideoModelId.KlingMotionTransfer or VideoModelId.Kling26MotionControl || IsVideoMode && SelectedVideoModelId is VideoModelId.Wan22AnimateMove;
     /// <summary>
     /// Catalog models use their HasReferencePanel flag. Otherwise Wan3 in "references" mode and all
     /// Seedance variants share this reference panel.
@@ -243,7 +243,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Unlike the neighbouring flags, this one is not limited to video mode, so it can be true for
     /// a remembered video model while another mode is active.
     /// </summary>
-    public bool ShowsLipSyncAudioSlot => SelectedVideoModelId is VideoModelId.KlingLipSyncAudio or VideoModelId.KlingLipSyncO3;
+    public bool ShowsLipSyncAudioSlot => SelectedVideoModelId is VideoModelId.KlingLipSyncAudio or VideoModelId.SyncLipSyncV3;
     /// <summary>
     /// Fal and Kie list the same Kling models; other providers never show the multi-shot panel.
     /// </summary>
@@ -274,7 +274,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         VideoModelId.KlingLipSyncAudio => Localized("Generates realistic lip movement from a source video and an audio file.", "Создаёт реалистичное движение губ в исходном видео по добавленному аудиофайлу."),
         VideoModelId.KlingLipSyncText => Localized("Generates speech and lip movement from a source video and text.", "Создаёт речь и движение губ в исходном видео по тексту."),
-        VideoModelId.KlingMotion3 => Localized("Transfers motion from the reference video to the selected character image.", "Переносит движение из видео на выбранное фото персонажа."),
+        VideoModelId.KlingMotionTransfer => Localized("Transfers motion from the reference video to the selected character image.", "Переносит движение из видео на выбранное фото персонажа."),
         VideoModelId.IdeogramVideoUpscale => Localized("Enhances and upscales the source video with Topaz Video AI.", "Улучшает и апскейлит исходное видео с Topaz Video AI."),
         _ => Localized("Edits the source video using the selected model and references.", "Редактирует исходное видео выбранной моделью с учётом референсов.")
     };
