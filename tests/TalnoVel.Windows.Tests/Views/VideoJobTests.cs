@@ -177,4 +177,43 @@ public class VideoJobTests(StandInFixture standIn)
         Assert.Equal(3, payload.GetProperty("input").GetProperty("multi_prompt").GetArrayLength());
         model.Shutdown();
     });
+
+    [Fact]
+    public Task MotionLipSyncAvatarDocumentAndEnhanceJobsTakeTheirOwnInputs() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedVideoAsync(workspace);
+        var portrait = Path.Combine(workspace.Paths.DataDirectory, "portrait.png");
+        File.WriteAllBytes(portrait, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        var (clip, speech) = (MediaFiles.Video(workspace.Paths.DataDirectory, 4), MediaFiles.Tone(workspace.Paths.DataDirectory, 3));
+        model.Prompt = "A dancer on a rooftop";
+        var made = 0;
+        async Task MakeAsync(string provider, VideoModelId family, params (MediaInputTarget Target, string File)[] inputs)
+        {
+            model.SelectedProvider = provider;
+            model.SelectedModel = VideoModelCatalog.Get(family).DisplayName;
+            foreach (var (target, file) in inputs)
+                Assert.Equal(1, await model.ImportMediaFilesAsync(target, [file]));
+            Assert.True(model.GenerateCommand.CanExecute(null), $"{family}: {model.GenerationValidationMessage}");
+            model.GenerateCommand.Execute(null);
+            made++;
+            Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) == made, 60), model.ActivityText);
+            var video = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+            Assert.True(video.IsVideo && video.HasLocalFile, $"{family}: {video.Record.State} {video.Record.Error}");
+        }
+
+        model.SelectedProvider = "KIE.ai";
+        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Kling26MotionControl).DisplayName;
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoMotionVideo, [clip]));
+        Assert.Equal("Add a character image for Motion Transfer.", model.GenerationValidationMessage);
+        await MakeAsync("KIE.ai", VideoModelId.Kling26MotionControl, (MediaInputTarget.VideoMotionReference, portrait));
+        await MakeAsync("fal.ai", VideoModelId.SyncLipSyncV3, (MediaInputTarget.VideoLipSourceVideo, clip), (MediaInputTarget.VideoLipAudio, speech));
+        await MakeAsync("fal.ai", VideoModelId.OmniHuman15, (MediaInputTarget.VideoAvatarImage, portrait), (MediaInputTarget.VideoAvatarAudio, speech));
+        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Wan3File).DisplayName;
+        Assert.Equal("Enter a public document URL (http or https).", model.GenerationValidationMessage);
+        model.WanDocumentURL = "https://docs.example/brief.pdf";
+        await MakeAsync("fal.ai", VideoModelId.Wan3File);
+        await MakeAsync("KIE.ai", VideoModelId.TopazVideoEnhance, (MediaInputTarget.SourceVideo, clip));
+        model.Shutdown();
+    });
 }
