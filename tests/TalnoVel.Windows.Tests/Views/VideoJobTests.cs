@@ -216,4 +216,25 @@ public class VideoJobTests(StandInFixture standIn)
         await MakeAsync("KIE.ai", VideoModelId.TopazVideoEnhance, (MediaInputTarget.SourceVideo, clip));
         model.Shutdown();
     });
+
+    [Fact]
+    public Task SeedanceEditOfASourceVideoCarriesTheFaceGridOnItsReference() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedVideoAsync(workspace);
+        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Seedance20Edit).DisplayName;
+        var face = Path.Combine(workspace.Paths.DataDirectory, "face.png");
+        File.WriteAllBytes(face, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceVideo, [MediaFiles.Video(workspace.Paths.DataDirectory, 4)]));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoReferenceImages, [face]));
+        model.SeedanceFaceGridEnabled = true;
+        model.Prompt = "Replace the jacket with a red raincoat";
+        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
+        model.GenerateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => !item.Record.IsInputAsset && !item.IsPending), 60), model.ActivityText);
+        var video = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+        Assert.True(video.HasLocalFile, $"{video.Record.State} {video.Record.Error}");
+        Assert.NotEmpty(Directory.GetFiles(Path.Combine(workspace.Paths.ReferenceDirectory, "Derived", "FaceGrid"), "*", SearchOption.AllDirectories));
+        model.Shutdown();
+    });
 }
