@@ -237,4 +237,31 @@ public class VideoJobTests(StandInFixture standIn)
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(workspace.Paths.ReferenceDirectory, "Derived", "FaceGrid"), "*", SearchOption.AllDirectories));
         model.Shutdown();
     });
+
+    [Fact]
+    public Task Kling4PanelTakesKeyframesReferencesAndAnEditSource() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedVideoAsync(workspace);
+        // Kling 4 takes images of 300 px a side and more: one frame of the test pattern.
+        var frame = MediaFiles.Video(workspace.Paths.DataDirectory, 0.04, 640, 360, audio: false, name: "frame.png");
+        model.Prompt = "A paper crane unfolds itself";
+        var made = 0;
+        foreach (var (family, slot, file) in new[] { (VideoModelId.Kling4Image, "first", frame), (VideoModelId.Kling4References, "images", frame),
+            (VideoModelId.Kling4Edit, "videos", MediaFiles.Video(workspace.Paths.DataDirectory, 4, 1280, 720)) })
+        {
+            model.SelectedModel = VideoModelCatalog.Get(family).DisplayName;
+            Assert.True(model.ShowsKling4Inputs);
+            if (family == VideoModelId.Kling4Image) Assert.Equal("Add the Start frame.", model.GenerationValidationMessage);
+            Assert.True(await model.ImportKling4Async(slot, file), model.ActivityText);
+            Assert.True(model.GenerateCommand.CanExecute(null), $"{family}: {model.GenerationValidationMessage}");
+            model.GenerateCommand.Execute(null);
+            made++;
+            Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) == made, 60), model.ActivityText);
+            var video = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+            Assert.True(video.IsVideo && video.HasLocalFile, $"{family}: {video.Record.State} {video.Record.Error}");
+            model.RemoveKling4(slot, 0);
+        }
+        model.Shutdown();
+    });
 }
