@@ -21,6 +21,18 @@ public class VideoJobTests(StandInFixture standIn)
         return model;
     }
 
+    /// <summary>Generates and waits for the newest result, which must be a video file.</summary>
+    private static async Task<GalleryItemViewModel> GenerateVideoAsync(MainWindowViewModel model, string what)
+    {
+        Assert.True(model.GenerateCommand.CanExecute(null), $"{what}: {model.GenerationValidationMessage}");
+        var before = model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending);
+        model.GenerateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) > before, 60), model.ActivityText);
+        var video = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+        Assert.True(video.IsVideo && video.HasLocalFile, $"{what}: {video.Record.State} {video.Record.Error}");
+        return video;
+    }
+
     [Fact]
     public Task TextToVideoBecomesAGalleryVideo() => HeadlessApp.Run(async () =>
     {
@@ -187,19 +199,13 @@ public class VideoJobTests(StandInFixture standIn)
         File.WriteAllBytes(portrait, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
         var (clip, speech) = (MediaFiles.Video(workspace.Paths.DataDirectory, 4), MediaFiles.Tone(workspace.Paths.DataDirectory, 3));
         model.Prompt = "A dancer on a rooftop";
-        var made = 0;
         async Task MakeAsync(string provider, VideoModelId family, params (MediaInputTarget Target, string File)[] inputs)
         {
             model.SelectedProvider = provider;
             model.SelectedModel = VideoModelCatalog.Get(family).DisplayName;
             foreach (var (target, file) in inputs)
                 Assert.Equal(1, await model.ImportMediaFilesAsync(target, [file]));
-            Assert.True(model.GenerateCommand.CanExecute(null), $"{family}: {model.GenerationValidationMessage}");
-            model.GenerateCommand.Execute(null);
-            made++;
-            Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) == made, 60), model.ActivityText);
-            var video = model.GalleryItems.First(item => !item.Record.IsInputAsset);
-            Assert.True(video.IsVideo && video.HasLocalFile, $"{family}: {video.Record.State} {video.Record.Error}");
+            await GenerateVideoAsync(model, family.ToString());
         }
 
         model.SelectedProvider = "KIE.ai";
@@ -246,7 +252,6 @@ public class VideoJobTests(StandInFixture standIn)
         // Kling 4 takes images of 300 px a side and more: one frame of the test pattern.
         var frame = MediaFiles.Video(workspace.Paths.DataDirectory, 0.04, 640, 360, audio: false, name: "frame.png");
         model.Prompt = "A paper crane unfolds itself";
-        var made = 0;
         foreach (var (family, slot, file) in new[] { (VideoModelId.Kling4Image, "first", frame), (VideoModelId.Kling4References, "images", frame),
             (VideoModelId.Kling4Edit, "videos", MediaFiles.Video(workspace.Paths.DataDirectory, 4, 1280, 720)) })
         {
@@ -254,12 +259,7 @@ public class VideoJobTests(StandInFixture standIn)
             Assert.True(model.ShowsKling4Inputs);
             if (family == VideoModelId.Kling4Image) Assert.Equal("Add the Start frame.", model.GenerationValidationMessage);
             Assert.True(await model.ImportKling4Async(slot, file), model.ActivityText);
-            Assert.True(model.GenerateCommand.CanExecute(null), $"{family}: {model.GenerationValidationMessage}");
-            model.GenerateCommand.Execute(null);
-            made++;
-            Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) == made, 60), model.ActivityText);
-            var video = model.GalleryItems.First(item => !item.Record.IsInputAsset);
-            Assert.True(video.IsVideo && video.HasLocalFile, $"{family}: {video.Record.State} {video.Record.Error}");
+            await GenerateVideoAsync(model, family.ToString());
             model.RemoveKling4(slot, 0);
         }
         model.Shutdown();
