@@ -80,4 +80,29 @@ public class ReferenceJobTests(StandInFixture standIn)
         Assert.False(model.ShowsPrepareShortReferences);
         model.Shutdown();
     });
+
+    [Fact]
+    public Task DroppedFilesFindTheSlotTheModelShows() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        var directory = workspace.Paths.DataDirectory;
+        var image = Path.Combine(directory, "still.png");
+        File.WriteAllBytes(image, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        var (clip, speech) = (MediaFiles.Video(directory, 2), MediaFiles.Tone(directory, 2));
+
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.Automatic, [image]));
+        Assert.Single(model.ReferenceImages);
+        model.SelectVideoCommand.Execute(null);
+        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.SyncLipSyncV3).DisplayName;
+        Assert.Equal(2, await model.ImportMediaFilesAsync(MediaInputTarget.Automatic, [clip, speech]));
+        Assert.True(model.SourceVideoItem is { IsVideo: true } && model.SourceAudioItem is { IsAudio: true });
+        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Veo31Fast).DisplayName;
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.Automatic, [image]));
+        Assert.NotNull(model.VideoStartFrameItem);
+        model.SelectAudioCommand.Execute(null);
+        Assert.Equal(0, await model.ImportMediaFilesAsync(MediaInputTarget.Automatic, [image]));
+        model.Shutdown();
+    });
 }
