@@ -264,4 +264,27 @@ public class VideoJobTests(StandInFixture standIn)
         }
         model.Shutdown();
     });
+
+    [Fact]
+    public Task ReferencesOfEveryKindAreSentWithTheirAudioPitchShifted() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedVideoAsync(workspace);
+        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.H3TurboReferences).DisplayName;
+        model.Prompt = "The singer steps into the light";
+        Assert.Equal("Add an image, video or audio reference.", model.GenerationValidationMessage);
+        var still = Path.Combine(workspace.Paths.DataDirectory, "still.png");
+        File.WriteAllBytes(still, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoReferenceImages, [still]));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoReferenceVideos, [MediaFiles.Video(workspace.Paths.DataDirectory, 3)]));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoReferenceAudios, [MediaFiles.Tone(workspace.Paths.DataDirectory, 3, 440)]));
+        Assert.True(model.ShowsReferenceAudioPitch);
+        (model.ReferenceAudioPitchEnabled, model.ReferenceAudioPitchCents) = (true, 200);
+        var video = await GenerateVideoAsync(model, "H3 Turbo references");
+        Assert.Equal(3, video.Record.ReferencePaths.Count);
+        // Two hundred cents up: 440 Hz comes out near 494 Hz.
+        var shifted = Assert.Single(Directory.GetFiles(Path.Combine(workspace.Paths.ReferenceDirectory, "Derived", "AudioPitch"), "*.wav"));
+        Assert.InRange(MediaFiles.Frequency(shifted), 480, 508);
+        model.Shutdown();
+    });
 }
