@@ -180,8 +180,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// A gallery track can be a source only if it is a completed audio result from the FalAI
-    /// provider. It must not be a sound effect, must have both request and audio ids, and must not
+    /// A gallery track can be a source only if it is a completed audio result from KIE.ai, the
+    /// provider that makes Suno songs. It must not be a sound effect, must have both request and audio ids, and must not
     /// be V3_5. Its audio id must also not already belong to a saved persona, so each variation is
     /// used once.
     /// </summary>
@@ -192,7 +192,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         SunoPersonaSources.Clear();
         foreach (var item in GalleryItems
             .Where(x => x.IsAudio && x.Record.State == "completed" &&
-                x.Record.Provider == AIProvider.Fal.ToString() &&
+                x.Record.Provider == AIProvider.Kie.ToString() &&
                 x.Record.SunoOperation != "sounds" &&
                 !string.IsNullOrWhiteSpace(x.Record.RequestId) &&
                 !string.IsNullOrWhiteSpace(x.Record.SunoAudioId) &&
@@ -243,12 +243,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private async Task CreateSunoPersonaAsync(bool recover = false)
     {
-        if (IsCreatingSunoPersona || CurrentProvider != AIProvider.Fal || !IsProviderConfigured || !CanGenerate) return;
+        if (IsCreatingSunoPersona || CurrentProvider != AIProvider.Kie || !IsProviderConfigured || !CanGenerate) return;
         if (!recover && SunoPersonaValidation() is { } validation) { ActivityText = validation; return; }
         var request = recover ? _pendingSunoPersonaRequest : CurrentSunoPersonaRequest;
         if (request is null) return;
         IProviderGenerationRouter router;
-        try { router = RequireProviderRouter(AIProvider.Fal).CaptureSession(AIProvider.Fal); }
+        try { router = RequireProviderRouter(AIProvider.Kie).CaptureSession(AIProvider.Kie); }
         catch (Exception exception) { ActivityText = exception.Message; return; }
         using var _ = TrackProviderInvocation();
         IsCreatingSunoPersona = true;
@@ -277,7 +277,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                             _sunoPersonaSubmissionUncertain = false;
                         }
                     });
-                    await SaveNowAsync();
+                    // Progress arrives off the UI thread, where the state can't be read.
+                    await Avalonia.Threading.Dispatcher.UIThread.InvokeAsync(() => SaveNowAsync());
                 });
             SunoPersonas.Add(persona); SunoPersonaOptions.Add(persona); SelectedSunoPersona = persona;
             // On success all pending state is cleared. On failure the pending request and
