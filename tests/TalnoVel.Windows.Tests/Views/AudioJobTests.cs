@@ -39,7 +39,7 @@ public class AudioJobTests(StandInFixture standIn)
     });
 
     [Fact]
-    public Task SoundEffectsSpeechToSpeechAndSunoMusicBecomeTracks() => HeadlessApp.Run(async () =>
+    public Task SoundEffectsSpeechToSpeechSunoMusicAndAPersonaFromIt() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
         workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
@@ -79,6 +79,17 @@ public class AudioJobTests(StandInFixture standIn)
         model.SunoStyle = "slow folk, acoustic guitar";
         model.Prompt = "A song about the last ferry home.";
         Assert.Equal("Suno Music", (await TrackAsync()).Record.Model);
+
+        // A persona is made from the finished song.
+        model.SunoOperation = "persona";
+        Assert.False(model.GenerateCommand.CanExecute(null));
+        model.SunoPersonaSource = model.SunoPersonaSources[0];
+        (model.SunoPersonaName, model.SunoPersonaDescription) = ("Ferry singer", "Warm, low folk voice");
+        model.Prompt = "A song about the last ferry home";
+        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
+        model.GenerateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.SunoPersonas.Count == 1), model.ActivityText);
+        Assert.Equal("Ferry singer", model.SelectedSunoPersona!.Name);
         model.Shutdown();
     });
 
