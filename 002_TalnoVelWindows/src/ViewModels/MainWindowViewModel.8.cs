@@ -549,9 +549,9 @@ public sealed partial class MainWindowViewModel
         ? KieAudioVoiceCatalog.Voices(model)
         : (IReadOnlyList<string>)(model switch
         {
-            AudioModelId.Google or AudioModelId.GoogleFlash or AudioModelId.GeminiFlash => AudioTtsCatalog.FalGeminiVoices,
-            AudioModelId.MiniMaxSpeechHd25 => new[] { "Wise_Woman", "Friendly_Person", "Inspirational_girl", "Deep_Voice_Man", "Calm_Woman", "Casual_Guy", "Lively_Girl", "Patient_Man", "Young_Knight", "Determined_Man", "Lovely_Girl", "Decent_Boy", "Imposing_Manner", "Elegant_Man", "Abbess", "Sweet_Girl_2", "Exuberant_Girl" },
-            AudioModelId.ElevenLabs or AudioModelId.ElevenLabsMultilingualV2 or AudioModelId.ElevenLabsFlashV25 => new[] { "Rachel", "Aria", "Roger", "Sarah", "Laura", "Charlie", "George", "Callum", "River", "Liam", "Charlotte", "Alice", "Matilda", "Will", "Jessica", "Eric", "Chris", "Brian", "Daniel", "Lily", "Bill" },
+            AudioModelId.Gemini38FlashTts or AudioModelId.Gemini38FlashLiteTts or AudioModelId.Gemini31FlashTts => AudioTtsCatalog.FalGeminiVoices,
+            AudioModelId.MinimaxSpeech28Hd => new[] { "Wise_Woman", "Friendly_Person", "Inspirational_girl", "Deep_Voice_Man", "Calm_Woman", "Casual_Guy", "Lively_Girl", "Patient_Man", "Young_Knight", "Determined_Man", "Lovely_Girl", "Decent_Boy", "Imposing_Manner", "Elegant_Man", "Abbess", "Sweet_Girl_2", "Exuberant_Girl" },
+            AudioModelId.ElevenV4 or AudioModelId.ElevenV4Turbo or AudioModelId.ElevenLabsV3 => new[] { "Rachel", "Aria", "Roger", "Sarah", "Laura", "Charlie", "George", "Callum", "River", "Liam", "Charlotte", "Alice", "Matilda", "Will", "Jessica", "Eric", "Chris", "Brian", "Daniel", "Lily", "Bill" },
             _ when Release262Audio.HeygenModels.Contains(model) => Release262Audio.HeygenVoices,
             _ => Array.Empty<string>()
         });
