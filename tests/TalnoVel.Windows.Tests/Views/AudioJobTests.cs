@@ -126,4 +126,39 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.StartsWith("The saved voice preview could not be played.", model.TtsVoicePreviewStateText);
         model.Shutdown();
     });
+
+    [Fact]
+    public Task AudioStudioKeepsTheTextStyleAndAFavouriteVoice() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.SelectAudioCommand.Execute(null);
+        model.SelectedModel = "ElevenLabs V3";
+        Assert.NotEmpty(model.VoiceTags);
+        model.OpenAudioStudioCommand.Execute(null);
+        model.AudioStudioDraft = "Welcome aboard. " + model.VoiceTags[0].Token + " Please take your seats.";
+        model.AudioStudioStyleDraft = "Calm captain on the intercom";
+        model.CancelAudioStudioCommand.Execute(null);
+        Assert.Equal("", model.Prompt);
+        model.OpenAudioStudioCommand.Execute(null);
+        model.AudioStudioDraft = "Welcome aboard. " + model.VoiceTags[0].Token + " Please take your seats.";
+        model.AudioStudioStyleDraft = "Calm captain on the intercom";
+        model.ApplyAudioStudioCommand.Execute(null);
+        Assert.Equal(("Welcome aboard. " + model.VoiceTags[0].Token + " Please take your seats.", "Calm captain on the intercom"), (model.Prompt, model.AudioStyleInstructions));
+
+        Assert.False(model.IsSelectedVoiceFavorite);
+        model.ToggleFavoriteVoiceCommand.Execute(null);
+        Assert.True(model.IsSelectedVoiceFavorite);
+        Assert.Contains(model.FavoriteVoiceOptions, option => option.Id == model.AudioVoice);
+        await model.SaveNowAsync();
+        model.Shutdown();
+
+        using var again = new ViewModelWorkspace(standIn.Http(), workspace.Paths, workspace.Secrets);
+        var restored = again.Build();
+        await restored.InitializeAsync();
+        Assert.Equal("Calm captain on the intercom", restored.AudioStyleInstructions);
+        Assert.True(restored.IsSelectedVoiceFavorite);
+        restored.Shutdown();
+    });
 }
