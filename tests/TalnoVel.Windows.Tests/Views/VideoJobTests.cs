@@ -191,7 +191,7 @@ public class VideoJobTests(StandInFixture standIn)
     });
 
     [Fact]
-    public Task MotionLipSyncAvatarDocumentAndEnhanceJobsTakeTheirOwnInputs() => HeadlessApp.Run(async () =>
+    public Task MotionLipSyncAvatarDocumentEnhanceAndOmniJobsTakeTheirOwnInputs() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
         var model = await LicensedVideoAsync(workspace);
@@ -220,6 +220,7 @@ public class VideoJobTests(StandInFixture standIn)
         model.WanDocumentURL = "https://docs.example/brief.pdf";
         await MakeAsync("fal.ai", VideoModelId.Wan3File);
         await MakeAsync("KIE.ai", VideoModelId.TopazVideoEnhance, (MediaInputTarget.SourceVideo, clip));
+        await MakeAsync("KIE.ai", VideoModelId.GeminiOmniFlash);
         model.Shutdown();
     });
 
