@@ -161,4 +161,27 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.True(restored.IsSelectedVoiceFavorite);
         restored.Shutdown();
     });
+
+    [Fact]
+    public Task RussianLyricsTakeInvisibleSymbolsAndStressMarksWaitForTheLicence() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
+        var model = workspace.Build();
+        await model.InitializeAsync();
+        model.SelectAudioCommand.Execute(null);
+        model.SelectedProvider = "KIE.ai";
+        model.SelectedAudioGenerationMode = "Music";
+        model.SelectedSunoCreationMode = "Own lyrics";
+        model.Prompt = "Я иду домой по тёмной улице";
+        Assert.True(model.CanEditSunoLyricsTools);
+
+        model.SunoLyricsStressCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.ActivityText == "Сначала активируйте лицензию TalnoVel."), model.ActivityText);
+        Assert.Equal("Я иду домой по тёмной улице", model.Prompt);
+        model.SunoLyricsSymbolsCommand.Execute(null);
+        Assert.NotEqual("Я иду домой по тёмной улице", model.Prompt);
+        Assert.Equal("Я иду домой по тёмной улице", new string(model.Prompt.Where(character => !char.IsControl(character) && char.GetUnicodeCategory(character) != System.Globalization.UnicodeCategory.Format).ToArray()));
+        model.Shutdown();
+    });
 }
