@@ -225,7 +225,7 @@ public class VideoJobTests(StandInFixture standIn)
     });
 
     [Fact]
-    public Task SeedanceEditOfASourceVideoCarriesTheFaceGridOnItsReference() => HeadlessApp.Run(async () =>
+    public Task SeedanceEditCarriesACustomFaceGridOnItsReferenceAndTheGridIsKept() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
         var model = await LicensedVideoAsync(workspace);
@@ -235,6 +235,15 @@ public class VideoJobTests(StandInFixture standIn)
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceVideo, [MediaFiles.Video(workspace.Paths.DataDirectory, 4)]));
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoReferenceImages, [face]));
         model.SeedanceFaceGridEnabled = true;
+        var notAPicture = Path.Combine(workspace.Paths.DataDirectory, "not-a-picture.png");
+        File.WriteAllText(notAPicture, "not a picture");
+        await model.SetFaceGridPngAsync(notAPicture);
+        Assert.True(model.HasFaceGridError);
+        var overlay = Path.Combine(workspace.Paths.DataDirectory, "overlay.png");
+        File.WriteAllBytes(overlay, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAABAAAAAQCAYAAAAf8/9hAAAAGklEQVR4nGP4//9/AyWYYdSAUQNGDRguBgAAFOl9LooJWGUAAAAASUVORK5CYII="));
+        await model.SetFaceGridPngAsync(overlay);
+        Assert.Equal(("custom", false), (model.SeedanceFaceGridStyle, model.HasFaceGridError));
+        model.SeedanceFaceGridOpacity = 0.5;
         model.Prompt = "Replace the jacket with a red raincoat";
         Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
         model.GenerateCommand.Execute(null);
@@ -242,7 +251,14 @@ public class VideoJobTests(StandInFixture standIn)
         var video = model.GalleryItems.First(item => !item.Record.IsInputAsset);
         Assert.True(video.HasLocalFile, $"{video.Record.State} {video.Record.Error}");
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(workspace.Paths.ReferenceDirectory, "Derived", "FaceGrid"), "*", SearchOption.AllDirectories));
+        await model.SaveNowAsync();
         model.Shutdown();
+
+        using var again = new ViewModelWorkspace(standIn.Http(), workspace.Paths, workspace.Secrets);
+        var restored = again.Build();
+        await restored.InitializeAsync();
+        Assert.Equal(("custom", 0.5, true), (restored.SeedanceFaceGridStyle, restored.SeedanceFaceGridOpacity, restored.SeedanceFaceGridEnabled));
+        restored.Shutdown();
     });
 
     [Fact]
