@@ -33,6 +33,7 @@ public sealed partial class MainWindowViewModel
         var provider = CurrentProvider;
         string endpoint, configuration;
         Func<FalPricingInfo?, GenerationCostEstimate?> estimate;
+        VideoGenerationOptions? videoOptions = null;
         try
         {
             if (IsImageMode && ImageModelCatalog.FindByDisplayName(SelectedModel) is { } image)
@@ -45,7 +46,7 @@ public sealed partial class MainWindowViewModel
             }
             else if (IsVideoMode && VideoModelCatalog.FindByDisplayName(SelectedModel) is { } video)
             {
-                var options = CaptureVideoOptions(ProviderModelCatalog.WithProviderOptions(provider, video), CompiledPrompt(Prompt), Prompt);
+                var options = videoOptions = CaptureVideoOptions(ProviderModelCatalog.WithProviderOptions(provider, video), CompiledPrompt(Prompt), Prompt);
                 endpoint = ProviderRequestFactory.CreateVideo(provider, options).Endpoint;
                 configuration = VideoPriceConfiguration(provider, options);
                 estimate = live => ProviderCostEstimator.EstimateVideo(provider, options, 0, live);
@@ -70,6 +71,8 @@ public sealed partial class MainWindowViewModel
             return;
         }
         await PresentProviderEstimateAsync(revision, configuration, endpoint, estimate(null));
+        // The preview edition explains a video's price line by line.
+        if (revision == _estimateRevision) UpdatePreviewPricingDetails(videoOptions, 0, estimate(null));
         if (!IsProviderConfigured || _isOfflineFixture || _providerRouter is null && provider != AIProvider.Fal) return;
         try
         {
