@@ -129,6 +129,7 @@ public class PreviewJobTests(StandInFixture standIn)
         model.Resolution = "1080p";
         model.PreviewSeedanceDraftEnabled = true;
         Assert.Equal("480p", model.Resolution);
+        Assert.True(await AppRuntime.Until(() => model.PreviewPriceBreakdown.Length > 0));
 
         model.Prompt = "A paper lantern drifting over a lake";
         Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
