@@ -190,8 +190,20 @@ public class VideoJobTests(StandInFixture standIn)
         model.Shutdown();
     });
 
+    /// <summary>Chooses the model, fills its inputs and makes the video.</summary>
+    private static async Task MakeAsync(MainWindowViewModel model, string provider, VideoModelId family, params (MediaInputTarget Target, string File)[] inputs)
+    {
+        model.SelectedProvider = provider;
+        model.SelectedModel = VideoModelCatalog.Get(family).DisplayName;
+        foreach (var (target, file) in inputs)
+            Assert.Equal(1, await model.ImportMediaFilesAsync(target, [file]));
+        await GenerateVideoAsync(model, family.ToString());
+    }
+
+    // The licence switched on by a test lasts until the view model's one-minute licence check, so
+    // each of these tests stays well under a minute.
     [Fact]
-    public Task MotionLipSyncAvatarDocumentEnhanceAndOmniJobsTakeTheirOwnInputs() => HeadlessApp.Run(async () =>
+    public Task MotionLipSyncAvatarAndEnhanceJobsTakeTheirOwnInputs() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
         var model = await LicensedVideoAsync(workspace);
@@ -199,28 +211,33 @@ public class VideoJobTests(StandInFixture standIn)
         File.WriteAllBytes(portrait, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
         var (clip, speech) = (MediaFiles.Video(workspace.Paths.DataDirectory, 4), MediaFiles.Tone(workspace.Paths.DataDirectory, 3));
         model.Prompt = "A dancer on a rooftop";
-        async Task MakeAsync(string provider, VideoModelId family, params (MediaInputTarget Target, string File)[] inputs)
-        {
-            model.SelectedProvider = provider;
-            model.SelectedModel = VideoModelCatalog.Get(family).DisplayName;
-            foreach (var (target, file) in inputs)
-                Assert.Equal(1, await model.ImportMediaFilesAsync(target, [file]));
-            await GenerateVideoAsync(model, family.ToString());
-        }
-
         model.SelectedProvider = "KIE.ai";
         model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Kling26MotionControl).DisplayName;
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoMotionVideo, [clip]));
         Assert.Equal("Add a character image for Motion Transfer.", model.GenerationValidationMessage);
-        await MakeAsync("KIE.ai", VideoModelId.Kling26MotionControl, (MediaInputTarget.VideoMotionReference, portrait));
-        await MakeAsync("fal.ai", VideoModelId.SyncLipSyncV3, (MediaInputTarget.VideoLipSourceVideo, clip), (MediaInputTarget.VideoLipAudio, speech));
-        await MakeAsync("fal.ai", VideoModelId.OmniHuman15, (MediaInputTarget.VideoAvatarImage, portrait), (MediaInputTarget.VideoAvatarAudio, speech));
+        await MakeAsync(model, "KIE.ai", VideoModelId.Kling26MotionControl, (MediaInputTarget.VideoMotionReference, portrait));
+        await MakeAsync(model, "fal.ai", VideoModelId.SyncLipSyncV3, (MediaInputTarget.VideoLipSourceVideo, clip), (MediaInputTarget.VideoLipAudio, speech));
+        await MakeAsync(model, "fal.ai", VideoModelId.OmniHuman15, (MediaInputTarget.VideoAvatarImage, portrait), (MediaInputTarget.VideoAvatarAudio, speech));
+        await MakeAsync(model, "KIE.ai", VideoModelId.TopazVideoEnhance, (MediaInputTarget.SourceVideo, clip));
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task DocumentWebpageElementsAndOmniJobsTakeTheirOwnInputs() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedVideoAsync(workspace);
+        var portrait = Path.Combine(workspace.Paths.DataDirectory, "portrait.png");
+        File.WriteAllBytes(portrait, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        model.Prompt = "A harbour festival at night";
         model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Wan3File).DisplayName;
         Assert.Equal("Enter a public document URL (http or https).", model.GenerationValidationMessage);
         model.WanDocumentURL = "https://docs.example/brief.pdf";
-        await MakeAsync("fal.ai", VideoModelId.Wan3File);
-        await MakeAsync("KIE.ai", VideoModelId.TopazVideoEnhance, (MediaInputTarget.SourceVideo, clip));
-        await MakeAsync("KIE.ai", VideoModelId.GeminiOmniFlash);
+        await MakeAsync(model, "fal.ai", VideoModelId.Wan3File);
+        model.WanWebURL = "https://news.example/harbour-festival";
+        await MakeAsync(model, "fal.ai", VideoModelId.Wan3Link);
+        await MakeAsync(model, "fal.ai", VideoModelId.KlingO3Elements, (MediaInputTarget.VideoElements, portrait), (MediaInputTarget.VideoElements, MediaFiles.Video(workspace.Paths.DataDirectory, 3)));
+        await MakeAsync(model, "KIE.ai", VideoModelId.GeminiOmniFlash);
         model.Shutdown();
     });
 
