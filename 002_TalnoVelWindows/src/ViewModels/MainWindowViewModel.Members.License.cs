@@ -13,10 +13,7 @@ public sealed partial class MainWindowViewModel
         LicenseStatusText = Localized("Checking license…", "Проверка лицензии…");
         try
         {
-            var result = await _licenseManager.CheckAsync(cancellationToken);
-            OnLicenseActivationChanged(result.Activation);
-            OnLicenseStatusChanged(result.IsActive);
-            LicenseStatusText = result.Message;
+            ShowLicenseResult(await _licenseManager.CheckAsync(cancellationToken));
         }
         catch (OperationCanceledException)
         {
@@ -28,6 +25,13 @@ public sealed partial class MainWindowViewModel
         }
     }
 
+    private void ShowLicenseResult(LicenseCheckResult result)
+    {
+        OnLicenseActivationChanged(result.Activation);
+        OnLicenseStatusChanged(result.IsActive);
+        LicenseStatusText = result.Message;
+    }
+
     private async Task ActivateLicenseAsync()
     {
         var key = LicenseKeyInput.Trim();
@@ -36,9 +40,7 @@ public sealed partial class MainWindowViewModel
         try
         {
             var result = await _licenseManager.ActivateAsync(key);
-            OnLicenseActivationChanged(result.Activation);
-            OnLicenseStatusChanged(result.IsActive);
-            LicenseStatusText = result.Message;
+            ShowLicenseResult(result);
             if (!result.IsActive) return;
             LicenseKeyInput = "";
             _ = ResumePendingProviderTasksAsync();
