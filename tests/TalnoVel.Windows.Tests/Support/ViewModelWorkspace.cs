@@ -1,3 +1,4 @@
+using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Themes;
 using TalnoVel.Windows.ViewModels;
@@ -52,6 +53,20 @@ internal sealed class ViewModelWorkspace : IDisposable
         model.ConfigurePromptEnhancement(new PromptEnhancementService(Http, secretProvider.GetFalApiKey));
         model.ConfigureExpenseService(new FalUsageService(Http, secretProvider, Paths.UsageCacheFilePath));
         model.ConfigureOfflineFixture(false);
+        return model;
+    }
+
+    /// <summary>
+    /// A view model with both providers' keys, started, with the licence switched on by the test
+    /// (as a real activation would do) until the view model's next licence check.
+    /// </summary>
+    public async Task<MainWindowViewModel> BuildLicensedAsync()
+    {
+        Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
+        Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
+        var model = Build();
+        await model.InitializeAsync();
+        model.OnLicenseStatusChanged(true);
         return model;
     }
 

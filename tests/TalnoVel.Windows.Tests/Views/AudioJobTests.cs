@@ -42,11 +42,7 @@ public class AudioJobTests(StandInFixture standIn)
     public Task SoundEffectsSpeechToSpeechSunoMusicAndAPersonaFromIt() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.OnLicenseStatusChanged(true);
+        var model = await workspace.BuildLicensedAsync();
         model.SelectAudioCommand.Execute(null);
         async Task<GalleryItemViewModel> TrackAsync()
         {
@@ -97,11 +93,7 @@ public class AudioJobTests(StandInFixture standIn)
     public Task LyricsAreWrittenOnKieAndAppliedAndAVoicePreviewIsPaidOnce() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.OnLicenseStatusChanged(true);
+        var model = await workspace.BuildLicensedAsync();
         model.SelectAudioCommand.Execute(null);
 
         model.OpenLyricsGeneratorCommand.Execute(null);

@@ -24,21 +24,11 @@ public class ImageJobTests(StandInFixture standIn)
         return result;
     }
 
-    private static async Task<MainWindowViewModel> LicensedAsync(ViewModelWorkspace workspace)
-    {
-        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.OnLicenseStatusChanged(true);
-        return model;
-    }
-
     [Fact]
     public Task ProviderAndModelChoicesAreSavedAndRepriced() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedAsync(workspace);
+        var model = await workspace.BuildLicensedAsync();
         model.SelectedProvider = "KIE.ai";
         var chosen = model.ModelOptions.Last();
         model.SelectedModel = chosen;
@@ -57,7 +47,7 @@ public class ImageJobTests(StandInFixture standIn)
     public Task ImageWithAReferenceOnKieLandsInTheGalleryAndTheJournal() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedAsync(workspace);
+        var model = await workspace.BuildLicensedAsync();
         model.SelectedProvider = "KIE.ai";
         model.SelectedModel = model.ModelOptions.First(option => ImageModelCatalog.FindByDisplayName(option) is { } image
             && ProviderModelCatalog.ImageReferenceLimit(AIProvider.Kie, image.Id) > 0);
@@ -82,7 +72,7 @@ public class ImageJobTests(StandInFixture standIn)
     public Task CameraPresetsAreAppliedCycledResetAndCompiledIntoThePrompt() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedAsync(workspace);
+        var model = await workspace.BuildLicensedAsync();
         model.OpenCameraBuilderCommand.Execute(null);
         model.CameraBuilderDraftCamera = CameraPresetCatalog.Get("Camera")[0].Label;
         model.ApplyCameraBuilderCommand.Execute(null);
@@ -114,7 +104,7 @@ public class ImageJobTests(StandInFixture standIn)
     public Task UpscaleTakesTheFirstReference() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedAsync(workspace);
+        var model = await workspace.BuildLicensedAsync();
         model.SelectedProvider = "KIE.ai";
         model.SelectedModel = "Topaz Image Enhance";
         Assert.False(model.GenerateCommand.CanExecute(null));
@@ -130,7 +120,7 @@ public class ImageJobTests(StandInFixture standIn)
     public Task InpaintMaskIsDrawnOnlyOverAReferenceAndKept() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedAsync(workspace);
+        var model = await workspace.BuildLicensedAsync();
         model.SelectedModel = "Flux Inpaint";
         Assert.False(model.OpenInpaintMaskEditor());
         Assert.Equal("Add a reference image before drawing a mask.", model.ActivityText);
@@ -149,7 +139,7 @@ public class ImageJobTests(StandInFixture standIn)
     public Task FinishedJobSendsItsDiagnosticsWithoutTheKeys() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedAsync(workspace);
+        var model = await workspace.BuildLicensedAsync();
         // The program's diagnostics client goes out through the machine's proxy; here through the stand-in's.
         typeof(MainWindowViewModel).GetField("_diagnosticsClient", BindingFlags.NonPublic | BindingFlags.Instance)!
             .SetValue(model, new DiagnosticsClient(workspace.Http));

@@ -9,14 +9,10 @@ namespace TalnoVel.Windows.Tests.Views;
 [Collection("stand-in")]
 public class VideoJobTests(StandInFixture standIn)
 {
-    /// <summary>A view model in video mode with both providers' keys, the licence switched on by the test.</summary>
+    /// <summary>A licensed view model in video mode.</summary>
     private static async Task<MainWindowViewModel> LicensedVideoAsync(ViewModelWorkspace workspace)
     {
-        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.OnLicenseStatusChanged(true);
+        var model = await workspace.BuildLicensedAsync();
         model.SelectVideoCommand.Execute(null);
         return model;
     }
