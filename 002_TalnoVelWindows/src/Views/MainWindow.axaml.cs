@@ -137,6 +137,27 @@ public partial class MainWindow : Window
         if (paths.Count > 0) await _model.ImportMediaFilesAsync(target, paths);
     }
 
+    /// <summary>
+    /// The depth video of the source clip is added to the video references, where the Seedance
+    /// models take it; progress is shown on the status line.
+    /// </summary>
+    private async void OnMakeDepthMap(object? sender, RoutedEventArgs args)
+    {
+        DepthMapButton.IsEnabled = false;
+        try
+        {
+            var depth = await _model.PrepareDepthMapAsync(new Progress<(double Percent, string Phase)>(report =>
+                _model.ActivityText = $"{report.Phase} {report.Percent:P0}"), CancellationToken.None);
+            if (await _model.ImportMediaFilesAsync(MediaInputTarget.VideoReferenceVideos, [depth]) == 0)
+                _model.ActivityText = "Depth map saved: " + depth;
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or IOException or UnauthorizedAccessException or Microsoft.ML.OnnxRuntime.OnnxRuntimeException or HttpRequestException)
+        {
+            _model.ActivityText = "Could not make the depth map: " + exception.Message;
+        }
+        finally { DepthMapButton.IsEnabled = true; }
+    }
+
     private async void OnChooseStorageFolder(object? sender, RoutedEventArgs args)
     {
         if (await _dialogs.PickFolderAsync(this, "Folder for new results") is { } folder) await _model.UseGenerationStorageAsync(folder);

@@ -1,4 +1,8 @@
+using Avalonia.Controls;
+using Avalonia.Interactivity;
+using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
+using TalnoVel.Windows.ViewModels;
 using TalnoVel.Windows.Tests.Support;
 
 namespace TalnoVel.Windows.Tests.Services;
@@ -23,16 +27,39 @@ public class DepthMapTests
         return [.. Number(1, 7), .. Field(7, graph), .. Field(8, [.. Text(1, ""), .. Number(2, 13)])];
     }
 
+    /// <summary>
+    /// Through App's window: the depth map of a Seedance source video, made with the model the
+    /// program finds in its own models folder, joins the video references.
+    /// </summary>
     [Fact]
-    public async Task DepthMapWritesAVideoOfTheSourceLength()
+    public Task DepthMapOfTheSourceVideoJoinsTheSeedanceReferences() => HeadlessApp.Run(async () =>
     {
-        var directory = MediaFiles.Directory();
-        var model = Path.Combine(directory, "brightness.onnx");
-        await File.WriteAllBytesAsync(model, BrightnessModel());
-        var source = MediaFiles.Video(directory, 1, fps: 6, audio: false);
-        var depth = await WindowsDepthMapProcessor.PrepareAsync(source, Path.Combine(directory, "Depth"), modelOverride: model);
-        var info = (await WindowsInputMetadataReader.VideoAsync(depth))!;
-        Assert.Equal((320u, 240u), (info.Width, info.Height));
-        Assert.Equal(1.0, info.Metadata.DurationSeconds!.Value, 1);
-    }
+        var dataHome = Directory.CreateTempSubdirectory("talnovel-data-home-").FullName;
+        var models = Directory.CreateDirectory(Path.Combine(dataHome, "TalnoVel", "Models")).FullName;
+        await File.WriteAllBytesAsync(Path.Combine(models, "depth-anything-v2-small.onnx"), BrightnessModel());
+        var before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", dataHome);
+        try
+        {
+            var runtime = new AppRuntime();
+            var window = runtime.Open(first: true);
+            var model = (MainWindowViewModel)window.DataContext!;
+            Assert.True(await AppRuntime.Until(() => model.IsWorkspaceReady));
+            model.OnLicenseStatusChanged(true);
+            model.SelectVideoCommand.Execute(null);
+            model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Seedance20Edit).DisplayName;
+            var button = window.FindControl<Button>("DepthMapButton")!;
+            Assert.False(button.IsVisible);
+            Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceVideo, [MediaFiles.Video(runtime.DataDirectory, 1, fps: 6, audio: false)]));
+            Assert.True(button.IsVisible);
+
+            button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.True(await AppRuntime.Until(() => model.VideoReferenceVideos.Count == 1, 60), model.ActivityText);
+            var info = (await WindowsInputMetadataReader.VideoAsync(model.VideoReferenceVideos[0].Record.LocalPath!))!;
+            Assert.Equal((320u, 240u), (info.Width, info.Height));
+            Assert.Equal(1.0, info.Metadata.DurationSeconds!.Value, 1);
+            window.Close();
+        }
+        finally { Environment.SetEnvironmentVariable("XDG_DATA_HOME", before); }
+    });
 }

@@ -275,6 +275,24 @@ public class VideoJobTests(StandInFixture standIn)
     });
 
     [Fact]
+    public Task SeedanceExtendVariantContinuesTheSourceVideo() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await LicensedVideoAsync(workspace);
+        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Seedance25Edit).DisplayName;
+        model.SelectedVideoVariant = Assert.Single(model.VideoVariantOptions, label => label.EndsWith("Extend"));
+        Assert.Equal("extension", model.SeedanceTask);
+        model.Prompt = "The car drives on into the night";
+        Assert.False(model.GenerateCommand.CanExecute(null));
+        Assert.Equal("Add at least one reference image, video, or audio.", model.GenerationValidationMessage);
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceVideo, [MediaFiles.Video(workspace.Paths.DataDirectory, 4)]));
+        var video = await GenerateVideoAsync(model, "Seedance extension");
+        var payload = System.Text.Json.JsonDocument.Parse(video.Record.RequestPayloadJson!).RootElement;
+        Assert.Equal(("extension", 1), (payload.GetProperty("task").GetString(), payload.GetProperty("video_urls").GetArrayLength()));
+        model.Shutdown();
+    });
+
+    [Fact]
     public Task Kling4PanelTakesKeyframesReferencesAndAnEditSource() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
