@@ -123,10 +123,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private async Task<bool> ImportSunoReferenceAsync(MediaInputTarget target, string path, CancellationToken ct)
     {
         if (!CanAcceptMediaInput(target, path)) return false;
-        // Any target other than SunoImage or SunoVideo is imported as audio.
-        var imported = target == MediaInputTarget.SunoImage
+        // Any target other than SunoImageReferences or SunoVideoReferences is imported as audio.
+        var imported = target == MediaInputTarget.SunoImageReferences
             ? await _mediaLibrary.ImportImageFileAsync(path, ct)
-            : target == MediaInputTarget.SunoVideo
+            : target == MediaInputTarget.SunoVideoReferences
             ? await _mediaLibrary.ImportVideoFileAsync(path, ct)
             : await _mediaLibrary.ImportAudioFileAsync(path, ct);
         // An import failure is reported through ActivityText and returns false instead of
@@ -138,7 +138,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         try
         {
-            if (target == MediaInputTarget.SunoImage)
+            if (target == MediaInputTarget.SunoImageReferences)
             {
                 // Suno image references are capped at 10 MB.
                 if (new FileInfo(imported.StoredPath).Length > 10 * 1_048_576L)
@@ -148,7 +148,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 var item = AddImportedImage(imported.StoredPath, Path.GetFileName(path), false, prepared.Path);
                 SunoImageReferences.Add(item);
             }
-            else if (target == MediaInputTarget.SunoVideo)
+            else if (target == MediaInputTarget.SunoVideoReferences)
             {
                 ValidateSunoVideoFormat(imported.StoredPath);
                 // Suno caps video references at 100 MB and 241 s.
