@@ -233,7 +233,9 @@ public static class FalRoutes
 
     /// <summary>
     /// The chat route answers with the user's request tidied: spaces collapsed, a capital first
-    /// letter and a closing full stop. Reference tokens pass through unchanged.
+    /// letter and a closing full stop. Reference tokens pass through unchanged. A request that lists
+    /// indexed words with their vowel counts (the lyrics stress editor) is answered with a stress
+    /// position for each word: its last vowel, a plain rule standing in for the language model.
     /// </summary>
     public static JsonObject Chat(StandInState state, string provider, string endpoint, JsonObject input)
     {
@@ -251,6 +253,8 @@ public static class FalRoutes
         var tidied = Regex.Replace(text, @"\s+", " ").Trim();
         if (tidied.Length > 0) tidied = char.ToUpperInvariant(tidied[0]) + tidied[1..];
         if (tidied.Length > 0 && !".!?".Contains(tidied[^1])) tidied += ".";
+        if (StressWords(text) is { } words)
+            tidied = new JsonObject { ["stresses"] = new JsonArray(words.Select(word => (JsonNode?)(word?["vowels"]?.GetValue<int>() ?? 1)).ToArray()) }.ToJsonString();
         var (price, _) = UnitPrice(ChatEndpoint);
         state.Charge(provider, endpoint, price);
         return new JsonObject
@@ -264,6 +268,13 @@ public static class FalRoutes
             }),
             ["usage"] = new JsonObject { ["prompt_tokens"] = Math.Max(1, text.Length / 4), ["completion_tokens"] = Math.Max(1, tidied.Length / 4), ["cost"] = price }
         };
+    }
+
+    private static JsonArray? StressWords(string text)
+    {
+        if (!text.TrimStart().StartsWith('{')) return null;
+        try { return JsonNode.Parse(text)?["words"] as JsonArray; }
+        catch (JsonException) { return null; }
     }
 
     private static async Task<IResult> Authorized(HttpRequest request, Func<Task<IResult>> answer)
