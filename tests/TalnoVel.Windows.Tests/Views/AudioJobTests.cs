@@ -1,6 +1,8 @@
+using System.Reflection;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
+using TalnoVel.Windows.ViewModels;
 
 namespace TalnoVel.Windows.Tests.Views;
 
@@ -90,6 +92,47 @@ public class AudioJobTests(StandInFixture standIn)
     });
 
     [Fact]
+    public Task SunoSongsFromOwnLyricsAsAnInstrumentalAndWithReferences() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await workspace.BuildLicensedAsync();
+        model.SelectAudioCommand.Execute(null);
+        model.SelectedProvider = "KIE.ai";
+        model.SelectedAudioGenerationMode = "Music";
+        async Task<System.Text.Json.JsonElement> SongAsync(string what)
+        {
+            var before = model.GalleryItems.Count(item => !item.Record.IsInputAsset);
+            Assert.True(model.GenerateCommand.CanExecute(null), $"{what}: {model.GenerationValidationMessage}");
+            model.GenerateCommand.Execute(null);
+            Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) > before, 60), model.ActivityText);
+            var track = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+            Assert.True(track.IsAudio && track.HasLocalFile, $"{what}: {track.Record.State} {track.Record.Error}");
+            return System.Text.Json.JsonDocument.Parse(track.Record.RequestPayloadJson!).RootElement.GetProperty("input");
+        }
+        model.SelectedSunoCreationMode = "Own lyrics";
+        (model.SunoTitle, model.SunoStyle) = ("Ferry", "slow folk");
+        model.Prompt = "[Verse]\nThe last ferry leaves at nine\n[Chorus]\nTake me home";
+        var own = await SongAsync("own lyrics");
+        Assert.Equal((true, model.Prompt), (own.GetProperty("custom_mode").GetBoolean(), own.GetProperty("lyrics").GetString()));
+        model.SelectedSunoCreationMode = "Instrumental";
+        var instrumental = await SongAsync("instrumental");
+        Assert.True(instrumental.GetProperty("instrumental").GetBoolean());
+        Assert.False(instrumental.TryGetProperty("lyrics", out _));
+
+        // References go with a described song: a picture, a clip and a melody.
+        model.SelectedSunoCreationMode = "Description";
+        model.Prompt = "A song about the harbour lights";
+        var cover = Path.Combine(workspace.Paths.DataDirectory, "cover.png");
+        File.WriteAllBytes(cover, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SunoImageReferences, [cover]));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SunoVideoReferences, [MediaFiles.Video(workspace.Paths.DataDirectory, 3)]));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SunoAudioReferences, [MediaFiles.Tone(workspace.Paths.DataDirectory, 8)]));
+        var described = await SongAsync("references");
+        Assert.Equal((1, 1, 1), (described.GetProperty("image_urls").GetArrayLength(), described.GetProperty("video_urls").GetArrayLength(), described.GetProperty("audio_urls").GetArrayLength()));
+        model.Shutdown();
+    });
+
+    [Fact]
     public Task LyricsAreWrittenOnKieAndAppliedAndAVoicePreviewIsPaidOnce() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
@@ -117,6 +160,30 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.Equal(charged + 1, standIn.Host.State.Spending("fal").Length);
         Assert.StartsWith("The saved voice preview could not be played.", model.TtsVoicePreviewStateText);
         model.Shutdown();
+    });
+
+    [Fact]
+    public Task LyricsInterruptedAfterKieTookThemResumeWhenTheGeneratorOpensAgain() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await workspace.BuildLicensedAsync();
+        model.SelectAudioCommand.Execute(null);
+        model.OpenLyricsGeneratorCommand.Execute(null);
+        model.LyricsGenerationPrompt = "A lighthouse that nobody keeps";
+        model.GenerateLyricsCommand.Execute(null);
+        string Saved() => File.Exists(workspace.Paths.StateFilePath) ? File.ReadAllText(workspace.Paths.StateFilePath) : "";
+        Assert.True(await AppRuntime.Until(() => Saved().Contains("\"lyrics_")), model.LyricsGenerationStatus);
+        var tasks = standIn.Host.State.Jobs.Count;
+        model.Shutdown();
+        Assert.True(await AppRuntime.Until(() => Saved().Contains("\"recovering\"")), Saved());
+
+        var again = await workspace.BuildLicensedAsync();
+        again.SelectAudioCommand.Execute(null);
+        again.OpenLyricsGeneratorCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => again.HasLyricsCandidates, 30), again.LyricsGenerationError);
+        Assert.Contains("lighthouse", again.LyricsCandidates[0].Text, StringComparison.OrdinalIgnoreCase);
+        Assert.Equal(tasks, standIn.Host.State.Jobs.Count);
+        again.Shutdown();
     });
 
     [Fact]
@@ -155,7 +222,7 @@ public class AudioJobTests(StandInFixture standIn)
     });
 
     [Fact]
-    public Task RussianLyricsTakeInvisibleSymbolsAndStressMarksWaitForTheLicence() => HeadlessApp.Run(async () =>
+    public Task RussianLyricsTakeStressMarksBehindTheLicenceAndInvisibleSymbols() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
         workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
@@ -171,6 +238,26 @@ public class AudioJobTests(StandInFixture standIn)
         model.SunoLyricsStressCommand.Execute(null);
         Assert.True(await AppRuntime.Until(() => model.ActivityText == "Сначала активируйте лицензию TalnoVel."), model.ActivityText);
         Assert.Equal("Я иду домой по тёмной улице", model.Prompt);
+
+        // The view model asks for stress marks through its own product client, which goes out
+        // through the machine's proxy; here its handler is the stand-in's.
+        var product = (HttpClient)typeof(MainWindowViewModel).GetField("ProductHttpClient", BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
+        var handler = typeof(HttpMessageInvoker).GetField("_handler", BindingFlags.NonPublic | BindingFlags.Instance)!;
+        var machine = handler.GetValue(product);
+        handler.SetValue(product, handler.GetValue(workspace.Http));
+        try
+        {
+            model.OnLicenseStatusChanged(true);
+            model.SunoLyricsStressCommand.Execute(null);
+            Assert.True(await AppRuntime.Until(() => model.IsSunoLyricsStressReviewOpen), model.ActivityText);
+        }
+        finally { handler.SetValue(product, machine); }
+        // The stand-in stresses each word's last vowel: "иду", "домой" and "улице" get a mark; "тёмной" is left out.
+        Assert.Equal("Я иду\u0301 домо\u0301й по тёмной улице\u0301", model.SunoLyricsStressPreview);
+        Assert.Equal("Я иду домой по тёмной улице", model.Prompt);
+        model.ApplySunoLyricsStressCommand.Execute(null);
+        Assert.Equal("Я иду\u0301 домо\u0301й по тёмной улице\u0301", model.Prompt);
+        model.Prompt = "Я иду домой по тёмной улице";
         model.SunoLyricsSymbolsCommand.Execute(null);
         Assert.NotEqual("Я иду домой по тёмной улице", model.Prompt);
         Assert.Equal("Я иду домой по тёмной улице", new string(model.Prompt.Where(character => !char.IsControl(character) && char.GetUnicodeCategory(character) != System.Globalization.UnicodeCategory.Format).ToArray()));
