@@ -11,7 +11,9 @@ internal static class MediaFiles
     {
         var path = Path.Combine(directory, name);
         string[] sound = audio ? ["-f", "lavfi", "-i", $"sine=frequency=440:duration={seconds}", "-shortest"] : [];
-        Run(["-f", "lavfi", "-i", $"testsrc2=s={width}x{height}:r={fps}:d={seconds}", .. sound, "-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p", path]);
+        // A name ending in .png takes the pattern's first frame as a picture.
+        string[] encoding = name.EndsWith(".png") ? ["-frames:v", "1"] : ["-c:v", "libx264", "-preset", "ultrafast", "-pix_fmt", "yuv420p"];
+        Run(["-f", "lavfi", "-i", $"testsrc2=s={width}x{height}:r={fps}:d={seconds}", .. sound, .. encoding, path]);
         return path;
     }
 
