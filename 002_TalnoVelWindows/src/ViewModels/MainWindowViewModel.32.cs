@@ -21,7 +21,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// </summary>
     private async Task<Action> GenerateAudioAsync(GenerationRecord record, GalleryItemViewModel item, IProviderGenerationRouter router, AIProvider provider, AudioGenerationOptions options, CancellationToken ct)
     {
-        if (options.Model == AudioModelId.SeedVRVideoUpscale)
+        if (options.Model == AudioModelId.ChatterboxHdSpeechToSpeech)
         {
             // Cleaned speech is uploaded, so the provider receives a URL and SpeechCleanupRequired
             // is cleared to avoid cleaning twice.

@@ -206,7 +206,7 @@ public sealed partial class MainWindowViewModel
         if (options.Mode == AudioGenerationMode.VoiceClone && options.VoiceSampleUrl is { } path)
             SourceAudioItem = GalleryItems.FirstOrDefault(item => item.IsAudio && item.HasLocalFile &&
                 string.Equals(item.Record.LocalPath, path, StringComparison.OrdinalIgnoreCase));
-        if (options.Model == AudioModelId.ElevenLabsSpeechToSpeech) RestoreSpeechToSpeechOptions(options);
+        if (options.Model == AudioModelId.ChatterboxHdSpeechToSpeech) RestoreSpeechToSpeechOptions(options);
         // Refreshes the derived properties once, after every field has been assigned.
         RaiseAudioFeatureDerivedProperties();
     }

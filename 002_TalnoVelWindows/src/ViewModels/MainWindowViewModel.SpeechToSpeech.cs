@@ -187,7 +187,7 @@ public sealed partial class MainWindowViewModel
         using var invocation = TrackProviderInvocation();
         try
         {
-            var options = BuildAudioGenerationOptions(AudioModelCatalog.Get(AudioModelId.FalZyphraVoiceCloning), "") with { SpeechCleanupEnabled = true };
+            var options = BuildAudioGenerationOptions(AudioModelCatalog.Get(AudioModelId.ChatterboxHdSpeechToSpeech), "") with { SpeechCleanupEnabled = true };
             var capturedSession = RequireProviderRouter(AIProvider.Fal).CaptureSession(AIProvider.Fal);
             await PrepareSpeechSourceAsync(options, capturedSession, CancellationToken.None);
             await SaveNowAsync();
@@ -272,7 +272,7 @@ public sealed partial class MainWindowViewModel
     }
     private void RestoreSpeechToSpeechOptions(AudioGenerationOptions options)
     {
-        SelectedModel = AudioModelCatalog.Get(AudioModelId.FalZyphraVoiceCloning).DisplayName;
+        SelectedModel = AudioModelCatalog.Get(AudioModelId.ChatterboxHdSpeechToSpeech).DisplayName;
         SpeechSourceItem = ImportSelectedAudio(options.SourceAudioUrl, options.SourceAudioSelection);
         SourceAudioItem = ImportSelectedAudio(options.VoiceSampleUrl, options.VoiceSampleSelection);
         SpeechCleanupEnabled = options.SpeechCleanupEnabled;
