@@ -196,8 +196,11 @@ public static class FalRoutes
             }
             case MediaKind.Audio:
             {
+                // Audio made from a recording (cleaned or re-voiced) keeps the recording's length.
                 var text = Media.Text(input, "text", "prompt", "lyrics");
-                var seconds = Math.Clamp(Media.Seconds(input, Math.Max(1, text.Length / 14.0)), 0.5, 240);
+                var source = state.LocalFile(Media.Text(input, "audio_url", "source_audio_url"));
+                var seconds = source is not null && await Media.DurationAsync(source) is { } kept ? kept
+                    : Math.Clamp(Media.Seconds(input, Math.Max(1, text.Length / 14.0)), 0.5, 240);
                 var (path, url) = state.NewFile(MediaHost, "audio.mp3");
                 await Media.WriteAudioAsync(path, seconds);
                 state.Charge("fal", endpoint, price);

@@ -140,6 +140,16 @@ public static class Media
     public static Task WriteAudioAsync(string path, double seconds) =>
         FfmpegAsync($"-f lavfi -i sine=frequency=220:duration={Invariant(seconds)} \"{path}\"");
 
+    /// <summary>A media file's length in seconds, as ffprobe reads it.</summary>
+    public static async Task<double?> DurationAsync(string path)
+    {
+        var start = new ProcessStartInfo("ffprobe", ["-v", "error", "-show_entries", "format=duration", "-of", "csv=p=0", path]) { RedirectStandardOutput = true };
+        using var process = Process.Start(start) ?? throw new InvalidOperationException("ffprobe could not be started.");
+        var output = await process.StandardOutput.ReadToEndAsync();
+        await process.WaitForExitAsync();
+        return double.TryParse(output.Trim(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var seconds) ? seconds : null;
+    }
+
     private static string Invariant(double value) => value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
 
     private static async Task FfmpegAsync(string arguments)

@@ -40,6 +40,15 @@ public sealed class StandInState(string dataDirectory, double falBalance, double
         lock (_sync) return Ledger.Where(entry => entry.Provider == provider).ToArray();
     }
 
+    /// <summary>The stored file behind one of the stand-in's file URLs, if it has it.</summary>
+    public string? LocalFile(string url)
+    {
+        var parts = Uri.TryCreate(url, UriKind.Absolute, out var uri) ? uri.AbsolutePath.Split('/', StringSplitOptions.RemoveEmptyEntries) : [];
+        if (parts is not ["files", var id, var name]) return null;
+        var path = Path.Combine(FilesDirectory, Path.GetFileName(id), Path.GetFileName(Uri.UnescapeDataString(name)));
+        return File.Exists(path) ? path : null;
+    }
+
     /// <summary>A new stored file: its local path and its public URL on the given host.</summary>
     public (string Path, string Url) NewFile(string host, string name)
     {
