@@ -41,7 +41,7 @@ public class AudioJobTests(StandInFixture standIn)
     });
 
     [Fact]
-    public Task SoundEffectsSpeechToSpeechSunoMusicAndAPersonaFromIt() => HeadlessApp.Run(async () =>
+    public Task SoundEffectsSunoMusicAndAPersonaFromIt() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
         var model = await workspace.BuildLicensedAsync();
@@ -60,15 +60,6 @@ public class AudioJobTests(StandInFixture standIn)
         model.SelectedAudioGenerationMode = "Sound Effects";
         model.Prompt = "Rain on a tin roof";
         Assert.Equal("ElevenLabs Sound Effects V3", (await TrackAsync()).Record.Model);
-
-        model.SelectedAudioGenerationMode = "Voice Clone";
-        model.Prompt = "Good evening, and welcome to the show.";
-        Assert.True(model.IsSpeechToSpeechMode);
-        Assert.Equal("Record or import the source performance.", model.GenerationValidationMessage);
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.S2sSourceAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 4, 220, "performance.flac")]));
-        Assert.False(model.GenerateCommand.CanExecute(null));
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 6, name: "voice.flac")]));
-        await TrackAsync();
 
         model.SelectedProvider = "KIE.ai";
         model.SelectedAudioGenerationMode = "Music";
@@ -129,6 +120,38 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SunoAudioReferences, [MediaFiles.Tone(workspace.Paths.DataDirectory, 8)]));
         var described = await SongAsync("references");
         Assert.Equal((1, 1, 1), (described.GetProperty("image_urls").GetArrayLength(), described.GetProperty("video_urls").GetArrayLength(), described.GetProperty("audio_urls").GetArrayLength()));
+        model.Shutdown();
+    });
+
+    [Fact]
+    public Task APerformanceIsCleanedAndRevoicedAndTheMicrophoneSaysWhyNot() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await workspace.BuildLicensedAsync();
+        model.SelectAudioCommand.Execute(null);
+        model.SelectedAudioGenerationMode = "Voice Clone";
+        model.Prompt = "Good evening, and welcome to the show.";
+        Assert.True(model.IsSpeechToSpeechMode);
+        Assert.Equal("Record or import the source performance.", model.GenerationValidationMessage);
+        // This machine has no microphone: recording takes the code's non-Windows branch.
+        model.ToggleSpeechRecordingCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.SpeechStatus.Length > 0), model.ActivityText);
+        Assert.Equal("Microphone: Microphone recording requires Windows.", model.SpeechStatus);
+
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.S2sSourceAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 4, 220, "performance.flac")]));
+        model.CleanSpeechSourceCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.HasValidSpeechCleanup, 30), model.SpeechStatus);
+        Assert.False(model.GenerateCommand.CanExecute(null));
+        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 6, name: "voice.flac")]));
+        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
+        model.GenerateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => !item.Record.IsInputAsset && !item.IsPending), 60), model.ActivityText);
+        var track = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+        Assert.True(track.IsAudio && track.HasLocalFile, $"{track.Record.State} {track.Record.Error}");
+        // The cleaned performance is uploaded once more for the new voice; it is not cleaned again.
+        var sent = System.Text.Json.JsonDocument.Parse(track.Record.RequestPayloadJson!).RootElement.GetProperty("source_audio_url").GetString();
+        Assert.StartsWith("https://", sent);
+        Assert.Single(standIn.Host.State.Spending("fal"), entry => entry.Endpoint == "veed/clean-audio");
         model.Shutdown();
     });
 
