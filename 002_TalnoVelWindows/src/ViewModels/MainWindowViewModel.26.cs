@@ -8,8 +8,8 @@ namespace TalnoVel.Windows.ViewModels;
 
 public sealed partial class MainWindowViewModel
 {
-    public bool IsSunoSpeech => IsTextToSpeechMode && SelectedAudioModelId == AudioModelId.TextToSpeechSunoV4;
-    public bool IsHeygenSpeech => IsTextToSpeechMode && SelectedAudioModelId is AudioModelId.TextToSpeechHeygenTurbo or AudioModelId.TextToSpeechHeygenPro;
+    public bool IsSunoSpeech => IsTextToSpeechMode && SelectedAudioModelId == AudioModelId.SunoSpeech;
+    public bool IsHeygenSpeech => IsTextToSpeechMode && SelectedAudioModelId is AudioModelId.HeygenVoice or AudioModelId.HeygenVoiceTurbo;
     /// <summary>
     /// Regular TTS settings cover every text-to-speech model except Suno, so Heygen shows both
     /// these and the shared speech panel.
