@@ -41,7 +41,8 @@ public static class Release262Audio
 {
     public static IReadOnlyList<string> CreationModes { get; } = ["Description", "Own lyrics", "Instrumental"];
     public static IReadOnlyList<AudioModelId> HeygenModels { get; } = [AudioModelId.HeygenVoice, AudioModelId.HeygenVoiceTurbo];
-    public static IReadOnlyList<string> HeygenVoices { get; } = ["Jonah", "Ava", "Marcus", "Lily", "Daniel", "Sofia"];
+    public static IReadOnlyList<string> HeygenVoices { get; } = ["Jonah", "Nadine", "Tabitha", "Soren", "Elowen", "Vincent", "Jocelyn", "Marielle",
+        "Corinne", "Lucian", "Kieran", "Hugh", "Noelle", "Bram", "Ewan", "Iona", "Cecily", "Simon", "Weston", "Felicity", "Gareth", "Rory", "Meredith", "Sabrina"];
 
     public static bool IsHeygen(AudioModelId model) => HeygenModels.Contains(model);
 
@@ -57,6 +58,8 @@ public static class Release262Audio
             ["speed"] = double.IsFinite(options.Speed) ? Math.Clamp(options.Speed, 0.5, 2) : 1,
             ["expressiveness"] = speech.Expressiveness,
         };
+        // A reference recording of one speaker replaces the public voice.
+        if (!string.IsNullOrWhiteSpace(options.VoiceSampleUrl)) input["reference_audio_url"] = options.VoiceSampleUrl;
         // "Auto" leaves the language to the model.
         if (!string.IsNullOrWhiteSpace(options.Language) && options.Language != "Auto") input["language"] = options.Language;
         return input;
