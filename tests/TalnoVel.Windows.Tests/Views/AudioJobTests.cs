@@ -41,6 +41,42 @@ public class AudioJobTests(StandInFixture standIn)
     });
 
     [Fact]
+    public Task SpeechSettingsShapeHeyGenAndSunoSpeech() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var model = await workspace.BuildLicensedAsync();
+        model.SelectAudioCommand.Execute(null);
+        model.Prompt = "Welcome aboard the last ferry.";
+        async Task<System.Text.Json.JsonElement> SpeakAsync(string what)
+        {
+            var before = model.GalleryItems.Count(item => !item.Record.IsInputAsset);
+            Assert.True(model.GenerateCommand.CanExecute(null), $"{what}: {model.GenerationValidationMessage}");
+            model.GenerateCommand.Execute(null);
+            Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) > before, 60), model.ActivityText);
+            var track = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+            Assert.True(track.IsAudio && track.HasLocalFile, $"{what}: {track.Record.State} {track.Record.Error}");
+            return System.Text.Json.JsonDocument.Parse(track.Record.RequestPayloadJson!).RootElement;
+        }
+        // HeyGen: the speech settings' expressiveness, and a speaker's recording in place of the voice.
+        model.SelectedModel = "HeyGen Voice";
+        Assert.True(model.ShowsSpeech262Settings && model.IsHeygenSpeech);
+        model.SpeechExpressiveness = 0.4;
+        model.HeygenReferencePath = MediaFiles.Tone(workspace.Paths.DataDirectory, 5, name: "speaker.flac");
+        var heygen = await SpeakAsync("HeyGen");
+        Assert.Equal(0.4, heygen.GetProperty("expressiveness").GetDouble());
+        Assert.StartsWith("https://", heygen.GetProperty("reference_audio_url").GetString());
+
+        model.SelectedProvider = "KIE.ai";
+        model.SelectedModel = "Suno Speech";
+        Assert.True(model.IsSunoSpeech && !model.ShowsRegularTtsSettings);
+        (model.SpeechCreationMode, model.SpeechVariety, model.SpeechGender, model.SpeechBackgroundMusic) = ("Own script", 2, "Female", true);
+        var suno = (await SpeakAsync("Suno Speech")).GetProperty("input");
+        Assert.Equal((model.Prompt, 2, "f", true), (suno.GetProperty("script").GetString(), suno.GetProperty("variety").GetInt32(),
+            suno.GetProperty("gender").GetString(), suno.GetProperty("background_music").GetBoolean()));
+        model.Shutdown();
+    });
+
+    [Fact]
     public Task SoundEffectsSunoMusicAndAPersonaFromIt() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
