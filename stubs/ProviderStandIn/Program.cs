@@ -15,4 +15,6 @@ Console.WriteLine($"READY proxy=http://127.0.0.1:{host.ProxyPort} cert={host.Cer
 var stop = new TaskCompletionSource();
 Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.TrySetResult(); };
 AppDomain.CurrentDomain.ProcessExit += (_, _) => stop.TrySetResult();
+// The web host takes SIGTERM for itself, so the stand-in listens for it too (stubs/start stops it so).
+using var terminate = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, _ => stop.TrySetResult());
 await stop.Task;
