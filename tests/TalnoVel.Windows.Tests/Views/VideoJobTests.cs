@@ -292,17 +292,25 @@ public class VideoJobTests(StandInFixture standIn)
         model.Shutdown();
     });
 
-    [Fact]
-    public Task Kling4PanelTakesKeyframesReferencesAndAnEditSource() => HeadlessApp.Run(async () =>
+    // Two runs of the Kling 4 panel, each inside the licence check's minute: frames and references,
+    // then the edit sources.
+    [Theory]
+    [InlineData(false)]
+    [InlineData(true)]
+    public Task Kling4PanelTakesFramesReferencesAndEditSources(bool edits) => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
         var model = await LicensedVideoAsync(workspace);
         // Kling 4 takes images of 300 px a side and more: one frame of the test pattern.
         var frame = MediaFiles.Video(workspace.Paths.DataDirectory, 0.04, 640, 360, audio: false, name: "frame.png");
         model.Prompt = "A paper crane unfolds itself";
-        foreach (var (family, slot, file) in new[] { (VideoModelId.Kling4Image, "first", frame), (VideoModelId.Kling4References, "images", frame),
-            (VideoModelId.Kling4Edit, "videos", MediaFiles.Video(workspace.Paths.DataDirectory, 4, 1280, 720)) })
+        var clip = MediaFiles.Video(workspace.Paths.DataDirectory, 4, 1280, 720);
+        var runs = edits
+            ? new[] { ("fal.ai", VideoModelId.Kling4Edit, "videos", clip), ("fal.ai", VideoModelId.Kling4FlashEdit, "flashSource", clip) }
+            : new[] { ("fal.ai", VideoModelId.Kling4Image, "first", frame), ("fal.ai", VideoModelId.Kling4References, "images", frame), ("KIE.ai", VideoModelId.Kling4Keyframes, "first", frame) };
+        foreach (var (provider, family, slot, file) in runs)
         {
+            model.SelectedProvider = provider;
             model.SelectedModel = VideoModelCatalog.Get(family).DisplayName;
             Assert.True(model.ShowsKling4Inputs);
             if (family == VideoModelId.Kling4Image) Assert.Equal("Add the Start frame.", model.GenerationValidationMessage);
