@@ -50,9 +50,13 @@ public class DepthMapTests
             model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Seedance20Edit).DisplayName;
             var button = window.FindControl<Button>("DepthMapButton")!;
             Assert.False(button.IsVisible);
-            Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceVideo, [MediaFiles.Video(runtime.DataDirectory, 1, fps: 6, audio: false)]));
+            Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceVideo, [MediaFiles.Video(runtime.DataDirectory, 61, 64, 48, fps: 1, audio: false, name: "long.mp4")]));
             Assert.True(button.IsVisible);
+            button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+            Assert.True(await AppRuntime.Until(() => button.IsEnabled && model.ActivityText.StartsWith("Could not")), model.ActivityText);
+            Assert.Equal("Could not make the depth map: Depth map supports selections up to 60 seconds. Use Trim to select a shorter clip.", model.ActivityText);
 
+            Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceVideo, [MediaFiles.Video(runtime.DataDirectory, 1, fps: 6, audio: false)]));
             button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
             Assert.True(await AppRuntime.Until(() => model.VideoReferenceVideos.Count == 1, 60), model.ActivityText);
             var info = (await WindowsInputMetadataReader.VideoAsync(model.VideoReferenceVideos[0].Record.LocalPath!))!;

@@ -56,9 +56,9 @@ public class RequestFactoryTests
     [Fact]
     public void SpeechRequestsOfRelease262UseTheSharedSpeechSettings()
     {
-        var heygen = AudioGenerationRequestFactory.Create(new AudioGenerationOptions(AudioModelId.HeygenVoice, "Hello there", "Ava", "English", null, Speech: new(Expressiveness: 0.4)));
+        var heygen = AudioGenerationRequestFactory.Create(new AudioGenerationOptions(AudioModelId.HeygenVoice, "Hello there", "Nadine", "English", null, Speech: new(Expressiveness: 0.4)));
         Assert.Equal("heygen/heygen-voice", heygen.Endpoint);
-        Assert.Equal("Ava", heygen.Payload["voice"]);
+        Assert.Equal("Nadine", heygen.Payload["voice"]);
         Assert.Equal(0.4, heygen.Payload["expressiveness"]);
 
         var suno = KieRequestEncoder.Speech(new AudioGenerationOptions(AudioModelId.SunoSpeech, "A calm bedtime story", null, "Auto", null, Speech: new(OwnScript: false, Gender: "f")));

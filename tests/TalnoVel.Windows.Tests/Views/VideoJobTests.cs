@@ -103,8 +103,11 @@ public class VideoJobTests(StandInFixture standIn)
         Assert.True(avatar.IsVideo && avatar.HasLocalFile, $"{avatar.Record.State} {avatar.Record.Error}");
         Assert.Equal("fal-ai/kling-video/ai-avatar/v2/standard", avatar.Record.Endpoint);
 
-        // The same speech moves the lips of a filmed face.
+        // The same speech moves the lips of a filmed face; the speech can't be recorded here (no microphone).
         model.SelectedModel = VideoModelCatalog.Get(VideoModelId.KlingLipSyncAudio).DisplayName;
+        model.ToggleReferenceRecordingCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.SpeechStatus.Length > 0), model.ActivityText);
+        Assert.Equal("Microphone: Microphone recording requires Windows.", model.SpeechStatus);
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoLipSourceVideo, [MediaFiles.Video(workspace.Paths.DataDirectory, 3)]));
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoLipAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 2, name: "speech.flac")]));
         Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
