@@ -10,6 +10,22 @@ namespace TalnoVel.Windows.Tests.Views;
 [Collection("stand-in")]
 public class AudioJobTests(StandInFixture standIn)
 {
+    /// <summary>Generates and waits for the newest result, which must be an audio file.</summary>
+    private static async Task<GalleryItemViewModel> GenerateAsync(MainWindowViewModel model, string what)
+    {
+        var before = model.GalleryItems.Count(item => !item.Record.IsInputAsset);
+        Assert.True(model.GenerateCommand.CanExecute(null), $"{what}: {model.GenerationValidationMessage}");
+        model.GenerateCommand.Execute(null);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) > before, 60), model.ActivityText);
+        var track = model.GalleryItems.First(item => !item.Record.IsInputAsset);
+        Assert.True(track.IsAudio && track.HasLocalFile, $"{what}: {track.Record.State} {track.Record.Error}");
+        return track;
+    }
+
+    /// <summary>The request that made the newest track.</summary>
+    private static async Task<System.Text.Json.JsonElement> GenerateTrackAsync(MainWindowViewModel model, string what) =>
+        System.Text.Json.JsonDocument.Parse((await GenerateAsync(model, what)).Record.RequestPayloadJson!).RootElement;
+
     [Fact]
     public Task TextToSpeechBecomesAGalleryTrack() => HeadlessApp.Run(async () =>
     {
@@ -47,22 +63,12 @@ public class AudioJobTests(StandInFixture standIn)
         var model = await workspace.BuildLicensedAsync();
         model.SelectAudioCommand.Execute(null);
         model.Prompt = "Welcome aboard the last ferry.";
-        async Task<System.Text.Json.JsonElement> SpeakAsync(string what)
-        {
-            var before = model.GalleryItems.Count(item => !item.Record.IsInputAsset);
-            Assert.True(model.GenerateCommand.CanExecute(null), $"{what}: {model.GenerationValidationMessage}");
-            model.GenerateCommand.Execute(null);
-            Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) > before, 60), model.ActivityText);
-            var track = model.GalleryItems.First(item => !item.Record.IsInputAsset);
-            Assert.True(track.IsAudio && track.HasLocalFile, $"{what}: {track.Record.State} {track.Record.Error}");
-            return System.Text.Json.JsonDocument.Parse(track.Record.RequestPayloadJson!).RootElement;
-        }
         // HeyGen: the speech settings' expressiveness, and a speaker's recording in place of the voice.
         model.SelectedModel = "HeyGen Voice";
         Assert.True(model.ShowsSpeech262Settings && model.IsHeygenSpeech);
         model.SpeechExpressiveness = 0.4;
         model.HeygenReferencePath = MediaFiles.Tone(workspace.Paths.DataDirectory, 5, name: "speaker.flac");
-        var heygen = await SpeakAsync("HeyGen");
+        var heygen = await GenerateTrackAsync(model, "HeyGen");
         Assert.Equal(0.4, heygen.GetProperty("expressiveness").GetDouble());
         Assert.StartsWith("https://", heygen.GetProperty("reference_audio_url").GetString());
 
@@ -70,7 +76,7 @@ public class AudioJobTests(StandInFixture standIn)
         model.SelectedModel = "Suno Speech";
         Assert.True(model.IsSunoSpeech && !model.ShowsRegularTtsSettings);
         (model.SpeechCreationMode, model.SpeechVariety, model.SpeechGender, model.SpeechBackgroundMusic) = ("Own script", 2, "Female", true);
-        var suno = (await SpeakAsync("Suno Speech")).GetProperty("input");
+        var suno = (await GenerateTrackAsync(model, "Suno Speech")).GetProperty("input");
         Assert.Equal((model.Prompt, 2, "f", true), (suno.GetProperty("script").GetString(), suno.GetProperty("variety").GetInt32(),
             suno.GetProperty("gender").GetString(), suno.GetProperty("background_music").GetBoolean()));
         model.Shutdown();
@@ -82,20 +88,10 @@ public class AudioJobTests(StandInFixture standIn)
         using var workspace = new ViewModelWorkspace(standIn.Http());
         var model = await workspace.BuildLicensedAsync();
         model.SelectAudioCommand.Execute(null);
-        async Task<GalleryItemViewModel> TrackAsync()
-        {
-            var before = model.GalleryItems.Count(item => !item.Record.IsInputAsset);
-            Assert.True(model.GenerateCommand.CanExecute(null), $"{model.SelectedModel}: {model.GenerationValidationMessage}");
-            model.GenerateCommand.Execute(null);
-            Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) > before, 60), model.ActivityText);
-            var track = model.GalleryItems.First(item => !item.Record.IsInputAsset);
-            Assert.True(track.IsAudio && track.HasLocalFile, $"{model.SelectedModel}: {track.Record.State} {track.Record.Error}");
-            return track;
-        }
 
         model.SelectedAudioGenerationMode = "Sound Effects";
         model.Prompt = "Rain on a tin roof";
-        Assert.Equal("ElevenLabs Sound Effects V3", (await TrackAsync()).Record.Model);
+        Assert.Equal("ElevenLabs Sound Effects V3", (await GenerateAsync(model, model.SelectedModel)).Record.Model);
 
         model.SelectedProvider = "KIE.ai";
         model.SelectedAudioGenerationMode = "Music";
@@ -103,7 +99,7 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.False(model.GenerateCommand.CanExecute(null));
         model.SunoStyle = "slow folk, acoustic guitar";
         model.Prompt = "A song about the last ferry home.";
-        Assert.Equal("Suno Music", (await TrackAsync()).Record.Model);
+        Assert.Equal("Suno Music", (await GenerateAsync(model, model.SelectedModel)).Record.Model);
 
         // A persona is made from the finished song.
         model.SunoOperation = "persona";
@@ -126,23 +122,13 @@ public class AudioJobTests(StandInFixture standIn)
         model.SelectAudioCommand.Execute(null);
         model.SelectedProvider = "KIE.ai";
         model.SelectedAudioGenerationMode = "Music";
-        async Task<System.Text.Json.JsonElement> SongAsync(string what)
-        {
-            var before = model.GalleryItems.Count(item => !item.Record.IsInputAsset);
-            Assert.True(model.GenerateCommand.CanExecute(null), $"{what}: {model.GenerationValidationMessage}");
-            model.GenerateCommand.Execute(null);
-            Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) > before, 60), model.ActivityText);
-            var track = model.GalleryItems.First(item => !item.Record.IsInputAsset);
-            Assert.True(track.IsAudio && track.HasLocalFile, $"{what}: {track.Record.State} {track.Record.Error}");
-            return System.Text.Json.JsonDocument.Parse(track.Record.RequestPayloadJson!).RootElement.GetProperty("input");
-        }
         model.SelectedSunoCreationMode = "Own lyrics";
         (model.SunoTitle, model.SunoStyle) = ("Ferry", "slow folk");
         model.Prompt = "[Verse]\nThe last ferry leaves at nine\n[Chorus]\nTake me home";
-        var own = await SongAsync("own lyrics");
+        var own = (await GenerateTrackAsync(model, "own lyrics")).GetProperty("input");
         Assert.Equal((true, model.Prompt), (own.GetProperty("custom_mode").GetBoolean(), own.GetProperty("lyrics").GetString()));
         model.SelectedSunoCreationMode = "Instrumental";
-        var instrumental = await SongAsync("instrumental");
+        var instrumental = (await GenerateTrackAsync(model, "instrumental")).GetProperty("input");
         Assert.True(instrumental.GetProperty("instrumental").GetBoolean());
         Assert.False(instrumental.TryGetProperty("lyrics", out _));
 
@@ -154,7 +140,7 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SunoImageReferences, [cover]));
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SunoVideoReferences, [MediaFiles.Video(workspace.Paths.DataDirectory, 3)]));
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SunoAudioReferences, [MediaFiles.Tone(workspace.Paths.DataDirectory, 8)]));
-        var described = await SongAsync("references");
+        var described = (await GenerateTrackAsync(model, "references")).GetProperty("input");
         Assert.Equal((1, 1, 1), (described.GetProperty("image_urls").GetArrayLength(), described.GetProperty("video_urls").GetArrayLength(), described.GetProperty("audio_urls").GetArrayLength()));
         model.Shutdown();
     });
@@ -179,13 +165,8 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.True(await AppRuntime.Until(() => model.HasValidSpeechCleanup, 30), model.SpeechStatus);
         Assert.False(model.GenerateCommand.CanExecute(null));
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 6, name: "voice.flac")]));
-        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
-        model.GenerateCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => !item.Record.IsInputAsset && !item.IsPending), 60), model.ActivityText);
-        var track = model.GalleryItems.First(item => !item.Record.IsInputAsset);
-        Assert.True(track.IsAudio && track.HasLocalFile, $"{track.Record.State} {track.Record.Error}");
         // The cleaned performance is uploaded once more for the new voice; it is not cleaned again.
-        var sent = System.Text.Json.JsonDocument.Parse(track.Record.RequestPayloadJson!).RootElement.GetProperty("source_audio_url").GetString();
+        var sent = (await GenerateTrackAsync(model, "re-voice")).GetProperty("source_audio_url").GetString();
         Assert.StartsWith("https://", sent);
         Assert.Single(standIn.Host.State.Spending("fal"), entry => entry.Endpoint == "veed/clean-audio");
         model.Shutdown();
