@@ -151,7 +151,9 @@ public partial class MainWindow : Window
             if (await _model.ImportMediaFilesAsync(MediaInputTarget.VideoReferenceVideos, [depth]) == 0)
                 _model.ActivityText = "Depth map saved: " + depth;
         }
-        catch (Exception exception) when (exception is InvalidOperationException or IOException or UnauthorizedAccessException or Microsoft.ML.OnnxRuntime.OnnxRuntimeException or HttpRequestException)
+        // Any failure (a probe it can't read, the model download, the model itself) is shown, as
+        // the view model's own jobs do, rather than ending the program from an event handler.
+        catch (Exception exception)
         {
             _model.ActivityText = "Could not make the depth map: " + exception.Message;
         }
