@@ -70,9 +70,10 @@ public sealed partial class MainWindowViewModel
             await PresentProviderEstimateAsync(revision, "", CurrentEndpointText ?? "", null);
             return;
         }
-        await PresentProviderEstimateAsync(revision, configuration, endpoint, estimate(null));
+        var offline = estimate(null);
+        await PresentProviderEstimateAsync(revision, configuration, endpoint, offline);
         // The preview edition explains a video's price line by line.
-        if (revision == _estimateRevision) UpdatePreviewPricingDetails(videoOptions, 0, estimate(null));
+        if (revision == _estimateRevision) UpdatePreviewPricingDetails(videoOptions, 0, offline);
         if (!IsProviderConfigured || _isOfflineFixture || _providerRouter is null && provider != AIProvider.Fal) return;
         try
         {
