@@ -10,21 +10,9 @@ namespace TalnoVel.Windows.Tests.Views;
 [Collection("stand-in")]
 public class AudioJobTests(StandInFixture standIn)
 {
-    /// <summary>Generates and waits for the newest result, which must be an audio file.</summary>
-    private static async Task<GalleryItemViewModel> GenerateAsync(MainWindowViewModel model, string what)
-    {
-        var before = model.GalleryItems.Count(item => !item.Record.IsInputAsset);
-        Assert.True(model.GenerateCommand.CanExecute(null), $"{what}: {model.GenerationValidationMessage}");
-        model.GenerateCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) > before, 60), model.ActivityText);
-        var track = model.GalleryItems.First(item => !item.Record.IsInputAsset);
-        Assert.True(track.IsAudio && track.HasLocalFile, $"{what}: {track.Record.State} {track.Record.Error}");
-        return track;
-    }
-
     /// <summary>The request that made the newest track.</summary>
     private static async Task<System.Text.Json.JsonElement> GenerateTrackAsync(MainWindowViewModel model, string what) =>
-        System.Text.Json.JsonDocument.Parse((await GenerateAsync(model, what)).Record.RequestPayloadJson!).RootElement;
+        System.Text.Json.JsonDocument.Parse((await Generation.GenerateAsync(model, what)).Record.RequestPayloadJson!).RootElement;
 
     [Fact]
     public Task TextToSpeechBecomesAGalleryTrack() => HeadlessApp.Run(async () =>
@@ -38,10 +26,8 @@ public class AudioJobTests(StandInFixture standIn)
         model.Prompt = "Welcome back. Your render is ready.";
         var runnable = model.ModelOptions.ToArray().FirstOrDefault(option => { model.SelectedModel = option; return model.GenerateCommand.CanExecute(null); });
         Assert.True(runnable is not null, model.GenerationValidationMessage);
-        model.GenerateCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => item.Record.State is "completed" or "failed"), 90), model.ActivityText);
-        var track = model.GalleryItems.First(item => !item.Record.IsInputAsset);
-        Assert.True(track.IsAudio && track.HasLocalFile, $"{runnable}: {track.Record.State} {track.Record.Error}");
+        var track = await Generation.GenerateAsync(model, runnable);
+        Assert.True(track.IsAudio, runnable);
 
         // The track is handed on as the speech of an avatar, then of a lip-sync.
         model.SendAudioToAvatarCommand.Execute(track);
@@ -91,7 +77,7 @@ public class AudioJobTests(StandInFixture standIn)
 
         model.SelectedAudioGenerationMode = "Sound Effects";
         model.Prompt = "Rain on a tin roof";
-        Assert.Equal("ElevenLabs Sound Effects V3", (await GenerateAsync(model, model.SelectedModel)).Record.Model);
+        Assert.Equal("ElevenLabs Sound Effects V3", (await Generation.GenerateAsync(model, model.SelectedModel)).Record.Model);
 
         model.SelectedProvider = "KIE.ai";
         model.SelectedAudioGenerationMode = "Music";
@@ -99,7 +85,7 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.False(model.GenerateCommand.CanExecute(null));
         model.SunoStyle = "slow folk, acoustic guitar";
         model.Prompt = "A song about the last ferry home.";
-        Assert.Equal("Suno Music", (await GenerateAsync(model, model.SelectedModel)).Record.Model);
+        Assert.Equal("Suno Music", (await Generation.GenerateAsync(model, model.SelectedModel)).Record.Model);
 
         // A persona is made from the finished song.
         model.SunoOperation = "persona";

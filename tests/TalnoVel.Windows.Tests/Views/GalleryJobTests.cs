@@ -16,9 +16,7 @@ public class GalleryJobTests(StandInFixture standIn)
         await model.InitializeAsync();
         model.OnLicenseStatusChanged(true);
         model.Prompt = "A paper boat on a pond";
-        model.GenerateCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => item.HasLocalFile && item.Record.State == "completed"), 60), model.ActivityText);
-        return (model, model.GalleryItems.Single(item => !item.Record.IsInputAsset));
+        return (model, await Generation.GenerateAsync(model, model.Prompt));
     }
 
     /// <summary>A gallery action that arrives while the last one is still saving is ignored, so it is sent until it lands.</summary>

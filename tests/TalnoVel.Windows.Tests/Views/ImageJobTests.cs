@@ -11,19 +11,6 @@ namespace TalnoVel.Windows.Tests.Views;
 [Collection("stand-in")]
 public class ImageJobTests(StandInFixture standIn)
 {
-    private static async Task<GalleryItemViewModel> GenerateAsync(MainWindowViewModel model)
-    {
-        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
-        model.GenerateCommand.Execute(null);
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (DateTime.UtcNow < deadline && !model.GalleryItems.Any(item => !item.Record.IsInputAsset && item.Record.State is "completed" or "failed"))
-            await Task.Delay(100);
-        var result = model.GalleryItems.FirstOrDefault(item => !item.Record.IsInputAsset);
-        Assert.True(result is not null, model.ActivityText);
-        Assert.True(result.HasLocalFile, $"{result.Record.State}: {result.Record.Error} / {model.ActivityText}");
-        return result;
-    }
-
     [Fact]
     public Task ProviderAndModelChoicesAreSavedAndRepriced() => HeadlessApp.Run(async () =>
     {
@@ -60,7 +47,7 @@ public class ImageJobTests(StandInFixture standIn)
         Assert.NotNull(model.GenerationValidationMessage);
 
         model.Prompt = "The same cat, now in a spacesuit";
-        var result = await GenerateAsync(model);
+        var result = await Generation.GenerateAsync(model, model.SelectedModel);
         Assert.Equal("Kie", result.Record.Provider);
         Assert.Single(result.Record.ReferencePaths);
         var journal = Path.Combine(workspace.Paths.DataDirectory, "generation-task-journal.json");
@@ -81,7 +68,7 @@ public class ImageJobTests(StandInFixture standIn)
         Assert.Equal(CameraPresetCatalog.Get("Camera")[1].Label, model.CameraPreset);
 
         model.Prompt = "A street market at night";
-        var result = await GenerateAsync(model);
+        var result = await Generation.GenerateAsync(model, model.SelectedModel);
         Assert.Contains("CAMERA:", result.Record.CompiledPrompt);
 
         model.ResetCameraBuilderCommand.Execute(null);
@@ -110,7 +97,7 @@ public class ImageJobTests(StandInFixture standIn)
         Assert.False(model.GenerateCommand.CanExecute(null));
         await AddReferenceAsync(workspace, model);
         model.Prompt = "Sharper, twice the size";
-        var result = await GenerateAsync(model);
+        var result = await Generation.GenerateAsync(model, model.SelectedModel);
         Assert.Equal("Kie", result.Record.Provider);
         Assert.Single(result.Record.ReferencePaths);
         model.Shutdown();
@@ -147,7 +134,7 @@ public class ImageJobTests(StandInFixture standIn)
         model.DiagnosticsEnabled = true;
         model.SelectedProvider = "fal.ai";
         model.Prompt = "A fox at dawn, key fal-test-key";
-        var result = await GenerateAsync(model);
+        var result = await Generation.GenerateAsync(model, model.SelectedModel);
 
         var kept = Path.Combine(standIn.Directory, "stand-in", "diagnostics.jsonl");
         bool Sent() => File.Exists(kept) && File.ReadLines(kept).Any(line => line.Contains("A fox at dawn"));

@@ -50,13 +50,8 @@ public class MainViewModelTests(StandInFixture standIn)
         // The licence gateway stand-in refuses every key; the job is tried behind the gate.
         model.OnLicenseStatusChanged(true);
         model.Prompt = "A red fox in snow";
-        Assert.True(model.GenerateCommand.CanExecute(null), model.ActivityText);
-        model.GenerateCommand.Execute(null);
-        var deadline = DateTime.UtcNow.AddSeconds(60);
-        while (DateTime.UtcNow < deadline && !model.GalleryItems.Any(item => item.IsImage && item.HasLocalFile && item.Record.State == "completed"))
-            await Task.Delay(100);
-        var result = Assert.Single(model.GalleryItems, item => item.IsImage && !item.Record.IsInputAsset);
-        Assert.True(result.HasLocalFile, $"{result.Record.State}: {result.Record.Error} / {model.ActivityText}");
+        var result = await Generation.GenerateAsync(model, model.Prompt);
+        Assert.True(result.IsImage);
         Assert.StartsWith(workspace.Paths.MediaDirectory, result.Record.LocalPath);
         model.Shutdown();
     });

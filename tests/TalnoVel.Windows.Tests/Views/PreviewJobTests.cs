@@ -132,11 +132,7 @@ public class PreviewJobTests(StandInFixture standIn)
         Assert.True(await AppRuntime.Until(() => model.PreviewPriceBreakdown.Length > 0));
 
         model.Prompt = "A paper lantern drifting over a lake";
-        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
-        model.GenerateCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => item.Record.State is "completed" or "failed"), 60), model.ActivityText);
-        var draft = Assert.Single(model.GalleryItems);
-        Assert.True(draft.HasLocalFile, $"{draft.Record.State} {draft.Record.Error}");
+        var draft = await Generation.GenerateAsync(model, "Seedance draft");
         var payload = System.Text.Json.JsonDocument.Parse(draft.Record.RequestPayloadJson!).RootElement;
         Assert.Equal((true, "480p"), (payload.GetProperty("draft").GetBoolean(), payload.GetProperty("resolution").GetString()));
 

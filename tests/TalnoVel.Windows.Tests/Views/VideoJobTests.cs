@@ -17,15 +17,11 @@ public class VideoJobTests(StandInFixture standIn)
         return model;
     }
 
-    /// <summary>Generates and waits for the newest result, which must be a video file.</summary>
+    /// <summary>Generates and waits for the new result, which must be a video file.</summary>
     private static async Task<GalleryItemViewModel> GenerateVideoAsync(MainWindowViewModel model, string what)
     {
-        Assert.True(model.GenerateCommand.CanExecute(null), $"{what}: {model.GenerationValidationMessage}");
-        var before = model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending);
-        model.GenerateCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && !item.IsPending) > before, 60), model.ActivityText);
-        var video = model.GalleryItems.First(item => !item.Record.IsInputAsset);
-        Assert.True(video.IsVideo && video.HasLocalFile, $"{what}: {video.Record.State} {video.Record.Error}");
+        var video = await Generation.GenerateAsync(model, what);
+        Assert.True(video.IsVideo, what);
         return video;
     }
 
@@ -38,10 +34,7 @@ public class VideoJobTests(StandInFixture standIn)
         var candidates = model.ModelOptions.ToArray();
         var runnable = candidates.FirstOrDefault(option => { model.SelectedModel = option; return model.GenerateCommand.CanExecute(null); });
         Assert.True(runnable is not null, model.GenerationValidationMessage);
-        model.GenerateCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => item.Record.State is "completed" or "failed"), 90), model.ActivityText);
-        var video = Assert.Single(model.GalleryItems);
-        Assert.True(video.IsVideo && video.HasLocalFile, $"{runnable}: {video.Record.State} {video.Record.Error}");
+        var video = await GenerateVideoAsync(model, runnable);
         Assert.Equal(runnable, video.Record.Model);
 
         // The embedded player is the Windows build's; here the video goes to the default application.
@@ -96,11 +89,7 @@ public class VideoJobTests(StandInFixture standIn)
         Assert.Equal("Talking image requires a portrait image and an audio file.", model.GenerationValidationMessage);
 
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoAvatarAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 2)]));
-        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
-        model.GenerateCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => !item.Record.IsInputAsset && item.Record.State is "completed" or "failed"), 60), model.ActivityText);
-        var avatar = model.GalleryItems.First(item => !item.Record.IsInputAsset);
-        Assert.True(avatar.IsVideo && avatar.HasLocalFile, $"{avatar.Record.State} {avatar.Record.Error}");
+        var avatar = await GenerateVideoAsync(model, "avatar");
         Assert.Equal("fal-ai/kling-video/ai-avatar/v2/standard", avatar.Record.Endpoint);
 
         // The same speech moves the lips of a filmed face; the speech can't be recorded here (no microphone).
@@ -110,11 +99,7 @@ public class VideoJobTests(StandInFixture standIn)
         Assert.Equal("Microphone: Microphone recording requires Windows.", model.SpeechStatus);
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoLipSourceVideo, [MediaFiles.Video(workspace.Paths.DataDirectory, 3)]));
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoLipAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 2, name: "speech.flac")]));
-        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
-        model.GenerateCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && item.Record.State is "completed" or "failed") == 2, 60), model.ActivityText);
-        var lipSync = model.GalleryItems.First(item => !item.Record.IsInputAsset);
-        Assert.True(lipSync.IsVideo && lipSync.HasLocalFile, $"{lipSync.Record.State} {lipSync.Record.Error}");
+        var lipSync = await GenerateVideoAsync(model, "lip-sync");
         Assert.Equal("Kling Lip Sync Audio", lipSync.Record.Model);
         model.Shutdown();
     });
@@ -142,12 +127,7 @@ public class VideoJobTests(StandInFixture standIn)
             Assert.False(string.IsNullOrWhiteSpace(model.GenerationValidationMessage));
             model.ClearVideoEndFrameCommand.Execute(null);
             Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoStartFrame, [start]));
-            Assert.True(model.GenerateCommand.CanExecute(null), $"{provider}: {model.GenerationValidationMessage}");
-            var before = model.GalleryItems.Count(item => !item.Record.IsInputAsset);
-            model.GenerateCommand.Execute(null);
-            Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => !item.Record.IsInputAsset && item.Record.State is "completed" or "failed") > before, 60), model.ActivityText);
-            var video = model.GalleryItems.First(item => !item.Record.IsInputAsset);
-            Assert.True(video.IsVideo && video.HasLocalFile, $"{provider}: {video.Record.State} {video.Record.Error}");
+            var video = await GenerateVideoAsync(model, provider);
             Assert.Single(video.Record.ReferencePaths);
             model.ClearVideoStartFrameCommand.Execute(null);
         }
@@ -179,11 +159,7 @@ public class VideoJobTests(StandInFixture standIn)
         Assert.Equal("Multi-Shot is unavailable through this provider.", model.GenerationValidationMessage);
         model.SelectedProvider = "KIE.ai";
         model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Kling30).DisplayName;
-        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
-        model.GenerateCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => item.Record.State is "completed" or "failed"), 60), model.ActivityText);
-        var video = Assert.Single(model.GalleryItems);
-        Assert.True(video.HasLocalFile, $"{video.Record.State} {video.Record.Error}");
+        var video = await GenerateVideoAsync(model, "storyboard");
         var payload = System.Text.Json.JsonDocument.Parse(video.Record.RequestPayloadJson!).RootElement;
         Assert.Equal(3, payload.GetProperty("input").GetProperty("multi_prompt").GetArrayLength());
         model.Shutdown();
@@ -261,11 +237,7 @@ public class VideoJobTests(StandInFixture standIn)
         Assert.Equal(("custom", false), (model.SeedanceFaceGridStyle, model.HasFaceGridError));
         model.SeedanceFaceGridOpacity = 0.5;
         model.Prompt = "Replace the jacket with a red raincoat";
-        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
-        model.GenerateCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => !item.Record.IsInputAsset && !item.IsPending), 60), model.ActivityText);
-        var video = model.GalleryItems.First(item => !item.Record.IsInputAsset);
-        Assert.True(video.HasLocalFile, $"{video.Record.State} {video.Record.Error}");
+        await GenerateVideoAsync(model, "Seedance edit");
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(workspace.Paths.ReferenceDirectory, "Derived", "FaceGrid"), "*", SearchOption.AllDirectories));
         await model.SaveNowAsync();
         model.Shutdown();
