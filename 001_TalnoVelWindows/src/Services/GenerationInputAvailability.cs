@@ -50,12 +50,13 @@ public static class GenerationInputAvailability
 
     /// <summary>
     /// Builds the request only to see whether it throws; only ArgumentException becomes a message,
-    /// keeping its first line without a trailing carriage return. Other exceptions propagate.
+    /// keeping its first line without a trailing carriage return or the parameter name .NET adds.
+    /// Other exceptions propagate.
     /// </summary>
     private static string? RequestValidation(Func<MediaGenerationRequest> request)
     {
         try { request(); return null; }
-        catch (ArgumentException error) { return error.Message.Split('\n')[0].TrimEnd('\r'); }
+        catch (ArgumentException error) { return error.Message.Split('\n')[0].TrimEnd('\r').Split(" (Parameter")[0]; }
     }
 }
 

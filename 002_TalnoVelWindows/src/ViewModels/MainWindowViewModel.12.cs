@@ -183,7 +183,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             if (!CanGenerate) return Localized("Activate a license to generate.", "Активируйте лицензию для генерации.");
             if (!IsProviderConfigured) return Localized("Add a provider API key.", "Добавьте API-ключ провайдера.");
             // Catalog validation reports problems as ArgumentException. Only the first line of the
-            // message is shown, without a trailing carriage return.
+            // message is shown, without a trailing carriage return or the parameter name .NET adds.
             try
             {
                 if (IsImageMode && ImageModelCatalog.FindByDisplayName(SelectedModel) is { } image)
@@ -238,7 +238,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
                 return Localized("Select a model.", "Выберите модель.");
             }
-            catch (ArgumentException exception) { return exception.Message.Split('\n')[0].TrimEnd('\r'); }
+            catch (ArgumentException exception) { return exception.Message.Split('\n')[0].TrimEnd('\r').Split(" (Parameter")[0]; }
         }
     }
 

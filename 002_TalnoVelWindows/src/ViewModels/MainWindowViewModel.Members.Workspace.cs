@@ -138,7 +138,8 @@ public sealed partial class MainWindowViewModel
             nameof(CustomCurrencyRate), nameof(CustomCurrencyBalanceInUsd), nameof(KieCreditsInCustomCurrency), nameof(Prompt), nameof(SourceVideoItem), nameof(SourceAudioItem) })
             RaisePropertyChanged(name);
         RaiseGalleryFilterProperties();
-        RaiseVideoInputProperties();
+        // As the Mode setter does on every change: the restored mode's panels and labels.
+        RaiseModeProperties();
     }
 }
 

@@ -46,6 +46,8 @@ public sealed partial class MainWindowViewModel
             _applyLanguage(AppLanguage);
             RaisePropertyChanged();
             RaisePropertyChanged(nameof(IsRussianLanguage));
+            // Every label and text the view model words in the chosen language is read again.
+            RaisePropertyChanged(string.Empty);
             QueueSave();
         }
     }

@@ -48,6 +48,7 @@ public partial class MainWindow : Window
         model.PropertyChanged += (_, args) =>
         {
             if (args.PropertyName == nameof(MainWindowViewModel.SelectedSettingsPane)) ShowSettingsPane();
+            if (args.PropertyName == nameof(MainWindowViewModel.UiScale)) ApplyUiScale();
         };
         SettingsTabs.SelectionChanged += (_, _) =>
         {
@@ -66,7 +67,11 @@ public partial class MainWindow : Window
             model.LyricsTextReplacementRequested -= ReplaceLyricsText;
         };
         ShowSettingsPane();
+        ApplyUiScale();
     }
+
+    /// <summary>The chosen interface scale enlarges or shrinks the whole window content.</summary>
+    private void ApplyUiScale() => ScaleRoot.LayoutTransform = new Avalonia.Media.ScaleTransform(_model.UiScale, _model.UiScale);
 
     /// <summary>The window's video player, bound by the player surface.</summary>
     public VlcPlaybackController Playback { get; }

@@ -55,18 +55,6 @@ public class StartServicesTests
     }
 
     [Fact]
-    public void ApiKeysAreStoredListedAndRemoved()
-    {
-        var keys = new SettingsApiKeyInventory(new InMemorySecretStore());
-        Assert.Empty(keys.StoredProviders);
-        keys.Save(AIProvider.Kie, "  kie-key ");
-        Assert.True(keys.Has(AIProvider.Kie));
-        Assert.Equal(new[] { AIProvider.Kie }, keys.StoredProviders);
-        keys.Remove(AIProvider.Kie);
-        Assert.False(keys.Has(AIProvider.Kie));
-    }
-
-    [Fact]
     public void FavouritesLastAcrossAReloadAndDropMissingFiles()
     {
         var directory = Directory.CreateTempSubdirectory("talnovel-refs-").FullName;

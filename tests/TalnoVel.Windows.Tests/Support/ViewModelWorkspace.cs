@@ -2,6 +2,7 @@ using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Themes;
 using TalnoVel.Windows.ViewModels;
+using TalnoVel.Windows.Views;
 
 namespace TalnoVel.Windows.Tests.Support;
 
@@ -68,6 +69,20 @@ internal sealed class ViewModelWorkspace : IDisposable
         await model.InitializeAsync();
         model.OnLicenseStatusChanged(true);
         return model;
+    }
+
+    /// <summary>
+    /// App's main window over a licensed view model of this workspace, shown at its default size,
+    /// as App's runtime makes it (the tests reach the stand-in through this workspace's client).
+    /// </summary>
+    public async Task<MainWindow> OpenWindowAsync()
+    {
+        var model = await BuildLicensedAsync();
+        var sound = new VlcPlaybackController();
+        _owned.Add(sound);
+        var window = new MainWindow(model, model.Playback, sound, new AvaloniaWindowsDialogService(), new BifrostHandoff(), new AvaloniaDesktopIntegration());
+        window.Show();
+        return window;
     }
 
     public void Dispose()
