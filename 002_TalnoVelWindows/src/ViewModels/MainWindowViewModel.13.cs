@@ -301,11 +301,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
     public bool IsKling4References
     {
-        get { return SelectedVideoModelId is VideoModelId.Kling4Reference or VideoModelId.Kling4FlashReference; }
+        get { return SelectedVideoModelId is VideoModelId.Kling4References or VideoModelId.Kling4FlashReferences; }
     }
     public bool IsKling4Keyframes
     {
-        get { return SelectedVideoModelId is VideoModelId.Kling4KeyframesStart or VideoModelId.Kling4KeyframesEnd or VideoModelId.Kling4FlashKeyframes; }
+        get { return SelectedVideoModelId is VideoModelId.Kling4Keyframes or VideoModelId.Kling4Image or VideoModelId.Kling4FlashImage; }
     }
     public bool IsKling4Edit
     {

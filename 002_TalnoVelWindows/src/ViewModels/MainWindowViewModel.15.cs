@@ -430,9 +430,13 @@ public sealed partial class MainWindowViewModel
             || imageModel.Id is TalnoVel.Windows.Models.ImageModelId.GptImage2 or TalnoVel.Windows.Models.ImageModelId.KieGptImage2Edit
                 or TalnoVel.Windows.Models.ImageModelId.KieGptImage2Text or TalnoVel.Windows.Models.ImageModelId.KieNanoBananaPro);
 
+    /// <summary>
+    /// Topaz Image Enhance is the catalogues' upscaler; which provider offers it is the provider
+    /// catalogue's to say (today KIE.ai).
+    /// </summary>
     public bool IsTopazImageEnhance =>
-        IsImageMode && CurrentProvider == AIProvider.Fal
-        && TalnoVel.Windows.Services.ImageModelCatalog.FindByDisplayName(SelectedModel)?.Id == TalnoVel.Windows.Models.ImageModelId.TopazImageUpscale;
+        IsImageMode
+        && TalnoVel.Windows.Services.ImageModelCatalog.FindByDisplayName(SelectedModel)?.Id == TalnoVel.Windows.Models.ImageModelId.TopazImageEnhance;
     public bool ShowsImageOutputSettings => IsImageMode && !IsTopazImageEnhance;
 
     public string ImageQualitySettingLabel =>

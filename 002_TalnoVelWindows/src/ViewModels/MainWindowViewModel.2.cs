@@ -301,6 +301,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             if (args.PropertyName is nameof(VideoDuration) or nameof(AutomaticVideoDuration) or nameof(VideoUsesSourceDuration) or nameof(SeedanceTask) or nameof(ShotTotalDurationText) or nameof(SelectedProvider) or nameof(Prompt))
                 RaiseDurationSelectorProperties();
         };
+        // The model's durations are replaced after Mode and SelectedModel are raised, so the
+        // selector follows the list itself as well.
+        DurationOptions.CollectionChanged += (_, _) => RaiseDurationSelectorProperties();
         RaiseDurationSelectorProperties();
     }
 

@@ -112,14 +112,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var originalPrompt = Prompt;
         if (definition is null || !ProviderModelCatalog.Supports(provider, definition.Id)) { ActivityText = "Image model is unavailable through this provider."; return; }
         // The two upscale models may run with an empty prompt; all others require one.
-        if (definition.Id is not (ImageModelId.TopazImageUpscale or ImageModelId.ImageUpscale) && string.IsNullOrWhiteSpace(originalPrompt)) { ActivityText = Localized("Write a prompt before generating.", "Напишите промпт перед генерацией."); return; }
+        if (definition.Id is not (ImageModelId.TopazImageEnhance or ImageModelId.ImageUpscale) && string.IsNullOrWhiteSpace(originalPrompt)) { ActivityText = Localized("Write a prompt before generating.", "Напишите промпт перед генерацией."); return; }
         // Topaz upscale sends no prompt, the plain upscale sends the raw prompt, and every other
         // model gets the compiled prompt.
-        var compiled = definition.Id == ImageModelId.TopazImageUpscale ? "" : definition.Id == ImageModelId.ImageUpscale ? originalPrompt : CompiledPrompt(originalPrompt);
+        var compiled = definition.Id == ImageModelId.TopazImageEnhance ? "" : definition.Id == ImageModelId.ImageUpscale ? originalPrompt : CompiledPrompt(originalPrompt);
         var paths = ExistingPaths(ReferenceImages);
         if (paths.Length > ImageReferenceLimit) { ActivityText = $"{definition.DisplayName}: maximum {ImageReferenceLimit} reference images."; return; }
-        var options = new ImageGenerationOptions(definition.Id, compiled, definition.Id == ImageModelId.TopazImageUpscale ? 1 : ImageCount, AspectRatio, Resolution, OutputFormat, ImageQuality, [], definition.Id == ImageModelId.FluxInpaint ? InpaintMaskPath : null);
-        if (definition.Id == ImageModelId.TopazImageUpscale)
+        var options = new ImageGenerationOptions(definition.Id, compiled, definition.Id == ImageModelId.TopazImageEnhance ? 1 : ImageCount, AspectRatio, Resolution, OutputFormat, ImageQuality, [], definition.Id == ImageModelId.FluxInpaint ? InpaintMaskPath : null);
+        if (definition.Id == ImageModelId.TopazImageEnhance)
         {
             // Only the first reference image is used as the upscale source. With no references,
             // the size check and pre-validation are skipped.

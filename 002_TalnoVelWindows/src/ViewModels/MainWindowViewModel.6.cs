@@ -47,7 +47,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Sync 3 uses its own text. For the other models, the text depends on whether an audio file
     /// slot is shown or the speech comes from typed text.
     /// </summary>
-    public string LipSyncHelpText => SelectedVideoModelId == VideoModelId.KlingSync3
+    public string LipSyncHelpText => SelectedVideoModelId == VideoModelId.SyncLipSyncV3
         ? Localized(
             "Sync 3 matches the lips in your video to the audio. The selected mode determines output duration.",
             "Sync 3 синхронизирует губы в видео с аудио. Выбранный режим определяет длительность результата.")

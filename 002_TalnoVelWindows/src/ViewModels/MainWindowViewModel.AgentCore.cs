@@ -20,7 +20,7 @@ public sealed partial class MainWindowViewModel
         var paths = entity.Images.Select(image => image.LocalPath).OfType<string>().ToArray();
         if (ShowsKling4Inputs)
         {
-            if (SelectedVideoModelId == VideoModelId.Kling4Video)
+            if (SelectedVideoModelId == VideoModelId.Kling4Text)
                 throw new InvalidOperationException("Kling 4 Text does not accept image references. Choose an image or references mode.");
             // In keyframe mode the first insert fills the Start frame; once a Start frame exists,
             // later entries go to the middle frames instead.
@@ -97,10 +97,10 @@ public sealed partial class MainWindowViewModel
         if (_kling4.Videos.Any(video => IsShorterThanMinimum(video, minimum))) return true;
         // Element clips use a fixed three-second minimum rather than the provider minimum used for
         // plain videos.
-        if ((IsKling4References || model == VideoModelId.KlingFlashEdit)
+        if ((IsKling4References || model == VideoModelId.Kling4FlashEdit)
             && _kling4.Elements.Any(element => IsShorterThanMinimum(element.Video, 3)))
             return true;
-        return model == VideoModelId.KlingFlashEdit && IsShorterThanMinimum(_kling4.FlashEditSource, minimum);
+        return model == VideoModelId.Kling4FlashEdit && IsShorterThanMinimum(_kling4.FlashEditSource, minimum);
     }
 
     private List<PaddingInput> PaddingInputs(VideoModelId model)

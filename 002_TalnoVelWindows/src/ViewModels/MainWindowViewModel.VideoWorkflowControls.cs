@@ -6,7 +6,7 @@ namespace TalnoVel.Windows.ViewModels;
 
 public sealed partial class MainWindowViewModel
 {
-    public bool ShowsSync3DurationMode => IsVideoMode && SelectedVideoModelId == VideoModelId.Sync3Create;
+    public bool ShowsSync3DurationMode => IsVideoMode && SelectedVideoModelId == VideoModelId.SyncLipSyncV3;
     public string Sync3DurationModeLabel => Localized("Duration mismatch", "Разная длительность");
     public string[] Sync3DurationModeOptions => [
         Localized("Trim to shorter input", "Обрезать по короткому входу"),

@@ -188,6 +188,23 @@ public partial class MainWindow : Window
         await _bifrostHandoff.DragFileAsync(args, this, path);
     }
 
+    /// <summary>The prompt history is read from the gallery each time it opens.</summary>
+    private void OnRecentPromptsOpened(object? sender, EventArgs args) => RecentPromptsBox.ItemsSource = _model.RecentGenerationPrompts();
+
+    /// <summary>A prompt picked from the history replaces the one being written.</summary>
+    private void OnRecentPromptPicked(object? sender, SelectionChangedEventArgs args)
+    {
+        if (RecentPromptsBox.SelectedItem is not GenerationRecord record) return;
+        _model.Prompt = record.Prompt;
+        RecentPromptsBox.SelectedItem = null;
+    }
+
+    /// <summary>A gallery image opens in Flux Inpaint as its source, ready for a mask.</summary>
+    private void OnEditInFluxInpaint(object? sender, RoutedEventArgs args)
+    {
+        if (sender is Control { DataContext: GalleryItemViewModel item }) _model.PrepareFluxInpaint(item);
+    }
+
     private void OnOpenAbout(object? sender, RoutedEventArgs args) =>
         new AboutTalnoVelWindow(_model, () => (Application.Current?.ApplicationLifetime as IClassicDesktopStyleApplicationLifetime)?.TryShutdown(),
             () => (Application.Current as App)?.OpenWorkspaceWindow()).Show(this);

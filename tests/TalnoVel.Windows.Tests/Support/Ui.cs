@@ -21,6 +21,17 @@ internal static class Ui
         return root.GetVisualDescendants().OfType<T>().Where(control => control.IsEffectivelyVisible);
     }
 
+    /// <summary>Lays the window out and renders a frame, so pointer input finds what is drawn.</summary>
+    public static void Render(Window window)
+    {
+        window.UpdateLayout();
+        for (var frame = 0; frame < 3; frame++)
+        {
+            Avalonia.Headless.AvaloniaHeadlessPlatform.ForceRenderTimerTick();
+            Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+        }
+    }
+
     /// <summary>The visible button bound to the command (and parameter, where one is given).</summary>
     public static Button Button(Visual root, ICommand command, object? parameter = null) =>
         Visible<Button>(root).FirstOrDefault(button => ReferenceEquals(button.Command, command) && (parameter is null || Equals(button.CommandParameter, parameter)))

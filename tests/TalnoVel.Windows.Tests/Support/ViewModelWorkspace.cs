@@ -18,6 +18,8 @@ internal sealed class ViewModelWorkspace : IDisposable
     private readonly WorkspaceStateStore _state;
     private readonly List<IDisposable> _owned = [];
     private readonly WorkspaceTaskRegistry _tasks = new();
+    // The desktop whose main window the desktop integration copies through, as App's is.
+    private readonly Avalonia.Controls.ApplicationLifetimes.ClassicDesktopStyleApplicationLifetime _desktop = new();
 
     public ViewModelWorkspace(HttpClient http, AppPaths? paths = null, InMemorySecretStore? secrets = null)
     {
@@ -46,7 +48,7 @@ internal sealed class ViewModelWorkspace : IDisposable
         var sound = new VlcPlaybackController();
         _owned.AddRange([session, playback, sound]);
         var model = new MainWindowViewModel(session, media, new FalImageGenerationService(fal, queue, assets, secretProvider), new FalMediaGenerationService(queue, fal, assets),
-            fal, new FalPricingService(fal, Paths), license, Secrets, new AvaloniaDesktopIntegration(), playback, sound,
+            fal, new FalPricingService(fal, Paths), license, Secrets, new AvaloniaDesktopIntegration(_desktop), playback, sound,
             new WindowsMediaTrimService(Path.Combine(Paths.ReferenceDirectory, "Derived", "Trim")), new NoopGlobalHotkeyService(),
             new FileSystemBifrostBridgeClient(Paths), new FileSystemBridgeInbox(Paths, "1.0.0"), ThemeManager.Apply, LocalizationManager.Apply, storage, Paths.MediaDirectory);
         model.ConfigureWindowSession(session, _tasks);
@@ -72,16 +74,21 @@ internal sealed class ViewModelWorkspace : IDisposable
     }
 
     /// <summary>
-    /// App's main window over a licensed view model of this workspace, shown at its default size,
-    /// as App's runtime makes it (the tests reach the stand-in through this workspace's client).
+    /// App's main window over a view model of this workspace (licensed unless asked otherwise),
+    /// shown at its default size, as App's runtime makes it; the tests reach the stand-in through
+    /// this workspace's client.
     /// </summary>
-    public async Task<MainWindow> OpenWindowAsync()
+    public async Task<MainWindow> OpenWindowAsync(bool licensed = true)
     {
-        var model = await BuildLicensedAsync();
+        MainWindowViewModel model;
+        if (licensed) model = await BuildLicensedAsync();
+        else { model = Build(); await model.InitializeAsync(); }
         var sound = new VlcPlaybackController();
         _owned.Add(sound);
-        var window = new MainWindow(model, model.Playback, sound, new AvaloniaWindowsDialogService(), new BifrostHandoff(), new AvaloniaDesktopIntegration());
+        var window = new MainWindow(model, model.Playback, sound, new AvaloniaWindowsDialogService(), new BifrostHandoff(), new AvaloniaDesktopIntegration(_desktop));
+        _desktop.MainWindow = window;
         window.Show();
+        if (model.IsWelcomeOpen) Ui.Click(window, model.DismissWelcomeCommand);
         return window;
     }
 

@@ -1,5 +1,8 @@
 using System.Reflection;
 using System.Text.Json;
+using Avalonia.Controls;
+using Avalonia;
+using Avalonia.Headless;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
@@ -56,24 +59,30 @@ public class ImageJobTests(StandInFixture standIn)
     });
 
     [Fact]
-    public Task CameraPresetsAreAppliedCycledResetAndCompiledIntoThePrompt() => HeadlessApp.Run(async () =>
+    public Task CameraBuilderIsAppliedCycledResetAndCompiledIntoThePrompt() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await workspace.BuildLicensedAsync();
-        model.OpenCameraBuilderCommand.Execute(null);
-        model.CameraBuilderDraftCamera = CameraPresetCatalog.Get("Camera")[0].Label;
-        model.ApplyCameraBuilderCommand.Execute(null);
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
+        Ui.Click(window, model.OpenCameraBuilderCommand);
+        Ui.Choose(window, model.CameraOptions, CameraPresetCatalog.Get("Camera")[0].Label);
+        Ui.Click(window, model.ApplyCameraBuilderCommand);
         Assert.Equal(CameraPresetCatalog.Get("Camera")[0].Label, model.CameraPreset);
-        model.CycleCameraPresetCommand.Execute("Camera:1");
+        Ui.Click(window, model.CycleCameraPresetCommand, "Camera:1");
         Assert.Equal(CameraPresetCatalog.Get("Camera")[1].Label, model.CameraPreset);
+        Assert.Equal(model.ModernCameraBuilderSummary, window.FindControl<TextBlock>("CameraSummaryText")!.Text);
+        Assert.NotEqual("Not in use · Default", model.ModernCameraBuilderSummary);
 
-        model.Prompt = "A street market at night";
+        model.MasterModeEnabled = true;
+        Ui.Visible<CheckBox>(window).Single(box => box.Content as string == "Show final prompt").IsChecked = true;
+        window.PromptBox.Text = "A street market at night";
+        Assert.True(await AppRuntime.Until(() => Ui.Visible<TextBox>(window).Any(box => box.IsReadOnly && box.Text!.Contains("CAMERA:"))));
         var result = await Generation.GenerateAsync(model, model.SelectedModel);
         Assert.Contains("CAMERA:", result.Record.CompiledPrompt);
 
-        model.ResetCameraBuilderCommand.Execute(null);
+        Ui.Click(window, model.ResetCameraBuilderCommand);
         Assert.Equal("Default", model.CameraPreset);
-        model.Shutdown();
+        window.Close();
     });
 
     private static async Task AddReferenceAsync(ViewModelWorkspace workspace, MainWindowViewModel model)
@@ -84,42 +93,68 @@ public class ImageJobTests(StandInFixture standIn)
             bitmap.Erase(SkiaSharp.SKColors.SteelBlue);
             File.WriteAllBytes(reference, bitmap.Encode(SkiaSharp.SKEncodedImageFormat.Png, 100).ToArray());
         }
+        // As a drop on the window's reference slot does.
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.Image, [reference]));
     }
 
     [Fact]
-    public Task UpscaleTakesTheFirstReference() => HeadlessApp.Run(async () =>
+    public Task TopazUpscalesItsSourceImageWithoutAPrompt() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await workspace.BuildLicensedAsync();
-        model.SelectedProvider = "KIE.ai";
-        model.SelectedModel = "Topaz Image Enhance";
-        Assert.False(model.GenerateCommand.CanExecute(null));
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
+        Ui.Choose(window, model.ProviderOptions, "KIE.ai");
+        Ui.Choose(window, model.ModelOptions, "Topaz Image Enhance");
+        Assert.False(window.PromptBox.IsEffectivelyVisible);
+        Assert.NotNull(Ui.TextShowing(window, "Upscale"));
+        Assert.Throws<Xunit.Sdk.XunitException>(() => Ui.Choice(window, model.AspectRatioOptions));
+        Assert.NotNull(Ui.TextShowing(window, "Source image"));
+        Assert.False(window.FindControl<Button>("GenerateButton")!.IsEffectivelyEnabled);
+        Assert.True(window.FindControl<TextBlock>("GenerationValidationText")!.IsEffectivelyVisible);
+
         await AddReferenceAsync(workspace, model);
-        model.Prompt = "Sharper, twice the size";
+        Assert.True(await AppRuntime.Until(() => window.FindControl<Button>("GenerateButton")!.IsEffectivelyEnabled));
         var result = await Generation.GenerateAsync(model, model.SelectedModel);
-        Assert.Equal("Kie", result.Record.Provider);
+        Assert.Equal(("Kie", ""), (result.Record.Provider, result.Record.CompiledPrompt));
         Assert.Single(result.Record.ReferencePaths);
-        model.Shutdown();
+        window.Close();
     });
 
     [Fact]
-    public Task InpaintMaskIsDrawnOnlyOverAReferenceAndKept() => HeadlessApp.Run(async () =>
+    public Task GalleryImageOpensInFluxInpaintAndTheMaskIsDrawnAndKept() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await workspace.BuildLicensedAsync();
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
         model.SelectedModel = "Flux Inpaint";
-        Assert.False(model.OpenInpaintMaskEditor());
+        Ui.Click(window.FindControl<Button>("InpaintMaskButton")!);
         Assert.Equal("Add a reference image before drawing a mask.", model.ActivityText);
-        await AddReferenceAsync(workspace, model);
-        Assert.True(model.OpenInpaintMaskEditor());
-        var mask = model.CreateInpaintMaskFilePath();
-        File.WriteAllBytes(mask, [137, 80, 78, 71]);
-        model.CommitInpaintMask(mask);
+
+        model.SelectedModel = model.ModelOptions[0];
+        window.PromptBox.Text = "A teapot on a table";
+        var image = await Generation.GenerateAsync(model, model.SelectedModel);
+        Ui.Click(Ui.Visible<Button>(window).First(button => button.DataContext == image && button.Content as string == "Edit in Flux Inpaint"));
+        Assert.True(model.IsFluxInpaint && model.CanEditInpaintMask);
+        Assert.Same(image, Assert.Single(model.ReferenceImages));
+
+        Ui.Click(window.FindControl<Button>("InpaintMaskButton")!);
+        Assert.True(model.IsMaskEditorOpen);
+        var canvas = window.FindControl<Canvas>("MaskCanvas")!;
+        Ui.Render(window);
+        var centre = canvas.TranslatePoint(new Avalonia.Point(canvas.Bounds.Width / 2, canvas.Bounds.Height / 2), window)!.Value;
+        window.MouseDown(centre, Avalonia.Input.MouseButton.Left);
+        window.MouseUp(centre, Avalonia.Input.MouseButton.Left);
+        Assert.Single(canvas.Children);
+        Ui.Click(window.FindControl<Button>("MaskClearButton")!);
+        Assert.Empty(canvas.Children);
+        window.MouseDown(centre, Avalonia.Input.MouseButton.Left);
+        window.MouseUp(centre, Avalonia.Input.MouseButton.Left);
+        Ui.Click(window.FindControl<Button>("MaskApplyButton")!);
         Assert.True(model.HasInpaintMask && !model.IsMaskEditorOpen);
+        Assert.Equal("This image model is unavailable through Fal.", window.FindControl<TextBlock>("GenerationValidationText")!.Text);
         await model.SaveNowAsync();
-        Assert.Contains(Path.GetFileName(mask), File.ReadAllText(workspace.Paths.StateFilePath));
-        model.Shutdown();
+        Assert.Contains(Path.GetFileName(model.InpaintMaskPath), File.ReadAllText(workspace.Paths.StateFilePath));
+        window.Close();
     });
 
     [Fact]
