@@ -22,8 +22,11 @@ namespace TalnoVel.Windows.Controls;
 /// </summary>
 public sealed class MediaInputDrop : AvaloniaObject
 {
+    // Automatic is the property's default, so setting it raises no change; the control is wired up
+    // as the value is set instead, or an Automatic drop area would take no drops.
     public static readonly AttachedProperty<MediaInputTarget> TargetProperty =
-        AvaloniaProperty.RegisterAttached<MediaInputDrop, Control, MediaInputTarget>("Target");
+        AvaloniaProperty.RegisterAttached<MediaInputDrop, Control, MediaInputTarget>("Target",
+            coerce: (target, value) => { if (target is Control control) Attach(control); return value; });
     // Places an existing video output into a VID slot, including its remix.
     public static readonly AttachedProperty<string> VideoIdProperty =
         AvaloniaProperty.RegisterAttached<MediaInputDrop, Control, string>("VideoId");

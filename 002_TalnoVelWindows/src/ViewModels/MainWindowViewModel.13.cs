@@ -39,9 +39,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             if (IsMediaInputAvailable(MediaInputTarget.SourceVideo)) return MediaInputTarget.SourceVideo;
             if (IsMediaInputAvailable(MediaInputTarget.VideoReferenceVideos)) return MediaInputTarget.VideoReferenceVideos;
         }
-        // Kling O3 Edit takes videos as references even when no multi-reference routing is in use.
-        // This matches the VideoReferenceVideos case in IsMediaInputAvailable.
-        if (CanImportVideo(path) && SelectedVideoModelId == VideoModelId.KlingO3Edit) return MediaInputTarget.VideoReferenceVideos;
+        // Kling O3 Edit takes its video as the source video: both providers' requests send that one
+        // and no reference videos.
+        if (CanImportVideo(path) && SelectedVideoModelId == VideoModelId.KlingO3Edit) return MediaInputTarget.SourceVideo;
         if (CanImportVideo(path) && ShowsKlingElementsPanel) return MediaInputTarget.VideoElements;
         if (CanImportVideo(path) && (ShowsVideoEditPanel || ShowsVideoEnhancePanel)) return MediaInputTarget.SourceVideo;
         if (CanImportVideo(path) && ShowsKlingLipSyncPanel) return MediaInputTarget.VideoLipSourceVideo;

@@ -274,10 +274,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Only GPT Image 2.6 premium priced through Kie depends on prompt text, so other models skip
-    /// the re-estimate after edits.
+    /// Audio is priced by its text, and GPT Image 2.6 premium through Kie by its prompt; other
+    /// models skip the re-estimate after edits (they are priced again only when the prompt turns
+    /// blank or stops being blank, since a request may need one).
     /// </summary>
-    private bool PriceDependsOnPrompt => !IsAudioMode && ShowsKieGptImagePrice
+    private bool PriceDependsOnPrompt => IsAudioMode || ShowsKieGptImagePrice
         && ImageModelCatalog.FindByDisplayName(SelectedModel) is { } image && GptImage26.IsGptImage26Premium(image.Id);
 
     private void QueuePromptCostEstimate()
@@ -315,5 +316,5 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         _promptCostDebounce = null;
     }
 
-    private static bool IsKlingEdit(VideoModelId? model) => model is VideoModelId.Kie20Edit20 or VideoModelId.Kie30Edit30 or VideoModelId.KlingElements;
+    private static bool IsKlingEdit(VideoModelId? model) => model is VideoModelId.KlingO3Edit or VideoModelId.KlingO3ProEdit or VideoModelId.KlingO1Edit;
 }

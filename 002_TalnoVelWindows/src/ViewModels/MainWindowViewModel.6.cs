@@ -212,7 +212,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // cleaned text back into the editor.
             if (input != value) RaisePropertyChanged(nameof(EditorPrompt));
             _editorPromptRefresh.Stop();
-            if (publishNow) PublishEditorInput(); else _editorPromptRefresh.Start();
+            if (!publishNow) _editorPromptRefresh.Start();
+            else
+            {
+                PublishEditorInput();
+                // A request that needs a prompt can be priced once there is one.
+                if (!PriceDependsOnPrompt) _ = RefreshCostEstimateAsync();
+            }
         }
     }
 
@@ -224,11 +230,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         _publishingEditorInput = true;
         try { RaisePropertyChanged(nameof(Prompt)); }
         finally { _publishingEditorInput = false; }
-        if (IsAudioMode)
-        {
-            RaisePropertyChanged(nameof(AudioStudioCharacterCountText));
-            QueuePromptCostEstimate();
-        }
+        if (IsAudioMode) RaisePropertyChanged(nameof(AudioStudioCharacterCountText));
+        if (PriceDependsOnPrompt) QueuePromptCostEstimate();
     }
 
     public string Prompt
@@ -243,15 +246,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // non-empty one, which is an edit rather than a fill or a clear. The finally block
             // always resets it.
             _editingPrompt = _prompt.Length > 0 && value.Length > 0;
+            var wasBlank = string.IsNullOrWhiteSpace(_prompt);
             try
             {
                 SetProperty(ref _prompt, value);
                 RememberModePrompt();
                 if (IsAudioMode) RaisePropertyChanged(nameof(AudioStudioCharacterCountText));
                 // Re-estimating on every prompt change is done only for models whose price depends
-                // on the prompt.
+                // on the prompt; the others are priced again when a prompt appears or goes.
                 if (PriceDependsOnPrompt)
                     QueuePromptCostEstimate();
+                else if (wasBlank != string.IsNullOrWhiteSpace(value))
+                    _ = RefreshCostEstimateAsync();
                 QueueSave();
             }
             finally { _editingPrompt = false; }

@@ -49,7 +49,7 @@ public sealed partial class MainWindowViewModel
                 var options = videoOptions = CaptureVideoOptions(ProviderModelCatalog.WithProviderOptions(provider, video), CompiledPrompt(Prompt), Prompt);
                 endpoint = ProviderRequestFactory.CreateVideo(provider, options).Endpoint;
                 configuration = VideoPriceConfiguration(provider, options);
-                estimate = live => ProviderCostEstimator.EstimateVideo(provider, options, 0, live);
+                estimate = _ => null;
             }
             else if (IsAudioMode && AudioModelCatalog.FindByDisplayName(SelectedModel) is { } audio)
             {
@@ -70,10 +70,22 @@ public sealed partial class MainWindowViewModel
             await PresentProviderEstimateAsync(revision, "", CurrentEndpointText ?? "", null);
             return;
         }
+        var inputSeconds = 0d;
+        if (videoOptions is not null)
+        {
+            // The inputs' lengths (source, reference videos and audio, as trimmed) price what the
+            // provider bills by input, and are kept for the input checks.
+            try { videoOptions = await PrepareVideoResolvedInputsAsync(videoOptions, cancellationToken, provider); }
+            catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException) { }
+            await StoreVideoAvailabilityContextAsync(revision, configuration, videoOptions);
+            var resolved = VideoEstimateInputContext.OptionsForEstimate(provider, videoOptions);
+            var seconds = inputSeconds = VideoEstimateInputContext.InputDuration(videoOptions);
+            estimate = live => ProviderCostEstimator.EstimateVideo(provider, resolved, seconds, live);
+        }
         var offline = estimate(null);
         await PresentProviderEstimateAsync(revision, configuration, endpoint, offline);
         // The preview edition explains a video's price line by line.
-        if (revision == _estimateRevision) UpdatePreviewPricingDetails(videoOptions, 0, offline);
+        if (revision == _estimateRevision) UpdatePreviewPricingDetails(videoOptions, inputSeconds, offline);
         if (!IsProviderConfigured || _isOfflineFixture || _providerRouter is null && provider != AIProvider.Fal) return;
         try
         {

@@ -2,7 +2,9 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Input;
+using Avalonia.Input.Platform;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.ViewModels;
@@ -23,6 +25,22 @@ public partial class MainWindow : Window
     private readonly BifrostHandoff _bifrostHandoff;
     private readonly IDesktopIntegration _desktopIntegration;
     private BifrostHotkeyAction? _recordingAction;
+
+    private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<ComboBox, System.Collections.Specialized.NotifyCollectionChangedEventHandler> ChoiceRefills = new();
+
+    /// <summary>
+    /// Refilling a choice list (models, variants, durations, voices, languages…) drops its box's
+    /// selection while the view model keeps its value, so every box reads its value again once
+    /// its list has settled.
+    /// </summary>
+    static MainWindow() => ItemsControl.ItemsSourceProperty.Changed.AddClassHandler<ComboBox>((combo, args) =>
+    {
+        var refilled = ChoiceRefills.GetValue(combo, box => (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
+            Avalonia.Data.BindingOperations.GetBindingExpressionBase(box, Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItemProperty)?.UpdateTarget(),
+            Avalonia.Threading.DispatcherPriority.Loaded));
+        if (args.OldValue is System.Collections.Specialized.INotifyCollectionChanged old) old.CollectionChanged -= refilled;
+        if (args.NewValue is System.Collections.Specialized.INotifyCollectionChanged choices) choices.CollectionChanged += refilled;
+    });
 
     /// <summary>For the designer only.</summary>
     public MainWindow() : this(null!, null!, null!, new AvaloniaWindowsDialogService(), new BifrostHandoff(), null!)
@@ -55,10 +73,13 @@ public partial class MainWindow : Window
             if (SettingsTabs.SelectedIndex is var index and >= 0 && index < SettingsPanes.Length && model.SelectedSettingsPane != SettingsPanes[index])
                 model.SelectSettingsPaneCommand.Execute(SettingsPanes[index]);
         };
-        // Refilling the model list drops the box's selection while the view model keeps its model,
-        // so the box is pointed at it again once the list has settled.
-        model.ModelOptions.CollectionChanged += (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() => ModelCombo.SelectedItem = model.SelectedModel);
         KeyDown += OnKeyDown;
+        // Ctrl+V is seen even after a text box took it: media on the clipboard still reaches the slots.
+        AddHandler(KeyDownEvent, (_, args) =>
+        {
+            if (args.Key == Key.V && args.KeyModifiers == KeyModifiers.Control && _recordingAction is null)
+                _ = PasteMediaAsync(inTextBox: FocusManager?.GetFocusedElement() is TextBox);
+        }, RoutingStrategies.Bubble, handledEventsToo: true);
         Closed += (_, _) =>
         {
             model.PreviewLibraryRequested -= OpenPreviewLibrary;
@@ -117,6 +138,7 @@ public partial class MainWindow : Window
             Close();
             args.Handled = true;
         }
+
     }
 
     private void StopHotkeyRecording()
@@ -163,6 +185,42 @@ public partial class MainWindow : Window
             _model.ActivityText = "Could not make the depth map: " + exception.Message;
         }
         finally { DepthMapButton.IsEnabled = true; }
+    }
+
+    /// <summary>A custom face-grid PNG; a file the grid can't use is reported beside the grid.</summary>
+    private async void OnChooseFaceGridPng(object? sender, RoutedEventArgs args)
+    {
+        if ((await _dialogs.PickMediaFilesAsync(this, "Face grid PNG", multiple: false)).FirstOrDefault() is { } path) await _model.SetFaceGridPngAsync(path);
+    }
+
+    /// <summary>
+    /// Ctrl+V pastes media: copied files go to the slots they fit, a copied picture to the image
+    /// slot the model takes. In a text box, copied text is the box's to paste.
+    /// </summary>
+    private async Task PasteMediaAsync(bool inTextBox)
+    {
+        if (Clipboard is not { } clipboard) return;
+        try
+        {
+            if (inTextBox && await clipboard.TryGetTextAsync() is { Length: > 0 }) return;
+            if (await clipboard.TryGetFilesAsync() is { Length: > 0 } files)
+            {
+                foreach (var path in files.Select(file => file.TryGetLocalPath()).OfType<string>())
+                    await _model.ImportMediaFilesAsync(_model.ResolveFilePasteTarget(path), [path]);
+            }
+            else if (await clipboard.TryGetBitmapAsync() is { } bitmap)
+            {
+                using var stream = new MemoryStream();
+                bitmap.Save(stream);
+                stream.Position = 0;
+                await _model.ImportMediaImageStreamAsync(MediaInputTarget.Automatic, stream, "clipboard.png");
+            }
+        }
+        // A picture the slot refuses is shown on the status line, as a drop's would be.
+        catch (Exception exception)
+        {
+            _model.ActivityText = exception.Message;
+        }
     }
 
     private async void OnChooseStorageFolder(object? sender, RoutedEventArgs args)

@@ -3,8 +3,12 @@ using Avalonia;
 using Avalonia.Automation.Peers;
 using Avalonia.Automation.Provider;
 using Avalonia.Controls;
+using Avalonia.Input;
 using Avalonia.Layout;
+using Avalonia.Platform.Storage;
 using Avalonia.VisualTree;
+using TalnoVel.Windows.Controls;
+using TalnoVel.Windows.Models;
 
 namespace TalnoVel.Windows.Tests.Support;
 
@@ -62,4 +66,46 @@ internal static class Ui
     /// <summary>The visible text block showing exactly this text.</summary>
     public static TextBlock? TextShowing(Visual root, string text) =>
         Visible<TextBlock>(root).FirstOrDefault(block => block.Text == text);
+
+    /// <summary>The visible drop target of an input slot.</summary>
+    public static Control Slot(Visual root, MediaInputTarget target) =>
+        Visible<Control>(root).FirstOrDefault(control => control.IsSet(MediaInputDrop.TargetProperty) && MediaInputDrop.GetTarget(control) == target
+            && control is not RecentReferenceButton && MediaInputDrop.GetReferenceId(control) is null)
+        ?? throw new Xunit.Sdk.XunitException($"No visible {target} slot.");
+
+    private static async Task<DataTransfer> FilesAsync(Visual root, string[] paths)
+    {
+        var data = new DataTransfer();
+        var storage = TopLevel.GetTopLevel(root)!.StorageProvider;
+        foreach (var path in paths)
+            data.Add(DataTransferItem.CreateFile(await storage.TryGetFileFromPathAsync(path) ?? throw new Xunit.Sdk.XunitException("No storage item for " + path)));
+        return data;
+    }
+
+    /// <summary>What the slot offers while files are dragged over it (None: it refuses them).</summary>
+    public static async Task<DragDropEffects> DragOverAsync(Visual root, MediaInputTarget target, params string[] paths)
+    {
+        var slot = Slot(root, target);
+        var args = new DragEventArgs(DragDrop.DragOverEvent, await FilesAsync(root, paths), slot, default, KeyModifiers.None);
+        slot.RaiseEvent(args);
+        return args.DragEffects;
+    }
+
+    /// <summary>Drops files from the file manager on the slot the window shows, and waits for the import.</summary>
+    public static async Task DropAsync(Visual root, MediaInputTarget target, params string[] paths)
+    {
+        var slot = Slot(root, target);
+        var data = await FilesAsync(root, paths);
+        var model = (TalnoVel.Windows.ViewModels.MainWindowViewModel)((Control)root).DataContext!;
+        var before = Inputs(model);
+        model.ActivityText = "";
+        slot.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, slot, default, KeyModifiers.None));
+        // The drop imports in the background: it is done when an input changed or a refusal was reported.
+        Assert.True(await AppRuntime.Until(() => Inputs(model) != before || model.ActivityText.Length > 0), $"{target}: nothing happened ({slot.GetType().Name}, accepted: {paths.All(path => model.CanAcceptMediaInput(target, path))})");
+    }
+
+    private static string Inputs(TalnoVel.Windows.ViewModels.MainWindowViewModel model) => string.Join("|",
+        new[] { model.ReferenceImages, model.VideoReferenceImages, model.VideoElements, model.VideoReferenceVideos, model.VideoReferenceAudios, model.SunoImageReferences, model.SunoVideoReferences, model.SunoAudioReferences }
+            .Select(items => string.Join(",", items.Select(item => item.Id)))
+            .Concat(new[] { model.VideoStartFrameItem, model.VideoEndFrameItem, model.SourceVideoItem, model.SourceAudioItem, model.SpeechSourceItem }.Select(item => item?.Id ?? "")));
 }

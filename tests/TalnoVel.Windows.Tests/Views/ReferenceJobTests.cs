@@ -1,6 +1,11 @@
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
+using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input.Platform;
+using Avalonia.Platform.Storage;
 using TalnoVel.Windows.Tests.Support;
+using TalnoVel.Windows.ViewModels;
 
 namespace TalnoVel.Windows.Tests.Views;
 
@@ -64,45 +69,48 @@ public class ReferenceJobTests(StandInFixture standIn)
     public Task ShortSourceVideoIsPaddedToTheModelsMinimumAndTheOriginalKept() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.SelectVideoCommand.Execute(null);
-        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.H3TurboExtend).DisplayName;
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceVideo, [MediaFiles.Video(workspace.Paths.DataDirectory, 1)]));
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
+        Ui.Click(window, model.SelectVideoCommand);
+        Ui.Choose(window, model.ModelOptions, VideoModelCatalog.Get(VideoModelId.H3TurboExtend).DisplayName);
+        await Ui.DropAsync(window, MediaInputTarget.SourceVideo, MediaFiles.Video(workspace.Paths.DataDirectory, 1));
         var original = model.SourceVideoItem!.Record.LocalPath!;
-        Assert.True(model.ShowsPrepareShortReferences);
 
-        model.PreparePreviewShortReferencesCommand.Execute(null);
+        Ui.Click(window, model.PreparePreviewShortReferencesCommand);
         Assert.True(await AppRuntime.Until(() => model.SourceVideoItem?.Record.LocalPath != original, 30), model.ActivityText);
         var padded = model.SourceVideoItem!.Record.LocalPath!;
         Assert.True(File.Exists(original));
         Assert.InRange((await WindowsInputMetadataReader.VideoAsync(padded))!.Metadata.DurationSeconds!.Value, 1.625, 1.8);
-        Assert.False(model.ShowsPrepareShortReferences);
-        model.Shutdown();
+        Assert.True(await AppRuntime.Until(() => !Ui.Visible<Button>(window).Any(button => button.Command == model.PreparePreviewShortReferencesCommand)));
+        window.Close();
     });
 
     [Fact]
-    public Task DroppedFilesFindTheSlotTheModelShows() => HeadlessApp.Run(async () =>
+    public Task DroppedAndPastedFilesFindTheSlotTheModelShows() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = workspace.Build();
-        await model.InitializeAsync();
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
         var directory = workspace.Paths.DataDirectory;
         var image = Path.Combine(directory, "still.png");
         File.WriteAllBytes(image, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
         var (clip, speech) = (MediaFiles.Video(directory, 2), MediaFiles.Tone(directory, 2));
 
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.Automatic, [image]));
+        await Ui.DropAsync(window, MediaInputTarget.Image, image);
         Assert.Single(model.ReferenceImages);
-        model.SelectVideoCommand.Execute(null);
-        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.SyncLipSyncV3).DisplayName;
-        Assert.Equal(2, await model.ImportMediaFilesAsync(MediaInputTarget.Automatic, [clip, speech]));
-        Assert.True(model.SourceVideoItem is { IsVideo: true } && model.SourceAudioItem is { IsAudio: true });
-        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Veo31Fast).DisplayName;
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.Automatic, [image]));
-        Assert.NotNull(model.VideoStartFrameItem);
-        model.SelectAudioCommand.Execute(null);
-        Assert.Equal(0, await model.ImportMediaFilesAsync(MediaInputTarget.Automatic, [image]));
-        model.Shutdown();
+        Ui.Click(window, model.SelectVideoCommand);
+        Ui.Choose(window, model.ModelOptions, VideoModelCatalog.Get(VideoModelId.SyncLipSyncV3).DisplayName);
+        await Ui.DropAsync(window, MediaInputTarget.Automatic, clip, speech);
+        Assert.True(await AppRuntime.Until(() => model.SourceVideoItem is { IsVideo: true } && model.SourceAudioItem is { IsAudio: true }), model.ActivityText);
+
+        // Ctrl+V with a copied file: the model's first free frame takes it.
+        Ui.Choose(window, model.ModelOptions, VideoModelCatalog.Get(VideoModelId.Veo31Fast).DisplayName);
+        await window.Clipboard!.SetFilesAsync([(await window.StorageProvider.TryGetFileFromPathAsync(image))!]);
+        window.KeyPress(Avalonia.Input.Key.V, Avalonia.Input.RawInputModifiers.Control, Avalonia.Input.PhysicalKey.V, "v");
+        Assert.True(await AppRuntime.Until(() => model.VideoStartFrameItem is not null), model.ActivityText);
+
+        Ui.Click(window, model.SelectAudioCommand);
+        Assert.Equal(Avalonia.Input.DragDropEffects.None, await Ui.DragOverAsync(window, MediaInputTarget.Automatic, image));
+        window.Close();
     });
 }

@@ -1,14 +1,26 @@
+using Avalonia.Controls;
+using TalnoVel.Windows.Controls;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
 using TalnoVel.Windows.ViewModels;
+using TalnoVel.Windows.Views;
 
 namespace TalnoVel.Windows.Tests.Views;
 
-/// <summary>A video job through the stand-in, behind the licence gate.</summary>
+/// <summary>Video jobs from the window's controls, through the stand-in, behind the licence gate.</summary>
 [Collection("stand-in")]
 public class VideoJobTests(StandInFixture standIn)
 {
+    /// <summary>App's window over a licensed view model, in video mode.</summary>
+    private static async Task<(MainWindow Window, MainWindowViewModel Model)> VideoWindowAsync(ViewModelWorkspace workspace)
+    {
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
+        Ui.Click(window, model.SelectVideoCommand);
+        return (window, model);
+    }
+
     /// <summary>A licensed view model in video mode.</summary>
     private static async Task<MainWindowViewModel> LicensedVideoAsync(ViewModelWorkspace workspace)
     {
@@ -17,7 +29,21 @@ public class VideoJobTests(StandInFixture standIn)
         return model;
     }
 
-    /// <summary>Generates and waits for the new result, which must be a video file.</summary>
+    /// <summary>Chooses the provider and model in the top bar.</summary>
+    private static void Choose(Window window, MainWindowViewModel model, string provider, VideoModelId family)
+    {
+        Ui.Choose(window, model.ProviderOptions, provider);
+        Ui.Choose(window, model.ModelOptions, VideoModelCatalog.Get(family).DisplayName);
+    }
+
+    /// <summary>Clicks Generate and waits for the new result, which must be a video file.</summary>
+    private static async Task<GalleryItemViewModel> GenerateVideoAsync(Window window, string what)
+    {
+        var video = await Generation.GenerateAsync(window, what);
+        Assert.True(video.IsVideo, what);
+        return video;
+    }
+
     private static async Task<GalleryItemViewModel> GenerateVideoAsync(MainWindowViewModel model, string what)
     {
         var video = await Generation.GenerateAsync(model, what);
@@ -25,16 +51,23 @@ public class VideoJobTests(StandInFixture standIn)
         return video;
     }
 
+    private static string Picture(ViewModelWorkspace workspace, string name = "portrait.png")
+    {
+        var path = Path.Combine(workspace.Paths.DataDirectory, name);
+        File.WriteAllBytes(path, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        return path;
+    }
+
     [Fact]
     public Task TextToVideoBecomesAGalleryVideo() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedVideoAsync(workspace);
-        model.Prompt = "A slow pan across a misty forest";
+        var (window, model) = await VideoWindowAsync(workspace);
+        window.PromptBox.Text = "A slow pan across a misty forest";
         var candidates = model.ModelOptions.ToArray();
         var runnable = candidates.FirstOrDefault(option => { model.SelectedModel = option; return model.GenerateCommand.CanExecute(null); });
         Assert.True(runnable is not null, model.GenerationValidationMessage);
-        var video = await GenerateVideoAsync(model, runnable);
+        var video = await GenerateVideoAsync(window, runnable);
         Assert.Equal(runnable, video.Record.Model);
 
         // The embedded player is the Windows build's; here the video goes to the default application.
@@ -52,7 +85,7 @@ public class VideoJobTests(StandInFixture standIn)
             if (model.SelectedModel == runnable) model.EnhanceGalleryVideoCommand.Execute(video);
             return model.SelectedModel != runnable && model.SourceVideoItem is not null;
         }), model.ActivityText);
-        model.Shutdown();
+        window.Close();
     });
 
     [Fact]
@@ -80,58 +113,50 @@ public class VideoJobTests(StandInFixture standIn)
     public Task AvatarFromAPortraitAndLipSyncFromAFilmedFaceTakeTheSpeech() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedVideoAsync(workspace);
-        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.KlingAvatarStandard).DisplayName;
-        var portrait = Path.Combine(workspace.Paths.DataDirectory, "portrait.png");
-        File.WriteAllBytes(portrait, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoAvatarImage, [portrait]));
-        Assert.False(model.GenerateCommand.CanExecute(null));
-        Assert.Equal("Talking image requires a portrait image and an audio file.", model.GenerationValidationMessage);
-
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoAvatarAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 2)]));
-        var avatar = await GenerateVideoAsync(model, "avatar");
+        var (window, model) = await VideoWindowAsync(workspace);
+        Choose(window, model, "fal.ai", VideoModelId.KlingAvatarStandard);
+        await Ui.DropAsync(window, MediaInputTarget.VideoAvatarImage, Picture(workspace));
+        Assert.True(await AppRuntime.Until(() => window.FindControl<TextBlock>("GenerationValidationText")!.Text == "Talking image requires a portrait image and an audio file."));
+        await Ui.DropAsync(window, MediaInputTarget.VideoAvatarAudio, MediaFiles.Tone(workspace.Paths.DataDirectory, 2));
+        var avatar = await GenerateVideoAsync(window, "avatar");
         Assert.Equal("fal-ai/kling-video/ai-avatar/v2/standard", avatar.Record.Endpoint);
 
         // The same speech moves the lips of a filmed face; the speech can't be recorded here (no microphone).
-        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.KlingLipSyncAudio).DisplayName;
-        model.ToggleReferenceRecordingCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => model.SpeechStatus.Length > 0), model.ActivityText);
-        Assert.Equal("Microphone: Microphone recording requires Windows.", model.SpeechStatus);
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoLipSourceVideo, [MediaFiles.Video(workspace.Paths.DataDirectory, 3)]));
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoLipAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 2, name: "speech.flac")]));
-        var lipSync = await GenerateVideoAsync(model, "lip-sync");
+        Choose(window, model, "fal.ai", VideoModelId.KlingLipSyncAudio);
+        Ui.Click(window, model.ToggleReferenceRecordingCommand);
+        Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "Microphone: Microphone recording requires Windows.") is not null), model.SpeechStatus);
+        await Ui.DropAsync(window, MediaInputTarget.SourceVideo, MediaFiles.Video(workspace.Paths.DataDirectory, 3));
+        await Ui.DropAsync(window, MediaInputTarget.VideoLipAudio, MediaFiles.Tone(workspace.Paths.DataDirectory, 2, name: "speech.flac"));
+        var lipSync = await GenerateVideoAsync(window, "lip-sync");
         Assert.Equal("Kling Lip Sync Audio", lipSync.Record.Model);
-        model.Shutdown();
+        window.Close();
     });
 
     [Fact]
     public Task FramesAreSwappedAndClearedAndAFramedVideoIsMadeOnEachProvider() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedVideoAsync(workspace);
-        var (start, end) = (Path.Combine(workspace.Paths.DataDirectory, "start.png"), Path.Combine(workspace.Paths.DataDirectory, "end.png"));
-        File.WriteAllBytes(start, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        var (window, model) = await VideoWindowAsync(workspace);
+        var (start, end) = (Picture(workspace, "start.png"), Path.Combine(workspace.Paths.DataDirectory, "end.png"));
         File.WriteAllBytes(end, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGNgYPgPAAEDAQAIicLsAAAAAElFTkSuQmCC"));
-        model.Prompt = "The tide comes in over the rocks";
+        window.PromptBox.Text = "The tide comes in over the rocks";
         foreach (var (provider, family) in new[] { ("fal.ai", VideoModelId.Veo31Fast), ("KIE.ai", VideoModelId.Kling21Pro) })
         {
-            model.SelectedProvider = provider;
-            model.SelectedModel = VideoModelCatalog.Get(family).DisplayName;
-            Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoStartFrame, [start]));
-            Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoEndFrame, [end]));
+            Choose(window, model, provider, family);
+            await Ui.DropAsync(window, MediaInputTarget.VideoStartFrame, start);
+            await Ui.DropAsync(window, MediaInputTarget.VideoEndFrame, end);
             var (first, last) = (model.VideoStartFrameItem, model.VideoEndFrameItem);
-            model.SwapVideoFramesCommand.Execute(null);
+            Ui.Click(window, model.SwapVideoFramesCommand);
             Assert.Equal((last, first), (model.VideoStartFrameItem, model.VideoEndFrameItem));
-            model.ClearVideoStartFrameCommand.Execute(null);
-            Assert.False(model.GenerateCommand.CanExecute(null), provider);
-            Assert.False(string.IsNullOrWhiteSpace(model.GenerationValidationMessage));
-            model.ClearVideoEndFrameCommand.Execute(null);
-            Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoStartFrame, [start]));
-            var video = await GenerateVideoAsync(model, provider);
+            Ui.Click(window, model.ClearVideoStartFrameCommand);
+            Assert.True(await AppRuntime.Until(() => window.FindControl<TextBlock>("GenerationValidationText")!.IsEffectivelyVisible), provider);
+            Ui.Click(window, model.ClearVideoEndFrameCommand);
+            await Ui.DropAsync(window, MediaInputTarget.VideoStartFrame, start);
+            var video = await GenerateVideoAsync(window, provider);
             Assert.Single(video.Record.ReferencePaths);
-            model.ClearVideoStartFrameCommand.Execute(null);
+            Ui.Click(window, model.ClearVideoStartFrameCommand);
         }
-        model.Shutdown();
+        window.Close();
     });
 
     [Fact]
@@ -165,82 +190,98 @@ public class VideoJobTests(StandInFixture standIn)
         model.Shutdown();
     });
 
-    /// <summary>Chooses the model, fills its inputs and makes the video.</summary>
-    private static async Task MakeAsync(MainWindowViewModel model, string provider, VideoModelId family, params (MediaInputTarget Target, string File)[] inputs)
+    /// <summary>Chooses the model, drops its inputs on their slots and makes the video.</summary>
+    private static async Task<GalleryItemViewModel> MakeAsync(MainWindow window, MainWindowViewModel model, string provider, VideoModelId family, params (MediaInputTarget Target, string File)[] inputs)
     {
-        model.SelectedProvider = provider;
-        model.SelectedModel = VideoModelCatalog.Get(family).DisplayName;
-        foreach (var (target, file) in inputs)
-            Assert.Equal(1, await model.ImportMediaFilesAsync(target, [file]));
-        await GenerateVideoAsync(model, family.ToString());
+        Choose(window, model, provider, family);
+        foreach (var (target, file) in inputs) await Ui.DropAsync(window, target, file);
+        return await GenerateVideoAsync(window, family.ToString());
     }
 
     // The licence switched on by a test lasts until the view model's one-minute licence check, so
     // each of these tests stays well under a minute.
     [Fact]
-    public Task MotionLipSyncAvatarAndEnhanceJobsTakeTheirOwnInputs() => HeadlessApp.Run(async () =>
+    public Task MotionAndLipSyncJobsTakeTheirOwnInputs() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedVideoAsync(workspace);
-        var portrait = Path.Combine(workspace.Paths.DataDirectory, "portrait.png");
-        File.WriteAllBytes(portrait, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
+        var (window, model) = await VideoWindowAsync(workspace);
+        var portrait = Picture(workspace);
         var (clip, speech) = (MediaFiles.Video(workspace.Paths.DataDirectory, 4), MediaFiles.Tone(workspace.Paths.DataDirectory, 3));
-        model.Prompt = "A dancer on a rooftop";
-        model.SelectedProvider = "KIE.ai";
-        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Kling26MotionControl).DisplayName;
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoMotionVideo, [clip]));
-        Assert.Equal("Add a character image for Motion Transfer.", model.GenerationValidationMessage);
-        await MakeAsync(model, "KIE.ai", VideoModelId.Kling26MotionControl, (MediaInputTarget.VideoMotionReference, portrait));
-        await MakeAsync(model, "fal.ai", VideoModelId.SyncLipSyncV3, (MediaInputTarget.VideoLipSourceVideo, clip), (MediaInputTarget.VideoLipAudio, speech));
-        await MakeAsync(model, "fal.ai", VideoModelId.OmniHuman15, (MediaInputTarget.VideoAvatarImage, portrait), (MediaInputTarget.VideoAvatarAudio, speech));
-        await MakeAsync(model, "KIE.ai", VideoModelId.TopazVideoEnhance, (MediaInputTarget.SourceVideo, clip));
-        model.Shutdown();
+        window.PromptBox.Text = "A dancer on a rooftop";
+        Choose(window, model, "KIE.ai", VideoModelId.Kling26MotionControl);
+        await Ui.DropAsync(window, MediaInputTarget.SourceVideo, clip);
+        Assert.True(await AppRuntime.Until(() => window.FindControl<TextBlock>("GenerationValidationText")!.Text == "Add a character image for Motion Transfer."));
+        await MakeAsync(window, model, "KIE.ai", VideoModelId.Kling26MotionControl, (MediaInputTarget.VideoMotionReference, portrait));
+        await MakeAsync(window, model, "fal.ai", VideoModelId.SyncLipSyncV3, (MediaInputTarget.SourceVideo, clip), (MediaInputTarget.VideoLipAudio, speech));
+        window.Close();
+    });
+
+    [Fact]
+    public Task AvatarEditAndEnhanceJobsTakeTheirOwnInputs() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var (window, model) = await VideoWindowAsync(workspace);
+        var (clip, speech) = (MediaFiles.Video(workspace.Paths.DataDirectory, 4), MediaFiles.Tone(workspace.Paths.DataDirectory, 3));
+        window.PromptBox.Text = "A dancer on a rooftop";
+        await MakeAsync(window, model, "fal.ai", VideoModelId.OmniHuman15, (MediaInputTarget.VideoAvatarImage, Picture(workspace)), (MediaInputTarget.VideoAvatarAudio, speech));
+        await MakeAsync(window, model, "KIE.ai", VideoModelId.TopazVideoEnhance, (MediaInputTarget.SourceVideo, clip));
+        // Kling O3 Edit takes a video from the general drop area as its source, and is priced by its length.
+        Choose(window, model, "fal.ai", VideoModelId.KlingO3Edit);
+        Ui.Click(window, model.ClearSourceVideoCommand);
+        await Ui.DropAsync(window, MediaInputTarget.Automatic, MediaFiles.Video(workspace.Paths.DataDirectory, 3, name: "take.mp4"));
+        Assert.True(await AppRuntime.Until(() => model.GenerationPriceDisplayText != "—"), model.GenerationValidationMessage);
+        Assert.StartsWith("US$", model.GenerationPriceDisplayText);
+        Assert.Equal("Kling O3 Standard Edit", (await GenerateVideoAsync(window, "Kling O3 edit")).Record.Model);
+        window.Close();
     });
 
     [Fact]
     public Task DocumentWebpageElementsAndOmniJobsTakeTheirOwnInputs() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedVideoAsync(workspace);
-        var portrait = Path.Combine(workspace.Paths.DataDirectory, "portrait.png");
-        File.WriteAllBytes(portrait, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
-        model.Prompt = "A harbour festival at night";
-        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Wan3File).DisplayName;
-        Assert.Equal("Enter a public document URL (http or https).", model.GenerationValidationMessage);
-        model.WanDocumentURL = "https://docs.example/brief.pdf";
-        await MakeAsync(model, "fal.ai", VideoModelId.Wan3File);
-        model.WanWebURL = "https://news.example/harbour-festival";
-        await MakeAsync(model, "fal.ai", VideoModelId.Wan3Link);
-        await MakeAsync(model, "fal.ai", VideoModelId.KlingO3Elements, (MediaInputTarget.VideoElements, portrait), (MediaInputTarget.VideoElements, MediaFiles.Video(workspace.Paths.DataDirectory, 3)));
-        await MakeAsync(model, "KIE.ai", VideoModelId.GeminiOmniFlash);
-        model.Shutdown();
+        var (window, model) = await VideoWindowAsync(workspace);
+        window.PromptBox.Text = "A harbour festival at night";
+        Choose(window, model, "fal.ai", VideoModelId.Wan3File);
+        var document = window.FindControl<TextBox>("WanDocumentUrlBox")!;
+        document.Text = "";
+        Assert.True(await AppRuntime.Until(() => window.FindControl<TextBlock>("GenerationValidationText")!.Text == "Enter a public document URL (http or https)."));
+        document.Text = "https://docs.example/brief.pdf";
+        await MakeAsync(window, model, "fal.ai", VideoModelId.Wan3File);
+        Choose(window, model, "fal.ai", VideoModelId.Wan3Link);
+        window.FindControl<TextBox>("WanWebUrlBox")!.Text = "https://news.example/harbour-festival";
+        await MakeAsync(window, model, "fal.ai", VideoModelId.Wan3Link);
+        await MakeAsync(window, model, "fal.ai", VideoModelId.KlingO3Elements, (MediaInputTarget.VideoElements, Picture(workspace)), (MediaInputTarget.VideoElements, MediaFiles.Video(workspace.Paths.DataDirectory, 3)));
+        Ui.Click(window, model.RemoveVideoElementCommand, model.VideoElements[1]);
+        Assert.Single(model.VideoElements);
+        await MakeAsync(window, model, "KIE.ai", VideoModelId.GeminiOmniFlash);
+        window.Close();
     });
 
     [Fact]
     public Task SeedanceEditCarriesACustomFaceGridOnItsReferenceAndTheGridIsKept() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedVideoAsync(workspace);
-        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Seedance20Edit).DisplayName;
-        var face = Path.Combine(workspace.Paths.DataDirectory, "face.png");
-        File.WriteAllBytes(face, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceVideo, [MediaFiles.Video(workspace.Paths.DataDirectory, 4)]));
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoReferenceImages, [face]));
-        model.SeedanceFaceGridEnabled = true;
+        var (window, model) = await VideoWindowAsync(workspace);
+        Choose(window, model, "fal.ai", VideoModelId.Seedance20Edit);
+        await Ui.DropAsync(window, MediaInputTarget.SourceVideo, MediaFiles.Video(workspace.Paths.DataDirectory, 4));
+        await Ui.DropAsync(window, MediaInputTarget.VideoReferenceImages, Picture(workspace, "face.png"));
+        window.FindControl<CheckBox>("FaceGridCheck")!.IsChecked = true;
+        // The PNG button hands the picked file to the view model, as here.
         var notAPicture = Path.Combine(workspace.Paths.DataDirectory, "not-a-picture.png");
         File.WriteAllText(notAPicture, "not a picture");
         await model.SetFaceGridPngAsync(notAPicture);
-        Assert.True(model.HasFaceGridError);
+        Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, model.SeedanceFaceGridError) is not null));
         var overlay = Path.Combine(workspace.Paths.DataDirectory, "overlay.png");
         File.WriteAllBytes(overlay, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAABAAAAAQCAYAAAAf8/9hAAAAGklEQVR4nGP4//9/AyWYYdSAUQNGDRguBgAAFOl9LooJWGUAAAAASUVORK5CYII="));
         await model.SetFaceGridPngAsync(overlay);
         Assert.Equal(("custom", false), (model.SeedanceFaceGridStyle, model.HasFaceGridError));
-        model.SeedanceFaceGridOpacity = 0.5;
-        model.Prompt = "Replace the jacket with a red raincoat";
-        await GenerateVideoAsync(model, "Seedance edit");
+        Assert.True(await AppRuntime.Until(() => window.FindControl<ComboBox>("FaceGridStyleCombo")!.SelectedItem as string == "Custom PNG"));
+        window.FindControl<Slider>("FaceGridOpacitySlider")!.Value = 0.5;
+        window.PromptBox.Text = "Replace the jacket with a red raincoat";
+        await GenerateVideoAsync(window, "Seedance edit");
         Assert.NotEmpty(Directory.GetFiles(Path.Combine(workspace.Paths.ReferenceDirectory, "Derived", "FaceGrid"), "*", SearchOption.AllDirectories));
         await model.SaveNowAsync();
-        model.Shutdown();
+        window.Close();
 
         using var again = new ViewModelWorkspace(standIn.Http(), workspace.Paths, workspace.Secrets);
         var restored = again.Build();
@@ -253,69 +294,76 @@ public class VideoJobTests(StandInFixture standIn)
     public Task SeedanceExtendVariantContinuesTheSourceVideo() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedVideoAsync(workspace);
-        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Seedance25Edit).DisplayName;
-        model.SelectedVideoVariant = Assert.Single(model.VideoVariantOptions, label => label.EndsWith("Extend"));
+        var (window, model) = await VideoWindowAsync(workspace);
+        Choose(window, model, "fal.ai", VideoModelId.Seedance25Edit);
+        var variant = window.FindControl<ComboBox>("VideoVariantCombo")!;
+        Assert.True(await AppRuntime.Until(() => Equals(model.SelectedVideoVariant, variant.SelectedItem)));
+        variant.SelectedItem = Assert.Single(model.VideoVariantOptions, label => label.EndsWith("Extend"));
         Assert.Equal("extension", model.SeedanceTask);
-        model.Prompt = "The car drives on into the night";
-        Assert.False(model.GenerateCommand.CanExecute(null));
-        Assert.Equal("Add at least one reference image, video, or audio.", model.GenerationValidationMessage);
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceVideo, [MediaFiles.Video(workspace.Paths.DataDirectory, 4)]));
-        var video = await GenerateVideoAsync(model, "Seedance extension");
+        window.PromptBox.Text = "The car drives on into the night";
+        Assert.True(await AppRuntime.Until(() => window.FindControl<TextBlock>("GenerationValidationText")!.Text == "Add at least one reference image, video, or audio."));
+        await Ui.DropAsync(window, MediaInputTarget.SourceVideo, MediaFiles.Video(workspace.Paths.DataDirectory, 4));
+        var video = await GenerateVideoAsync(window, "Seedance extension");
         var payload = System.Text.Json.JsonDocument.Parse(video.Record.RequestPayloadJson!).RootElement;
         Assert.Equal(("extension", 1), (payload.GetProperty("task").GetString(), payload.GetProperty("video_urls").GetArrayLength()));
-        model.Shutdown();
+        window.Close();
     });
 
     // Two runs of the Kling 4 panel, each inside the licence check's minute: frames and references,
-    // then the edit sources.
+    // then the edit sources. The panel shows the parts of the chosen mode.
     [Theory]
     [InlineData(false)]
     [InlineData(true)]
     public Task Kling4PanelTakesFramesReferencesAndEditSources(bool edits) => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedVideoAsync(workspace);
+        var (window, model) = await VideoWindowAsync(workspace);
         // Kling 4 takes images of 300 px a side and more: one frame of the test pattern.
         var frame = MediaFiles.Video(workspace.Paths.DataDirectory, 0.04, 640, 360, audio: false, name: "frame.png");
-        model.Prompt = "A paper crane unfolds itself";
+        window.PromptBox.Text = "A paper crane unfolds itself";
         var clip = MediaFiles.Video(workspace.Paths.DataDirectory, 4, 1280, 720);
         var runs = edits
-            ? new[] { ("fal.ai", VideoModelId.Kling4Edit, "videos", clip), ("fal.ai", VideoModelId.Kling4FlashEdit, "flashSource", clip) }
-            : new[] { ("fal.ai", VideoModelId.Kling4Image, "first", frame), ("fal.ai", VideoModelId.Kling4References, "images", frame), ("KIE.ai", VideoModelId.Kling4Keyframes, "first", frame) };
-        foreach (var (provider, family, slot, file) in runs)
+            ? new[] { ("fal.ai", VideoModelId.Kling4Edit, "videos", clip, "Source video"), ("fal.ai", VideoModelId.Kling4FlashEdit, "flashSource", clip, "Source video") }
+            : new[] { ("fal.ai", VideoModelId.Kling4Image, "first", frame, "Start frame"), ("fal.ai", VideoModelId.Kling4References, "images", frame, "Image refs"), ("KIE.ai", VideoModelId.Kling4Keyframes, "first", frame, "Middle frames · in order") };
+        foreach (var (provider, family, slot, file, part) in runs)
         {
-            model.SelectedProvider = provider;
-            model.SelectedModel = VideoModelCatalog.Get(family).DisplayName;
-            Assert.True(model.ShowsKling4Inputs);
+            Choose(window, model, provider, family);
+            var panel = Assert.Single(Ui.Visible<Kling4InputPanel>(window));
+            Assert.True(await AppRuntime.Until(() => Ui.Visible<TextBlock>(panel).Any(text => text.Text?.StartsWith(part) == true)), $"{family}: no {part}");
             if (family == VideoModelId.Kling4Image) Assert.Equal("Add the Start frame.", model.GenerationValidationMessage);
+            // As the panel's own drop and picker do.
             Assert.True(await model.ImportKling4Async(slot, file), model.ActivityText);
-            await GenerateVideoAsync(model, family.ToString());
+            await GenerateVideoAsync(window, family.ToString());
             model.RemoveKling4(slot, 0);
         }
-        model.Shutdown();
+        Choose(window, model, "fal.ai", VideoModelId.Kling4Text);
+        Assert.True(await AppRuntime.Until(() => model.GenerationPriceDisplayText != "—"), model.GenerationValidationMessage);
+        Assert.Equal("4.0 · Text", window.FindControl<ComboBox>("VideoVariantCombo")!.SelectedItem);
+        window.Close();
     });
 
     [Fact]
     public Task ReferencesOfEveryKindAreSentWithTheirAudioPitchShifted() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedVideoAsync(workspace);
-        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.H3TurboReferences).DisplayName;
-        model.Prompt = "The singer steps into the light";
-        Assert.Equal("Add an image, video or audio reference.", model.GenerationValidationMessage);
-        var still = Path.Combine(workspace.Paths.DataDirectory, "still.png");
-        File.WriteAllBytes(still, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoReferenceImages, [still]));
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoReferenceVideos, [MediaFiles.Video(workspace.Paths.DataDirectory, 3)]));
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.VideoReferenceAudios, [MediaFiles.Tone(workspace.Paths.DataDirectory, 3, 440)]));
-        Assert.True(model.ShowsReferenceAudioPitch);
-        (model.ReferenceAudioPitchEnabled, model.ReferenceAudioPitchCents) = (true, 200);
-        var video = await GenerateVideoAsync(model, "H3 Turbo references");
+        var (window, model) = await VideoWindowAsync(workspace);
+        Choose(window, model, "fal.ai", VideoModelId.H3TurboReferences);
+        window.PromptBox.Text = "The singer steps into the light";
+        Assert.True(await AppRuntime.Until(() => window.FindControl<TextBlock>("GenerationValidationText")!.Text == "Add an image, video or audio reference."));
+        await Ui.DropAsync(window, MediaInputTarget.VideoReferenceImages, Picture(workspace, "still.png"));
+        await Ui.DropAsync(window, MediaInputTarget.VideoReferenceVideos, MediaFiles.Video(workspace.Paths.DataDirectory, 3));
+        await Ui.DropAsync(window, MediaInputTarget.VideoReferenceAudios, MediaFiles.Tone(workspace.Paths.DataDirectory, 3, 440));
+        await Ui.DropAsync(window, MediaInputTarget.VideoReferenceAudios, MediaFiles.Tone(workspace.Paths.DataDirectory, 2, 330, "second.flac"));
+        Ui.Click(window, model.RemoveVideoReferenceAudioCommand, model.VideoReferenceAudios[1]);
+        Assert.Single(model.VideoReferenceAudios);
+        Ui.Visible<Expander>(window).Single().IsExpanded = true;
+        window.FindControl<CheckBox>("ReferencePitchCheck")!.IsChecked = true;
+        window.FindControl<Slider>("ReferencePitchSlider")!.Value = 200;
+        var video = await GenerateVideoAsync(window, "H3 Turbo references");
         Assert.Equal(3, video.Record.ReferencePaths.Count);
         // Two hundred cents up: 440 Hz comes out near 494 Hz.
         var shifted = Assert.Single(Directory.GetFiles(Path.Combine(workspace.Paths.ReferenceDirectory, "Derived", "AudioPitch"), "*.wav"));
         Assert.InRange(MediaFiles.Frequency(shifted), 480, 508);
-        model.Shutdown();
+        window.Close();
     });
 }
