@@ -354,19 +354,18 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     private AudioModelId? SelectedAudioModelId => AudioModelCatalog.FindByDisplayName(_selectedAudioModel)?.Id;
-    public bool AudioSupportsStyleInstructions => SelectedAudioModelId is AudioModelId.MiniMaxT2A or AudioModelId.GeminiTts or AudioModelId.GrokTts;
+    public bool AudioSupportsStyleInstructions => SelectedAudioModelId is AudioModelId.Gemini31FlashTts or AudioModelId.Gemini38FlashTts or AudioModelId.Gemini38FlashLiteTts;
     /// <summary>
-    /// Temperature is available on MiniMax T2A with any provider. Gemini and Grok TTS get it only
-    /// on Kie.
+    /// Temperature is available on Gemini 3.1 with any provider. Gemini 3.8 gets it only on Kie.
     /// </summary>
-    public bool AudioSupportsTemperature => SelectedAudioModelId == AudioModelId.MiniMaxT2A || (CurrentProvider == AIProvider.Kie && SelectedAudioModelId is AudioModelId.GeminiTts or AudioModelId.GrokTts);
-    public bool AudioSupportsEmotion => SelectedAudioModelId == AudioModelId.GPT;
+    public bool AudioSupportsTemperature => SelectedAudioModelId == AudioModelId.Gemini31FlashTts || (CurrentProvider == AIProvider.Kie && SelectedAudioModelId is AudioModelId.Gemini38FlashTts or AudioModelId.Gemini38FlashLiteTts);
+    public bool AudioSupportsEmotion => SelectedAudioModelId == AudioModelId.MinimaxSpeech28Hd;
     /// <summary>
     /// Speed is never offered on Kie, even for models that support it elsewhere.
     /// </summary>
-    public bool AudioSupportsSpeed => CurrentProvider != AIProvider.Kie && SelectedAudioModelId is AudioModelId.GPT or AudioModelId.ElevenLabsTurbo;
-    public bool AudioSupportsPitch => SelectedAudioModelId == AudioModelId.GPT;
-    public bool AudioSupportsStability => SelectedAudioModelId is AudioModelId.ElevenLabsTurbo or AudioModelId.ElevenLabs2 or AudioModelId.ElevenLabs3;
+    public bool AudioSupportsSpeed => CurrentProvider != AIProvider.Kie && SelectedAudioModelId is AudioModelId.MinimaxSpeech28Hd or AudioModelId.ElevenLabsV3;
+    public bool AudioSupportsPitch => SelectedAudioModelId == AudioModelId.MinimaxSpeech28Hd;
+    public bool AudioSupportsStability => SelectedAudioModelId is AudioModelId.ElevenV4 or AudioModelId.ElevenV4Turbo or AudioModelId.ElevenLabsV3;
     public bool HasVoiceTags => VoiceTags.Count > 0;
     public bool HasNoVoiceTags => VoiceTags.Count == 0;
 

@@ -25,10 +25,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         RaisePropertyChanged(nameof(AudioVoice));
         RaisePropertyChanged(nameof(AudioLanguage));
         RaisePropertyChanged(nameof(SelectedAudioStudioModel));
-        // Only MiniMax01SpeechHd has emotions. Its value resets to "neutral" when the stored one
+        // Only MinimaxSpeech28Hd has emotions. Its value resets to "neutral" when the stored one
         // isn't offered.
-        ReplaceChoices(AudioEmotionOptions, model.Id == AudioModelId.MiniMax01SpeechHd ? new[] { "neutral","happy","sad","angry","fearful","disgusted","surprised" } : Array.Empty<string>());
-        if (model.Id == AudioModelId.MiniMax01SpeechHd && !AudioEmotionOptions.Contains(AudioEmotion)) AudioEmotion = "neutral";
+        ReplaceChoices(AudioEmotionOptions, model.Id == AudioModelId.MinimaxSpeech28Hd ? new[] { "neutral","happy","sad","angry","fearful","disgusted","surprised" } : Array.Empty<string>());
+        if (model.Id == AudioModelId.MinimaxSpeech28Hd && !AudioEmotionOptions.Contains(AudioEmotion)) AudioEmotion = "neutral";
         NormalizeAudioTtsParameters(model);
         RaisePropertyChanged(nameof(AudioEmotion));
         RefreshVoiceTags();

@@ -40,6 +40,8 @@ public partial class MainWindow : Window
             Avalonia.Threading.DispatcherPriority.Loaded));
         if (args.OldValue is System.Collections.Specialized.INotifyCollectionChanged old) old.CollectionChanged -= refilled;
         if (args.NewValue is System.Collections.Specialized.INotifyCollectionChanged choices) choices.CollectionChanged += refilled;
+        // A list given anew (Suno's tasks in place of the models) drops the selection as well.
+        refilled(combo, new(System.Collections.Specialized.NotifyCollectionChangedAction.Reset));
     });
 
     /// <summary>For the designer only.</summary>
@@ -63,6 +65,7 @@ public partial class MainWindow : Window
         model.PreviewAudioRequested += OpenPreviewAudio;
         model.ReferenceTokenInsertionRequested += InsertIntoPrompt;
         model.LyricsTextReplacementRequested += ReplaceLyricsText;
+        model.StoryboardTokenInsertionRequested += InsertStoryboardToken;
         model.PropertyChanged += (_, args) =>
         {
             if (args.PropertyName == nameof(MainWindowViewModel.SelectedSettingsPane)) ShowSettingsPane();
@@ -86,6 +89,7 @@ public partial class MainWindow : Window
             model.PreviewAudioRequested -= OpenPreviewAudio;
             model.ReferenceTokenInsertionRequested -= InsertIntoPrompt;
             model.LyricsTextReplacementRequested -= ReplaceLyricsText;
+            model.StoryboardTokenInsertionRequested -= InsertStoryboardToken;
         };
         ShowSettingsPane();
         ApplyUiScale();
@@ -275,18 +279,36 @@ public partial class MainWindow : Window
 
     private void InsertIntoPrompt(string token)
     {
-        var caret = Math.Clamp(PromptBox.CaretIndex, 0, _model.Prompt.Length);
-        _model.Prompt = _model.Prompt.Insert(caret, token);
-        PromptBox.CaretIndex = caret + token.Length;
-        PromptBox.Focus();
+        // In the audio studio, tags go into the text being drafted there.
+        var box = _model.IsAudioStudioOpen ? AudioStudioTextBox : PromptBox;
+        InsertAtCaret(box, token);
     }
 
-    /// <summary>The lyrics box shows the new text in place of the old, keeping the caret near where it was.</summary>
+    private static void InsertAtCaret(TextBox box, string token)
+    {
+        var text = box.Text ?? "";
+        var caret = Math.Clamp(box.CaretIndex, 0, text.Length);
+        box.Text = text.Insert(caret, token);
+        box.CaretIndex = caret + token.Length;
+        box.Focus();
+    }
+
+    /// <summary>A storyboard token goes into the selected shot's prompt or the shared prompt, whichever was last edited.</summary>
+    private void InsertStoryboardToken(string token, bool intoShot) => InsertAtCaret(intoShot ? StoryboardShotPromptBox : StoryboardSharedPromptBox, token);
+
+    private void OnStoryboardShotPromptFocused(object? sender, FocusChangedEventArgs args) => _model.SetStoryboardPromptTarget(true);
+
+    private void OnStoryboardSharedPromptFocused(object? sender, FocusChangedEventArgs args) => _model.SetStoryboardPromptTarget(false);
+
+    /// <summary>
+    /// Own lyrics are the prompt: the prompt box shows the new text in place of the old (so Ctrl+Z
+    /// takes it back), keeping the caret near where it was.
+    /// </summary>
     private void ReplaceLyricsText(string oldText, string newText)
     {
-        var caret = LyricsBox.CaretIndex;
-        LyricsBox.Text = newText;
-        LyricsBox.CaretIndex = Math.Min(caret, newText.Length);
+        var caret = PromptBox.CaretIndex;
+        PromptBox.Text = newText;
+        PromptBox.CaretIndex = Math.Min(caret, newText.Length);
     }
 
     private const double MaskBrushRadius = 18;

@@ -50,7 +50,9 @@ internal static class Ui
     public static void Click(Button button)
     {
         Assert.True(button.IsEffectivelyVisible && button.IsEffectivelyEnabled, $"'{button.Content}' can't be clicked.");
-        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
+        var peer = ControlAutomationPeer.CreatePeerForElement(button);
+        if (peer is IToggleProvider toggle) toggle.Toggle();
+        else ((IInvokeProvider)peer).Invoke();
     }
 
     public static void Click(Visual root, ICommand command, object? parameter = null) => Click(Button(root, command, parameter));

@@ -1,33 +1,49 @@
 using System.Reflection;
+using Avalonia.Controls;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
 using TalnoVel.Windows.ViewModels;
+using TalnoVel.Windows.Views;
 
 namespace TalnoVel.Windows.Tests.Views;
 
-/// <summary>A speech job through the stand-in, behind the licence gate.</summary>
+/// <summary>Audio jobs from the window's controls, through the stand-in, behind the licence gate.</summary>
 [Collection("stand-in")]
 public class AudioJobTests(StandInFixture standIn)
 {
+    /// <summary>App's window over a licensed view model, in audio mode.</summary>
+    private static async Task<(MainWindow Window, MainWindowViewModel Model)> AudioWindowAsync(ViewModelWorkspace workspace)
+    {
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
+        Ui.Click(window, model.SelectAudioCommand);
+        return (window, model);
+    }
+
     /// <summary>The request that made the newest track.</summary>
-    private static async Task<System.Text.Json.JsonElement> GenerateTrackAsync(MainWindowViewModel model, string what) =>
-        System.Text.Json.JsonDocument.Parse((await Generation.GenerateAsync(model, what)).Record.RequestPayloadJson!).RootElement;
+    private static System.Text.Json.JsonElement Request(GalleryItemViewModel track) =>
+        System.Text.Json.JsonDocument.Parse(track.Record.RequestPayloadJson!).RootElement;
+
+    /// <summary>Clicks Generate and returns the request that made the new track.</summary>
+    private static async Task<System.Text.Json.JsonElement> GenerateTrackAsync(Window window, string what) =>
+        Request(await Generation.GenerateAsync(window, what));
 
     [Fact]
     public Task TextToSpeechBecomesAGalleryTrack() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.OnLicenseStatusChanged(true);
-        model.SelectAudioCommand.Execute(null);
-        model.Prompt = "Welcome back. Your render is ready.";
-        var runnable = model.ModelOptions.ToArray().FirstOrDefault(option => { model.SelectedModel = option; return model.GenerateCommand.CanExecute(null); });
-        Assert.True(runnable is not null, model.GenerationValidationMessage);
-        var track = await Generation.GenerateAsync(model, runnable);
-        Assert.True(track.IsAudio, runnable);
+        var (window, model) = await AudioWindowAsync(workspace);
+        window.PromptBox.Text = "Welcome back. Your render is ready.";
+        Ui.Choose(window, model.ModelOptions, "MiniMax Speech 2.8 HD");
+        // The voice and language boxes show what is sent after their lists refill.
+        var voice = window.FindControl<ComboBox>("VoiceCombo")!;
+        Assert.True(await AppRuntime.Until(() => (voice.SelectedItem as AudioVoiceOption)?.Id == model.AudioVoice
+            && Equals(window.FindControl<ComboBox>("LanguageCombo")!.SelectedItem, model.AudioLanguage), 5), model.AudioVoice);
+        Ui.Choose(window, model.AudioEmotionOptions, "happy");
+        var track = await Generation.GenerateAsync(window, "MiniMax");
+        Assert.True(track.IsAudio);
+        Assert.Equal("happy", Request(track).GetProperty("voice_setting").GetProperty("emotion").GetString());
 
         // The track is handed on as the speech of an avatar, then of a lip-sync.
         model.SendAudioToAvatarCommand.Execute(track);
@@ -46,23 +62,22 @@ public class AudioJobTests(StandInFixture standIn)
     public Task SpeechSettingsShapeHeyGenAndSunoSpeech() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await workspace.BuildLicensedAsync();
-        model.SelectAudioCommand.Execute(null);
-        model.Prompt = "Welcome aboard the last ferry.";
+        var (window, model) = await AudioWindowAsync(workspace);
+        window.PromptBox.Text = "Welcome aboard the last ferry.";
         // HeyGen: the speech settings' expressiveness, and a speaker's recording in place of the voice.
-        model.SelectedModel = "HeyGen Voice";
+        Ui.Choose(window, model.ModelOptions, "HeyGen Voice");
         Assert.True(model.ShowsSpeech262Settings && model.IsHeygenSpeech);
         model.SpeechExpressiveness = 0.4;
         model.HeygenReferencePath = MediaFiles.Tone(workspace.Paths.DataDirectory, 5, name: "speaker.flac");
-        var heygen = await GenerateTrackAsync(model, "HeyGen");
+        var heygen = await GenerateTrackAsync(window, "HeyGen");
         Assert.Equal(0.4, heygen.GetProperty("expressiveness").GetDouble());
         Assert.StartsWith("https://", heygen.GetProperty("reference_audio_url").GetString());
 
-        model.SelectedProvider = "KIE.ai";
-        model.SelectedModel = "Suno Speech";
+        Ui.Choose(window, model.ProviderOptions, "KIE.ai");
+        Ui.Choose(window, model.ModelOptions, "Suno Speech");
         Assert.True(model.IsSunoSpeech && !model.ShowsRegularTtsSettings);
         (model.SpeechCreationMode, model.SpeechVariety, model.SpeechGender, model.SpeechBackgroundMusic) = ("Own script", 2, "Female", true);
-        var suno = (await GenerateTrackAsync(model, "Suno Speech")).GetProperty("input");
+        var suno = (await GenerateTrackAsync(window, "Suno Speech")).GetProperty("input");
         Assert.Equal((model.Prompt, 2, "f", true), (suno.GetProperty("script").GetString(), suno.GetProperty("variety").GetInt32(),
             suno.GetProperty("gender").GetString(), suno.GetProperty("background_music").GetBoolean()));
         model.Shutdown();
@@ -72,29 +87,32 @@ public class AudioJobTests(StandInFixture standIn)
     public Task SoundEffectsSunoMusicAndAPersonaFromIt() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await workspace.BuildLicensedAsync();
-        model.SelectAudioCommand.Execute(null);
+        var (window, model) = await AudioWindowAsync(workspace);
 
-        model.SelectedAudioGenerationMode = "Sound Effects";
-        model.Prompt = "Rain on a tin roof";
-        Assert.Equal("ElevenLabs Sound Effects V3", (await Generation.GenerateAsync(model, model.SelectedModel)).Record.Model);
+        Ui.Choose(window, model.AudioGenerationModeOptions, "Sound Effects");
+        window.PromptBox.Text = "Rain on a tin roof";
+        window.FindControl<Slider>("EffectSecondsSlider")!.Value = 4;
+        window.FindControl<CheckBox>("EffectLoopCheck")!.IsChecked = true;
+        var effect = await Generation.GenerateAsync(window, model.SelectedModel);
+        Assert.Equal(("ElevenLabs Sound Effects V3", 4, true), (effect.Record.Model, Request(effect).GetProperty("duration_seconds").GetInt32(), Request(effect).GetProperty("loop").GetBoolean()));
 
-        model.SelectedProvider = "KIE.ai";
-        model.SelectedAudioGenerationMode = "Music";
-        model.Prompt = "A song about the last ferry home";
-        Assert.False(model.GenerateCommand.CanExecute(null));
-        model.SunoStyle = "slow folk, acoustic guitar";
-        model.Prompt = "A song about the last ferry home.";
-        Assert.Equal("Suno Music", (await Generation.GenerateAsync(model, model.SelectedModel)).Record.Model);
+        Ui.Choose(window, model.ProviderOptions, "KIE.ai");
+        Ui.Choose(window, model.AudioGenerationModeOptions, "Music");
+        window.PromptBox.Text = "A song about the last ferry home";
+        // A described song needs a style, lyrics or a reference; the window says so beside Generate.
+        Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "Add a musical style, lyrics attachment or media reference for Suno Description mode.") is not null, 5));
+        window.FindControl<TextBox>("SunoStyleBox")!.Text = "slow folk, acoustic guitar";
+        Assert.Equal("Suno Music", (await Generation.GenerateAsync(window, "song")).Record.Model);
 
         // A persona is made from the finished song.
-        model.SunoOperation = "persona";
-        Assert.False(model.GenerateCommand.CanExecute(null));
-        model.SunoPersonaSource = model.SunoPersonaSources[0];
-        (model.SunoPersonaName, model.SunoPersonaDescription) = ("Ferry singer", "Warm, low folk voice");
-        model.Prompt = "A song about the last ferry home";
-        Assert.True(model.GenerateCommand.CanExecute(null), model.GenerationValidationMessage);
-        model.GenerateCommand.Execute(null);
+        Ui.Choose(window, model.AudioModelSelectionOptions, "Create Persona");
+        Ui.Choose(window, model.SunoPersonaSources, model.SunoPersonaSources[0]);
+        window.FindControl<TextBox>("SunoPersonaNameBox")!.Text = "Ferry singer";
+        Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "Choose a completed Suno track and enter a persona name and description.") is not null, 5));
+        window.FindControl<TextBox>("SunoPersonaDescriptionBox")!.Text = "Warm, low folk voice";
+        var generate = window.FindControl<Button>("GenerateButton")!;
+        Assert.True(await AppRuntime.Until(() => generate.IsEffectivelyEnabled, 5), model.GenerationValidationMessage);
+        Ui.Click(generate);
         Assert.True(await AppRuntime.Until(() => model.SunoPersonas.Count == 1), model.ActivityText);
         Assert.Equal("Ferry singer", model.SelectedSunoPersona!.Name);
         model.Shutdown();
@@ -104,29 +122,32 @@ public class AudioJobTests(StandInFixture standIn)
     public Task SunoSongsFromOwnLyricsAsAnInstrumentalAndWithReferences() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await workspace.BuildLicensedAsync();
-        model.SelectAudioCommand.Execute(null);
-        model.SelectedProvider = "KIE.ai";
-        model.SelectedAudioGenerationMode = "Music";
-        model.SelectedSunoCreationMode = "Own lyrics";
-        (model.SunoTitle, model.SunoStyle) = ("Ferry", "slow folk");
-        model.Prompt = "[Verse]\nThe last ferry leaves at nine\n[Chorus]\nTake me home";
-        var own = (await GenerateTrackAsync(model, "own lyrics")).GetProperty("input");
+        var (window, model) = await AudioWindowAsync(workspace);
+        Ui.Choose(window, model.ProviderOptions, "KIE.ai");
+        Ui.Choose(window, model.AudioGenerationModeOptions, "Music");
+        Ui.Choose(window, model.SunoCreationModeOptions, "Own lyrics");
+        window.FindControl<TextBox>("SunoTitleBox")!.Text = "Ferry";
+        window.FindControl<TextBox>("SunoStyleBox")!.Text = "slow folk";
+        window.PromptBox.Text = "[Verse]\nThe last ferry leaves at nine\n[Chorus]\nTake me home";
+        var own = (await GenerateTrackAsync(window, "own lyrics")).GetProperty("input");
         Assert.Equal((true, model.Prompt), (own.GetProperty("custom_mode").GetBoolean(), own.GetProperty("lyrics").GetString()));
-        model.SelectedSunoCreationMode = "Instrumental";
-        var instrumental = (await GenerateTrackAsync(model, "instrumental")).GetProperty("input");
+        Ui.Choose(window, model.SunoCreationModeOptions, "Instrumental");
+        var instrumental = (await GenerateTrackAsync(window, "instrumental")).GetProperty("input");
         Assert.True(instrumental.GetProperty("instrumental").GetBoolean());
         Assert.False(instrumental.TryGetProperty("lyrics", out _));
 
-        // References go with a described song: a picture, a clip and a melody.
-        model.SelectedSunoCreationMode = "Description";
-        model.Prompt = "A song about the harbour lights";
+        // References go with a described song: a picture, a clip and a melody; one taken off again is not sent.
+        Ui.Choose(window, model.SunoCreationModeOptions, "Description");
+        window.PromptBox.Text = "A song about the harbour lights";
         var cover = Path.Combine(workspace.Paths.DataDirectory, "cover.png");
         File.WriteAllBytes(cover, Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR4nGP4z8DwHwAFAAH/iZk9HQAAAABJRU5ErkJggg=="));
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SunoImageReferences, [cover]));
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SunoVideoReferences, [MediaFiles.Video(workspace.Paths.DataDirectory, 3)]));
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SunoAudioReferences, [MediaFiles.Tone(workspace.Paths.DataDirectory, 8)]));
-        var described = (await GenerateTrackAsync(model, "references")).GetProperty("input");
+        await Ui.DropAsync(window, MediaInputTarget.SunoImageReferences, cover);
+        await Ui.DropAsync(window, MediaInputTarget.SunoVideoReferences, MediaFiles.Video(workspace.Paths.DataDirectory, 3));
+        await Ui.DropAsync(window, MediaInputTarget.SunoAudioReferences, MediaFiles.Tone(workspace.Paths.DataDirectory, 8));
+        await Ui.DropAsync(window, MediaInputTarget.SunoAudioReferences, MediaFiles.Tone(workspace.Paths.DataDirectory, 7, 220, "second.flac"));
+        Assert.True(await AppRuntime.Until(() => model.SunoAudioReferences.Count == 2), model.ActivityText);
+        Ui.Click(window, model.RemoveSunoReferenceCommand, model.SunoAudioReferences[1]);
+        var described = (await GenerateTrackAsync(window, "references")).GetProperty("input");
         Assert.Equal((1, 1, 1), (described.GetProperty("image_urls").GetArrayLength(), described.GetProperty("video_urls").GetArrayLength(), described.GetProperty("audio_urls").GetArrayLength()));
         model.Shutdown();
     });
@@ -135,24 +156,21 @@ public class AudioJobTests(StandInFixture standIn)
     public Task APerformanceIsCleanedAndRevoicedAndTheMicrophoneSaysWhyNot() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await workspace.BuildLicensedAsync();
-        model.SelectAudioCommand.Execute(null);
-        model.SelectedAudioGenerationMode = "Voice Clone";
-        model.Prompt = "Good evening, and welcome to the show.";
-        Assert.True(model.IsSpeechToSpeechMode);
-        Assert.Equal("Record or import the source performance.", model.GenerationValidationMessage);
+        var (window, model) = await AudioWindowAsync(workspace);
+        Ui.Choose(window, model.AudioGenerationModeOptions, "Voice Clone");
+        window.PromptBox.Text = "Good evening, and welcome to the show.";
+        Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "Record or import the source performance.") is not null, 5));
         // This machine has no microphone: recording takes the code's non-Windows branch.
-        model.ToggleSpeechRecordingCommand.Execute(null);
-        Assert.True(await AppRuntime.Until(() => model.SpeechStatus.Length > 0), model.ActivityText);
-        Assert.Equal("Microphone: Microphone recording requires Windows.", model.SpeechStatus);
+        Ui.Click(window.FindControl<Button>("SpeechRecordButton")!);
+        Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "Microphone: Microphone recording requires Windows.") is not null), model.SpeechStatus);
 
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.S2sSourceAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 4, 220, "performance.flac")]));
-        model.CleanSpeechSourceCommand.Execute(null);
+        await Ui.DropAsync(window, MediaInputTarget.S2sSourceAudio, MediaFiles.Tone(workspace.Paths.DataDirectory, 4, 220, "performance.flac"));
+        Ui.Click(window, model.CleanSpeechSourceCommand);
         Assert.True(await AppRuntime.Until(() => model.HasValidSpeechCleanup, 30), model.SpeechStatus);
-        Assert.False(model.GenerateCommand.CanExecute(null));
-        Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.SourceAudio, [MediaFiles.Tone(workspace.Paths.DataDirectory, 6, name: "voice.flac")]));
+        Assert.False(window.FindControl<Button>("GenerateButton")!.IsEffectivelyEnabled);
+        await Ui.DropAsync(window, MediaInputTarget.SourceAudio, MediaFiles.Tone(workspace.Paths.DataDirectory, 6, name: "voice.flac"));
         // The cleaned performance is uploaded once more for the new voice; it is not cleaned again.
-        var sent = (await GenerateTrackAsync(model, "re-voice")).GetProperty("source_audio_url").GetString();
+        var sent = (await GenerateTrackAsync(window, "re-voice")).GetProperty("source_audio_url").GetString();
         Assert.StartsWith("https://", sent);
         Assert.Single(standIn.Host.State.Spending("fal"), entry => entry.Endpoint == "veed/clean-audio");
         model.Shutdown();
@@ -162,29 +180,32 @@ public class AudioJobTests(StandInFixture standIn)
     public Task LyricsAreWrittenOnKieAndAppliedAndAVoicePreviewIsPaidOnce() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await workspace.BuildLicensedAsync();
-        model.SelectAudioCommand.Execute(null);
+        var (window, model) = await AudioWindowAsync(workspace);
 
-        model.OpenLyricsGeneratorCommand.Execute(null);
-        Assert.False(model.GenerateLyricsCommand.CanExecute(null));
-        model.LyricsGenerationPrompt = "The last ferry home, late autumn";
-        model.GenerateLyricsCommand.Execute(null);
+        Ui.Click(window, model.OpenLyricsGeneratorCommand);
+        Assert.False(Ui.Button(window, model.GenerateLyricsCommand).IsEffectivelyEnabled);
+        window.FindControl<TextBox>("LyricsBox")!.Text = "The last ferry home, late autumn";
+        Ui.Click(window, model.GenerateLyricsCommand);
         Assert.True(await AppRuntime.Until(() => model.HasLyricsCandidates, 60), model.LyricsGenerationError);
+        // Each draft shows its title and text, not the record.
         var candidate = model.LyricsCandidates[0];
-        model.ApplyLyricsCandidateCommand.Execute(candidate);
-        Assert.Equal((candidate.Text, "Own lyrics", false), (model.Prompt, model.SelectedSunoCreationMode, model.IsLyricsGeneratorOpen));
+        Assert.NotNull(Ui.TextShowing(window, candidate.Title));
+        Assert.NotNull(Ui.TextShowing(window, candidate.Text));
+        Ui.Click(window, model.ApplyLyricsCandidateCommand, candidate);
+        Assert.Equal((candidate.Text, "Own lyrics", false), (window.PromptBox.Text, model.SelectedSunoCreationMode, model.IsLyricsGeneratorOpen));
 
-        model.SelectedProvider = "fal.ai";
-        model.SelectedAudioGenerationMode = "Text to Speech";
-        Assert.True(model.PreviewSelectedTtsVoiceCommand.CanExecute(null));
+        Ui.Choose(window, model.ProviderOptions, "fal.ai");
+        Ui.Choose(window, model.AudioGenerationModeOptions, "Text to Speech");
         var charged = standIn.Host.State.Spending("fal").Length;
-        await model.PreviewSelectedTtsVoiceAsync();
+        Ui.Click(window, model.PreviewSelectedTtsVoiceCommand);
+        Assert.True(await AppRuntime.Until(() => model.TtsVoicePreviewStateText.StartsWith("The saved voice preview could not be played.")), model.TtsVoicePreviewStateText);
         Assert.Equal(charged + 1, standIn.Host.State.Spending("fal").Length);
         // The embedded player is the Windows build's, so the kept preview can't play here; asking
         // again reuses it rather than paying for another.
-        await model.PreviewSelectedTtsVoiceAsync();
+        Ui.Click(window, model.PreviewSelectedTtsVoiceCommand);
+        Assert.True(await AppRuntime.Until(() => !model.IsPreviewingTtsVoice));
         Assert.Equal(charged + 1, standIn.Host.State.Spending("fal").Length);
-        Assert.StartsWith("The saved voice preview could not be played.", model.TtsVoicePreviewStateText);
+        Assert.NotNull(Ui.TextShowing(window, model.TtsVoicePreviewStateText));
         model.Shutdown();
     });
 
@@ -216,24 +237,32 @@ public class AudioJobTests(StandInFixture standIn)
     public Task AudioStudioKeepsTheTextStyleAndAFavouriteVoice() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.SelectAudioCommand.Execute(null);
-        model.SelectedModel = "ElevenLabs V3";
-        Assert.NotEmpty(model.VoiceTags);
-        model.OpenAudioStudioCommand.Execute(null);
-        model.AudioStudioDraft = "Welcome aboard. " + model.VoiceTags[0].Token + " Please take your seats.";
-        model.AudioStudioStyleDraft = "Calm captain on the intercom";
-        model.CancelAudioStudioCommand.Execute(null);
-        Assert.Equal("", model.Prompt);
-        model.OpenAudioStudioCommand.Execute(null);
-        model.AudioStudioDraft = "Welcome aboard. " + model.VoiceTags[0].Token + " Please take your seats.";
-        model.AudioStudioStyleDraft = "Calm captain on the intercom";
-        model.ApplyAudioStudioCommand.Execute(null);
-        Assert.Equal(("Welcome aboard. " + model.VoiceTags[0].Token + " Please take your seats.", "Calm captain on the intercom"), (model.Prompt, model.AudioStyleInstructions));
+        var (window, model) = await AudioWindowAsync(workspace);
+        Ui.Choose(window, model.ModelOptions, "Gemini 3.1 Flash TTS");
+        Ui.Click(window, model.OpenAudioStudioCommand);
+        var (studio, style) = (window.FindControl<TextBox>("AudioStudioTextBox")!, window.FindControl<TextBox>("AudioStudioStyleBox")!);
+        studio.Text = "Welcome aboard.";
+        style.Text = "Calm captain on the intercom";
+        Ui.Click(window, model.CancelAudioStudioCommand);
+        Assert.Equal("", window.PromptBox.Text ?? "");
+        Ui.Choose(window, model.ModelOptions, "ElevenLabs V3");
+        Ui.Click(window, model.OpenAudioStudioCommand);
+        studio.Text = "Welcome aboard. ";
+        studio.CaretIndex = studio.Text.Length;
+        // A voice tag goes into the studio's text at the caret.
+        var tag = model.VoiceTags[0].Token;
+        Ui.Click(window, model.InsertLyricsTokenCommand, tag);
+        Assert.Equal("Welcome aboard. " + tag, studio.Text);
+        Ui.Click(window, model.ApplyAudioStudioCommand);
+        Assert.Equal("Welcome aboard. " + tag, window.PromptBox.Text);
+        Ui.Choose(window, model.ModelOptions, "Gemini 3.1 Flash TTS");
+        Ui.Click(window, model.OpenAudioStudioCommand);
+        style.Text = "Calm captain on the intercom";
+        Ui.Click(window, model.ApplyAudioStudioCommand);
+        Assert.Equal("Calm captain on the intercom", model.AudioStyleInstructions);
 
         Assert.False(model.IsSelectedVoiceFavorite);
-        model.ToggleFavoriteVoiceCommand.Execute(null);
+        Ui.Click(window, model.ToggleFavoriteVoiceCommand);
         Assert.True(model.IsSelectedVoiceFavorite);
         Assert.Contains(model.FavoriteVoiceOptions, option => option.Id == model.AudioVoice);
         await model.SaveNowAsync();
@@ -251,16 +280,16 @@ public class AudioJobTests(StandInFixture standIn)
     public Task RussianLyricsTakeStressMarksBehindTheLicenceAndInvisibleSymbols() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.SelectAudioCommand.Execute(null);
-        model.SelectedProvider = "KIE.ai";
-        model.SelectedAudioGenerationMode = "Music";
-        model.SelectedSunoCreationMode = "Own lyrics";
-        model.Prompt = "Я иду домой по тёмной улице";
-        Assert.True(model.CanEditSunoLyricsTools);
-
+        var (window, model) = await AudioWindowAsync(workspace);
+        Ui.Choose(window, model.ProviderOptions, "KIE.ai");
+        Ui.Choose(window, model.AudioGenerationModeOptions, "Music");
+        Ui.Choose(window, model.SunoCreationModeOptions, "Own lyrics");
+        window.PromptBox.Text = "Hello world";
+        var stress = Ui.Button(window, model.SunoLyricsStressCommand);
+        Ui.Click(stress);
+        Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "Нет русских слов, которым нужно добавить ударение") is not null), model.ActivityText);
+        window.PromptBox.Text = "Я иду домой по тёмной улице";
+        model.OnLicenseStatusChanged(false);
         model.SunoLyricsStressCommand.Execute(null);
         Assert.True(await AppRuntime.Until(() => model.ActivityText == "Сначала активируйте лицензию TalnoVel."), model.ActivityText);
         Assert.Equal("Я иду домой по тёмной улице", model.Prompt);
@@ -274,19 +303,19 @@ public class AudioJobTests(StandInFixture standIn)
         try
         {
             model.OnLicenseStatusChanged(true);
-            model.SunoLyricsStressCommand.Execute(null);
+            Ui.Click(stress);
             Assert.True(await AppRuntime.Until(() => model.IsSunoLyricsStressReviewOpen), model.ActivityText);
         }
         finally { handler.SetValue(product, machine); }
         // The stand-in stresses each word's last vowel: "иду", "домой" and "улице" get a mark; "тёмной" is left out.
-        Assert.Equal("Я иду\u0301 домо\u0301й по тёмной улице\u0301", model.SunoLyricsStressPreview);
-        Assert.Equal("Я иду домой по тёмной улице", model.Prompt);
-        model.ApplySunoLyricsStressCommand.Execute(null);
-        Assert.Equal("Я иду\u0301 домо\u0301й по тёмной улице\u0301", model.Prompt);
-        model.Prompt = "Я иду домой по тёмной улице";
-        model.SunoLyricsSymbolsCommand.Execute(null);
-        Assert.NotEqual("Я иду домой по тёмной улице", model.Prompt);
-        Assert.Equal("Я иду домой по тёмной улице", new string(model.Prompt.Where(character => !char.IsControl(character) && char.GetUnicodeCategory(character) != System.Globalization.UnicodeCategory.Format).ToArray()));
+        Assert.Equal("Я иду\u0301 домо\u0301й по тёмной улице\u0301", window.FindControl<TextBox>("StressPreviewBox")!.Text);
+        Assert.Equal("Я иду домой по тёмной улице", window.PromptBox.Text);
+        Ui.Click(window, model.ApplySunoLyricsStressCommand);
+        Assert.Equal("Я иду\u0301 домо\u0301й по тёмной улице\u0301", window.PromptBox.Text);
+        window.PromptBox.Text = "Я иду домой по тёмной улице";
+        Ui.Click(window, model.SunoLyricsSymbolsCommand);
+        Assert.NotEqual("Я иду домой по тёмной улице", window.PromptBox.Text);
+        Assert.Equal("Я иду домой по тёмной улице", new string(window.PromptBox.Text!.Where(character => !char.IsControl(character) && char.GetUnicodeCategory(character) != System.Globalization.UnicodeCategory.Format).ToArray()));
         model.Shutdown();
     });
 }

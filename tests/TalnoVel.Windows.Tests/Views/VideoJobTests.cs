@@ -44,13 +44,6 @@ public class VideoJobTests(StandInFixture standIn)
         return video;
     }
 
-    private static async Task<GalleryItemViewModel> GenerateVideoAsync(MainWindowViewModel model, string what)
-    {
-        var video = await Generation.GenerateAsync(model, what);
-        Assert.True(video.IsVideo, what);
-        return video;
-    }
-
     private static string Picture(ViewModelWorkspace workspace, string name = "portrait.png")
     {
         var path = Path.Combine(workspace.Paths.DataDirectory, name);
@@ -163,28 +156,30 @@ public class VideoJobTests(StandInFixture standIn)
     public Task StoryboardShotsAreArrangedAndSentAsOneKlingGeneration() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = await LicensedVideoAsync(workspace);
-        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Kling30).DisplayName;
-        Assert.True(model.ShowsKlingMultiShotPanel);
-        model.SelectedKlingShotMode = "Manual";
-        model.OpenStoryboardCommand.Execute(null);
-        model.StoryboardShots[0].Prompt = "A lighthouse keeper wakes before dawn";
-        model.AddStoryboardShotCommand.Execute(null);
-        model.StoryboardShots[1].Prompt = "He climbs the spiral stairs";
-        model.StoryboardShots[1].Duration = 4;
-        model.DuplicateStoryboardShotCommand.Execute(null);
+        var (window, model) = await VideoWindowAsync(workspace);
+        Choose(window, model, "fal.ai", VideoModelId.Kling30);
+        Ui.Click(window, model.OpenStoryboardCommand);
+        Ui.Click(window, model.SelectStoryboardModeCommand, "Manual");
+        var shot = window.FindControl<TextBox>("StoryboardShotPromptBox")!;
+        shot.Text = "A lighthouse keeper wakes before dawn";
+        Ui.Click(window, model.AddStoryboardShotCommand);
+        shot.Text = "He climbs the spiral stairs";
+        var length = model.StoryboardShotDurationChoices.First(choice => !choice.IsSelected);
+        Ui.Click(window, model.SetStoryboardShotDurationCommand, length.Value);
+        Assert.Equal(length.Value, model.StoryboardShots[1].Duration.ToString());
+        Ui.Click(window, model.DuplicateStoryboardShotCommand);
         Assert.Equal(3, model.StoryboardShots.Count);
-        model.StoryboardShots[2].Prompt = "The lamp turns over the sea";
-        model.MoveStoryboardShotEarlierCommand.Execute(null);
+        shot.Text = "The lamp turns over the sea";
+        Ui.Click(window, model.MoveStoryboardShotEarlierCommand);
+        Ui.Click(window, model.AddStoryboardShotCommand);
+        Ui.Click(window, model.RemoveStoryboardShotCommand, model.StoryboardShots[3]);
         Assert.Equal(["A lighthouse keeper wakes before dawn", "The lamp turns over the sea", "He climbs the spiral stairs"], model.StoryboardShots.Select(shot => shot.Prompt));
-        model.CloseStoryboardCommand.Execute(null);
+        Ui.Click(window, model.CloseStoryboardCommand);
 
-        model.Prompt = "";
-        Assert.False(model.GenerateCommand.CanExecute(null));
-        Assert.Equal("Multi-Shot is unavailable through this provider.", model.GenerationValidationMessage);
-        model.SelectedProvider = "KIE.ai";
-        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Kling30).DisplayName;
-        var video = await GenerateVideoAsync(model, "storyboard");
+        window.PromptBox.Text = "";
+        Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "Multi-Shot is unavailable through this provider.") is not null, 5), model.GenerationValidationMessage);
+        Choose(window, model, "KIE.ai", VideoModelId.Kling30);
+        var video = await GenerateVideoAsync(window, "storyboard");
         var payload = System.Text.Json.JsonDocument.Parse(video.Record.RequestPayloadJson!).RootElement;
         Assert.Equal(3, payload.GetProperty("input").GetProperty("multi_prompt").GetArrayLength());
         model.Shutdown();

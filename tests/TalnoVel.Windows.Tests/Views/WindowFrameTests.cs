@@ -65,7 +65,7 @@ public class WindowFrameTests(StandInFixture standIn)
         Assert.True(await AppRuntime.Until(() => restored.IsWorkspaceReady));
         Assert.True(restored.IsAudioMode);
         Assert.Equal("Создать аудио", next.FindControl<Button>("GenerateButton")!.Content);
-        Assert.NotNull(Ui.Choice(next, restored.VoiceOptions));
+        Assert.NotNull(Ui.Choice(next, restored.FavoriteVoiceOptions));
         Assert.Throws<Xunit.Sdk.XunitException>(() => Ui.Choice(next, restored.ImageCountOptions));
         Assert.Equal(1.25, Assert.IsType<ScaleTransform>(next.FindControl<LayoutTransformControl>("ScaleRoot")!.LayoutTransform).ScaleX);
         Ui.Click(next, restored.SelectImageCommand);
