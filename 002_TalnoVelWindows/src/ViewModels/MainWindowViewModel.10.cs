@@ -207,7 +207,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
                 _expenseUsesExactFal = falReport?.Currency.Equals("USD", StringComparison.OrdinalIgnoreCase) == true;
                 _expenseReport = report;
                 ExpenseError = falError == null ? "" : Localized("fal.ai report unavailable; local expenses shown. ", "Отчёт fal.ai недоступен; показаны локальные расходы. ") + falError;
-                RaiseExpenseProperties();
+                UpdateExpensePresentation();
             });
         } catch (OperationCanceledException) {
             // A newer refresh replaced this request.
@@ -216,7 +216,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase {
                 if (revision != _expenseRevision) return;
                 _expenseReport = null;
                 ExpenseError = exception.Message;
-                RaiseExpenseProperties();
+                UpdateExpensePresentation();
             });
         } finally {
             // Runs on every exit path, but the busy flag is cleared only by the current revision,

@@ -142,17 +142,24 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     private void InitializeGalleryProviderExecution()
     {
         RecoverGalleryItemCommand = new RelayCommand<GalleryItemViewModel>(item => _ = RecoverGalleryItemAsync(item), CanRecoverGalleryItem);
-        OpenFullscreenCommand = new RelayCommand<GalleryItemViewModel>(item => _ = OpenGalleryFullscreenAsync(item), item => item.HasLocalFile && !item.IsPending && !item.IsFailed && (item.IsImage || item.IsVideo));
+        OpenFullscreenCommand = new RelayCommand<GalleryItemViewModel>(item => _ = OpenGalleryFullscreenAsync(item), item => item is not null && item.HasLocalFile && !item.IsPending && !item.IsFailed && (item.IsImage || item.IsVideo));
         CloseFullscreenCommand = new RelayCommand(CloseGalleryFullscreen);
         // Playback can be toggled only once a video is loaded in the open preview. The IsLoaded
         // handler below re-raises this check.
         ToggleFullscreenPlaybackCommand = new RelayCommand(() => FullscreenPlayback.Toggle(), () => IsFullscreenOpen && FullscreenItem?.IsVideo == true && FullscreenPlayback.IsLoaded);
         PropertyChanged += (_, args) =>
         {
-            // Recovery depends on license and provider state, so the command's availability is
-            // refreshed when either changes.
-            if (args.PropertyName is nameof(IsLicenseActive) or nameof(IsProviderConfigured))
+            // Recovery depends on license and provider state and on no job of the item running
+            // here, so the command's availability is refreshed when any of them changes.
+            if (args.PropertyName is nameof(IsLicenseActive) or nameof(IsProviderConfigured) or nameof(HasOwnedBackgroundWork))
                 (RecoverGalleryItemCommand as RelayCommand<GalleryItemViewModel>)?.RaiseCanExecuteChanged();
+        };
+        // A card's commands and Full screen are asked again when an item's job finishes, fails or
+        // is cancelled, so its buttons follow the item.
+        GalleryItems.CollectionChanged += (_, args) =>
+        {
+            foreach (var item in args.NewItems?.OfType<GalleryItemViewModel>() ?? []) item.PropertyChanged += OnGalleryItemStateChanged;
+            foreach (var item in args.OldItems?.OfType<GalleryItemViewModel>() ?? []) item.PropertyChanged -= OnGalleryItemStateChanged;
         };
         FullscreenPlayback.PropertyChanged += (_, args) =>
         {
@@ -165,6 +172,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// run already tracked for that id. It also needs all four of endpoint, request id, status URL
     /// and response URL.
     /// </summary>
+    private void OnGalleryItemStateChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
+    {
+        if (args.PropertyName is not (nameof(GalleryItemViewModel.IsPending) or nameof(GalleryItemViewModel.HasLocalFile))) return;
+        foreach (var command in new[] { OpenFullscreenCommand, RecoverGalleryItemCommand, GenerateVideoFromGalleryCommand, EnhanceGalleryVideoCommand,
+            SendGalleryItemToElementsCommand, SendAudioToLipSyncCommand, SendAudioToAvatarCommand })
+            (command as RelayCommand<GalleryItemViewModel>)?.RaiseCanExecuteChanged();
+    }
+
     private bool CanRecoverGalleryItem(GalleryItemViewModel item) => CanGenerate
         && IsSavedProviderConfigured(item.Record)
         && (item.IsFailed || item.IsPending)

@@ -282,6 +282,7 @@ public sealed partial class MainWindowViewModel
             }
             item.RefreshFromRecord(false);
             RaiseActiveJobsProperties();
+            await SaveCompletedTaskJournalAsync(item.Record);
             await SaveNowAsync();
             return;
         }
@@ -308,6 +309,8 @@ public sealed partial class MainWindowViewModel
             if (_generationCancellation.TryGetValue(item.Id, out var cancellation)) cancellation.Cancel();
             item.RefreshFromRecord(false);
             RaiseActiveJobsProperties();
+            // The journal keeps the final state too, so a restart does not poll the job again.
+            await SaveCompletedTaskJournalAsync(item.Record);
             await SaveNowAsync();
         }
         catch (Exception exception)
@@ -383,11 +386,14 @@ public sealed partial class MainWindowViewModel
             {
                 var outcome = await tracker.RecoverImageAsync(provider, request, queueSubmission, async progress =>
                 {
-                    item.Record.DurationText = item.Record.ProviderProgress = progress.Status;
-                    item.Record.RequestId = progress.RequestId ?? item.Record.RequestId;
-                    item.RefreshFromRecord(false);
-                    RaiseActiveJobsProperties();
-                    await Task.Yield();
+                    // Progress arrives off the UI thread; the card is updated on it.
+                    await RunOnUiThreadAsync(() =>
+                    {
+                        item.Record.DurationText = item.Record.ProviderProgress = progress.Status;
+                        item.Record.RequestId = progress.RequestId ?? item.Record.RequestId;
+                        item.RefreshFromRecord(false);
+                        RaiseActiveJobsProperties();
+                    });
                 }, localCancellation.Token);
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
@@ -401,11 +407,14 @@ public sealed partial class MainWindowViewModel
                     GenerationJsonOptions)!;
                 var outcomes = await tracker.RecoverAudioVariationsAsync(provider, options, request, queueSubmission, async progress =>
                 {
-                    item.Record.DurationText = item.Record.ProviderProgress = progress.Status;
-                    item.Record.RequestId = progress.RequestId ?? item.Record.RequestId;
-                    item.RefreshFromRecord(false);
-                    RaiseActiveJobsProperties();
-                    await Task.Yield();
+                    // Progress arrives off the UI thread; the card is updated on it.
+                    await RunOnUiThreadAsync(() =>
+                    {
+                        item.Record.DurationText = item.Record.ProviderProgress = progress.Status;
+                        item.Record.RequestId = progress.RequestId ?? item.Record.RequestId;
+                        item.RefreshFromRecord(false);
+                        RaiseActiveJobsProperties();
+                    });
                 }, localCancellation.Token);
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
@@ -416,11 +425,14 @@ public sealed partial class MainWindowViewModel
             {
                 var outcome = await tracker.RecoverAsync(provider, request, queueSubmission, async progress =>
                 {
-                    item.Record.DurationText = item.Record.ProviderProgress = progress.Status;
-                    item.Record.RequestId = progress.RequestId ?? item.Record.RequestId;
-                    item.RefreshFromRecord(false);
-                    RaiseActiveJobsProperties();
-                    await Task.Yield();
+                    // Progress arrives off the UI thread; the card is updated on it.
+                    await RunOnUiThreadAsync(() =>
+                    {
+                        item.Record.DurationText = item.Record.ProviderProgress = progress.Status;
+                        item.Record.RequestId = progress.RequestId ?? item.Record.RequestId;
+                        item.RefreshFromRecord(false);
+                        RaiseActiveJobsProperties();
+                    });
                 }, localCancellation.Token);
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {

@@ -464,7 +464,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             }
         }
     }
-    public string AudioVoice { get => _audioVoice; set { if (!string.IsNullOrWhiteSpace(value) && SetProperty(ref _audioVoice, value)) QueueSave(); } }
+    public string AudioVoice { get => _audioVoice; set { if (!string.IsNullOrWhiteSpace(value) && SetProperty(ref _audioVoice, value)) { QueueSave(); if (Mode == "Audio") RefreshCostEstimateAsync(); } } }
     public string AudioLanguage { get => _audioLanguage; set { if (!string.IsNullOrWhiteSpace(value) && SetProperty(ref _audioLanguage, value)) QueueSave(); } }
     public string AudioStyleInstructions { get => _audioStyleInstructions; set { if (SetProperty(ref _audioStyleInstructions, value)) QueueSave(); } }
     public string AudioEmotion { get => _audioEmotion; set { if (!string.IsNullOrWhiteSpace(value) && SetProperty(ref _audioEmotion, value)) QueueSave(); } }

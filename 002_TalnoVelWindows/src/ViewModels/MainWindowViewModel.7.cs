@@ -417,6 +417,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
         ActivityText = "Removed item from gallery";
         RaiseActiveJobsProperties();
+        await SaveTaskJournalSafelyAsync([item.Record.Snapshot()]);
         // Saved right away rather than queued, so the stored gallery matches the deleted file.
         await SaveNowAsync();
     }

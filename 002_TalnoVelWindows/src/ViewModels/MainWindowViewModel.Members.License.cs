@@ -74,8 +74,22 @@ public sealed partial class MainWindowViewModel
     private async Task RecoverPendingGenerationsAsync(CancellationToken cancellationToken)
     {
         foreach (var record in RecoveryJournal.Read(DateTimeOffset.UtcNow.AddHours(-48)).Reverse())
-            if (GalleryItems.All(item => item.Id != record.Id) && CreateGalleryItemViewModel(record) is { IsPending: true } lost)
+        {
+            if (GalleryItems.FirstOrDefault(item => item.Id == record.Id) is { } known)
+            {
+                // A job interrupted before the gallery was saved again has its provider request
+                // only in the journal.
+                if (!known.IsPending || !string.IsNullOrWhiteSpace(known.Record.RequestId)) continue;
+                var saved = known.Record;
+                (saved.RequestId, saved.StatusUrl, saved.ResponseUrl, saved.CancelUrl, saved.Endpoint, saved.RequiresSubmissionReview) =
+                    (record.RequestId, record.StatusUrl, record.ResponseUrl, record.CancelUrl ?? saved.CancelUrl, record.Endpoint ?? saved.Endpoint, record.RequiresSubmissionReview);
+                saved.RecoveryContextJson = record.RecoveryContextJson ?? saved.RecoveryContextJson;
+                known.RefreshFromRecord();
+            }
+            else if (CreateGalleryItemViewModel(record) is { IsPending: true } lost)
                 GalleryItems.Insert(0, lost);
+        }
+        RefreshGalleryFilter();
         foreach (var item in GalleryItems.Where(item => item.IsPending && CanRecoverGalleryItem(item)).ToArray())
         {
             cancellationToken.ThrowIfCancellationRequested();

@@ -129,6 +129,7 @@ public sealed partial class MainWindowViewModel
     {
         if (_lastBalanceValue is { } balance) BalanceText = FormatBalance(balance, _lastBalanceCurrency ?? "USD");
         if (_currentEstimate is { } estimate && CurrentEndpointText is { } endpoint) ApplyCostEstimate(endpoint, estimate);
+        RefreshGenerationPricePresentation();
         RaiseExpenseProperties();
     }
 

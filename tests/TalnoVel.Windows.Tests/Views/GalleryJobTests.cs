@@ -1,23 +1,32 @@
+using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
 using TalnoVel.Windows.ViewModels;
+using TalnoVel.Windows.Views;
 
 namespace TalnoVel.Windows.Tests.Views;
 
-/// <summary>The gallery with a generated image in it (made through the stand-in, behind the licence).</summary>
+/// <summary>The gallery from the window, with a generated image in it (made through the stand-in, behind the licence).</summary>
 [Collection("stand-in")]
 public class GalleryJobTests(StandInFixture standIn)
 {
-    private static async Task<(MainWindowViewModel Model, GalleryItemViewModel Result)> WithResultAsync(ViewModelWorkspace workspace)
+    private static async Task<(MainWindow Window, MainWindowViewModel Model, GalleryItemViewModel Result)> WithResultAsync(ViewModelWorkspace workspace)
     {
-        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.OnLicenseStatusChanged(true);
-        model.Prompt = "A paper boat on a pond";
-        return (model, await Generation.GenerateAsync(model, model.Prompt));
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
+        window.PromptBox.Text = "A paper boat on a pond";
+        return (window, model, await Generation.GenerateAsync(window, "image"));
     }
+
+    /// <summary>Whether the window shows a button for the command on this item.</summary>
+    private static bool Offers(Window window, System.Windows.Input.ICommand command, GalleryItemViewModel item) =>
+        Ui.Visible<Button>(window).Any(button => ReferenceEquals(button.Command, command) && ReferenceEquals(button.CommandParameter, item));
+
+    /// <summary>The visible card (or strip entry) of an item.</summary>
+    private static Border Card(Window window, GalleryItemViewModel item) =>
+        Ui.Visible<Border>(window).First(border => border.Classes.Contains("gallery-card") && ReferenceEquals(border.DataContext, item));
 
     /// <summary>A gallery action that arrives while the last one is still saving is ignored, so it is sent until it lands.</summary>
     private static Task<bool> SendUntilLandedAsync(Action send, Func<bool> landed) => AppRuntime.Until(() =>
@@ -30,17 +39,26 @@ public class GalleryJobTests(StandInFixture standIn)
     public Task FiltersLayoutsAndFavouritesSortTheGallery() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var (model, result) = await WithResultAsync(workspace);
-        model.ShowVideosCommand.Execute(null);
+        var (window, model, result) = await WithResultAsync(workspace);
+        Ui.Click(window, model.ShowVideosCommand);
         Assert.Empty(model.FilteredGalleryItems);
-        model.ShowImagesCommand.Execute(null);
+        Ui.Click(window, model.ShowImagesCommand);
         Assert.Same(result, Assert.Single(model.FilteredGalleryItems));
-        model.ShowFavoritesCommand.Execute(null);
+        Ui.Click(window, model.ShowFavoritesCommand);
         Assert.Empty(model.FilteredGalleryItems);
-        model.ToggleFavoriteCommand.Execute(result);
+        Ui.Click(window, model.ShowAllCommand);
+        // The detail layout shows the selected item large with its actions; a favourite's star is lit.
+        Ui.Click(window, model.ShowFeaturedGalleryCommand);
+        Assert.NotNull(Ui.TextShowing(window, result.GalleryPromptText));
+        Ui.Click(window, model.ToggleFavoriteCommand, result);
+        Assert.Contains("on", Ui.Button(window, model.ToggleFavoriteCommand, result).Classes);
+        Ui.Click(window, model.ShowFavoritesCommand);
         Assert.Same(result, Assert.Single(model.FilteredGalleryItems));
-        model.ShowGridGalleryCommand.Execute(null);
+        // The grid shows every card, the selected one framed.
+        Ui.Click(window, model.ShowGridGalleryCommand);
         Assert.True(model.IsGridGalleryLayout && !model.IsFeaturedGalleryLayout);
+        Assert.Null(Ui.TextShowing(window, result.GalleryPromptText));
+        Assert.Contains("selected", Card(window, result).Classes);
 
         model.ClearHistoryCommand.Execute(null);
         Assert.Same(result, Assert.Single(model.GalleryItems));
@@ -48,21 +66,24 @@ public class GalleryJobTests(StandInFixture standIn)
         model.ClearHistoryCommand.Execute(null);
         Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count == 0));
         Assert.True(File.Exists(result.Record.LocalPath));
+        Assert.NotNull(Ui.TextShowing(window, LocalizationText("Text.NoGenerationsHint")));
         model.Shutdown();
     });
+
+    private static string LocalizationText(string key) => (string)Avalonia.Application.Current!.Resources[key]!;
 
     [Fact]
     public Task RecreateRestoresThePromptAndRemoveDeletesTheManagedFile() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var (model, result) = await WithResultAsync(workspace);
-        model.Prompt = "Something else entirely";
-        model.RecreateGenerationCommand.Execute(result);
-        Assert.Equal("A paper boat on a pond", model.Prompt);
+        var (window, model, result) = await WithResultAsync(workspace);
+        window.PromptBox.Text = "Something else entirely";
+        Ui.Click(window, model.RecreateGenerationCommand, result);
+        Assert.Equal("A paper boat on a pond", window.PromptBox.Text);
         Assert.Equal("Generation settings restored", model.ActivityText);
 
         var file = result.Record.LocalPath!;
-        model.RemoveGalleryItemCommand.Execute(result);
+        Ui.Click(window, model.RemoveGalleryItemCommand, result);
         Assert.True(await AppRuntime.Until(() => !File.Exists(file)));
         Assert.Empty(model.GalleryItems);
         model.Shutdown();
@@ -72,9 +93,9 @@ public class GalleryJobTests(StandInFixture standIn)
     public Task InterruptedGenerationsAreRecoveredPerItemAndFromTheTaskJournal() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
         // Jobs the program had submitted before it was closed: the provider still holds them. The
-        // second one reached only the task journal before the program stopped.
+        // first was saved in the gallery before its request came back, so only the task journal
+        // has the request; the second reached only the task journal.
         async Task<GenerationRecord> SubmittedAsync(string id, string prompt)
         {
             var payload = new Dictionary<string, object?> { ["prompt"] = prompt, ["num_images"] = 1 };
@@ -86,21 +107,22 @@ public class GalleryJobTests(StandInFixture standIn)
                 RequestPayloadJson = System.Text.Json.JsonSerializer.Serialize(payload), State = "running", SubmissionStarted = true, CreatedAt = DateTimeOffset.UtcNow,
             };
         }
+        var interrupted = await SubmittedAsync("interrupted", "A kite over the dunes");
+        var saved = interrupted.Snapshot();
+        (saved.RequestId, saved.StatusUrl, saved.ResponseUrl) = (null, null, null);
         using (var store = new JsonAppStateStore(workspace.Paths))
-            await store.SaveAsync(new AppStateSnapshot { Gallery = [await SubmittedAsync("interrupted", "A kite over the dunes")] });
+            await store.SaveAsync(new AppStateSnapshot { Gallery = [saved] });
         await new GenerationTaskJournal(Path.Combine(workspace.Paths.DataDirectory, "generation-task-journal.json"))
-            .UpsertAsync([await SubmittedAsync("journalled", "A heron at the river")]);
+            .UpsertAsync([interrupted, await SubmittedAsync("journalled", "A heron at the river")]);
 
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        var item = Assert.Single(model.GalleryItems);
-        Assert.True(item.IsPending);
-        Assert.False(model.RecoverGalleryItemCommand.CanExecute(item));
-        model.OnLicenseStatusChanged(true);
-        model.RecoverGalleryItemCommand.Execute(item);
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
+        Ui.Click(window, model.ShowImagesCommand);
         await model.ResumePendingProviderTasksAsync();
         Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count == 2 && model.GalleryItems.All(item => item.HasLocalFile && item.Record.State == "completed"), 60),
             string.Join(", ", model.GalleryItems.Select(item => $"{item.Id} {item.Record.State} {item.Record.Error}")) + " " + model.ActivityText);
+        // The job brought back from the journal shows under the filter chosen.
+        Assert.Equal(2, model.FilteredGalleryItems.Count);
         model.Shutdown();
     });
 
@@ -108,26 +130,30 @@ public class GalleryJobTests(StandInFixture standIn)
     public Task SelectedResultOpensInDetailsAndFullScreen() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var (model, result) = await WithResultAsync(workspace);
-        model.SelectGalleryItemCommand.Execute(result);
+        var (window, model, result) = await WithResultAsync(workspace);
+        // The new result was selected while it ran; Full screen is on once it has finished.
         Assert.Same(result, model.SelectedGalleryItem);
+        Ui.Click(window, model.OpenFullscreenCommand);
+        Assert.True(model.IsFullscreenOpen);
+        Ui.Click(window, model.CloseFullscreenCommand);
+        Assert.False(model.IsFullscreenOpen);
+        Ui.Click(window, model.ShowGridGalleryCommand);
+        Ui.Click(window, model.SelectGalleryItemCommand, result);
         Assert.True(result.IsSelected);
-        model.OpenGalleryDetailsCommand.Execute(result);
+        Ui.Click(window, model.OpenGalleryDetailsCommand, result);
         Assert.True(model.IsGalleryDetailsOpen);
         Assert.Contains($"Request ID: {result.Record.RequestId}", model.GalleryDetailsText);
-        model.CloseGalleryDetailsCommand.Execute(null);
+        Ui.Click(window, model.CloseGalleryDetailsCommand);
         using (var opener = new LinkOpener())
         {
-            model.OpenGalleryFileCommand.Execute(result);
+            Ui.Click(window, model.OpenGalleryFileCommand, result);
             await opener.OpenedAsync(1);
-            model.RevealGalleryFileCommand.Execute(result);
+            Ui.Click(window, model.RevealGalleryFileCommand, result);
             Assert.Equal([result.Record.LocalPath!, Path.GetDirectoryName(result.Record.LocalPath)!], await opener.OpenedAsync(2));
             Assert.Equal("Shown in File Explorer", model.ActivityText);
         }
-        model.OpenFullscreenCommand.Execute(result);
-        Assert.True(model.IsFullscreenOpen);
-        model.CloseFullscreenCommand.Execute(null);
-        Assert.False(model.IsFullscreenOpen);
+        Ui.Click(window, model.CopyPromptCommand, result);
+        Assert.True(await AppRuntime.Until(() => window.Clipboard!.TryGetTextAsync().Result == "A paper boat on a pond"));
         model.Shutdown();
     });
 
@@ -135,16 +161,56 @@ public class GalleryJobTests(StandInFixture standIn)
     public Task ResultIsReusedAsAReferenceAndAsTheStartOfAVideo() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var (model, result) = await WithResultAsync(workspace);
-        model.AddToReferencesCommand.Execute(result);
+        var (window, model, result) = await WithResultAsync(workspace);
+        // An image offers the image reuses, not the video or audio ones.
+        Assert.False(Offers(window, model.SetAsSourceVideoCommand, result) || Offers(window, model.EnhanceGalleryVideoCommand, result)
+            || Offers(window, model.SendAudioToLipSyncCommand, result) || Offers(window, model.ToggleGalleryPlaybackCommand, result));
+        Ui.Click(window, model.AddToReferencesCommand, result);
         Assert.True(await AppRuntime.Until(() => model.ReferenceImages.Count == 1));
         Assert.NotEqual(result.Record.LocalPath, model.ReferenceImages[0].Record.LocalPath);
 
-        Assert.True(await SendUntilLandedAsync(() => model.GenerateVideoFromGalleryCommand.Execute(result), () => model.Mode == "Video" && model.VideoStartFrameItem is not null), model.ActivityText);
-        Assert.Equal("A paper boat on a pond", model.Prompt);
-        Assert.True(await SendUntilLandedAsync(() => model.SendGalleryItemToElementsCommand.Execute(result), () => model.VideoElements.Count == 1), model.ActivityText);
+        Assert.True(await SendUntilLandedAsync(() => Ui.Click(window, model.GenerateVideoFromGalleryCommand, result), () => model.Mode == "Video" && model.VideoStartFrameItem is not null), model.ActivityText);
+        Assert.Equal("A paper boat on a pond", window.PromptBox.Text);
+        Assert.True(await SendUntilLandedAsync(() => Ui.Click(window, model.SendGalleryItemToElementsCommand, result), () => model.VideoElements.Count == 1), model.ActivityText);
         Assert.True(model.ShowsKlingElementsPanel);
+
+        // A video offers its own: as the source video, enhanced, played; not as an image reference.
+        window.PromptBox.Text = "A paper boat drifting";
+        var video = await Generation.GenerateAsync(window, "video");
+        Assert.True(video.IsVideo && !Offers(window, model.AddToReferencesCommand, video) && Offers(window, model.EnhanceGalleryVideoCommand, video));
+        Ui.Click(window, model.SetAsSourceVideoCommand, video);
+        Assert.True(await AppRuntime.Until(() => model.SourceVideoItem is not null), model.ActivityText);
         model.Shutdown();
+    });
+
+    [Fact]
+    public Task ACancelledJobShowsSoAndStaysGoneAfterARestart() => HeadlessApp.Run(async () =>
+    {
+        using var workspace = new ViewModelWorkspace(standIn.Http());
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
+        Ui.Click(window, model.SelectVideoCommand);
+        window.PromptBox.Text = "A lantern in the fog";
+        var generate = window.FindControl<Button>("GenerateButton")!;
+        Assert.True(await AppRuntime.Until(() => generate.IsEffectivelyEnabled, 5), model.GenerationValidationMessage);
+        Ui.Click(generate);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Any(item => item.IsPending && item.Record.RequestId is not null)), model.ActivityText);
+        var running = model.GalleryItems.Single(item => item.IsPending);
+        Ui.Click(window, model.CancelGenerationCommand, running);
+        Assert.True(await AppRuntime.Until(() => running.Record.State == "cancelled"), $"{running.Record.State} {model.ActivityText}");
+        Assert.Contains("cancelled", Card(window, running).Classes);
+        Assert.NotNull(Ui.TextShowing(window, "Cancelled"));
+        Assert.Null(Ui.TextShowing(window, running.GenerationTimingText));
+        Ui.Click(window, model.RemoveGalleryItemCommand, running);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count == 0));
+        await model.SaveNowAsync();
+        model.Shutdown();
+
+        // After a restart the job is neither back nor asked after.
+        var again = await workspace.BuildLicensedAsync();
+        await again.ResumePendingProviderTasksAsync();
+        Assert.Empty(again.GalleryItems);
+        again.Shutdown();
     });
 
     [Fact]

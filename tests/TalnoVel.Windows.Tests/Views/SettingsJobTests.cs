@@ -1,6 +1,8 @@
+using Avalonia.Controls;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
+using TalnoVel.Windows.ViewModels;
 
 namespace TalnoVel.Windows.Tests.Views;
 
@@ -12,19 +14,30 @@ public class SettingsJobTests(StandInFixture standIn)
     public Task KeySavedInSettingsBringsTheBalanceAndRemovingItAsksForOne() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        var model = workspace.Build();
-        await model.InitializeAsync();
+        var window = await workspace.OpenWindowAsync(licensed: false);
+        var model = (MainWindowViewModel)window.DataContext!;
         Assert.False(model.HasBillingAmount);
+        Ui.Click(window, model.OpenSettingsCommand);
+        window.SettingsTabs.SelectedIndex = 3;
+        // Without a key the balance pane says which key it needs.
+        Assert.NotNull(Ui.TextShowing(window, "Requires fal.ai API Key."));
+        window.SettingsTabs.SelectedIndex = 1;
         var row = model.ProviderKeyRows.Single(row => row.Id == AIProvider.Fal);
-        row.KeyInput = "fal-settings-key";
-        row.SaveCommand.Execute(null);
+        var keyBox = Ui.Visible<TextBox>(window).Single(box => ReferenceEquals(box.DataContext, row));
+        keyBox.Text = "fal-settings-key";
+        Ui.Click(window, row.SaveCommand);
         Assert.Equal("fal-settings-key", workspace.Secrets.Read(SecretKeys.FalApiKey));
         Assert.True(await AppRuntime.Until(() => model.HasBillingAmount), model.BillingError);
+        window.SettingsTabs.SelectedIndex = 3;
+        Assert.NotNull(Ui.TextShowing(window, model.BalanceText));
         Assert.StartsWith("US$", model.BalanceText);
 
-        model.RemoveProviderApiKeyCommand.Execute(null);
+        // A key saved blank is removed.
+        window.SettingsTabs.SelectedIndex = 1;
+        keyBox.Text = "";
+        Ui.Click(window, row.SaveCommand);
         Assert.Null(workspace.Secrets.Read(SecretKeys.FalApiKey));
-        Assert.Equal("API key", model.BalanceText);
+        Assert.True(await AppRuntime.Until(() => model.BalanceText == "API key"), model.BalanceText);
         model.Shutdown();
     });
 
@@ -32,16 +45,26 @@ public class SettingsJobTests(StandInFixture standIn)
     public Task ExpensesComeFromTheUsageReportAndTheMonthsSpend() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.OpenExpensesCommand.Execute(null);
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
+        window.PromptBox.Text = "A paper boat on a pond";
+        var image = await Generation.GenerateAsync(window, "image");
+        Ui.Click(window, model.OpenExpensesCommand);
         Assert.True(await AppRuntime.Until(() => model.ExpenseTodayText != "—" && !model.IsRefreshingExpenses), model.ExpenseError);
         Assert.Equal("", model.ExpenseError);
+        // The report's rows show: a category, the day and the endpoint of the job.
+        Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, image.Record.Endpoint!) is not null && Ui.TextShowing(window, model.ExpenseReportRowsText) is not null), model.ExpenseReportRowsText);
+        Assert.NotNull(Ui.TextShowing(window, "Images"));
+        var week = model.ExpensePeriodText;
+        Ui.Choose(window, model.ExpensePeriodOptions, "30 days");
+        Assert.True(await AppRuntime.Until(() => model.ExpensePeriodText != week && Ui.TextShowing(window, model.ExpensePeriodText) is not null), model.ExpensePeriodText);
+        Ui.Click(window, model.RefreshExpensesCommand!);
+        Assert.True(await AppRuntime.Until(() => !model.IsRefreshingExpenses && Ui.TextShowing(window, model.ExpenseFetchedText) is not null));
 
         var usage = new FalUsageService(workspace.Http, new SecretStoreProvider(workspace.Secrets), workspace.Paths.UsageCacheFilePath);
         await model.SetAuthoritativeExpensesAsync(usage.LoadCurrentMonthUsd());
         Assert.StartsWith("This month: ", model.MonthExpensesText);
+        Assert.NotNull(Ui.TextShowing(window, model.MonthExpensesText));
         model.Shutdown();
     });
 
@@ -102,22 +125,24 @@ public class SettingsJobTests(StandInFixture standIn)
     public Task PriceAndBalanceShowInTheCustomCurrencyAndTheBalanceFollowsAJob() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.RefreshBalanceCommand.Execute(null);
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
+        window.PromptBox.Text = "A paper boat on a pond";
         Assert.True(await AppRuntime.Until(() => model.EstimatedCostText.StartsWith("US$") && model.HasBillingAmount), model.BillingError);
         var price = double.Parse(model.EstimatedCostText[3..], System.Globalization.CultureInfo.CurrentCulture);
 
-        (model.CustomCurrencyCode, model.CustomCurrencySymbol, model.CustomCurrencyRate, model.CustomCurrencyEnabled) = ("EUR", "€", 2, true);
-        Assert.Equal((price * 2).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture) + " €", model.EstimatedCostText);
+        (model.CustomCurrencyCode, model.CustomCurrencySymbol, model.CustomCurrencyRate) = ("EUR", "€", 2);
+        Ui.Click(window, model.OpenSettingsCommand);
+        window.SettingsTabs.SelectedIndex = 3;
+        window.FindControl<CheckBox>("CustomCurrencyCheck")!.IsChecked = true;
+        Ui.Click(window, model.CloseSettingsCommand);
+        // The price line takes the currency at once.
+        Assert.NotNull(Ui.TextShowing(window, (price * 2).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture) + " €"));
         Assert.EndsWith(" €", model.BalanceText);
         model.CustomCurrencyEnabled = false;
 
         var before = model.BalanceText;
-        model.OnLicenseStatusChanged(true);
-        model.Prompt = "A paper boat on a pond";
-        model.GenerateCommand.Execute(null);
+        await Generation.GenerateAsync(window, "image");
         Assert.True(await AppRuntime.Until(() => model.BalanceText != before, 60), model.ActivityText);
         Assert.StartsWith("US$", model.BalanceText);
         model.Shutdown();
