@@ -280,8 +280,15 @@ public partial class MainWindow : Window
     private void InsertIntoPrompt(string token)
     {
         // In the audio studio, tags go into the text being drafted there.
-        var box = _model.IsAudioStudioOpen ? AudioStudioTextBox : PromptBox;
-        InsertAtCaret(box, token);
+        if (_model.IsAudioStudioOpen)
+        {
+            InsertAtCaret(AudioStudioTextBox, token);
+            return;
+        }
+        var caret = Math.Clamp(PromptBox.CaretIndex, 0, _model.Prompt.Length);
+        _model.Prompt = _model.Prompt.Insert(caret, token);
+        PromptBox.CaretIndex = caret + token.Length;
+        PromptBox.Focus();
     }
 
     private static void InsertAtCaret(TextBox box, string token)
