@@ -372,6 +372,8 @@ public partial class App : Avalonia.Application
                 }
             };
             window.Closed += (_, _) => OnWindowClosed(entry);
+            // A changed or reset hotkey binding is registered again at once.
+            model.WorkspaceHotkeysChanged += ApplyHotkeys;
             model.WorkspaceSecretsChanged += () =>
             {
                 // The snapshot via ToArray keeps the handler working if a window is removed while

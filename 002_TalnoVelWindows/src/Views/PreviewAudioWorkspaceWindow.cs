@@ -100,8 +100,8 @@ public sealed class PreviewAudioWorkspaceWindow : Window
             // falls back to that provider's default TTS model. The voice is then reset, because
             // the old voice may not exist for the new model; an empty voice list falls back to the
             // catalog's default voice.
-            panel.Children.Add(Choice("Provider", new[] { AIProvider.Fal, AIProvider.Kie }, speaker.Provider, p => p == AIProvider.Kie ? "KIE.ai" : "fal.ai", value => { speaker.Provider = value; if (!ProviderModelCatalog.Supports(value, speaker.Model)) speaker.Model = value == AIProvider.Kie ? AudioModelId.KieVibevoice : AudioModelId.MiniMaxSpeech26Official; speaker.Voice = Voices(speaker).FirstOrDefault() ?? AudioModelCatalog.Get(speaker.Model).DefaultVoice; _model.Changed(); Refresh(); }));
-            var models = AudioModelCatalog.ForMode(AudioGenerationMode.Tts)
+            panel.Children.Add(Choice("Provider", new[] { AIProvider.Fal, AIProvider.Kie }, speaker.Provider, p => p == AIProvider.Kie ? "KIE.ai" : "fal.ai", value => { speaker.Provider = value; if (!ProviderModelCatalog.Supports(value, speaker.Model)) speaker.Model = AudioModelCatalog.ForMode(AudioGenerationMode.TextToSpeech).First(x => ProviderModelCatalog.Supports(value, x.Id)).Id; speaker.Voice = Voices(speaker).FirstOrDefault() ?? AudioModelCatalog.Get(speaker.Model).DefaultVoice; _model.Changed(); Refresh(); }));
+            var models = AudioModelCatalog.ForMode(AudioGenerationMode.TextToSpeech)
                 .Where(x => ProviderModelCatalog.Supports(speaker.Provider, x.Id))
                 .Select(x => x.Id).ToArray();
             // Changing the model resets the voice to the first one offered for it, or to an empty
@@ -239,9 +239,9 @@ public sealed class PreviewAudioWorkspaceWindow : Window
         ? KieAudioVoiceCatalog.Voices(speaker.Model)
         : speaker.Model switch
         {
-            AudioModelId.MiniMaxSpeech26Official => new[] { "Achernar", "Achird", "Algenib", "Algieba", "Alnilam", "Aoede", "Autonoe", "Callirrhoe", "Charon", "Despina", "Enceladus", "Erinome", "Fenrir", "Gacrux", "Iapetus", "Kore", "Laomedeia", "Leda", "Orus", "Pulcherrima", "Puck", "Rasalgethi", "Sadachbia", "Sadaltager", "Schedar", "Sulafat", "Umbriel", "Vindemiatrix", "Zephyr", "Zubenelgenubi" },
-            AudioModelId.ElevenLabsFlashV25 => new[] { "Rachel", "Aria", "Roger", "Sarah", "Laura", "Charlie", "George", "Callum", "River", "Liam", "Charlotte", "Alice", "Matilda", "Will", "Jessica", "Eric", "Chris", "Brian", "Daniel", "Lily", "Bill" },
-            AudioModelId.MiniMaxSpeech26HdFal => new[] { "Wise_Woman", "Friendly_Person", "Inspirational_girl", "Deep_Voice_Man", "Calm_Woman", "Casual_Guy", "Lively_Girl", "Patient_Man", "Young_Knight", "Determined_Man", "Lovely_Girl", "Decent_Boy", "Imposing_Manner", "Elegant_Man", "Abbess", "Sweet_Girl_2", "Exuberant_Girl" },
+            AudioModelId.Gemini31FlashTts or AudioModelId.Gemini38FlashTts or AudioModelId.Gemini38FlashLiteTts => new[] { "Achernar", "Achird", "Algenib", "Algieba", "Alnilam", "Aoede", "Autonoe", "Callirrhoe", "Charon", "Despina", "Enceladus", "Erinome", "Fenrir", "Gacrux", "Iapetus", "Kore", "Laomedeia", "Leda", "Orus", "Pulcherrima", "Puck", "Rasalgethi", "Sadachbia", "Sadaltager", "Schedar", "Sulafat", "Umbriel", "Vindemiatrix", "Zephyr", "Zubenelgenubi" },
+            AudioModelId.ElevenV4 or AudioModelId.ElevenV4Turbo or AudioModelId.ElevenLabsV3 => new[] { "Rachel", "Aria", "Roger", "Sarah", "Laura", "Charlie", "George", "Callum", "River", "Liam", "Charlotte", "Alice", "Matilda", "Will", "Jessica", "Eric", "Chris", "Brian", "Daniel", "Lily", "Bill" },
+            AudioModelId.MinimaxSpeech28Hd => new[] { "Wise_Woman", "Friendly_Person", "Inspirational_girl", "Deep_Voice_Man", "Calm_Woman", "Casual_Guy", "Lively_Girl", "Patient_Man", "Young_Knight", "Determined_Man", "Lovely_Girl", "Decent_Boy", "Imposing_Manner", "Elegant_Man", "Abbess", "Sweet_Girl_2", "Exuberant_Girl" },
             _ => Array.Empty<string>()
         };
     private static Button Button(string label, Action action) { var button = new Button { Content = label, VerticalAlignment = VerticalAlignment.Center }; button.Click += (_, _) => action(); return button; }

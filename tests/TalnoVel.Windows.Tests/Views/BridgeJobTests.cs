@@ -51,7 +51,8 @@ public class BridgeJobTests
     public Task ResultsAndHotkeysAreSentAsRequestFilesAndBindingsAreWritten() => HeadlessApp.Run(async () =>
     {
         var runtime = new AppRuntime();
-        var model = Model(runtime.Open(first: true));
+        var window = runtime.Open(first: true);
+        var model = Model(window);
         Assert.True(await AppRuntime.Until(() => model.IsWorkspaceReady));
         var paths = new AppPaths(runtime.DataDirectory);
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.Image, [Frame(runtime.DataDirectory, "result.png")]));
@@ -66,7 +67,14 @@ public class BridgeJobTests
             ? JsonDocument.Parse(File.ReadAllText(paths.BridgeConfigurationFilePath)).RootElement.GetProperty("hotkeys").GetProperty("ImageToImage").GetProperty("accelerator").GetString() ?? ""
             : "";
         Assert.True(await AppRuntime.Until(() => Accelerator() == "Control+Alt+7"), Accelerator());
-        Assert.False(string.IsNullOrWhiteSpace(model.HotkeyStatusText));
+        // App registers the binding again at once (here the answer names it: no global hotkeys off Windows), and again after Reset.
+        var recorded = model.BifrostImageToImageHotkeyText;
+        Assert.True(await AppRuntime.Until(() => model.HotkeyStatusText.Contains(recorded)), model.HotkeyStatusText);
+        Ui.Click(window, model.OpenSettingsCommand);
+        window.SettingsTabs.SelectedIndex = 7;
+        Ui.Click(window, model.ResetBifrostHotkeyCommand, "ImageToImage");
+        Assert.True(await AppRuntime.Until(() => model.HotkeyStatusText.Contains(model.BifrostImageToImageHotkeyText) && !model.HotkeyStatusText.Contains(recorded)), model.HotkeyStatusText);
+        Ui.Click(window, model.CloseSettingsCommand);
 
         var frames = Directory.CreateDirectory(Path.Combine(runtime.DataDirectory, "Exported frames")).FullName;
         await model.UsePremiereFramesFolderAsync(frames);

@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
@@ -19,7 +20,8 @@ public class PreviewJobTests(StandInFixture standIn)
         var window = new AppRuntime().Open(first: true);
         var model = (MainWindowViewModel)window.DataContext!;
         Assert.True(await AppRuntime.Until(() => model.IsWorkspaceReady));
-        model.OpenPreviewLibraryCommand.Execute(null);
+        if (model.IsWelcomeOpen) Ui.Click(window, model.DismissWelcomeCommand);
+        Ui.Click(window.FindControl<Button>("PreviewLibraryButton")!);
         Assert.IsType<PreviewLibraryWindow>(Assert.Single(window.OwnedWindows));
 
         model.CreatePreviewProjectCommand.Execute(null);
@@ -30,6 +32,10 @@ public class PreviewJobTests(StandInFixture standIn)
         model.PreviewName = "Launch film, cut 2";
         model.RenamePreviewProjectCommand.Execute(null);
         Assert.Equal("Launch film, cut 2", Assert.Single(model.PreviewProjects).Name);
+        // The main window's project box sends results to the project chosen there.
+        var project = model.PreviewProjectOptions.Single(option => option.Name == "Launch film, cut 2");
+        Ui.Choose(window, model.PreviewProjectOptions, project);
+        Assert.Same(project, model.SelectedPreviewProject);
 
         var reference = Path.Combine(preview.DataDirectory, "hero.png");
         File.WriteAllBytes(reference, Convert.FromBase64String(Pixel));
@@ -70,19 +76,26 @@ public class PreviewJobTests(StandInFixture standIn)
         using var workspace = new ViewModelWorkspace(standIn.Http(), new AppPaths(preview.DataDirectory));
         workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
         workspace.Secrets.Write(SecretKeys.ForProvider(AIProvider.Kie), "kie-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
+        var window = await workspace.OpenWindowAsync(licensed: false);
+        var model = (MainWindowViewModel)window.DataContext!;
         PreviewAudioWorkspaceViewModel? opened = null;
         model.PreviewAudioRequested += workspaceModel => opened = workspaceModel;
-        model.OpenPreviewAudioCommand.Execute(null);
+        Ui.Click(window.FindControl<Button>("PreviewAudioButton")!);
         var audio = Assert.IsType<PreviewAudioWorkspaceViewModel>(opened);
+        // Each speaker chooses among the catalogue's text-to-speech models of its provider.
+        var speakerWindow = Assert.IsType<PreviewAudioWorkspaceWindow>(Assert.Single(window.OwnedWindows));
+        Assert.Contains(Ui.Visible<ComboBox>(speakerWindow), combo => Equals(combo.SelectedItem, "Gemini 3.1 Flash TTS") && combo.Items.Contains("MiniMax Speech 2.8 HD"));
         var (first, second) = (audio.Document.Lines[0], audio.Document.Lines[1]);
-        (first.Text, second.Text) = ("Where were you last night?", "At the harbour, waiting for the boat.");
-        var failure = await Assert.ThrowsAsync<InvalidOperationException>(() => audio.GenerateLineAsync(first, default));
-        Assert.Equal("Activate TalnoVel before submitting provider requests.", failure.Message);
+        var lines = Ui.Visible<TextBox>(speakerWindow).Where(box => box.PlaceholderText == "Write this speaker's line…").ToArray();
+        (lines[0].Text, lines[1].Text) = ("Where were you last night?", "At the harbour, waiting for the boat.");
+        Assert.True(await AppRuntime.Until(() => first.Text == "Where were you last night?" && second.Text.Length > 0, 5), first.Text);
+        Button GenerateLine(int index) => Ui.Visible<Button>(speakerWindow).Where(button => Equals(button.Content, "Generate line")).ElementAt(index);
+        Ui.Click(GenerateLine(0));
+        Assert.True(await AppRuntime.Until(() => Ui.TextShowing(speakerWindow, "Activate TalnoVel before submitting provider requests.") is not null), audio.Error + audio.Status);
 
         model.OnLicenseStatusChanged(true);
-        await audio.GenerateLineAsync(first, default);
+        Ui.Click(GenerateLine(0));
+        Assert.True(await AppRuntime.Until(() => File.Exists(first.AudioPath), 30), audio.Error + audio.Status);
         await audio.GenerateLineAsync(second, default);
         Assert.True(File.Exists(first.AudioPath) && File.Exists(second.AudioPath));
         Assert.Equal(2, model.GalleryItems.Count(item => item.IsAudio && item.HasLocalFile));
@@ -120,24 +133,24 @@ public class PreviewJobTests(StandInFixture standIn)
         using var preview = new PreviewEdition();
         using var workspace = new ViewModelWorkspace(standIn.Http(), new AppPaths(preview.DataDirectory));
         workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
-        model.OnLicenseStatusChanged(true);
-        model.SelectVideoCommand.Execute(null);
-        model.SelectedModel = VideoModelCatalog.Get(VideoModelId.Seedance25).DisplayName;
-        Assert.True(model.ShowsPreviewSeedanceDraft);
-        model.Resolution = "1080p";
-        model.PreviewSeedanceDraftEnabled = true;
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
+        Ui.Click(window, model.SelectVideoCommand);
+        Ui.Choose(window, model.ModelOptions, VideoModelCatalog.Get(VideoModelId.Seedance25).DisplayName);
+        Ui.Choose(window, model.ResolutionOptions, "1080p");
+        var draftCheck = window.FindControl<CheckBox>("PreviewSeedanceDraftCheck")!;
+        Assert.True(draftCheck.IsEffectivelyVisible);
+        draftCheck.IsChecked = true;
         Assert.Equal("480p", model.Resolution);
-        Assert.True(await AppRuntime.Until(() => model.PreviewPriceBreakdown.Length > 0));
+        Assert.True(await AppRuntime.Until(() => model.PreviewPriceBreakdown.Length > 0 && Ui.TextShowing(window, model.PreviewPriceBreakdown) is not null));
 
-        model.Prompt = "A paper lantern drifting over a lake";
-        var draft = await Generation.GenerateAsync(model, "Seedance draft");
+        window.PromptBox.Text = "A paper lantern drifting over a lake";
+        var draft = await Generation.GenerateAsync(window, "Seedance draft");
         var payload = System.Text.Json.JsonDocument.Parse(draft.Record.RequestPayloadJson!).RootElement;
         Assert.Equal((true, "480p"), (payload.GetProperty("draft").GetBoolean(), payload.GetProperty("resolution").GetString()));
 
-        Assert.True(model.CompletePreviewSeedanceDraftCommand.CanExecute(draft));
-        model.CompletePreviewSeedanceDraftCommand.Execute(draft);
+        Ui.Click(window, model.OpenGalleryDetailsCommand, draft);
+        Ui.Click(window, model.CompletePreviewSeedanceDraftCommand, draft);
         Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count == 2 && model.GalleryItems[0].HasLocalFile, 60), model.ActivityText);
         var final = model.GalleryItems[0].Record;
         Assert.Equal(("1080p", draft.Record.Prompt), (final.Resolution, final.Prompt));
@@ -145,6 +158,11 @@ public class PreviewJobTests(StandInFixture standIn)
         var kept = Assert.Single(model.ReadPreviewSeedanceDrafts());
         Assert.Equal((draft.Record.RequestId, final.LocalPath), (kept.Id, kept.FinalPath));
         Assert.False(model.CompletePreviewSeedanceDraftCommand.CanExecute(draft));
+        // The Seedance breakdown is the video price's; other modes don't show it.
+        var breakdown = model.PreviewPriceBreakdown;
+        Ui.Click(window, model.CloseGalleryDetailsCommand);
+        Ui.Click(window, model.SelectAudioCommand);
+        Assert.Null(Ui.TextShowing(window, breakdown));
         model.Shutdown();
     });
 }
