@@ -49,15 +49,20 @@ public static class GenerationInputAvailability
     }
 
     /// <summary>
-    /// Builds the request only to see whether it throws; only ArgumentException becomes a message,
-    /// keeping its first line without a trailing carriage return or the parameter name .NET adds.
+    /// Builds the request only to see whether it throws; only ArgumentException becomes a message.
     /// Other exceptions propagate.
     /// </summary>
     private static string? RequestValidation(Func<MediaGenerationRequest> request)
     {
         try { request(); return null; }
-        catch (ArgumentException error) { return error.Message.Split('\n')[0].TrimEnd('\r').Split(" (Parameter")[0]; }
+        catch (ArgumentException error) { return Message(error); }
     }
+
+    /// <summary>
+    /// A refused request as the window words it: the first line, without a trailing carriage
+    /// return or the parameter name .NET adds.
+    /// </summary>
+    public static string Message(ArgumentException error) => error.Message.Split('\n')[0].TrimEnd('\r').Split(" (Parameter")[0];
 }
 
 public static class GenerationPricingConfiguration

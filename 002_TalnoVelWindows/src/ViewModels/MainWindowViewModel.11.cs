@@ -167,11 +167,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 (ToggleFullscreenPlaybackCommand as RelayCommand)?.RaiseCanExecuteChanged();
         };
     }
-    /// <summary>
-    /// Recovery needs a failed or pending item, a configured provider for the saved record, and no
-    /// run already tracked for that id. It also needs all four of endpoint, request id, status URL
-    /// and response URL.
-    /// </summary>
+
     private void OnGalleryItemStateChanged(object? sender, System.ComponentModel.PropertyChangedEventArgs args)
     {
         if (args.PropertyName is not (nameof(GalleryItemViewModel.IsPending) or nameof(GalleryItemViewModel.HasLocalFile))) return;
@@ -180,6 +176,11 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             (command as RelayCommand<GalleryItemViewModel>)?.RaiseCanExecuteChanged();
     }
 
+    /// <summary>
+    /// Recovery needs a failed or pending item, a configured provider for the saved record, and no
+    /// run already tracked for that id. It also needs all four of endpoint, request id, status URL
+    /// and response URL.
+    /// </summary>
     private bool CanRecoverGalleryItem(GalleryItemViewModel item) => CanGenerate
         && IsSavedProviderConfigured(item.Record)
         && (item.IsFailed || item.IsPending)

@@ -238,7 +238,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
                 return Localized("Select a model.", "Выберите модель.");
             }
-            catch (ArgumentException exception) { return exception.Message.Split('\n')[0].TrimEnd('\r').Split(" (Parameter")[0]; }
+            catch (ArgumentException exception) { return GenerationInputAvailability.Message(exception); }
         }
     }
 

@@ -142,7 +142,6 @@ public partial class MainWindow : Window
             Close();
             args.Handled = true;
         }
-
     }
 
     private void StopHotkeyRecording()

@@ -74,6 +74,8 @@ public class BridgeJobTests
         window.SettingsTabs.SelectedIndex = 7;
         Ui.Click(window, model.ResetBifrostHotkeyCommand, "ImageToImage");
         Assert.True(await AppRuntime.Until(() => model.HotkeyStatusText.Contains(model.BifrostImageToImageHotkeyText) && !model.HotkeyStatusText.Contains(recorded)), model.HotkeyStatusText);
+        // The reset binding is written to the bridge too (without being awaited), before the frames folder below.
+        Assert.True(await AppRuntime.Until(() => Accelerator() != "Control+Alt+7"), Accelerator());
         Ui.Click(window, model.CloseSettingsCommand);
 
         var frames = Directory.CreateDirectory(Path.Combine(runtime.DataDirectory, "Exported frames")).FullName;
