@@ -19,13 +19,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var videoInput = await CopyGalleryInputAsync(output);
         // The current provider is kept when it offers this model. Otherwise WaveSpeed is used if
         // it is configured, and Muapi is the fallback.
-        var provider = ProviderModelCatalog.Supports(CurrentProvider, VideoModelId.Seedance2UltraFast)
+        var provider = ProviderModelCatalog.Supports(CurrentProvider, VideoModelId.TopazVideoEnhance)
             ? CurrentProvider
             : _providerRouter?.IsConfigured(AIProvider.WaveSpeed) == true ? AIProvider.WaveSpeed : AIProvider.Muapi;
         Mode = "Video";
         SelectedProvider = ProviderModelCatalog.Get(provider).DisplayName;
-        SelectedModel = VideoModelCatalog.Get(VideoModelId.Seedance2UltraFast).DisplayName;
-        Resolution = VideoModelCatalog.Get(VideoModelId.Seedance2UltraFast).DefaultResolution;
+        SelectedModel = VideoModelCatalog.Get(VideoModelId.TopazVideoEnhance).DisplayName;
+        Resolution = VideoModelCatalog.Get(VideoModelId.TopazVideoEnhance).DefaultResolution;
         SourceVideoItem = videoInput;
         Prompt = output.Prompt;
         ActivityText = Localized("Video sent to Enhance Video.", "Видео отправлено в улучшение.");

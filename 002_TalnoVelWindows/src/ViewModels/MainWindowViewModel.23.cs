@@ -156,6 +156,7 @@ public sealed partial class MainWindowViewModel
                 item.Record.DurationText = Localized("Submission status unknown", "Статус отправки неизвестен");
                 item.RefreshFromRecord(false);
                 RaiseActiveJobsProperties();
+                await SaveCompletedTaskJournalAsync(item.Record);
             }
             else if (item.Record.State is not "cancelled" and not "failed")
             {
@@ -169,6 +170,8 @@ public sealed partial class MainWindowViewModel
         catch (Exception exception)
         {
             await Dispatcher.UIThread.InvokeAsync(() => ApplyGenerationFailure(item, exception, stopwatch.Elapsed));
+            // The journal keeps the final state too, so a restart does not poll the job again.
+            await SaveCompletedTaskJournalAsync(item.Record);
             await SaveNowAsync();
             _ = PlayNotificationSoundAsync("error");
             SendGenerationDiagnostics(item.Record);
@@ -464,6 +467,7 @@ public sealed partial class MainWindowViewModel
                 ActivityText = record.Error ?? "Generation failed";
                 RaiseActiveJobsProperties();
             });
+            await SaveCompletedTaskJournalAsync(record);
             await SaveNowAsync();
         }
         finally
@@ -475,11 +479,15 @@ public sealed partial class MainWindowViewModel
         }
     }
 
+    /// <summary>
+    /// The price the line quotes for this endpoint and configuration, live or from the catalogue
+    /// (worked out with the inputs' lengths), so a card records what was quoted for it.
+    /// </summary>
     private GenerationCostEstimate? CaptureLiveEstimate(string endpoint, string configuration)
     {
         if (CurrentEndpointText != endpoint ||
             _currentEstimateConfiguration != configuration ||
-            _currentEstimate?.UsesLivePricing != true)
+            _currentEstimate is null)
         {
             return null;
         }

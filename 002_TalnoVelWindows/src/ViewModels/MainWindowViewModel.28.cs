@@ -34,7 +34,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
     public bool WanThinking { get => _wanThinking; set => SetProperty(ref _wanThinking, value); }
     public bool WanPromptExpansion { get => _wanPromptExpansion; set => SetProperty(ref _wanPromptExpansion, value); }
-    private void RefreshWanValidation() => RaisePropertyChanged(nameof(CanGenerate));
+    /// <summary>The URL completes the request, so Generate and the price follow it.</summary>
+    private void RefreshWanValidation() { RaisePropertyChanged(nameof(CanGenerate)); _ = RefreshCostEstimateAsync(); }
     private void RaiseWanProperties()
     {
         foreach (var name in new[] { nameof(IsWan3), nameof(Wan3Mode), nameof(ShowsWanURL), nameof(ShowsWanDocument), nameof(ShowsWanWebpage), nameof(ShowsWanFalSettings), nameof(ShowsWanThinking), nameof(WanURLTitle), nameof(WanURLHint) })

@@ -302,12 +302,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     private void InitializeEditorState()
     {
-        // While publishing editor input, the flag suppresses the EditorPrompt echo raised on
-        // Prompt changes.
+        // Every change of Prompt, a published edit included, shows the text in each box bound to
+        // EditorPrompt (main prompt, large editor, storyboard's shared prompt).
         _editorPromptRefresh.Tick += (_, _) => PublishEditorInput();
         PropertyChanged += (_, change) =>
         {
-            if (change.PropertyName == nameof(Prompt) && !_publishingEditorInput) RaisePropertyChanged(nameof(EditorPrompt));
+            if (change.PropertyName == nameof(Prompt)) RaisePropertyChanged(nameof(EditorPrompt));
         };
         // The playhead is only re-raised while the trim editor is open.
         Playback.PropertyChanged += (_, args) => { if (IsTrimEditorOpen && args.PropertyName is nameof(VlcPlaybackController.Position) or nameof(VlcPlaybackController.IsPlaying)) RaisePropertyChanged(nameof(TrimPlayheadProgress)); };

@@ -78,7 +78,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // Taken before the await so the face-grid reference reflects the inputs at submit time.
         FaceGridSnapshot? faceGridSnapshot = CaptureFaceGridSnapshot(model.Id);
         var endpoint = ProviderRequestFactory.CreateVideo(provider, options).Endpoint;
-        // A live estimate is preferred; the static estimator below only fills in when none was
+        // The quoted estimate is preferred; the static estimator below only fills in when none was
         // captured.
         var capturedEstimate = CaptureLiveEstimate(endpoint, VideoPriceConfiguration(provider, options));
 

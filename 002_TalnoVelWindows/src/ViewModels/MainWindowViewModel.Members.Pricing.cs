@@ -39,7 +39,13 @@ public sealed partial class MainWindowViewModel
             if (IsImageMode && ImageModelCatalog.FindByDisplayName(SelectedModel) is { } image)
             {
                 var paths = ExistingPaths(ReferenceImages);
-                var options = new ImageGenerationOptions(image.Id, Prompt, ImageCount, AspectRatio, Resolution, OutputFormat, ImageQuality, paths, null);
+                var options = new ImageGenerationOptions(image.Id, Prompt, IsTopazImageEnhance ? 1 : ImageCount, AspectRatio, Resolution, OutputFormat, ImageQuality, paths, null);
+                // Topaz is priced by its source's size, as its request is.
+                if (IsTopazImageEnhance && paths.FirstOrDefault() is { } source)
+                {
+                    var (width, height) = await WindowsInputMetadataReader.ImageSizeAsync(source);
+                    options = options with { SourceWidth = width, SourceHeight = height };
+                }
                 endpoint = ProviderModelCatalog.ImageEndpoint(provider, image.Id, paths.Length > 0);
                 configuration = ImagePriceConfiguration(provider, options);
                 estimate = live => ProviderCostEstimator.EstimateImage(provider, options, live);
@@ -131,6 +137,7 @@ public sealed partial class MainWindowViewModel
         if (_currentEstimate is { } estimate && CurrentEndpointText is { } endpoint) ApplyCostEstimate(endpoint, estimate);
         RefreshGenerationPricePresentation();
         RaiseExpenseProperties();
+        RaisePropertyChanged(nameof(MonthExpensesText));
     }
 
     /// <summary>Reads the provider balance; without force, a balance read in the last half minute stands.</summary>

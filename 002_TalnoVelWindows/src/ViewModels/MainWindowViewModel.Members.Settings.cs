@@ -129,6 +129,9 @@ public sealed partial class MainWindowViewModel
         RaiseActiveJobsProperties();
         RaiseExpenseProperties();
         ActivityText = Localized($"Removed {removed.Length} items from history", $"Из истории удалено: {removed.Length}");
+        // As Delete does, the journal keeps each removed record's last state, so a restart does
+        // not bring one back.
+        await SaveTaskJournalSafelyAsync(removed.Select(item => item.Record.Snapshot()));
         await SaveNowAsync();
     }
 

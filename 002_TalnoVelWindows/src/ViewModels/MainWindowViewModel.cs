@@ -106,7 +106,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public string GenerationCostScopeText => IsSpeechToSpeechMode
         ? Localized($"{_speechSourceDuration ?? 0:0.##} s · source recording", $"{_speechSourceDuration ?? 0:0.##} с · исходная запись")
         : IsImageMode
-            ? Localized($"For {ImageCount} image(s)", $"За {ImageCount} фото")
+            ? Localized($"For {(IsTopazImageEnhance ? 1 : ImageCount)} image(s)", $"За {(IsTopazImageEnhance ? 1 : ImageCount)} фото")
             : IsVideoMode
                 ? Localized("Per video", "За одно видео")
                 : Localized("Per generation", "За одну генерацию");

@@ -307,13 +307,15 @@ public partial class MainWindow : Window
     private void OnStoryboardSharedPromptFocused(object? sender, FocusChangedEventArgs args) => _model.SetStoryboardPromptTarget(false);
 
     /// <summary>
-    /// Own lyrics are the prompt: the prompt box shows the new text in place of the old (so Ctrl+Z
-    /// takes it back), keeping the caret near where it was.
+    /// Own lyrics are the prompt: the prompt box shows the new text in place of the old, keeping the
+    /// caret near where it was. It goes in as an edit of the whole text, which the box records, so
+    /// Ctrl+Z takes it back (a new Text is not recorded).
     /// </summary>
     private void ReplaceLyricsText(string oldText, string newText)
     {
         var caret = PromptBox.CaretIndex;
-        PromptBox.Text = newText;
+        PromptBox.SelectAll();
+        PromptBox.SelectedText = newText;
         PromptBox.CaretIndex = Math.Min(caret, newText.Length);
     }
 

@@ -1,5 +1,7 @@
 using System.Reflection;
 using Avalonia.Controls;
+using Avalonia.Headless;
+using Avalonia.Input;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
@@ -312,7 +314,12 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.Equal("Я иду домой по тёмной улице", window.PromptBox.Text);
         Ui.Click(window, model.ApplySunoLyricsStressCommand);
         Assert.Equal("Я иду\u0301 домо\u0301й по тёмной улице\u0301", window.PromptBox.Text);
-        window.PromptBox.Text = "Я иду домой по тёмной улице";
+        // As the status says, Ctrl+Z in the prompt box brings the lyrics back.
+        window.PromptBox.Focus();
+        window.KeyPressQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        window.KeyReleaseQwerty(PhysicalKey.Z, RawInputModifiers.Control);
+        Assert.Equal("Я иду домой по тёмной улице", window.PromptBox.Text);
+        Assert.True(await AppRuntime.Until(() => model.Prompt == "Я иду домой по тёмной улице"));
         Ui.Click(window, model.SunoLyricsSymbolsCommand);
         Assert.NotEqual("Я иду домой по тёмной улице", window.PromptBox.Text);
         Assert.Equal("Я иду домой по тёмной улице", new string(window.PromptBox.Text!.Where(character => !char.IsControl(character) && char.GetUnicodeCategory(character) != System.Globalization.UnicodeCategory.Format).ToArray()));

@@ -112,18 +112,32 @@ public class GalleryJobTests(StandInFixture standIn)
         (saved.RequestId, saved.StatusUrl, saved.ResponseUrl) = (null, null, null);
         using (var store = new JsonAppStateStore(workspace.Paths))
             await store.SaveAsync(new AppStateSnapshot { Gallery = [saved] });
+        // A third request the provider no longer knows: its recovery fails.
+        var unknown = await SubmittedAsync("unknown", "A fox in the snow");
+        (unknown.RequestId, unknown.StatusUrl, unknown.ResponseUrl) = ("gone", unknown.StatusUrl!.Replace(unknown.RequestId!, "gone"), unknown.ResponseUrl!.Replace(unknown.RequestId!, "gone"));
         await new GenerationTaskJournal(Path.Combine(workspace.Paths.DataDirectory, "generation-task-journal.json"))
-            .UpsertAsync([interrupted, await SubmittedAsync("journalled", "A heron at the river")]);
+            .UpsertAsync([interrupted, await SubmittedAsync("journalled", "A heron at the river"), unknown]);
 
         var window = await workspace.OpenWindowAsync();
         var model = (MainWindowViewModel)window.DataContext!;
         Ui.Click(window, model.ShowImagesCommand);
         await model.ResumePendingProviderTasksAsync();
-        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count == 2 && model.GalleryItems.All(item => item.HasLocalFile && item.Record.State == "completed"), 60),
-            string.Join(", ", model.GalleryItems.Select(item => $"{item.Id} {item.Record.State} {item.Record.Error}")) + " " + model.ActivityText);
-        // The job brought back from the journal shows under the filter chosen.
-        Assert.Equal(2, model.FilteredGalleryItems.Count);
+        string States() => string.Join(", ", model.GalleryItems.Select(item => $"{item.Id} {item.Record.State} {item.Record.Error}")) + " " + model.ActivityText;
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => item.HasLocalFile && item.Record.State == "completed") == 2
+            && model.GalleryItems.Single(item => item.Id == "unknown").Record.State == "failed", 60), States());
+        // The jobs brought back from the journal show under the filter chosen.
+        Assert.Equal(3, model.FilteredGalleryItems.Count);
+        // Cleared from the history, none comes back after a restart, the failed one included.
+        Ui.Click(window, model.OpenSettingsCommand);
+        window.SettingsTabs.SelectedIndex = 2;
+        Ui.Click(window, model.ClearHistoryCommand);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count == 0), States());
+        await model.SaveNowAsync();
         model.Shutdown();
+        var again = await workspace.BuildLicensedAsync();
+        await again.ResumePendingProviderTasksAsync();
+        Assert.Empty(again.GalleryItems);
+        again.Shutdown();
     });
 
     [Fact]
@@ -180,6 +194,10 @@ public class GalleryJobTests(StandInFixture standIn)
         Assert.True(video.IsVideo && !Offers(window, model.AddToReferencesCommand, video) && Offers(window, model.EnhanceGalleryVideoCommand, video));
         Ui.Click(window, model.SetAsSourceVideoCommand, video);
         Assert.True(await AppRuntime.Until(() => model.SourceVideoItem is not null), model.ActivityText);
+        // Enhance Video hands it to the catalogue's enhancer, which makes the enhanced copy.
+        Assert.True(await SendUntilLandedAsync(() => Ui.Click(window, model.EnhanceGalleryVideoCommand, video), () => model.ActivityText == "Video sent to Enhance Video."), model.ActivityText);
+        Assert.Equal("Topaz Video Enhance", model.SelectedModel);
+        Assert.Equal("Topaz Video Enhance", (await Generation.GenerateAsync(window, "enhanced video")).Record.Model);
         model.Shutdown();
     });
 

@@ -104,6 +104,7 @@ public class ImageJobTests(StandInFixture standIn)
         var window = await workspace.OpenWindowAsync();
         var model = (MainWindowViewModel)window.DataContext!;
         Ui.Choose(window, model.ProviderOptions, "KIE.ai");
+        Ui.Choose(window, model.ImageCountOptions, 2);
         Ui.Choose(window, model.ModelOptions, "Topaz Image Enhance");
         Assert.False(window.PromptBox.IsEffectivelyVisible);
         Assert.NotNull(Ui.TextShowing(window, "Upscale"));
@@ -114,8 +115,12 @@ public class ImageJobTests(StandInFixture standIn)
 
         await AddReferenceAsync(workspace, model);
         Assert.True(await AppRuntime.Until(() => window.FindControl<Button>("GenerateButton")!.IsEffectivelyEnabled));
+        // One image is made and priced, whatever count was chosen for another model.
+        Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "For 1 image(s)") is not null && model.EstimatedCostText != "—"));
+        var quoted = model.EstimatedCostText;
         var result = await Generation.GenerateAsync(model, model.SelectedModel);
         Assert.Equal(("Kie", ""), (result.Record.Provider, result.Record.CompiledPrompt));
+        Assert.Contains(quoted, result.GenerationDetails);
         Assert.Single(result.Record.ReferencePaths);
         window.Close();
     });

@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using Avalonia.Input.Platform;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
@@ -151,6 +152,18 @@ public class PromptJobTests(StandInFixture standIn)
         var large = window.FindControl<TextBox>("ExpandedPromptBox")!;
         Assert.True(large.IsEffectivelyVisible);
         Assert.Equal(model.Prompt, large.Text);
+        // What is typed in one prompt box shows in the others (main, large editor, storyboard's shared prompt), and none drops it.
+        large.Focus();
+        large.CaretIndex = large.Text!.Length;
+        window.KeyTextInput(" tonight");
+        Assert.True(await AppRuntime.Until(() => window.PromptBox.Text == "A lighthouse at dusk @image1 tonight"), window.PromptBox.Text);
+        Ui.Click(window, model.CloseExpandedPromptCommand);
+        window.PromptBox.Focus();
+        window.PromptBox.CaretIndex = window.PromptBox.Text!.Length;
+        window.KeyTextInput("!");
+        Assert.True(await AppRuntime.Until(() => window.FindControl<TextBox>("StoryboardSharedPromptBox")!.Text == "A lighthouse at dusk @image1 tonight!"));
+        Ui.Click(window, model.ToggleExpandedPromptCommand);
+        Assert.Equal("A lighthouse at dusk @image1 tonight!", large.Text);
         Ui.Click(window, model.CloseExpandedPromptCommand);
 
         var history = window.FindControl<ComboBox>("RecentPromptsBox")!;

@@ -65,6 +65,13 @@ public class SettingsJobTests(StandInFixture standIn)
         await model.SetAuthoritativeExpensesAsync(usage.LoadCurrentMonthUsd());
         Assert.StartsWith("This month: ", model.MonthExpensesText);
         Assert.NotNull(Ui.TextShowing(window, model.MonthExpensesText));
+        // It follows the custom currency at once.
+        (model.CustomCurrencyCode, model.CustomCurrencySymbol, model.CustomCurrencyRate) = ("EUR", "€", 2);
+        Ui.Click(window, model.OpenSettingsCommand);
+        window.SettingsTabs.SelectedIndex = 3;
+        window.FindControl<CheckBox>("CustomCurrencyCheck")!.IsChecked = true;
+        Ui.Click(window, model.CloseSettingsCommand);
+        Assert.True(Ui.Visible<TextBlock>(window).Any(text => text.Text?.StartsWith("This month: ") == true && text.Text.EndsWith(" €")));
         model.Shutdown();
     });
 

@@ -244,7 +244,10 @@ public class VideoJobTests(StandInFixture standIn)
         await MakeAsync(window, model, "fal.ai", VideoModelId.Wan3File);
         Choose(window, model, "fal.ai", VideoModelId.Wan3Link);
         window.FindControl<TextBox>("WanWebUrlBox")!.Text = "https://news.example/harbour-festival";
-        await MakeAsync(window, model, "fal.ai", VideoModelId.Wan3Link);
+        // The URL completes the request, which is then priced; the card shows the price quoted.
+        Assert.True(await AppRuntime.Until(() => model.GenerationPriceDisplayText != "—"), model.GenerationValidationMessage);
+        var quoted = model.EstimatedCostText;
+        Assert.Contains(quoted, (await MakeAsync(window, model, "fal.ai", VideoModelId.Wan3Link)).GenerationDetails);
         await MakeAsync(window, model, "fal.ai", VideoModelId.KlingO3Elements, (MediaInputTarget.VideoElements, Picture(workspace)), (MediaInputTarget.VideoElements, MediaFiles.Video(workspace.Paths.DataDirectory, 3)));
         Ui.Click(window, model.RemoveVideoElementCommand, model.VideoElements[1]);
         Assert.Single(model.VideoElements);
@@ -328,6 +331,7 @@ public class VideoJobTests(StandInFixture standIn)
             if (family == VideoModelId.Kling4Image) Assert.Equal("Add the Start frame.", model.GenerationValidationMessage);
             // As the panel's own drop and picker do.
             Assert.True(await model.ImportKling4Async(slot, file), model.ActivityText);
+            Assert.True(await AppRuntime.Until(() => model.GenerationPriceDisplayText != "—"), $"{family}: {model.GenerationValidationMessage}");
             await GenerateVideoAsync(window, family.ToString());
             model.RemoveKling4(slot, 0);
         }

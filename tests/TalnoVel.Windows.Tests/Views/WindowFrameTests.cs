@@ -36,6 +36,10 @@ public class WindowFrameTests(StandInFixture standIn)
         Assert.Equal(model.GenerationValidationMessage, window.FindControl<TextBlock>("GenerationValidationText")!.Text);
         model.Prompt = "A lighthouse in fog";
         Assert.True(await AppRuntime.Until(() => !window.FindControl<TextBlock>("GenerationValidationText")!.IsEffectivelyVisible));
+        // In Russian the gallery bar's longer labels wrap inside the window.
+        model.AppLanguage = "Русский";
+        Assert.Equal("Восстановить генерации", Ui.Button(window, model.RecoverGenerationsCommand).Content);
+        Assert.True(InWindow(Ui.Button(window, model.RecoverGenerationsCommand), window).Right <= window.Width - 12);
         window.Close();
     });
 
