@@ -102,7 +102,7 @@ public sealed class Kling4InputPanel : UserControl
         else if (_vm.IsKling4Keyframes && _vm.IsKling4Flash) panel.Children.Add(Frame(Ui("Start frame", "Первый кадр"), "first", d.First));
         else if (_vm.IsKling4Keyframes)
         {
-            panel.Children.Add(new TextBlock { Text = $"{Ui("Keyframes", "Ключевые кадры")} · {d.Assets(VideoModelId.Kling4Turbo).Count}/{Kling4Contract.MaximumFrames(_vm.VideoDuration)}", FontSize = 11 });
+            panel.Children.Add(new TextBlock { Text = $"{Ui("Keyframes", "Ключевые кадры")} · {d.Assets(VideoModelId.Kling4Keyframes).Count}/{Kling4Contract.MaximumFrames(_vm.VideoDuration)}", FontSize = 11 });
             var grid = new Grid { ColumnDefinitions = new ColumnDefinitions("*,Auto,*"), ColumnSpacing = 8 };
             grid.Children.Add(Frame(Ui("Start frame", "Первый кадр"), "first", d.First));
             // The swap is a move from the first slot to the last and is enabled only when both

@@ -277,9 +277,10 @@ namespace TalnoVel.Windows.ViewModels
         public bool VideoNoSpeak { get => _videoNoSpeak; set { if (SetProperty(ref _videoNoSpeak, value)) { RaisePropertyChanged(nameof(VideoAudioModeLabel)); QueueSave(); } } }
         /// <summary>
         /// "No Speak" appears only while native audio is on. When it is off, the flag is kept but
-        /// the label shows "Off".
+        /// the label shows "Off". A Kling edit with a source video shows its Keep audio box, which
+        /// has no "No Speak".
         /// </summary>
-        public string VideoAudioModeLabel => NativeAudio ? (VideoNoSpeak ? Localized("No Speak", "Без речи") : Localized("On", "Вкл.")) : Localized("Off", "Выкл.");
+        public string VideoAudioModeLabel => VideoAudioEnabled ? (VideoNoSpeak && ShowsNoSpeech ? Localized("No Speak", "Без речи") : Localized("On", "Вкл.")) : Localized("Off", "Выкл.");
         public ObservableCollection<string> CameraOptions { get;  }
         public ObservableCollection<string> LensOptions { get;  }
         public ObservableCollection<string> FocalLengthOptions { get;  }

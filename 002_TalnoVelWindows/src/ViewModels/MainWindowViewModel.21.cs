@@ -151,7 +151,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public string VideoBitrateMode { get => _videoBitrateMode; set { if (SetProperty(ref _videoBitrateMode, value)) QueueSave(); } }
     public string VideoNegativePrompt { get => _videoNegativePrompt; set { if (SetProperty(ref _videoNegativePrompt, value)) QueueSave(); } }
     public bool VideoAutoFix { get => _videoAutoFix; set { if (SetProperty(ref _videoAutoFix, value)) QueueSave(); } }
-    public bool KeepSourceAudio { get => _keepSourceAudio; set { if (SetProperty(ref _keepSourceAudio, value)) QueueSave(); } }
+    public bool KeepSourceAudio { get => _keepSourceAudio; set { if (SetProperty(ref _keepSourceAudio, value)) { RaisePropertyChanged(nameof(VideoAudioModeLabel)); QueueSave(); } } }
     public string LipSyncVoiceId { get => _lipSyncVoiceId; set { if (SetProperty(ref _lipSyncVoiceId, value)) QueueSave(); } }
     public string LipSyncVoiceLanguage { get => _lipSyncVoiceLanguage; set { if (SetProperty(ref _lipSyncVoiceLanguage, value)) QueueSave(); } }
     /// <summary>

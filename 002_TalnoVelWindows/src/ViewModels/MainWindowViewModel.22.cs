@@ -198,7 +198,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         var multiReferenceMedia = VideoEstimateInputContext.UsesMultiReferenceMedia(model);
         var referenceAudios = multiReferenceMedia ? ExistingPaths(VideoReferenceAudios) : [];
         var referenceImages = multiReferenceMedia || ShowsGeminiReferencePanel || ShowsKlingElementsPanel || ShowsKlingEditReferences ? ExistingPaths(VideoReferenceImages) : [];
-        var sourceVideo = ViduQ4Contract.IsVidu(model) || definition.RequiresSourceVideo || multiReferenceMedia || ProviderModelCatalog.GetVideoSpec(CurrentProvider, model)?.InputKind == ProviderVideoInputKind.Audio ? ExistingPath(SourceVideoItem) : null;
+        var sourceVideo = !ViduQ4Contract.IsVidu(model) && (definition.RequiresSourceVideo || multiReferenceMedia || ProviderModelCatalog.GetVideoSpec(CurrentProvider, model)?.InputKind == ProviderVideoInputKind.Audio) ? ExistingPath(SourceVideoItem) : null;
         var referenceVideos = !ViduQ4Contract.IsVidu(model) && (multiReferenceMedia || (model == VideoModelId.KlingO1VideoReference && CurrentProvider is AIProvider.Replicate or AIProvider.Fal)) ? ExistingPaths(VideoReferenceVideos) : [];
         var seedanceMedia = model is VideoModelId.Seedance20Reference or VideoModelId.Seedance20Fast;
         var hasSeedanceMedia = seedanceMedia && (referenceImages.Length > 0 || sourceVideo is not null || referenceVideos.Length > 0 || referenceAudios.Length > 0);

@@ -244,10 +244,15 @@ public sealed partial class MainWindowViewModel : ViewModelBase
 
     public static MediaInputTarget ReferenceGroup(MediaInputTarget target)
     {
-        // Omni references share the omni image collection and numbering.
-        return target == MediaInputTarget.VideoOmniReference
-            ? MediaInputTarget.VideoOmniImage
-            : target;
+        // Omni references share the omni image collection and numbering; the window's reference
+        // lists (Seedance / catalogue references, Kling edit references) are the same collections.
+        return target switch
+        {
+            MediaInputTarget.VideoOmniReference or MediaInputTarget.VideoReferenceImages or MediaInputTarget.VideoEditReferences => MediaInputTarget.VideoOmniImage,
+            MediaInputTarget.VideoReferenceVideos => MediaInputTarget.VideoOmniVideo,
+            MediaInputTarget.VideoReferenceAudios => MediaInputTarget.VideoOmniAudio,
+            _ => target
+        };
     }
 
     private ObservableCollection<GalleryItemViewModel>? ReferenceCollection(MediaInputTarget target)

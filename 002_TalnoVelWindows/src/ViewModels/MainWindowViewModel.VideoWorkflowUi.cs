@@ -7,10 +7,10 @@ namespace TalnoVel.Windows.ViewModels;
 public sealed partial class MainWindowViewModel
 {
     /// <summary>
-    /// Catalog data wins; without it only ViduQ3Image hides the end frame.
+    /// Catalog data wins; without it only Vidu Q4 Image hides the end frame.
     /// </summary>
-    public bool ShowsVideoEndFrame => CatalogVideo?.EndFrame ?? SelectedVideoModelId != VideoModelId.ViduQ3Image;
-    public bool ShowsViduStartFrameOnly => SelectedVideoModelId == VideoModelId.ViduQ3Image;
+    public bool ShowsVideoEndFrame => CatalogVideo?.EndFrame ?? SelectedVideoModelId != VideoModelId.ViduQ4Image;
+    public bool ShowsViduStartFrameOnly => SelectedVideoModelId == VideoModelId.ViduQ4Image;
     /// <summary>
     /// ViduQ3Image on fal keeps its audio setting fixed.
     /// </summary>

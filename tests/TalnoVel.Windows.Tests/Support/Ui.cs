@@ -106,6 +106,22 @@ internal static class Ui
         Assert.True(await AppRuntime.Until(() => Inputs(model) != before || model.ActivityText.Length > 0), $"{target}: nothing happened ({slot.GetType().Name}, accepted: {paths.All(path => model.CanAcceptMediaInput(target, path))})");
     }
 
+    /// <summary>Drags a reference of a list the window shows onto another of the same list, as the pointer does.</summary>
+    public static void Reorder(Visual root, MediaInputTarget target, string moved, string onto)
+    {
+        var model = (TalnoVel.Windows.ViewModels.MainWindowViewModel)((Control)root).DataContext!;
+        var card = Visible<Control>(root).First(control => MediaInputDrop.GetTarget(control) == target && MediaInputDrop.GetReferenceId(control) == onto);
+        var drop = typeof(MediaInputDrop);
+        var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static;
+        var format = drop.GetField("ReferenceFormat", flags)!.GetValue(null)!;
+        var identity = Activator.CreateInstance(drop.GetNestedType("ReferenceIdentity", System.Reflection.BindingFlags.NonPublic)!,
+            model.ReferenceDragScope, TalnoVel.Windows.ViewModels.MainWindowViewModel.ReferenceGroup(target), moved)!;
+        var create = typeof(DataTransferItem).GetMethods().Single(method => method.Name == "Create" && method.IsGenericMethod && method.GetParameters().Length == 2 && method.GetParameters()[1].ParameterType.IsGenericParameter);
+        var data = new DataTransfer();
+        data.Add((DataTransferItem)create.MakeGenericMethod(identity.GetType()).Invoke(null, [format, identity])!);
+        card.RaiseEvent(new DragEventArgs(DragDrop.DropEvent, data, card, default, KeyModifiers.None));
+    }
+
     private static string Inputs(TalnoVel.Windows.ViewModels.MainWindowViewModel model) => string.Join("|",
         new[] { model.ReferenceImages, model.VideoReferenceImages, model.VideoElements, model.VideoReferenceVideos, model.VideoReferenceAudios, model.SunoImageReferences, model.SunoVideoReferences, model.SunoAudioReferences }
             .Select(items => string.Join(",", items.Select(item => item.Id)))

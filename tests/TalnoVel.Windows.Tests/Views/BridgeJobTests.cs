@@ -57,8 +57,16 @@ public class BridgeJobTests
         var paths = new AppPaths(runtime.DataDirectory);
         Assert.Equal(1, await model.ImportMediaFilesAsync(MediaInputTarget.Image, [Frame(runtime.DataDirectory, "result.png")]));
 
+        // Settings › Integrations chooses where the result returns to in Premiere; the request carries it.
+        Ui.Click(window, model.OpenSettingsCommand);
+        window.SettingsTabs.SelectedIndex = 7;
+        var placement = Ui.Visible<ComboBox>(window).Single(combo => combo.ItemsSource is string[] options && options.Contains("Timeline · playhead"));
+        placement.SelectedItem = "Timeline · playhead";
+        Assert.Equal("playhead", model.PremiereReturnMode);
+        Ui.Click(window, model.CloseSettingsCommand);
         model.SendToEditorCommand.Execute(model.GalleryItems[0]);
-        Assert.True(await AppRuntime.Until(() => Directory.Exists(paths.BridgeImportRequestsDirectory) && Directory.GetFiles(paths.BridgeImportRequestsDirectory).Length == 1), model.ActivityText);
+        Assert.True(await AppRuntime.Until(() => Directory.Exists(paths.BridgeImportRequestsDirectory) && Directory.GetFiles(paths.BridgeImportRequestsDirectory, "*.json").Length == 1), model.ActivityText);
+        Assert.Equal("playhead", JsonDocument.Parse(File.ReadAllText(Directory.GetFiles(paths.BridgeImportRequestsDirectory, "*.json")[0])).RootElement.GetProperty("preview_target").GetProperty("mode").GetString());
         await model.DispatchWorkspaceHotkeyAsync(BifrostHotkeyAction.ImageToVideo);
         Assert.Contains("\"ImageToVideo\"", File.ReadAllText(Assert.Single(Directory.GetFiles(paths.BridgeHotkeyRequestsDirectory))));
 

@@ -208,6 +208,13 @@ public class VideoJobTests(StandInFixture standIn)
         Assert.True(await AppRuntime.Until(() => window.FindControl<TextBlock>("GenerationValidationText")!.Text == "Add a character image for Motion Transfer."));
         await MakeAsync(window, model, "KIE.ai", VideoModelId.Kling26MotionControl, (MediaInputTarget.VideoMotionReference, portrait));
         await MakeAsync(window, model, "fal.ai", VideoModelId.SyncLipSyncV3, (MediaInputTarget.SourceVideo, clip), (MediaInputTarget.VideoLipAudio, speech));
+        // An audio lip-sync carries no speech text, so no box asks for one.
+        Assert.DoesNotContain(Ui.Visible<TextBox>(window), box => box.PlaceholderText == model.LipSyncSpeechLabel);
+        // Vidu Q4 Image takes a start frame only; the source video left from the lip-sync is not sent.
+        Choose(window, model, "fal.ai", VideoModelId.ViduQ4Image);
+        Assert.Throws<Xunit.Sdk.XunitException>(() => Ui.Slot(window, MediaInputTarget.VideoEndFrame));
+        await Ui.DropAsync(window, MediaInputTarget.VideoStartFrame, portrait);
+        await GenerateVideoAsync(window, "Vidu Q4 Image");
         window.Close();
     });
 
@@ -226,6 +233,13 @@ public class VideoJobTests(StandInFixture standIn)
         await Ui.DropAsync(window, MediaInputTarget.Automatic, MediaFiles.Video(workspace.Paths.DataDirectory, 3, name: "take.mp4"));
         Assert.True(await AppRuntime.Until(() => model.GenerationPriceDisplayText != "—"), model.GenerationValidationMessage);
         Assert.StartsWith("US$", model.GenerationPriceDisplayText);
+        // The audio line says what the Keep audio box says.
+        var keep = Ui.Visible<CheckBox>(window).Single(box => Equals(box.Content, "Keep audio"));
+        foreach (var on in new[] { true, false })
+        {
+            keep.IsChecked = on;
+            Assert.NotNull(Ui.TextShowing(window, on ? "On" : "Off"));
+        }
         Assert.Equal("Kling O3 Standard Edit", (await GenerateVideoAsync(window, "Kling O3 edit")).Record.Model);
         window.Close();
     });
@@ -251,6 +265,10 @@ public class VideoJobTests(StandInFixture standIn)
         await MakeAsync(window, model, "fal.ai", VideoModelId.KlingO3Elements, (MediaInputTarget.VideoElements, Picture(workspace)), (MediaInputTarget.VideoElements, MediaFiles.Video(workspace.Paths.DataDirectory, 3)));
         Ui.Click(window, model.RemoveVideoElementCommand, model.VideoElements[1]);
         Assert.Single(model.VideoElements);
+        // A Kling edit sends the image element left here as a reference: its list shows it, with its removal.
+        Choose(window, model, "fal.ai", VideoModelId.KlingO3Edit);
+        Ui.Click(window, model.RemoveVideoElementCommand, model.VideoElements[0]);
+        Assert.Empty(model.VideoElements);
         await MakeAsync(window, model, "KIE.ai", VideoModelId.GeminiOmniFlash);
         window.Close();
     });
@@ -332,6 +350,8 @@ public class VideoJobTests(StandInFixture standIn)
             // As the panel's own drop and picker do.
             Assert.True(await model.ImportKling4Async(slot, file), model.ActivityText);
             Assert.True(await AppRuntime.Until(() => model.GenerationPriceDisplayText != "—"), $"{family}: {model.GenerationValidationMessage}");
+            if (family == VideoModelId.Kling4Keyframes)
+                Assert.Contains(Ui.Visible<TextBlock>(Assert.Single(Ui.Visible<Kling4InputPanel>(window))), text => text.Text?.StartsWith("Keyframes · 1/") == true);
             await GenerateVideoAsync(window, family.ToString());
             model.RemoveKling4(slot, 0);
         }
@@ -350,6 +370,12 @@ public class VideoJobTests(StandInFixture standIn)
         window.PromptBox.Text = "The singer steps into the light";
         Assert.True(await AppRuntime.Until(() => window.FindControl<TextBlock>("GenerationValidationText")!.Text == "Add an image, video or audio reference."));
         await Ui.DropAsync(window, MediaInputTarget.VideoReferenceImages, Picture(workspace, "still.png"));
+        await Ui.DropAsync(window, MediaInputTarget.VideoReferenceImages, MediaFiles.Video(workspace.Paths.DataDirectory, 0.04, 64, 64, audio: false, name: "second.png"));
+        // Dragging the second image onto the first puts it first.
+        var (still, second) = (model.VideoReferenceImages[0].Id, model.VideoReferenceImages[1].Id);
+        Ui.Reorder(window, MediaInputTarget.VideoReferenceImages, second, still);
+        Assert.Equal([second, still], model.VideoReferenceImages.Select(item => item.Id));
+        Ui.Click(window, model.RemoveVideoReferenceCommand, model.VideoReferenceImages[0]);
         await Ui.DropAsync(window, MediaInputTarget.VideoReferenceVideos, MediaFiles.Video(workspace.Paths.DataDirectory, 3));
         await Ui.DropAsync(window, MediaInputTarget.VideoReferenceAudios, MediaFiles.Tone(workspace.Paths.DataDirectory, 3, 440));
         await Ui.DropAsync(window, MediaInputTarget.VideoReferenceAudios, MediaFiles.Tone(workspace.Paths.DataDirectory, 2, 330, "second.flac"));
