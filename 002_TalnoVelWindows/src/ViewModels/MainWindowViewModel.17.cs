@@ -39,9 +39,10 @@ public string[] PremiereReturnOptions => !PreviewRuntime.IsEnabled
 public int PremiereReturnIndex
 {
     // Maps the stored mode string to the picker index: "source" is 1, "playhead" is 2, and
-    // anything else, including an unknown string, shows as 0 ("project").
+    // anything else, including an unknown string, shows as 0 ("project"). A picker whose list is
+    // given anew (a language change) passes -1 while it has no selection, which is no choice.
     get => PremiereReturnMode switch { "source" => 1, "playhead" => 2, _ => 0 };
-    set => SetPremiereReturnMode(value switch { 2 => "playhead", 1 => "source", _ => "project" });
+    set { if (value >= 0) SetPremiereReturnMode(value switch { 2 => "playhead", 1 => "source", _ => "project" }); }
 }
 /// <summary>
 /// Setting a flag to false does nothing; the mode changes only when another option is set to true,

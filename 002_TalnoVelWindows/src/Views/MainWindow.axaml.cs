@@ -36,7 +36,8 @@ public partial class MainWindow : Window
     static MainWindow() => ItemsControl.ItemsSourceProperty.Changed.AddClassHandler<ComboBox>((combo, args) =>
     {
         var refilled = ChoiceRefills.GetValue(combo, box => (_, _) => Avalonia.Threading.Dispatcher.UIThread.Post(() =>
-            Avalonia.Data.BindingOperations.GetBindingExpressionBase(box, Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItemProperty)?.UpdateTarget(),
+            (Avalonia.Data.BindingOperations.GetBindingExpressionBase(box, Avalonia.Controls.Primitives.SelectingItemsControl.SelectedItemProperty)
+                ?? Avalonia.Data.BindingOperations.GetBindingExpressionBase(box, Avalonia.Controls.Primitives.SelectingItemsControl.SelectedIndexProperty))?.UpdateTarget(),
             Avalonia.Threading.DispatcherPriority.Loaded));
         if (args.OldValue is System.Collections.Specialized.INotifyCollectionChanged old) old.CollectionChanged -= refilled;
         if (args.NewValue is System.Collections.Specialized.INotifyCollectionChanged choices) choices.CollectionChanged += refilled;

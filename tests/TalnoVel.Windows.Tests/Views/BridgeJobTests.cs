@@ -63,6 +63,10 @@ public class BridgeJobTests
         var placement = Ui.Visible<ComboBox>(window).Single(combo => combo.ItemsSource is string[] options && options.Contains("Timeline · playhead"));
         placement.SelectedItem = "Timeline · playhead";
         Assert.Equal("playhead", model.PremiereReturnMode);
+        // A language change gives the box its list anew; the choice stays.
+        model.AppLanguage = "Русский";
+        model.AppLanguage = "English";
+        Assert.True(await AppRuntime.Until(() => Equals(placement.SelectedItem, "Timeline · playhead")), $"{placement.SelectedItem}");
         Ui.Click(window, model.CloseSettingsCommand);
         model.SendToEditorCommand.Execute(model.GalleryItems[0]);
         Assert.True(await AppRuntime.Until(() => Directory.Exists(paths.BridgeImportRequestsDirectory) && Directory.GetFiles(paths.BridgeImportRequestsDirectory, "*.json").Length == 1), model.ActivityText);
