@@ -385,19 +385,17 @@ public sealed partial class MainWindowViewModel
             record.DurationText = Localized("Checking saved provider task…", "Проверка сохранённой задачи провайдера…");
             item.RefreshFromRecord(false);
             RaiseActiveJobsProperties();
+            // Progress arrives off the UI thread; the card is updated on it.
+            Task ShowProgressAsync(FalQueueProgress progress) => RunOnUiThreadAsync(() =>
+            {
+                item.Record.DurationText = item.Record.ProviderProgress = progress.Status;
+                item.Record.RequestId = progress.RequestId ?? item.Record.RequestId;
+                item.RefreshFromRecord(false);
+                RaiseActiveJobsProperties();
+            });
             if (record.MediaType == "image")
             {
-                var outcome = await tracker.RecoverImageAsync(provider, request, queueSubmission, async progress =>
-                {
-                    // Progress arrives off the UI thread; the card is updated on it.
-                    await RunOnUiThreadAsync(() =>
-                    {
-                        item.Record.DurationText = item.Record.ProviderProgress = progress.Status;
-                        item.Record.RequestId = progress.RequestId ?? item.Record.RequestId;
-                        item.RefreshFromRecord(false);
-                        RaiseActiveJobsProperties();
-                    });
-                }, localCancellation.Token);
+                var outcome = await tracker.RecoverImageAsync(provider, request, queueSubmission, ShowProgressAsync, localCancellation.Token);
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     ApplyCompletedOutcome(item, outcome, recoveryTimer.Elapsed);
@@ -408,17 +406,7 @@ public sealed partial class MainWindowViewModel
                 var options = JsonSerializer.Deserialize<AudioGenerationOptions>(
                     record.RecoveryContextJson,
                     GenerationJsonOptions)!;
-                var outcomes = await tracker.RecoverAudioVariationsAsync(provider, options, request, queueSubmission, async progress =>
-                {
-                    // Progress arrives off the UI thread; the card is updated on it.
-                    await RunOnUiThreadAsync(() =>
-                    {
-                        item.Record.DurationText = item.Record.ProviderProgress = progress.Status;
-                        item.Record.RequestId = progress.RequestId ?? item.Record.RequestId;
-                        item.RefreshFromRecord(false);
-                        RaiseActiveJobsProperties();
-                    });
-                }, localCancellation.Token);
+                var outcomes = await tracker.RecoverAudioVariationsAsync(provider, options, request, queueSubmission, ShowProgressAsync, localCancellation.Token);
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     ApplyCompletedAudioOutcomes(item, outcomes, recoveryTimer.Elapsed);
@@ -426,17 +414,7 @@ public sealed partial class MainWindowViewModel
             }
             else
             {
-                var outcome = await tracker.RecoverAsync(provider, request, queueSubmission, async progress =>
-                {
-                    // Progress arrives off the UI thread; the card is updated on it.
-                    await RunOnUiThreadAsync(() =>
-                    {
-                        item.Record.DurationText = item.Record.ProviderProgress = progress.Status;
-                        item.Record.RequestId = progress.RequestId ?? item.Record.RequestId;
-                        item.RefreshFromRecord(false);
-                        RaiseActiveJobsProperties();
-                    });
-                }, localCancellation.Token);
+                var outcome = await tracker.RecoverAsync(provider, request, queueSubmission, ShowProgressAsync, localCancellation.Token);
                 await Dispatcher.UIThread.InvokeAsync(() =>
                 {
                     ApplyCompletedMediaOutcome(item, outcome, recoveryTimer.Elapsed);
