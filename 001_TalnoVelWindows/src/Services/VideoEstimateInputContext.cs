@@ -47,7 +47,7 @@ public static class VideoEstimateInputContext
 			return sourceDuration + (options.ReferenceVideoMetadata ?? []).Sum(metadata => Valid(metadata.DurationSeconds));
 		if (IsAvatar(options.Model))
 			return Valid(options.SourceAudioMetadata?.DurationSeconds);
-		if (IsMotion(options.Model) || IsVideoEdit(options.Model))
+		if (IsMotion(options.Model) || IsVideoEdit(options.Model) || options.Model == VideoModelId.KlingLipSyncText)
 			return sourceDuration;
 		if (options.Model == VideoModelId.KlingLipSyncAudio)
 		{

@@ -213,7 +213,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                             ReferenceVideoMetadata = cached.ReferenceVideoMetadata, ReferenceAudioMetadata = cached.ReferenceAudioMetadata
                         };
                     return GenerationInputAvailability.Video(CurrentProvider, options,
-                        video.Id == VideoModelId.Veo31FastDialog ? LipSyncText : Prompt);
+                        video.Id == VideoModelId.KlingLipSyncText ? LipSyncText : Prompt);
                 }
 
                 if (IsAudioMode && AudioModelCatalog.FindByDisplayName(SelectedModel) is { } audio)

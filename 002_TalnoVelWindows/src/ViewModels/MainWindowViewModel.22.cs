@@ -179,7 +179,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // the lip-sync and no-speech prompt handling.
         if (CatalogVideo is { } catalogVideo) return CaptureCatalogVideo(definition, catalogVideo, originalPrompt ?? Prompt);
         if (Kling4Contract.IsKling4(model)) return CaptureKling4Options(definition, originalPrompt ?? Prompt);
-        if (model == VideoModelId.OpenAILipSync) compiledPrompt = LipSyncText.Trim();
+        if (model == VideoModelId.KlingLipSyncText) compiledPrompt = LipSyncText.Trim();
         var seedance = VideoGenerationRequestFactory.IsSeedance(model) || model == VideoModelId.Veo31Edit;
         // A Kling edit with a source video follows KeepSourceAudio. Seedance, Veo31Edit and
         // Replicate Grok text-to-video always get native audio; other models need both support and

@@ -555,7 +555,7 @@ public sealed partial class MainWindowViewModel
                 ReferenceAudioPitchCents = video.ReferenceAudioPitchCents;
                 LipSyncVoiceId = video.LipSyncVoiceId; LipSyncVoiceLanguage = video.LipSyncVoiceLanguage; LipSyncVoiceSpeed = video.LipSyncVoiceSpeed;
                 Sync3DurationMode = video.RequestOptions?.Sync3DurationMode ?? "cut_off";
-                if (video.Model == VideoModelId.KlingLipSync) LipSyncText = video.Prompt;
+                if (video.Model == VideoModelId.KlingLipSyncText) LipSyncText = video.Prompt;
                 if (video.RequestOptions is VideoRequestOptions advanced)
                 {
                     SeedanceTask = advanced.SeedanceTask;

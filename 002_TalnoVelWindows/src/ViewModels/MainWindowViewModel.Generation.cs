@@ -38,8 +38,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             ActivityText = exception.Message;
             return;
         }
-        // InfiniteTalk takes its text from the lip-sync field rather than the main prompt.
-        var prompt = model is not null && model.Id == VideoModelId.InfiniteTalk
+        // Kling Lip Sync Text takes its speech from the lip-sync field rather than the main prompt.
+        var prompt = model is not null && model.Id == VideoModelId.KlingLipSyncText
             ? LipSyncText
             : Prompt;
         if (model is null || !ProviderModelCatalog.Supports(provider, model.Id))

@@ -12,9 +12,9 @@ public sealed partial class MainWindowViewModel
     public bool ShowsVideoEndFrame => CatalogVideo?.EndFrame ?? SelectedVideoModelId != VideoModelId.ViduQ4Image;
     public bool ShowsViduStartFrameOnly => SelectedVideoModelId == VideoModelId.ViduQ4Image;
     /// <summary>
-    /// ViduQ3Image on fal keeps its audio setting fixed.
+    /// ViduQ4Image on fal keeps its audio setting fixed.
     /// </summary>
-    public bool IsVideoAudioLocked => CurrentProvider == AIProvider.Fal && SelectedVideoModelId == VideoModelId.ViduQ3Image;
+    public bool IsVideoAudioLocked => CurrentProvider == AIProvider.Fal && SelectedVideoModelId == VideoModelId.ViduQ4Image;
     public bool IsVideoAudioEditable => IsKlingEditWithSourceVideo || (VideoSupportsNativeAudio && !IsVideoAudioLocked);
     /// <summary>
     /// With an end frame the grid gets start, separator and end columns; otherwise one column.

@@ -210,11 +210,24 @@ public class VideoJobTests(StandInFixture standIn)
         await MakeAsync(window, model, "fal.ai", VideoModelId.SyncLipSyncV3, (MediaInputTarget.SourceVideo, clip), (MediaInputTarget.VideoLipAudio, speech));
         // An audio lip-sync carries no speech text, so no box asks for one.
         Assert.DoesNotContain(Ui.Visible<TextBox>(window), box => box.PlaceholderText == model.LipSyncSpeechLabel);
+        // The text lip-sync speaks what its Speech Text box holds, priced by the source video's length.
+        var audioPrice = model.GenerationPriceDisplayText;
+        Choose(window, model, "fal.ai", VideoModelId.KlingLipSyncText);
+        Ui.Visible<TextBox>(window).Single(box => box.PlaceholderText == model.LipSyncSpeechLabel).Text = "Hello there";
+        Assert.True(await AppRuntime.Until(() => model.GenerationPriceDisplayText != "—" && model.GenerationPriceDisplayText != audioPrice), model.GenerationValidationMessage);
+        var spoken = await GenerateVideoAsync(window, "Kling Lip Sync Text");
+        Assert.Equal("Hello there", System.Text.Json.JsonDocument.Parse(spoken.Record.RequestPayloadJson!).RootElement.GetProperty("text").GetString());
+        Assert.NotNull(spoken.Record.EstimatedCost);
         // Vidu Q4 Image takes a start frame only; the source video left from the lip-sync is not sent.
+        // fal.ai is sent no audio flag, so its box can't be changed there; KIE.ai takes the duration box's value.
         Choose(window, model, "fal.ai", VideoModelId.ViduQ4Image);
+        Assert.False(Ui.Visible<CheckBox>(window).Single(box => Equals(box.Content, model.VideoAudioOptionLabel)).IsEffectivelyEnabled);
+        Choose(window, model, "KIE.ai", VideoModelId.ViduQ4Image);
         Assert.Throws<Xunit.Sdk.XunitException>(() => Ui.Slot(window, MediaInputTarget.VideoEndFrame));
         await Ui.DropAsync(window, MediaInputTarget.VideoStartFrame, portrait);
-        await GenerateVideoAsync(window, "Vidu Q4 Image");
+        Ui.Choose(window, model.VideoDurationSelectorOptions, "6");
+        var vidu = await GenerateVideoAsync(window, "Vidu Q4 Image");
+        Assert.Equal(6, System.Text.Json.JsonDocument.Parse(vidu.Record.RequestPayloadJson!).RootElement.GetProperty("input").GetProperty("duration").GetInt32());
         window.Close();
     });
 
