@@ -324,12 +324,9 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         _kling4 = value;
         RaisePropertyChanged(nameof(Kling4Inputs));
         RaiseGenerationAvailability();
-        // The cost is re-estimated when a value that counts toward duration changes: video
-        // seconds, reference seconds, flash-edit source seconds, or the total shot duration; or
-        // while no price is shown, since the new inputs may complete the request (a start frame).
-        // Changes to anything else skip the refresh.
-        if (_currentEstimate is null || !(old.VideoSeconds == value.VideoSeconds && old.ReferenceVideoSeconds == value.ReferenceVideoSeconds && old.FlashEditSource?.Seconds == value.FlashEditSource?.Seconds && old.Shots?.Sum(shot => shot.Duration) == value.Shots?.Sum(shot => shot.Duration)))
-            _ = RefreshCostEstimateAsync();
+        // The cost is re-estimated on every change: the quote belongs to the exact inputs, and a
+        // card records it only for the inputs it is sent with.
+        _ = RefreshCostEstimateAsync();
         QueueSave();
     }
 

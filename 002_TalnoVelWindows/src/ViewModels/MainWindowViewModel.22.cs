@@ -153,9 +153,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         // ImageCount of zero or less still yields one job, so the user always sees at least one
         // pending item.
         var jobCount = separateJobs ? Math.Max(1, options.ImageCount) : 1;
-        // Every job gets its own deep copy with a fresh Id, so the items can be cancelled, updated
-        // and recovered independently of each other and of the prototype.
-        var items = Enumerable.Range(0, jobCount).Select(_ => AddPendingGeneration(CopyGenerationRecord(prototype))).ToArray();
+        // Every job gets its own deep copy with a fresh Id, its image count and its share of the
+        // price, so the items can be cancelled, updated and recovered independently of each other
+        // and of the prototype.
+        var items = Enumerable.Range(0, jobCount).Select(_ => CreatePendingImageJob(prototype, separateJobs, options, jobCount)).ToArray();
         for (var index = 0; index < items.Length; index++)
         {
             // Once shutdown begins, the remaining pending items are left unsubmitted rather than

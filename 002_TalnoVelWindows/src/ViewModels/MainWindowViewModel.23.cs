@@ -38,13 +38,13 @@ public sealed partial class MainWindowViewModel
         // item always receives a result.
         var primary = outcomes.FirstOrDefault(static candidate => candidate.IsPrimary) ?? outcomes[0];
         // Cost falls back in order: provider-reported actual cost, this item's stored task total,
-        // the highest task total among gallery items sharing the TaskId, then the estimate. Max
-        // over nullable values ignores nulls and yields null only when every sibling total is
-        // null.
+        // the highest task total among gallery items sharing its provider TaskId, then the
+        // estimate. A job without a TaskId shares it with no card. Max over nullable values
+        // ignores nulls and yields null only when every sibling total is null.
         var actualCost = primary.ActualCostUSD
             ?? item.Record.TaskTotalCost
             ?? GalleryItems
-                .Where(existing => string.Equals(existing.Record.TaskId, item.Record.TaskId, StringComparison.Ordinal))
+                .Where(existing => item.Record.TaskId is not null && string.Equals(existing.Record.TaskId, item.Record.TaskId, StringComparison.Ordinal))
                 .Select(static existing => existing.Record.TaskTotalCost)
                 .Max()
             ?? item.Record.EstimatedCost;

@@ -98,13 +98,19 @@ public class AudioJobTests(StandInFixture standIn)
         var effect = await Generation.GenerateAsync(window, model.SelectedModel);
         Assert.Equal(("ElevenLabs Sound Effects V3", 4, true), (effect.Record.Model, Request(effect).GetProperty("duration_seconds").GetInt32(), Request(effect).GetProperty("loop").GetBoolean()));
 
+        var effectEndpoint = model.CurrentEndpointText;
         Ui.Choose(window, model.ProviderOptions, "KIE.ai");
         Ui.Choose(window, model.AudioGenerationModeOptions, "Music");
         window.PromptBox.Text = "A song about the last ferry home";
         // A described song needs a style, lyrics or a reference; the window says so beside Generate.
         Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "Add a musical style, lyrics attachment or media reference for Suno Description mode.") is not null, 5));
         window.FindControl<TextBox>("SunoStyleBox")!.Text = "slow folk, acoustic guitar";
-        Assert.Equal("Suno Music", (await Generation.GenerateAsync(window, "song")).Record.Model);
+        // The song's card keeps its own quote, not the sound effect's charge.
+        Assert.True(await AppRuntime.Until(() => model.CurrentEndpointText != effectEndpoint && model.EstimatedCostText != "—"));
+        var quoted = model.EstimatedCostText;
+        var song = await Generation.GenerateAsync(window, "song");
+        Assert.Equal("Suno Music", song.Record.Model);
+        Assert.Contains(quoted, song.GenerationDetails);
 
         // A persona is made from the finished song.
         Ui.Choose(window, model.AudioModelSelectionOptions, "Create Persona");

@@ -1,3 +1,4 @@
+using Avalonia.Controls;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
 using TalnoVel.Windows.Tests.Support;
@@ -44,16 +45,23 @@ public class MainViewModelTests(StandInFixture standIn)
     public Task ImageRequestBecomesAGalleryItemWithItsFile() => HeadlessApp.Run(async () =>
     {
         using var workspace = new ViewModelWorkspace(standIn.Http());
-        workspace.Secrets.Write(SecretKeys.FalApiKey, "fal-test-key");
-        var model = workspace.Build();
-        await model.InitializeAsync();
         // The licence gateway stand-in refuses every key; the job is tried behind the gate.
-        model.OnLicenseStatusChanged(true);
-        model.Prompt = "A red fox in snow";
-        var result = await Generation.GenerateAsync(model, model.Prompt);
-        Assert.True(result.IsImage);
-        Assert.StartsWith(workspace.Paths.MediaDirectory, result.Record.LocalPath);
-        model.Shutdown();
+        var window = await workspace.OpenWindowAsync();
+        var model = (MainWindowViewModel)window.DataContext!;
+        // fal.ai makes two images as two one-image requests; each card holds its half of the quote.
+        Ui.Choose(window, model.ImageCountOptions, 2);
+        window.PromptBox.Text = "A red fox in snow";
+        Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "For 2 image(s)") is not null && model.EstimatedCostText != "—"));
+        var quoted = double.Parse(model.EstimatedCostText[3..], System.Globalization.CultureInfo.InvariantCulture);
+        Ui.Click(window.FindControl<Button>("GenerateButton")!);
+        Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => item.HasLocalFile) == 2, 60), model.ActivityText);
+        Assert.All(model.GalleryItems, item =>
+        {
+            Assert.True(item.IsImage);
+            Assert.StartsWith(workspace.Paths.MediaDirectory, item.Record.LocalPath);
+            Assert.Equal((1, quoted / 2), (item.Record.ImageCount, item.Record.EstimatedCost));
+        });
+        window.Close();
     });
 
     [Fact]

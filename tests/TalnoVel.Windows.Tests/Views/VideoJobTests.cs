@@ -364,7 +364,17 @@ public class VideoJobTests(StandInFixture standIn)
             Assert.True(await model.ImportKling4Async(slot, file), model.ActivityText);
             Assert.True(await AppRuntime.Until(() => model.GenerationPriceDisplayText != "—"), $"{family}: {model.GenerationValidationMessage}");
             if (family == VideoModelId.Kling4Keyframes)
+            {
                 Assert.Contains(Ui.Visible<TextBlock>(Assert.Single(Ui.Visible<Kling4InputPanel>(window))), text => text.Text?.StartsWith("Keyframes · 1/") == true);
+                // An end frame is quoted again, and the card records that quote.
+                var requoted = false;
+                model.PropertyChanged += (_, change) => requoted |= change.PropertyName == nameof(model.GenerationPriceDisplayText);
+                Assert.True(await model.ImportKling4Async("last", MediaFiles.Video(workspace.Paths.DataDirectory, 0.04, 640, 400, audio: false, name: "last.png")), model.ActivityText);
+                Assert.True(await AppRuntime.Until(() => requoted, 5));
+                var quoted = model.GenerationPriceDisplayText;
+                Assert.Contains(quoted, (await GenerateVideoAsync(window, family.ToString())).GenerationDetails);
+                continue;
+            }
             await GenerateVideoAsync(window, family.ToString());
             model.RemoveKling4(slot, 0);
         }
