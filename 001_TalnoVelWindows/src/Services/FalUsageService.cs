@@ -308,7 +308,7 @@ public sealed class FalUsageService : IFalUsageService
     {
         var now = TimeZoneInfo.ConvertTime(_clock.GetUtcNow(), _zone);
         var monthStart = new DateTimeOffset(now.Year, now.Month, 1, 0, 0, 0, _zone.GetUtcOffset(new DateTime(now.Year, now.Month, 1)));
-        var report = await GetReportAsync(monthStart, now, cancellationToken: cancellationToken).ConfigureAwait(false);
+        var report = await GetReportAsync(monthStart, now, force: true, cancellationToken: cancellationToken).ConfigureAwait(false);
         return report.TotalCost;
     }
 

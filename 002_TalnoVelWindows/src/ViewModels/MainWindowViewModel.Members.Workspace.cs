@@ -140,6 +140,8 @@ public sealed partial class MainWindowViewModel
         RaiseGalleryFilterProperties();
         // As the Mode setter does on every change: the restored mode's panels and labels.
         RaiseModeProperties();
+        // As the AppLanguage setter does: every text worded in the restored language is read again.
+        RaisePropertyChanged(string.Empty);
     }
 }
 

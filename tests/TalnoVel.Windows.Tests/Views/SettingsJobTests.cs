@@ -47,6 +47,10 @@ public class SettingsJobTests(StandInFixture standIn)
         using var workspace = new ViewModelWorkspace(standIn.Http());
         var window = await workspace.OpenWindowAsync();
         var model = (MainWindowViewModel)window.DataContext!;
+        // The month's spend is read when a window opens: once before the job, again after it.
+        var usage = new FalUsageService(workspace.Http, new SecretStoreProvider(workspace.Secrets), workspace.Paths.UsageCacheFilePath);
+        await model.SetAuthoritativeExpensesAsync(usage.LoadCurrentMonthUsd());
+        var before = model.MonthExpensesText;
         window.PromptBox.Text = "A paper boat on a pond";
         var image = await Generation.GenerateAsync(window, "image");
         Ui.Click(window, model.OpenExpensesCommand);
@@ -61,9 +65,9 @@ public class SettingsJobTests(StandInFixture standIn)
         Ui.Click(window, model.RefreshExpensesCommand!);
         Assert.True(await AppRuntime.Until(() => !model.IsRefreshingExpenses && Ui.TextShowing(window, model.ExpenseFetchedText) is not null));
 
-        var usage = new FalUsageService(workspace.Http, new SecretStoreProvider(workspace.Secrets), workspace.Paths.UsageCacheFilePath);
         await model.SetAuthoritativeExpensesAsync(usage.LoadCurrentMonthUsd());
         Assert.StartsWith("This month: ", model.MonthExpensesText);
+        Assert.NotEqual(before, model.MonthExpensesText);
         Assert.NotNull(Ui.TextShowing(window, model.MonthExpensesText));
         // It follows the custom currency at once.
         (model.CustomCurrencyCode, model.CustomCurrencySymbol, model.CustomCurrencyRate) = ("EUR", "€", 2);

@@ -69,6 +69,12 @@ public class WindowFrameTests(StandInFixture standIn)
         Assert.True(await AppRuntime.Until(() => restored.IsWorkspaceReady));
         Assert.True(restored.IsAudioMode);
         Assert.Equal("Создать аудио", next.FindControl<Button>("GenerateButton")!.Content);
+        // The texts read before the settings came back are read again in Russian.
+        Assert.Equal("История", next.FindControl<ComboBox>("RecentPromptsBox")!.PlaceholderText);
+        Ui.Click(next, restored.OpenSettingsCommand);
+        next.FindControl<TabControl>("SettingsTabs")!.SelectedIndex = 7;
+        Assert.Contains(Ui.Visible<ComboBox>(next), combo => combo.Items.Contains("Только в проект"));
+        Ui.Click(next, restored.CloseSettingsCommand);
         Assert.NotNull(Ui.Choice(next, restored.FavoriteVoiceOptions));
         Assert.Throws<Xunit.Sdk.XunitException>(() => Ui.Choice(next, restored.ImageCountOptions));
         Assert.Equal(1.25, Assert.IsType<ScaleTransform>(next.FindControl<LayoutTransformControl>("ScaleRoot")!.LayoutTransform).ScaleX);
