@@ -86,8 +86,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public string[] PixverseThinkingOptions { get; } = { "off", "adaptive" };
     public string MultiClipLabel => Localized("Multiple clips", "Несколько планов");
     public string ThinkingTypeLabel => Localized("Prompt optimization", "Оптимизация промпта");
-    public bool PixverseMultiClip { get => _pixverseMultiClip; set { if (SetProperty(ref _pixverseMultiClip, value)) QueueSave(); } }
-    public string PixverseThinking { get => _pixverseThinking; set { if (SetProperty(ref _pixverseThinking, value)) QueueSave(); } }
+    public bool PixverseMultiClip { get => _pixverseMultiClip; set { if (SetProperty(ref _pixverseMultiClip, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public string PixverseThinking { get => _pixverseThinking; set { if (SetProperty(ref _pixverseThinking, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
     public string[] CatalogReasoningOptions { get; } = { "none", "low", "medium", "high", "xhigh" };
     public string[] CatalogExtensionOptions { get; } = { "extension", "video" };
     public string[] CatalogExpansionOptions { get; } = { "fast", "fast-prompt", "prompt", "off" };
@@ -100,13 +100,13 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Null or empty values are ignored, so the last chosen option survives when a bound list
     /// briefly clears its selection.
     /// </summary>
-    public string CatalogReasoning { get => _catalogReasoning; set { if (!string.IsNullOrEmpty(value)) SetProperty(ref _catalogReasoning, value); } }
-    public string CatalogExtension { get => _catalogExtension; set { if (!string.IsNullOrEmpty(value)) SetProperty(ref _catalogExtension, value); } }
+    public string CatalogReasoning { get => _catalogReasoning; set { if (!string.IsNullOrEmpty(value) && SetProperty(ref _catalogReasoning, value)) RefreshCostEstimateAsync(); } }
+    public string CatalogExtension { get => _catalogExtension; set { if (!string.IsNullOrEmpty(value) && SetProperty(ref _catalogExtension, value)) RefreshCostEstimateAsync(); } }
     /// <summary>
     /// Null is stored as "". Generation availability is re-raised because the indices are part of
     /// what a request needs.
     /// </summary>
-    public string CatalogFrameIndices { get => _catalogFrameIndices; set { if (SetProperty(ref _catalogFrameIndices, value ?? "")) RaiseGenerationAvailability(); } }
+    public string CatalogFrameIndices { get => _catalogFrameIndices; set { if (SetProperty(ref _catalogFrameIndices, value ?? "")) { RaiseGenerationAvailability(); RefreshCostEstimateAsync(); } } }
     /// <summary>
     /// Every property derived from CatalogVideo has to appear here. The derived properties do not
     /// notify on their own when the model or provider changes.

@@ -266,6 +266,7 @@ namespace TalnoVel.Windows.ViewModels
                     // For the Gpt2 model, "transparent" forces the output format to PNG.
                     if (TalnoVel.Windows.Services.ImageModelCatalog.FindByDisplayName(SelectedModel)?.Id == ImageModelId.Gpt2 && value == "transparent") OutputFormat = "PNG";
                     QueueSave();
+                    RefreshCostEstimateAsync();
                 }
             }
         }
@@ -274,7 +275,7 @@ namespace TalnoVel.Windows.ViewModels
         /// The label also reads NativeAudio, so that setter must raise VideoAudioModeLabel as well.
         /// This one covers only the no-speech flag.
         /// </summary>
-        public bool VideoNoSpeak { get => _videoNoSpeak; set { if (SetProperty(ref _videoNoSpeak, value)) { RaisePropertyChanged(nameof(VideoAudioModeLabel)); QueueSave(); } } }
+        public bool VideoNoSpeak { get => _videoNoSpeak; set { if (SetProperty(ref _videoNoSpeak, value)) { RaisePropertyChanged(nameof(VideoAudioModeLabel)); QueueSave(); RefreshCostEstimateAsync(); } } }
         /// <summary>
         /// "No Speak" appears only while native audio is on. When it is off, the flag is kept but
         /// the label shows "Off". A Kling edit with a source video shows its Keep audio box, which

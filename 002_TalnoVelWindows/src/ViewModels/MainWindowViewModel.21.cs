@@ -146,24 +146,24 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public ObservableCollection<string> VideoBitrateOptions { get; }
     public string SeedanceTask { get => _seedanceTask; set { if (SetProperty(ref _seedanceTask, value)) { RaiseVideoInputProperties(); RaisePropertyChanged(nameof(SelectedVideoVariant)); QueueSave(); RefreshCostEstimateAsync(); } } }
     public bool AutomaticVideoDuration { get => _automaticVideoDuration; set { if (SetProperty(ref _automaticVideoDuration, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
-    public string VideoSeed { get => _videoSeed; set { if (SetProperty(ref _videoSeed, value)) QueueSave(); } }
-    public string VideoPromptExpansion { get => _videoPromptExpansion; set { if (SetProperty(ref _videoPromptExpansion, value)) QueueSave(); } }
-    public string VideoBitrateMode { get => _videoBitrateMode; set { if (SetProperty(ref _videoBitrateMode, value)) QueueSave(); } }
-    public string VideoNegativePrompt { get => _videoNegativePrompt; set { if (SetProperty(ref _videoNegativePrompt, value)) QueueSave(); } }
-    public bool VideoAutoFix { get => _videoAutoFix; set { if (SetProperty(ref _videoAutoFix, value)) QueueSave(); } }
-    public bool KeepSourceAudio { get => _keepSourceAudio; set { if (SetProperty(ref _keepSourceAudio, value)) { RaisePropertyChanged(nameof(VideoAudioModeLabel)); QueueSave(); } } }
-    public string LipSyncVoiceId { get => _lipSyncVoiceId; set { if (SetProperty(ref _lipSyncVoiceId, value)) QueueSave(); } }
-    public string LipSyncVoiceLanguage { get => _lipSyncVoiceLanguage; set { if (SetProperty(ref _lipSyncVoiceLanguage, value)) QueueSave(); } }
+    public string VideoSeed { get => _videoSeed; set { if (SetProperty(ref _videoSeed, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public string VideoPromptExpansion { get => _videoPromptExpansion; set { if (SetProperty(ref _videoPromptExpansion, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public string VideoBitrateMode { get => _videoBitrateMode; set { if (SetProperty(ref _videoBitrateMode, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public string VideoNegativePrompt { get => _videoNegativePrompt; set { if (SetProperty(ref _videoNegativePrompt, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public bool VideoAutoFix { get => _videoAutoFix; set { if (SetProperty(ref _videoAutoFix, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public bool KeepSourceAudio { get => _keepSourceAudio; set { if (SetProperty(ref _keepSourceAudio, value)) { RaisePropertyChanged(nameof(VideoAudioModeLabel)); QueueSave(); RefreshCostEstimateAsync(); } } }
+    public string LipSyncVoiceId { get => _lipSyncVoiceId; set { if (SetProperty(ref _lipSyncVoiceId, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public string LipSyncVoiceLanguage { get => _lipSyncVoiceLanguage; set { if (SetProperty(ref _lipSyncVoiceLanguage, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
     /// <summary>
     /// Lip-sync speed is held to 0.8 to 2.
     /// </summary>
-    public double LipSyncVoiceSpeed { get => _lipSyncVoiceSpeed; set { if (SetProperty(ref _lipSyncVoiceSpeed, Math.Clamp(value, .8, 2))) QueueSave(); } }
-    public bool ReferenceAudioPitchEnabled { get => _referenceAudioPitchEnabled; set { if (SetProperty(ref _referenceAudioPitchEnabled, value)) QueueSave(); } }
+    public double LipSyncVoiceSpeed { get => _lipSyncVoiceSpeed; set { if (SetProperty(ref _lipSyncVoiceSpeed, Math.Clamp(value, .8, 2))) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public bool ReferenceAudioPitchEnabled { get => _referenceAudioPitchEnabled; set { if (SetProperty(ref _referenceAudioPitchEnabled, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
     /// <summary>
     /// Pitch is held to ±200 cents (two semitones). The text is refreshed here because it derives
     /// from the value.
     /// </summary>
-    public int ReferenceAudioPitchCents { get => _referenceAudioPitchCents; set { if (SetProperty(ref _referenceAudioPitchCents, Math.Clamp(value, -200, 200))) { RaisePropertyChanged(nameof(ReferenceAudioPitchText)); QueueSave(); } } }
+    public int ReferenceAudioPitchCents { get => _referenceAudioPitchCents; set { if (SetProperty(ref _referenceAudioPitchCents, Math.Clamp(value, -200, 200))) { RaisePropertyChanged(nameof(ReferenceAudioPitchText)); QueueSave(); RefreshCostEstimateAsync(); } } }
     /// <summary>
     /// Format shows a sign except for zero, e.g. 150 → "+150 ¢", 0 → "0 ¢".
     /// </summary>

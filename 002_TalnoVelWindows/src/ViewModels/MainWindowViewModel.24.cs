@@ -165,7 +165,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     public bool EffectLoop
     {
         get => _effectLoop;
-        set => SetProperty(ref _effectLoop, value);
+        set { if (SetProperty(ref _effectLoop, value)) _ = RefreshCostEstimateAsync(); }
     }
 
     public bool IsMusicMode => SelectedAudioGenerationMode == "Music";

@@ -94,7 +94,7 @@ public sealed partial class MainWindowViewModel
     /// Every speech setter goes through here so the dependent flags and labels refresh and the
     /// change is saved together.
     /// </summary>
-    private void RefreshSpeech262() { RaiseSpeech262Properties(); QueueSave(); }
+    private void RefreshSpeech262() { RaiseSpeech262Properties(); QueueSave(); RefreshCostEstimateAsync(); }
     public bool ShowFinalCompiledPrompt { get => _showFinalCompiledPrompt; set => SetProperty(ref _showFinalCompiledPrompt, value); }
     public bool ShowsMasterImagePrompt => MasterModeEnabled && IsImageMode && !IsTopazImageEnhance;
     public bool ShowsMasterPromptGuide => MasterModeEnabled && IsGenerationSettingsPane;

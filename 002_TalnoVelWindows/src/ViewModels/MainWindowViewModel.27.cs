@@ -69,7 +69,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         RaisePropertyChanged(nameof(HasStoryboardReferences));
     }
 
-    public string SunoSimpleLyrics { get => _sunoSimpleLyrics; set { if (SetProperty(ref _sunoSimpleLyrics, value ?? "" )) QueueSave(); } }
+    public string SunoSimpleLyrics { get => _sunoSimpleLyrics; set { if (SetProperty(ref _sunoSimpleLyrics, value ?? "" )) { QueueSave(); RefreshCostEstimateAsync(); } } }
 
     public ObservableCollection<string> SunoOperationOptions { get; } = ["song", "sounds", "persona"];
     /// <summary>
@@ -117,16 +117,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// Length is held within 10–360 seconds. A value of 400 is stored as 360, and 5 is stored as
     /// 10.
     /// </summary>
-    public int SunoDuration { get => _sunoDuration; set { if (SetProperty(ref _sunoDuration, Math.Clamp(value, 10, 360))) QueueSave(); } }
-    public int SunoVariety { get => _sunoVariety; set { if (SetProperty(ref _sunoVariety, Math.Clamp(value, 0, 4))) QueueSave(); } }
-    public bool SunoSoundLoop { get => _sunoSoundLoop; set { if (SetProperty(ref _sunoSoundLoop, value)) QueueSave(); } }
-    public bool SunoGrabLyrics { get => _sunoGrabLyrics; set { if (SetProperty(ref _sunoGrabLyrics, value)) QueueSave(); } }
-    public string SunoSoundTempo { get => _sunoSoundTempo; set { if (SetProperty(ref _sunoSoundTempo, value ?? "")) QueueSave(); } }
-    public string SunoSoundKey { get => _sunoSoundKey; set { if (SetProperty(ref _sunoSoundKey, value ?? "")) QueueSave(); } }
+    public int SunoDuration { get => _sunoDuration; set { if (SetProperty(ref _sunoDuration, Math.Clamp(value, 10, 360))) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public int SunoVariety { get => _sunoVariety; set { if (SetProperty(ref _sunoVariety, Math.Clamp(value, 0, 4))) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public bool SunoSoundLoop { get => _sunoSoundLoop; set { if (SetProperty(ref _sunoSoundLoop, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public bool SunoGrabLyrics { get => _sunoGrabLyrics; set { if (SetProperty(ref _sunoGrabLyrics, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public string SunoSoundTempo { get => _sunoSoundTempo; set { if (SetProperty(ref _sunoSoundTempo, value ?? "")) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public string SunoSoundKey { get => _sunoSoundKey; set { if (SetProperty(ref _sunoSoundKey, value ?? "")) { QueueSave(); RefreshCostEstimateAsync(); } } }
     public string SunoPersonaName { get => _sunoPersonaName; set { if (SetProperty(ref _sunoPersonaName, value ?? "")) QueueSave(); } }
     public string SunoPersonaDescription { get => _sunoPersonaDescription; set { if (SetProperty(ref _sunoPersonaDescription, value ?? "")) QueueSave(); } }
-    public string SunoPersonaModel { get => _sunoPersonaModel; set { if (SunoPersonaModelOptions.Contains(value) && SetProperty(ref _sunoPersonaModel, value)) QueueSave(); } }
-    public SunoPersona? SelectedSunoPersona { get => _selectedSunoPersona; set { if (SetProperty(ref _selectedSunoPersona, value)) { RaisePropertyChanged(nameof(HasSelectedSunoPersona)); QueueSave(); } } }
+    public string SunoPersonaModel { get => _sunoPersonaModel; set { if (SunoPersonaModelOptions.Contains(value) && SetProperty(ref _sunoPersonaModel, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public SunoPersona? SelectedSunoPersona { get => _selectedSunoPersona; set { if (SetProperty(ref _selectedSunoPersona, value)) { RaisePropertyChanged(nameof(HasSelectedSunoPersona)); QueueSave(); RefreshCostEstimateAsync(); } } }
     public bool HasSelectedSunoPersona => !string.IsNullOrWhiteSpace(SelectedSunoPersona?.Id);
     public string SunoPersonaInfluenceLabel => Localized("Persona influence", "Влияние персоны");
     public SunoSourceChoice? SunoPersonaSource { get => _sunoPersonaSource; set { if (SetProperty(ref _sunoPersonaSource, value)) QueueSave(); } }

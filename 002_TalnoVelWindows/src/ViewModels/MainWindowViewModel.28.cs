@@ -32,8 +32,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         get => _wanWebURL;
         set { if (SetProperty(ref _wanWebURL, value)) RefreshWanValidation(); }
     }
-    public bool WanThinking { get => _wanThinking; set => SetProperty(ref _wanThinking, value); }
-    public bool WanPromptExpansion { get => _wanPromptExpansion; set => SetProperty(ref _wanPromptExpansion, value); }
+    public bool WanThinking { get => _wanThinking; set { if (SetProperty(ref _wanThinking, value)) RefreshCostEstimateAsync(); } }
+    public bool WanPromptExpansion { get => _wanPromptExpansion; set { if (SetProperty(ref _wanPromptExpansion, value)) RefreshCostEstimateAsync(); } }
     /// <summary>The URL completes the request, so Generate and the price follow it.</summary>
     private void RefreshWanValidation() { RaisePropertyChanged(nameof(CanGenerate)); _ = RefreshCostEstimateAsync(); }
     private void RaiseWanProperties()

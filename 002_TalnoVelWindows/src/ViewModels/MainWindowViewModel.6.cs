@@ -433,12 +433,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     {
         get => _motionCharacterOrientation;
         // A value not in the option list falls back to "Video". Blank values are ignored entirely.
-        set { if (string.IsNullOrWhiteSpace(value)) return; var normalized = MotionCharacterOrientationOptions.Contains(value, StringComparer.Ordinal) ? value : "Video"; if (SetProperty(ref _motionCharacterOrientation, normalized)) QueueSave(); }
+        set { if (string.IsNullOrWhiteSpace(value)) return; var normalized = MotionCharacterOrientationOptions.Contains(value, StringComparer.Ordinal) ? value : "Video"; if (SetProperty(ref _motionCharacterOrientation, normalized)) { QueueSave(); RefreshCostEstimateAsync(); } }
     }
     public bool MotionKeepOriginalSound
     {
         get => _motionKeepOriginalSound;
-        set { if (SetProperty(ref _motionKeepOriginalSound, value)) QueueSave(); }
+        set { if (SetProperty(ref _motionKeepOriginalSound, value)) { QueueSave(); RefreshCostEstimateAsync(); } }
     }
     public bool IsVideoSpeedEnabled => !string.Equals(VideoCamera, "Default", StringComparison.Ordinal);
     public bool VideoSupportsNativeAudio => VideoModelCatalog.FindByDisplayName(SelectedModel) is { } video && ProviderModelCatalog.WithProviderOptions(CurrentProvider, video).SupportsNativeAudio;
@@ -465,26 +465,26 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
     }
     public string AudioVoice { get => _audioVoice; set { if (!string.IsNullOrWhiteSpace(value) && SetProperty(ref _audioVoice, value)) { QueueSave(); if (Mode == "Audio") RefreshCostEstimateAsync(); } } }
-    public string AudioLanguage { get => _audioLanguage; set { if (!string.IsNullOrWhiteSpace(value) && SetProperty(ref _audioLanguage, value)) QueueSave(); } }
-    public string AudioStyleInstructions { get => _audioStyleInstructions; set { if (SetProperty(ref _audioStyleInstructions, value)) QueueSave(); } }
-    public string AudioEmotion { get => _audioEmotion; set { if (!string.IsNullOrWhiteSpace(value) && SetProperty(ref _audioEmotion, value)) QueueSave(); } }
+    public string AudioLanguage { get => _audioLanguage; set { if (!string.IsNullOrWhiteSpace(value) && SetProperty(ref _audioLanguage, value)) { QueueSave(); if (Mode == "Audio") RefreshCostEstimateAsync(); } } }
+    public string AudioStyleInstructions { get => _audioStyleInstructions; set { if (SetProperty(ref _audioStyleInstructions, value)) { QueueSave(); if (Mode == "Audio") RefreshCostEstimateAsync(); } } }
+    public string AudioEmotion { get => _audioEmotion; set { if (!string.IsNullOrWhiteSpace(value) && SetProperty(ref _audioEmotion, value)) { QueueSave(); if (Mode == "Audio") RefreshCostEstimateAsync(); } } }
     /// <summary>
     /// Speed is clamped to 0.5–2.0, so 3.0 is stored as 2.0.
     /// </summary>
-    public double AudioSpeed { get => _audioSpeed; set { if (SetProperty(ref _audioSpeed, Math.Clamp(value, 0.5, 2.0))) QueueSave(); } }
+    public double AudioSpeed { get => _audioSpeed; set { if (SetProperty(ref _audioSpeed, Math.Clamp(value, 0.5, 2.0))) { QueueSave(); if (Mode == "Audio") RefreshCostEstimateAsync(); } } }
     /// <summary>
     /// Pitch is clamped to -12 to 12, so 20 is stored as 12.
     /// </summary>
-    public int AudioPitch { get => _audioPitch; set { if (SetProperty(ref _audioPitch, Math.Clamp(value, -12, 12))) QueueSave(); } }
+    public int AudioPitch { get => _audioPitch; set { if (SetProperty(ref _audioPitch, Math.Clamp(value, -12, 12))) { QueueSave(); if (Mode == "Audio") RefreshCostEstimateAsync(); } } }
     /// <summary>
     /// On Kie, stability is snapped to the nearest value the encoder accepts. Other providers clamp
     /// it to 0–1.
     /// </summary>
-    public double AudioStability { get => _audioStability; set { if (SetProperty(ref _audioStability, CurrentProvider == AIProvider.Kie ? KieRequestEncoder.NearestStability(value) : Math.Clamp(value, 0.0, 1.0))) QueueSave(); } }
+    public double AudioStability { get => _audioStability; set { if (SetProperty(ref _audioStability, CurrentProvider == AIProvider.Kie ? KieRequestEncoder.NearestStability(value) : Math.Clamp(value, 0.0, 1.0))) { QueueSave(); if (Mode == "Audio") RefreshCostEstimateAsync(); } } }
     /// <summary>
     /// Temperature is clamped to 0–2.
     /// </summary>
-    public double AudioTemperature { get => _audioTemperature; set { if (SetProperty(ref _audioTemperature, Math.Clamp(value, 0.0, 2.0))) QueueSave(); } }
+    public double AudioTemperature { get => _audioTemperature; set { if (SetProperty(ref _audioTemperature, Math.Clamp(value, 0.0, 2.0))) { QueueSave(); if (Mode == "Audio") RefreshCostEstimateAsync(); } } }
 
     public GalleryItemViewModel? SelectedGalleryItem
     {

@@ -12,7 +12,7 @@ public sealed partial class MainWindowViewModel
         get => _sunoAudioWeight;
         // Clamps before storing so a bound slider or restored value never leaves [0, 1]; a save is
         // queued only when the clamped value actually changed.
-        set { if (SetProperty(ref _sunoAudioWeight, UnitInterval(value))) QueueSave(); }
+        set { if (SetProperty(ref _sunoAudioWeight, UnitInterval(value))) { QueueSave(); RefreshCostEstimateAsync(); } }
     }
 
     public bool IsLyricsGeneratorOpen

@@ -142,35 +142,35 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     /// This is the pattern for all persisted settings here: SetProperty returns false for an
     /// unchanged value, so repeated bindings do not trigger extra saves.
     /// </summary>
-    public bool VoiceCloneNoiseReduction { get => _voiceCloneNoiseReduction; set { if (SetProperty(ref _voiceCloneNoiseReduction, value)) QueueSave(); } }
+    public bool VoiceCloneNoiseReduction { get => _voiceCloneNoiseReduction; set { if (SetProperty(ref _voiceCloneNoiseReduction, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
     /// <summary>
     /// Null is stored as an empty string, so readers never see null. A save is queued only when the
     /// value really changed.
     /// </summary>
-    public string VoiceCloneReferenceText { get => _voiceCloneReferenceText; set { if (SetProperty(ref _voiceCloneReferenceText, value ?? "")) QueueSave(); } }
+    public string VoiceCloneReferenceText { get => _voiceCloneReferenceText; set { if (SetProperty(ref _voiceCloneReferenceText, value ?? "")) { QueueSave(); RefreshCostEstimateAsync(); } } }
     /// <summary>
     /// Values not in SunoCreationModeOptions are ignored silently: no change, no notification, no
     /// save. Derived audio properties are raised before saving so the panels reflect the new mode.
     /// </summary>
-    public string SelectedSunoCreationMode { get => _sunoCreationMode; set { if (SunoCreationModeOptions.Contains(value) && SetProperty(ref _sunoCreationMode, value)) { RaiseAudioFeatureDerivedProperties(); QueueSave(); } } }
+    public string SelectedSunoCreationMode { get => _sunoCreationMode; set { if (SunoCreationModeOptions.Contains(value) && SetProperty(ref _sunoCreationMode, value)) { RaiseAudioFeatureDerivedProperties(); QueueSave(); RefreshCostEstimateAsync(); } } }
     /// <summary>
     /// The same rule applies: only a listed display name is stored, and anything else keeps the
     /// previous version.
     /// </summary>
-    public string SunoModelVersion { get => _sunoModelVersion; set { if (SunoModelVersionOptions.Contains(value) && SetProperty(ref _sunoModelVersion, value)) QueueSave(); } }
+    public string SunoModelVersion { get => _sunoModelVersion; set { if (SunoModelVersionOptions.Contains(value) && SetProperty(ref _sunoModelVersion, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
     /// <summary>
     /// The value must be one of "Any", "Male" or "Female"; other strings are dropped.
     /// </summary>
-    public string SunoVocalGender { get => _sunoVocalGender; set { if (SunoVocalGenderOptions.Contains(value) && SetProperty(ref _sunoVocalGender, value)) QueueSave(); } }
-    public string SunoTitle { get => _sunoTitle; set { if (SetProperty(ref _sunoTitle, value ?? "")) QueueSave(); } }
-    public string SunoStyle { get => _sunoStyle; set { if (SetProperty(ref _sunoStyle, value ?? "")) QueueSave(); } }
-    public string SunoNegativeTags { get => _sunoNegativeTags; set { if (SetProperty(ref _sunoNegativeTags, value ?? "")) QueueSave(); } }
+    public string SunoVocalGender { get => _sunoVocalGender; set { if (SunoVocalGenderOptions.Contains(value) && SetProperty(ref _sunoVocalGender, value)) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public string SunoTitle { get => _sunoTitle; set { if (SetProperty(ref _sunoTitle, value ?? "")) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public string SunoStyle { get => _sunoStyle; set { if (SetProperty(ref _sunoStyle, value ?? "")) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public string SunoNegativeTags { get => _sunoNegativeTags; set { if (SetProperty(ref _sunoNegativeTags, value ?? "")) { QueueSave(); RefreshCostEstimateAsync(); } } }
     /// <summary>
     /// The value is normalised by UnitInterval before the change check. A value that normalises to
     /// the stored one raises nothing and queues no save.
     /// </summary>
-    public double SunoStyleWeight { get => _sunoStyleWeight; set { if (SetProperty(ref _sunoStyleWeight, UnitInterval(value))) QueueSave(); } }
-    public double SunoWeirdnessConstraint { get => _sunoWeirdnessConstraint; set { if (SetProperty(ref _sunoWeirdnessConstraint, UnitInterval(value))) QueueSave(); } }
+    public double SunoStyleWeight { get => _sunoStyleWeight; set { if (SetProperty(ref _sunoStyleWeight, UnitInterval(value))) { QueueSave(); RefreshCostEstimateAsync(); } } }
+    public double SunoWeirdnessConstraint { get => _sunoWeirdnessConstraint; set { if (SetProperty(ref _sunoWeirdnessConstraint, UnitInterval(value))) { QueueSave(); RefreshCostEstimateAsync(); } } }
     bool _voiceCloneNoiseReduction;
     string _voiceCloneReferenceText;
     string _sunoCreationMode;

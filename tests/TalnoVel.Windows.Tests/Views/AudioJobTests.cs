@@ -42,9 +42,11 @@ public class AudioJobTests(StandInFixture standIn)
         var voice = window.FindControl<ComboBox>("VoiceCombo")!;
         Assert.True(await AppRuntime.Until(() => (voice.SelectedItem as AudioVoiceOption)?.Id == model.AudioVoice
             && Equals(window.FindControl<ComboBox>("LanguageCombo")!.SelectedItem, model.AudioLanguage), 5), model.AudioVoice);
-        Ui.Choose(window, model.AudioEmotionOptions, "happy");
+        // A speech setting is priced again, so the card keeps the quote the line shows.
+        var quote = await Generation.RequotedAsync(model, () => Ui.Choose(window, model.AudioEmotionOptions, "happy"));
         var track = await Generation.GenerateAsync(window, "MiniMax");
         Assert.True(track.IsAudio);
+        Assert.Contains(quote, track.GenerationDetails);
         Assert.Equal("happy", Request(track).GetProperty("voice_setting").GetProperty("emotion").GetString());
 
         // The track is handed on as the speech of an avatar, then of a lip-sync.
@@ -104,6 +106,9 @@ public class AudioJobTests(StandInFixture standIn)
         window.PromptBox.Text = "A song about the last ferry home";
         // A described song needs a style, lyrics or a reference; the window says so beside Generate.
         Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "Add a musical style, lyrics attachment or media reference for Suno Description mode.") is not null, 5));
+        // Without a style the song has no price; the style typed then prices it.
+        await Generation.PriceSettledAsync(model);
+        Assert.Equal("—", model.GenerationPriceDisplayText);
         window.FindControl<TextBox>("SunoStyleBox")!.Text = "slow folk, acoustic guitar";
         // The song's card keeps its own quote, not the sound effect's charge.
         Assert.True(await AppRuntime.Until(() => model.CurrentEndpointText != effectEndpoint && model.EstimatedCostText != "—"));

@@ -273,7 +273,8 @@ public class VideoJobTests(StandInFixture standIn)
         window.FindControl<TextBox>("WanWebUrlBox")!.Text = "https://news.example/harbour-festival";
         // The URL completes the request, which is then priced; the card shows the price quoted.
         Assert.True(await AppRuntime.Until(() => model.GenerationPriceDisplayText != "—"), model.GenerationValidationMessage);
-        var quoted = model.EstimatedCostText;
+        // A seed typed after the quote is priced again, so the card keeps the quote.
+        var quoted = await Generation.RequotedAsync(model, () => window.FindControl<TextBox>("VideoSeedBox")!.Text = "12345");
         Assert.Contains(quoted, (await MakeAsync(window, model, "fal.ai", VideoModelId.Wan3Link)).GenerationDetails);
         await MakeAsync(window, model, "fal.ai", VideoModelId.KlingO3Elements, (MediaInputTarget.VideoElements, Picture(workspace)), (MediaInputTarget.VideoElements, MediaFiles.Video(workspace.Paths.DataDirectory, 3)));
         Ui.Click(window, model.RemoveVideoElementCommand, model.VideoElements[1]);
