@@ -183,8 +183,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         get => _videoMultiShotEnabled;
         set
         {
-            if (SetProperty(ref _videoMultiShotEnabled, value))
-                QueueSave();
+            if (!SetProperty(ref _videoMultiShotEnabled, value)) return;
+            // The box chooses the shot mode that the request, duration and price follow: off is a
+            // single shot; on lets Kling plan the scenes (Auto) where the provider offers it.
+            if (!value) SelectedKlingShotMode = "Single shot";
+            else if (SelectedKlingShotMode == "Single shot") SelectedKlingShotMode = StoryboardModeChoices.Any(choice => choice.Value == "Auto") ? "Auto" : "Manual";
+            QueueSave();
         }
     }
 

@@ -18,7 +18,9 @@ public partial class MainWindowViewModel
             // flag change follows.
             if (!KlingShotModeOptions.Contains(value) || !SetProperty(ref _klingShotMode, value)) return;
             VideoMultiShotEnabled = value != "Single shot";
+            RaiseVideoInputProperties();
             QueueSave(); // Multi-shot choice is generation state, not transient UI.
+            RefreshCostEstimateAsync();
         }
     }
     public bool IsStoryboardOpen { get => _isStoryboardOpen; private set => SetProperty(ref _isStoryboardOpen, value); }
@@ -60,7 +62,8 @@ public partial class MainWindowViewModel
     {
         // Indexes are 1-based and renumbered after every add or remove so they stay contiguous.
         for (var i = 0; i < StoryboardShots.Count; i++) StoryboardShots[i].Index = i + 1;
-        RaisePropertyChanged(nameof(CanAddStoryboardShot)); RaisePropertyChanged(nameof(ShotTotalDurationText));
+        RaisePropertyChanged(nameof(CanAddStoryboardShot)); RaisePropertyChanged(nameof(ShotTotalDurationText)); RaisePropertyChanged(nameof(ManualVideoDurationText));
         QueueSave(); // Persist added/removed/numbered shots.
+        RefreshCostEstimateAsync();
     }
 }

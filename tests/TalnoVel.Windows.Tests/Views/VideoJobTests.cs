@@ -182,6 +182,12 @@ public class VideoJobTests(StandInFixture standIn)
         var video = await GenerateVideoAsync(window, "storyboard");
         var payload = System.Text.Json.JsonDocument.Parse(video.Record.RequestPayloadJson!).RootElement;
         Assert.Equal(3, payload.GetProperty("input").GetProperty("multi_prompt").GetArrayLength());
+        // Unticking Multi-Shot makes the next video a single shot of the chosen duration, priced so.
+        var shotsPrice = model.GenerationPriceDisplayText;
+        Ui.Visible<CheckBox>(window).Single(box => Equals(box.Content, "Multi-Shot")).IsChecked = false;
+        Assert.Equal("Single shot", model.SelectedKlingShotMode);
+        Assert.Null(Ui.TextShowing(window, model.ManualVideoDurationText));
+        Assert.True(await AppRuntime.Until(() => model.GenerationPriceDisplayText != shotsPrice, 5), shotsPrice);
         model.Shutdown();
     });
 
