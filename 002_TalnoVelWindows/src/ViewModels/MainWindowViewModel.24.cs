@@ -96,7 +96,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             RefreshModeModelOptions();
             RefreshProviderGroups();
             ProjectBridgeFrames();
-            RaiseVideoInputProperties();
+            // As choosing a model does: the chosen model's panels and labels.
+            RaiseModeProperties();
             RefreshCurrencyDisplays();
             ResetBalancePresentation();
             QueueSave();

@@ -224,16 +224,20 @@ public class VideoJobTests(StandInFixture standIn)
         var spoken = await GenerateVideoAsync(window, "Kling Lip Sync Text");
         Assert.Equal("Hello there", System.Text.Json.JsonDocument.Parse(spoken.Record.RequestPayloadJson!).RootElement.GetProperty("text").GetString());
         Assert.NotNull(spoken.Record.EstimatedCost);
+        // A provider switch shows the panels of the model it moves to, as choosing that model does:
         // Vidu Q4 Image takes a start frame only; the source video left from the lip-sync is not sent.
-        // fal.ai is sent no audio flag, so its box can't be changed there; KIE.ai takes the duration box's value.
-        Choose(window, model, "fal.ai", VideoModelId.ViduQ4Image);
-        Assert.False(Ui.Visible<CheckBox>(window).Single(box => Equals(box.Content, model.VideoAudioOptionLabel)).IsEffectivelyEnabled);
-        Choose(window, model, "KIE.ai", VideoModelId.ViduQ4Image);
+        Ui.Choose(window, model.ProviderOptions, "KIE.ai");
+        Assert.Equal("Vidu Q4 Image", model.SelectedModel);
+        Assert.Single(Ui.Visible<CheckBox>(window), box => Equals(box.Content, "Native audio"));
+        Assert.Throws<Xunit.Sdk.XunitException>(() => Ui.Slot(window, MediaInputTarget.SourceVideo));
         Assert.Throws<Xunit.Sdk.XunitException>(() => Ui.Slot(window, MediaInputTarget.VideoEndFrame));
+        // KIE.ai takes the duration box's value; fal.ai is sent no audio flag, so its box can't be changed there.
         await Ui.DropAsync(window, MediaInputTarget.VideoStartFrame, portrait);
         Ui.Choose(window, model.VideoDurationSelectorOptions, "6");
         var vidu = await GenerateVideoAsync(window, "Vidu Q4 Image");
         Assert.Equal(6, System.Text.Json.JsonDocument.Parse(vidu.Record.RequestPayloadJson!).RootElement.GetProperty("input").GetProperty("duration").GetInt32());
+        Choose(window, model, "fal.ai", VideoModelId.ViduQ4Image);
+        Assert.False(Ui.Visible<CheckBox>(window).Single(box => Equals(box.Content, model.VideoAudioOptionLabel)).IsEffectivelyEnabled);
         window.Close();
     });
 
