@@ -327,13 +327,13 @@ public sealed partial class MainWindowViewModel
     }
 
     /// <summary>
-    /// Any shot edit refreshes cards and validation; only duration changes affect the cost
-    /// estimate.
+    /// Any shot edit refreshes cards and validation; duration and text changes affect the cost
+    /// estimate (the text decides whether the request can be formed at all).
     /// </summary>
     private void OnStoryboardShotChanged(object? sender, PropertyChangedEventArgs args)
     {
         RefreshStoryboardPresentation();
-        if (args.PropertyName == nameof(StoryboardShotViewModel.Duration))
+        if (args.PropertyName is nameof(StoryboardShotViewModel.Duration) or nameof(StoryboardShotViewModel.Prompt))
             _ = RefreshCostEstimateAsync();
     }
 

@@ -159,8 +159,13 @@ public class VideoJobTests(StandInFixture standIn)
         var (window, model) = await VideoWindowAsync(workspace);
         Choose(window, model, "fal.ai", VideoModelId.Kling30);
         Ui.Click(window, model.OpenStoryboardCommand);
-        Ui.Click(window, model.SelectStoryboardModeCommand, "Manual");
+        // Shots are shown, and sent, in Manual mode only; the other modes say what they make.
         var shot = window.FindControl<TextBox>("StoryboardShotPromptBox")!;
+        Assert.DoesNotContain(shot, Ui.Visible<TextBox>(window));
+        Assert.NotNull(Ui.TextShowing(window, model.StoryboardModeHint));
+        Ui.Click(window, model.SelectStoryboardModeCommand, "Manual");
+        Assert.Contains(shot, Ui.Visible<TextBox>(window));
+        Assert.Null(Ui.TextShowing(window, model.StoryboardModeHint));
         shot.Text = "A lighthouse keeper wakes before dawn";
         Ui.Click(window, model.AddStoryboardShotCommand);
         shot.Text = "He climbs the spiral stairs";
@@ -179,9 +184,14 @@ public class VideoJobTests(StandInFixture standIn)
         window.PromptBox.Text = "";
         Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "Multi-Shot is unavailable through this provider.") is not null, 5), model.GenerationValidationMessage);
         Choose(window, model, "KIE.ai", VideoModelId.Kling30);
+        // Describing an added shot prices the request again (without a description it has no price).
+        Ui.Click(window, model.OpenStoryboardCommand);
+        Ui.Click(window, model.AddStoryboardShotCommand);
+        await Generation.RequotedAsync(model, () => shot.Text = "The keeper sleeps at noon");
+        Ui.Click(window, model.CloseStoryboardCommand);
         var video = await GenerateVideoAsync(window, "storyboard");
         var payload = System.Text.Json.JsonDocument.Parse(video.Record.RequestPayloadJson!).RootElement;
-        Assert.Equal(3, payload.GetProperty("input").GetProperty("multi_prompt").GetArrayLength());
+        Assert.Equal(4, payload.GetProperty("input").GetProperty("multi_prompt").GetArrayLength());
         // Unticking Multi-Shot makes the next video a single shot of the chosen duration, priced so.
         var shotsPrice = model.GenerationPriceDisplayText;
         Ui.Visible<CheckBox>(window).Single(box => Equals(box.Content, "Multi-Shot")).IsChecked = false;
