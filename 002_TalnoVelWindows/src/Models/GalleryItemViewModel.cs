@@ -355,7 +355,7 @@ public sealed class GalleryItemViewModel : ViewModelBase
             else if (IsVideo && Record.VideoDurationSeconds is { } duration)
                 parts.Add(duration.ToString("0.##", CultureInfo.InvariantCulture) + "s");
             if (IsAudio && Record.EstimatedCost is { } cost)
-                parts.Add(cost.ToString("C2", CultureInfo.GetCultureInfo("en-US")));
+                parts.Add(_moneyFormatter?.Invoke(cost, Record.Currency) ?? FormatMoney(cost, Record.Currency));
             if (!IsAudio && !string.IsNullOrEmpty(Record.Resolution))
                 parts.Add(Record.Resolution);
             return string.Join(" · ", parts);

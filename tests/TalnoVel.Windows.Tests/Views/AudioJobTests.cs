@@ -116,6 +116,9 @@ public class AudioJobTests(StandInFixture standIn)
         var song = await Generation.GenerateAsync(window, "song");
         Assert.Equal("Suno Music", song.Record.Model);
         Assert.Contains(quoted, song.GenerationDetails);
+        // The grid's card reads the price as the line quoted it, in the provider's own units.
+        Ui.Click(window, model.ShowGridGalleryCommand);
+        Assert.Contains(quoted, Ui.TextShowing(window, song.GallerySubtitle)!.Text);
 
         // A persona is made from the finished song.
         Ui.Choose(window, model.AudioModelSelectionOptions, "Create Persona");
