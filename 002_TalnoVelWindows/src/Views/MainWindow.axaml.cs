@@ -61,6 +61,7 @@ public partial class MainWindow : Window
         Sound = sound;
         DataContext = model;
         InitializeComponent();
+        if (PreviewRuntime.IsEnabled) Title = PreviewRuntime.DisplayName;
         if (model is null) return;
         model.PreviewLibraryRequested += OpenPreviewLibrary;
         model.PreviewAudioRequested += OpenPreviewAudio;

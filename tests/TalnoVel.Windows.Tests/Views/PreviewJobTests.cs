@@ -19,6 +19,7 @@ public class PreviewJobTests(StandInFixture standIn)
         using var preview = new PreviewEdition();
         var window = new AppRuntime().Open(first: true);
         var model = (MainWindowViewModel)window.DataContext!;
+        Assert.Equal(PreviewRuntime.DisplayName, window.Title);
         Assert.True(await AppRuntime.Until(() => model.IsWorkspaceReady));
         if (model.IsWelcomeOpen) Ui.Click(window, model.DismissWelcomeCommand);
         Ui.Click(window.FindControl<Button>("PreviewLibraryButton")!);
