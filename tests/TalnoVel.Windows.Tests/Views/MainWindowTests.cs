@@ -25,8 +25,10 @@ public class MainWindowTests
         Assert.True(window.FindControl<Border>("LicenseGate")!.IsVisible);
         Assert.False(model.GenerateCommand.CanExecute(null));
         Assert.Contains(model.SelectedModel, model.ModelOptions);
-        await Task.Delay(200);
-        Assert.Equal(model.SelectedModel, window.FindControl<ComboBox>("ModelCombo")!.SelectedItem);
+        // The box reads its model again once its list has settled, after the first layout.
+        var modelBox = window.FindControl<ComboBox>("ModelCombo")!;
+        await AppRuntime.Until(() => Equals(model.SelectedModel, modelBox.SelectedItem), 10);
+        Assert.Equal(model.SelectedModel, modelBox.SelectedItem);
         window.Close();
     });
 }
