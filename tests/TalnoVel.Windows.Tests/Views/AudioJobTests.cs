@@ -112,6 +112,7 @@ public class AudioJobTests(StandInFixture standIn)
         window.FindControl<TextBox>("SunoStyleBox")!.Text = "slow folk, acoustic guitar";
         // The song's card keeps its own quote, not the sound effect's charge.
         Assert.True(await AppRuntime.Until(() => model.CurrentEndpointText != effectEndpoint && model.EstimatedCostText != "—"));
+        await Generation.PriceSettledAsync(model);
         var quoted = model.EstimatedCostText;
         var song = await Generation.GenerateAsync(window, "song");
         Assert.Equal("Suno Music", song.Record.Model);

@@ -117,6 +117,7 @@ public class ImageJobTests(StandInFixture standIn)
         Assert.True(await AppRuntime.Until(() => window.FindControl<Button>("GenerateButton")!.IsEffectivelyEnabled));
         // One image is made and priced, whatever count was chosen for another model.
         Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "For 1 image(s)") is not null && model.EstimatedCostText != "—"));
+        await Generation.PriceSettledAsync(model);
         var quoted = model.EstimatedCostText;
         var result = await Generation.GenerateAsync(model, model.SelectedModel);
         Assert.Equal(("Kie", ""), (result.Record.Provider, result.Record.CompiledPrompt));

@@ -52,6 +52,7 @@ public class MainViewModelTests(StandInFixture standIn)
         Ui.Choose(window, model.ImageCountOptions, 2);
         window.PromptBox.Text = "A red fox in snow";
         Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "For 2 image(s)") is not null && model.EstimatedCostText != "—"));
+        await Generation.PriceSettledAsync(model);
         var quoted = double.Parse(model.EstimatedCostText[3..], System.Globalization.CultureInfo.InvariantCulture);
         Ui.Click(window.FindControl<Button>("GenerateButton")!);
         Assert.True(await AppRuntime.Until(() => model.GalleryItems.Count(item => item.HasLocalFile) == 2, 60), model.ActivityText);
