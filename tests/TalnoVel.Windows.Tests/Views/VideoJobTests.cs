@@ -392,6 +392,7 @@ public class VideoJobTests(StandInFixture standIn)
                 model.PropertyChanged += (_, change) => requoted |= change.PropertyName == nameof(model.GenerationPriceDisplayText);
                 Assert.True(await model.ImportKling4Async("last", MediaFiles.Video(workspace.Paths.DataDirectory, 0.04, 640, 400, audio: false, name: "last.png")), model.ActivityText);
                 Assert.True(await AppRuntime.Until(() => requoted, 5));
+                await Generation.PriceSettledAsync(model);
                 var quoted = model.GenerationPriceDisplayText;
                 Assert.Contains(quoted, (await GenerateVideoAsync(window, family.ToString())).GenerationDetails);
                 continue;
