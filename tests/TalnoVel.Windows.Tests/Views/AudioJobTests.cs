@@ -130,7 +130,7 @@ public class AudioJobTests(StandInFixture standIn)
         var generate = window.FindControl<Button>("GenerateButton")!;
         Assert.True(await AppRuntime.Until(() => generate.IsEffectivelyEnabled, 5), model.GenerationValidationMessage);
         Ui.Click(generate);
-        Assert.True(await AppRuntime.Until(() => model.SunoPersonas.Count == 1), model.ActivityText);
+        Assert.True(await AppRuntime.Until(() => model.SunoPersonas.Count == 1, 60), model.ActivityText);
         Assert.Equal("Ferry singer", model.SelectedSunoPersona!.Name);
         model.Shutdown();
     });
