@@ -219,8 +219,9 @@ public bool PremiereAtPlayhead { get => PremiereReturnMode == "playhead"; set { 
         set
         {
             // The rest runs only when the selection really changed and the library is shown; the
-            // "All projects" entry has an empty Id and is stored as no active project.
-            if (!SetProperty(ref _previewProject, value) || !ShowsPreviewLibrary) return;
+            // "All projects" entry has an empty Id and is stored as no active project. The null
+            // the project box writes while its list is refilled is not a choice and is ignored.
+            if (value is null || !SetProperty(ref _previewProject, value) || !ShowsPreviewLibrary) return;
             _previewLibrary.ActiveProjectId = string.IsNullOrEmpty(value?.Id) ? null : value.Id;
             PersistPreviewLibrary();
             RefreshPreviewGalleryScope();
@@ -447,7 +448,7 @@ public bool PremiereAtPlayhead { get => PremiereReturnMode == "playhead"; set { 
         {
             var replacement = FilteredGalleryItems.FirstOrDefault();
             if (replacement is not null) SelectGalleryItem(replacement, false);
-            else { SelectedGalleryItem = null; Playback.Unload(); }
+            else { selected.IsSelected = false; SelectedGalleryItem = null; Playback.Unload(); }
         }
     }
 

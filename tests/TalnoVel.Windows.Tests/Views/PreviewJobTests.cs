@@ -33,6 +33,9 @@ public class PreviewJobTests(StandInFixture standIn)
         model.PreviewName = "Launch film, cut 2";
         model.RenamePreviewProjectCommand.Execute(null);
         Assert.Equal("Launch film, cut 2", Assert.Single(model.PreviewProjects).Name);
+        // The new project became active, and refreshing the lists kept it so.
+        var library = Path.Combine(preview.DataDirectory, "preview-library.json");
+        Assert.Equal(model.PreviewProjects[0].Id, System.Text.Json.JsonDocument.Parse(File.ReadAllText(library)).RootElement.GetProperty("ActiveProjectId").GetString());
         // The main window's project box sends results to the project chosen there.
         var project = model.PreviewProjectOptions.Single(option => option.Name == "Launch film, cut 2");
         Ui.Choose(window, model.PreviewProjectOptions, project);
@@ -62,7 +65,7 @@ public class PreviewJobTests(StandInFixture standIn)
         model.DeletePreviewPresetCommand.Execute(null);
         model.SelectedPreviewManagedProject = model.PreviewProjects[0];
         model.ArchivePreviewProjectCommand.Execute(null);
-        var saved = File.ReadAllText(Path.Combine(preview.DataDirectory, "preview-library.json"));
+        var saved = File.ReadAllText(library);
         Assert.Contains("Launch film, cut 2", saved);
         Assert.Contains("Hero", saved);
         Assert.DoesNotContain("\"Coast\"", saved);
@@ -164,6 +167,12 @@ public class PreviewJobTests(StandInFixture standIn)
         Ui.Click(window, model.CloseGalleryDetailsCommand);
         Ui.Click(window, model.SelectAudioCommand);
         Assert.Null(Ui.TextShowing(window, breakdown));
+        // A new project shows none of these cards, and the one that was selected is unmarked.
+        Assert.Contains(model.GalleryItems, item => item.IsSelected);
+        model.PreviewName = "Harbour test";
+        model.CreatePreviewProjectCommand.Execute(null);
+        Assert.Empty(model.FilteredGalleryItems);
+        Assert.DoesNotContain(model.GalleryItems, item => item.IsSelected);
         model.Shutdown();
     });
 }
