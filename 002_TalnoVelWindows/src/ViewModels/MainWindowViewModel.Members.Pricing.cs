@@ -138,6 +138,7 @@ public sealed partial class MainWindowViewModel
         RefreshGenerationPricePresentation();
         RaiseExpenseProperties();
         RaisePropertyChanged(nameof(MonthExpensesText));
+        foreach (var item in GalleryItems) item.RefreshProgressPresentation();
     }
 
     /// <summary>Reads the provider balance; without force, a balance read in the last half minute stands.</summary>

@@ -140,22 +140,23 @@ public class SettingsJobTests(StandInFixture standIn)
         var model = (MainWindowViewModel)window.DataContext!;
         window.PromptBox.Text = "A paper boat on a pond";
         Assert.True(await AppRuntime.Until(() => model.EstimatedCostText.StartsWith("US$") && model.HasBillingAmount), model.BillingError);
+        await Generation.PriceSettledAsync(model);
         var price = double.Parse(model.EstimatedCostText[3..], System.Globalization.CultureInfo.CurrentCulture);
+        var before = model.BalanceText;
+        var card = await Generation.GenerateAsync(window, "image");
+        Assert.True(await AppRuntime.Until(() => model.BalanceText != before, 60), model.ActivityText);
+        Assert.StartsWith("US$", model.BalanceText);
 
         (model.CustomCurrencyCode, model.CustomCurrencySymbol, model.CustomCurrencyRate) = ("EUR", "€", 2);
         Ui.Click(window, model.OpenSettingsCommand);
         window.SettingsTabs.SelectedIndex = 3;
         window.FindControl<CheckBox>("CustomCurrencyCheck")!.IsChecked = true;
         Ui.Click(window, model.CloseSettingsCommand);
-        // The price line takes the currency at once.
-        Assert.NotNull(Ui.TextShowing(window, (price * 2).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture) + " €"));
+        // The price line, the balance and the cards already made take the currency at once.
+        var inEuros = (price * 2).ToString("0.##", System.Globalization.CultureInfo.CurrentCulture) + " €";
+        Assert.NotNull(Ui.TextShowing(window, inEuros));
         Assert.EndsWith(" €", model.BalanceText);
-        model.CustomCurrencyEnabled = false;
-
-        var before = model.BalanceText;
-        await Generation.GenerateAsync(window, "image");
-        Assert.True(await AppRuntime.Until(() => model.BalanceText != before, 60), model.ActivityText);
-        Assert.StartsWith("US$", model.BalanceText);
+        Assert.EndsWith(inEuros, Ui.TextShowing(window, card.GenerationDetails)?.Text);
         model.Shutdown();
     });
 
