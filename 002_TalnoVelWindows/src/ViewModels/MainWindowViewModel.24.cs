@@ -338,6 +338,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             RefreshProviderSettingsRows();
             ProviderExpensesChanged();
             _ = RefreshBalanceAsync();
+            _ = RefreshCostEstimateAsync();
             WriteOfflineSyntheticKeyDiagnostics();
         }
         catch (Exception exception) { ActivityText = exception.Message; }

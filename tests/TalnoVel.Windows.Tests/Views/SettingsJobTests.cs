@@ -25,7 +25,8 @@ public class SettingsJobTests(StandInFixture standIn)
         var row = model.ProviderKeyRows.Single(row => row.Id == AIProvider.Fal);
         var keyBox = Ui.Visible<TextBox>(window).Single(box => ReferenceEquals(box.DataContext, row));
         keyBox.Text = "fal-settings-key";
-        Ui.Click(window, row.SaveCommand);
+        // The price line asks the account for its price once the key is saved.
+        await Generation.RequotedAsync(model, () => Ui.Click(window, row.SaveCommand));
         Assert.Equal("fal-settings-key", workspace.Secrets.Read(SecretKeys.FalApiKey));
         Assert.True(await AppRuntime.Until(() => model.HasBillingAmount), model.BillingError);
         window.SettingsTabs.SelectedIndex = 3;
