@@ -40,9 +40,9 @@ public static class AudioGenerationRequestFactory
             AudioModelId.MinimaxVoiceClone => new Dictionary<string, object?> { ["audio_url"] = options.VoiceSampleUrl ?? throw new ArgumentException("Voice Clone requires an audio sample."), ["text"] = text, ["model"] = "speech-02-hd", ["noise_reduction"] = options.RemoveBackgroundNoise, ["need_volume_normalization"] = true },
             _ => throw new ArgumentOutOfRangeException(nameof(options))
         };
-        // The extension must track the payloads: Gemini 3.8 and ElevenLabs V4 map to ".wav" even
-        // though ElevenV4Payload asks for an mp3 format; everything else maps to ".mp3".
-        return new MediaGenerationRequest(definition.Endpoint, input, "audio", options.Model is AudioModelId.Gemini38FlashTts or AudioModelId.Gemini38FlashLiteTts or AudioModelId.ElevenV4 or AudioModelId.ElevenV4Turbo ? ".wav" : ".mp3");
+        // The extension must track the payloads: Gemini 3.8 maps to ".wav"; everything else,
+        // ElevenLabs V4 included since ElevenV4Payload asks for an mp3 format, maps to ".mp3".
+        return new MediaGenerationRequest(definition.Endpoint, input, "audio", options.Model is AudioModelId.Gemini38FlashTts or AudioModelId.Gemini38FlashLiteTts ? ".wav" : ".mp3");
     }
 
     /// <summary>

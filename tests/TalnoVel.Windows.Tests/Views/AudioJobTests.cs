@@ -48,6 +48,9 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.True(track.IsAudio);
         Assert.Contains(quote, track.GenerationDetails);
         Assert.Equal("happy", Request(track).GetProperty("voice_setting").GetProperty("emotion").GetString());
+        // ElevenLabs V4 asks for mp3, and its track is kept as one.
+        Ui.Choose(window, model.ModelOptions, "ElevenLabs V4");
+        Assert.Equal(".mp3", Path.GetExtension((await Generation.GenerateAsync(window, "ElevenLabs V4")).Record.LocalPath));
 
         // The track is handed on as the speech of an avatar, then of a lip-sync.
         model.SendAudioToAvatarCommand.Execute(track);
