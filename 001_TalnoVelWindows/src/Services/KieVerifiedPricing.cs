@@ -46,7 +46,7 @@ public static partial class KieVerifiedPricing
             }
 
             var topaz = Rules(KieModelContract.Get(options.Model)).FirstOrDefault(x =>
-                x.Resolution == tier && x.BillingUnit == "image");
+                x.Resolution == tier && x.BillingUnit == "image" && IsCurrent(x));
             // At least one image is always billed, even if the requested count is zero or
             // negative.
             return topaz is null ? null : Estimate(topaz, Math.Max(1, options.ImageCount), "image");
@@ -80,7 +80,7 @@ public static partial class KieVerifiedPricing
         // Reference images beyond each rule's free allowance are charged for every output image.
         // Example: 3 references with 1 free, at price p, for 2 images gives 2 × p × 2.
         var references = Rules(KieModelContract.Get(options.Model)).Where(rule =>
-                rule.Component == "inputImage" && rule.ModelIDs.Contains(endpoint))
+                rule.Component == "inputImage" && rule.ModelIDs.Contains(endpoint) && IsCurrent(rule))
             .Sum(rule => Math.Max(0, options.ReferenceDataUris.Count - (rule.FreeImageCount ?? 0)) *
                 rule.CreditPrice * Math.Max(1, options.ImageCount));
         // The unit label changes only when a reference charge actually applies.
