@@ -108,7 +108,7 @@ public static class ProviderCostEstimator
    // thousands or the price is at least 0.001. In that case the 1K-token count is multiplied by
    // 1000 to match, and the unit shown is always reset to "1K tokens".
    if(VideoGenerationRequestFactory.IsSeedance(o.Model)&&(unit.Contains("token")||unit.Contains("unit"))){if(!(unit.Contains("1k")||unit.Contains("1000")||unit.Contains("thousand")||livePricing.UnitPrice>=.001))e*=1000;rawUnit="1K tokens";}
-   else if(unit.Contains("second")||unit=="s"||unit.Contains("sec"))e=o.Duration;
+   else if(unit.Contains("second")||unit=="s"||unit.Contains("sec"))e=o.Model==VideoModelId.TopazVideoEnhance&&inputDuration>0?inputDuration:o.Duration;
    else if(unit.Contains("request")||unit.Contains("video")||unit.Contains("image"))e=1;
    // Live prices are scaled up for native audio only on these models: ×1.5 for Kling30 below 4K,
    // ×4/3 for KlingO3Elements and ×2 for Kling26. Audio is only counted when the catalog says the
