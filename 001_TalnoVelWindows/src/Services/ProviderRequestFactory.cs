@@ -671,13 +671,13 @@ public static class ProviderRequestFactory
         }
         else if (seedance || fluxMotion)
         {
-            payload["settings"] = new { shareGeneratedContentOnPublicgallery = o.NativeAudio };
+            payload["settings"] = new { shareGeneratedContentOnPublicgallery = false };
         }
         else if (o.Model is VideoModelId.Veo31 or VideoModelId.Veo31Fast)
         {
             payload["providerSettings"] = new
             {
-                google = new { generateAudio = true, enhancePrompt = o.NativeAudio }
+                google = new { generateAudio = o.NativeAudio, enhancePrompt = true }
             };
         }
         return new MediaGenerationRequest(spec.ModelId, payload, "video", ".mp4");
