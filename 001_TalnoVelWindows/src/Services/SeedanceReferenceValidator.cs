@@ -68,7 +68,7 @@ public static class SeedanceReferenceValidator
         if (options.Model == VideoModelId.Seedance25Edit &&
             provider is AIProvider.Fal or AIProvider.Kie &&
             referenceTask != "reference" &&
-            options.SourceVideoUrl is null)
+            string.IsNullOrWhiteSpace(options.SourceVideoUrl))
         {
             return "Add Source Video for Seedance 2.5 Edit or extension.";
         }
