@@ -270,6 +270,18 @@ public sealed class PreviewLibraryStore
         return document;
     }
 
+    private static bool IsNewerSchema(string path)
+    {
+        try
+        {
+            using var document = JsonDocument.Parse(File.ReadAllText(path));
+            return document.RootElement.ValueKind == JsonValueKind.Object
+                && document.RootElement.TryGetProperty("SchemaVersion", out var version)
+                && version.TryGetInt32(out var value) && value > 1;
+        }
+        catch (JsonException) { return false; }
+    }
+
     private static List<T> MergeEntries<T>(IEnumerable<T> baseline, IEnumerable<T> local,
         IEnumerable<T> latest, Func<T, string> id)
     {
@@ -332,7 +344,7 @@ public sealed class PreviewLibraryStore
                 }
                 document.GenerationProjects = assignments;
             }
-            catch (Exception exception) when (exception is IOException or JsonException or InvalidDataException) { }
+            catch (Exception exception) when (exception is JsonException or InvalidDataException && !IsNewerSchema(FilePath)) { }
         }
         // Presets keep only known task settings and references are reduced to reference-only
         // records before writing.

@@ -436,7 +436,7 @@ public bool PremiereAtPlayhead { get => PremiereReturnMode == "playhead"; set { 
     {
         if (!ShowsPreviewLibrary || _previewLibraryStore is null) return;
         try { _previewLibraryStore.Save(_previewLibrary); }
-        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException) { PreviewLibraryStatus = exception.Message; }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidDataException) { PreviewLibraryStatus = exception.Message; }
     }
 
     private void RefreshPreviewGalleryScope()
