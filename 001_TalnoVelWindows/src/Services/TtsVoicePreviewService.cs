@@ -60,6 +60,7 @@ public sealed class TtsVoicePreviewService
 			var request = ProviderRequestFactory.CreateAudio(provider, options);
 			var recovered = existing?.Submission is not null;
 			PreviewJob job = existing ?? new(options, null, provider);
+			var submitting = false;
 			// The job file is written before anything is submitted, so a crash after submission
 			// leaves a record that blocks a blind retry.
 			await WriteJobAsync(jobPath, job, cancellationToken).ConfigureAwait(false);
@@ -69,6 +70,7 @@ public sealed class TtsVoicePreviewService
 				{
 					// Rewriting the record at "submitting" marks the request as possibly paid
 					// before any task ID exists.
+					submitting = true;
 					job = new(options, null, provider);
 					// CancellationToken.None is used because a cancelled write here would lose the
 					// only proof that a paid job may exist.
@@ -90,7 +92,7 @@ public sealed class TtsVoicePreviewService
 					? (await captured.RecoverAudioVariationsAsync(provider, job.Options, request, job.Submission!, SaveAndReportAsync, cancellationToken).ConfigureAwait(false)).First()
 					: await captured.GenerateAudioAsync(provider, options, SaveAndReportAsync, cancellationToken).ConfigureAwait(false);
 			}
-			catch (Exception exception) when (!recovered && job.Submission is null && IsDefinitiveSubmissionRejection(exception))
+			catch (Exception exception) when (!recovered && job.Submission is null && (!submitting || IsDefinitiveSubmissionRejection(exception)))
 			{
 				File.Delete(jobPath);
 				throw;
