@@ -279,8 +279,9 @@ public static class VideoGenerationRequestFactory
                 break;
             case VideoModelId.KlingMotionTransfer:
                 // hasReferenceImage also counts Element images and videos, while image_url below
-                // is taken only from the start or end frame.
-                if (!hasReferenceImage)
+                // is taken only from the start or end frame, so only those frames are checked here.
+                if (string.IsNullOrWhiteSpace(options.StartImageDataUri) &&
+                    string.IsNullOrWhiteSpace(options.EndImageDataUri))
                 {
                     throw new ArgumentException("Kling Motion Transfer requires a character reference image.", nameof(options));
                 }
@@ -576,7 +577,7 @@ public static class VideoGenerationRequestFactory
             payload["aspect_ratio"] = options.AspectRatio == "9:16" ? "9:16" : "16:9";
             if (model == VideoModelId.GeminiOmniFlashImage)
             {
-                if (!hasInitialImage)
+                if (string.IsNullOrWhiteSpace(options.StartImageDataUri))
                 {
                     throw new ArgumentException("Gemini Omni Flash Image requires a start frame.");
                 }
