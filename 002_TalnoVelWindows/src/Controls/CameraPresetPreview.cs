@@ -132,6 +132,7 @@ public sealed class CameraPresetPreview : Avalonia.Controls.Control
             // left.
             var scale = Math.Max(bounds.Width / image.Size.Width, bounds.Height / image.Size.Height);
             var size = image.Size * scale;
+            using var clip = context.PushClip(bounds);
             context.DrawImage(image, new Rect(image.Size), new Rect(
                 (bounds.Width - size.Width) / 2,
                 (bounds.Height - size.Height) / 2,
