@@ -249,8 +249,6 @@ public sealed class EmbeddedVideoView : VideoView
         var hwnd = IsAlive(player) ? player.Hwnd : 0;
         NativeSurfaceHandle = 0;
         base.DestroyNativeControlCore(control);
-        _overlayWindow = null;
-        _overlaySurface = null;
         if (OperatingSystem.IsWindows() && IsAlive(player)
             && hwnd != 0 && hwnd != control.Handle)
             player.Hwnd = hwnd;
