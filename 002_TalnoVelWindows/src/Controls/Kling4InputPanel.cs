@@ -89,7 +89,7 @@ public sealed class Kling4InputPanel : UserControl
             // limit 0, so existing ones can be removed but no new ones added.
             if (!flash && (!_vm.IsFalKling4 || d.Voices.Count > 0)) panel.Children.Add(Group(Ui("Voice refs", "Голоса"), "voices", "audio", d.Voices, "Audio", _vm.IsFalKling4 ? 0 : 3, Ui("Audible speech / voice reference only.", "Референс голоса. В файле должна быть речь.")));
             var header = new DockPanel();
-            var add = Button("+ Add", () => _vm.SetKling4(d with { Elements = [.. d.Elements, new Kling4Element()] })); add.IsEnabled = d.Elements.Count < 7;
+            var add = Button("+ Add", () => _vm.SetKling4(_vm.Kling4Inputs with { Elements = [.. _vm.Kling4Inputs.Elements, new Kling4Element()] })); add.IsEnabled = d.Elements.Count < 7;
             DockPanel.SetDock(add, Dock.Right);
             header.Children.Add(add); header.Children.Add(new TextBlock { Text = $"Elements · {d.Elements.Count}/7", FontSize = 11 });
             panel.Children.Add(header);
