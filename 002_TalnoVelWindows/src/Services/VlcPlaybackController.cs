@@ -33,6 +33,7 @@ public sealed class VlcPlaybackController : ViewModelBase, IDisposable
     private long _selectionStartMilliseconds;
     private bool _selectionAwaitingSeek;
     private long _selectionNativeAnchor;
+    private bool _mediaHasTimeOptions;
     private string? _loadedPath;
     private string? _errorText;
     private Bitmap? _retainedEndFrame;
@@ -327,6 +328,7 @@ public sealed class VlcPlaybackController : ViewModelBase, IDisposable
         }
 
         StopSelectionClock();
+        RestoreFullMedia();
         // Near the end (0.999 or later), the player is stopped and the media reattached so that
         // Play restarts from zero instead of doing nothing.
         if (HasEnded || Position >= 0.999)
@@ -374,6 +376,7 @@ public sealed class VlcPlaybackController : ViewModelBase, IDisposable
             return true;
         }
 
+        RestoreFullMedia();
         var media = _media;
         // Each transport command bumps the revision, so a start that is still waiting for the
         // video surface gives up once a newer command has run.
@@ -386,6 +389,29 @@ public sealed class VlcPlaybackController : ViewModelBase, IDisposable
 
         HasEnded = false;
         return await StartAttachedPlaybackAsync(media!, revision, cancellationToken);
+    }
+
+    private void RestoreFullMedia()
+    {
+        if (!_mediaHasTimeOptions || _libVlc is null || LoadedPath is null || MediaPlayer is null)
+        {
+            return;
+        }
+
+        // Playback outside a range drops the stop-time option; a paused range resumes from its
+        // current time, and the plain media is restored on the next start after the end.
+        var resumeMilliseconds = HasEnded || Position >= 0.999 ? 0 : _timeMilliseconds;
+        var previousMedia = _media;
+        var fullMedia = new Media(_libVlc, new Uri(Path.GetFullPath(LoadedPath)));
+        if (resumeMilliseconds > 0)
+        {
+            fullMedia.AddOption($":start-time={(resumeMilliseconds / 1000.0).ToString("0.######", System.Globalization.CultureInfo.InvariantCulture)}");
+        }
+        _mediaHasTimeOptions = resumeMilliseconds > 0;
+        MediaPlayer.Stop();
+        _media = fullMedia;
+        MediaPlayer.Media = fullMedia;
+        previousMedia?.Dispose();
     }
 
     private void ResetEndedPlayer()
@@ -496,6 +522,7 @@ public sealed class VlcPlaybackController : ViewModelBase, IDisposable
         rangeMedia.AddOption($":start-time={start.TotalSeconds.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture)}");
         rangeMedia.AddOption($":stop-time={end.TotalSeconds.ToString("0.######", System.Globalization.CultureInfo.InvariantCulture)}");
         _media = rangeMedia;
+        _mediaHasTimeOptions = true;
         MediaPlayer.Media = rangeMedia;
         previousMedia?.Dispose();
 
@@ -600,6 +627,7 @@ public sealed class VlcPlaybackController : ViewModelBase, IDisposable
 
         _media?.Dispose();
         _media = null;
+        _mediaHasTimeOptions = false;
         LoadedPath = null;
         IsLoaded = false;
         IsVideo = false;
@@ -777,11 +805,11 @@ public sealed class VlcPlaybackController : ViewModelBase, IDisposable
         Dispatch(() =>
         {
             // Time updates are ignored after a retained end while RewindAtEnd is off, so the
-            // displayed time stays at the end. During a range, stale times more than 100 ms before
-            // the range start are dropped unless the seek is still pending.
+            // displayed time stays at the end. During a range, times are dropped while the seek is
+            // still pending, and stale times more than 100 ms before the range start are dropped.
             if (!_isDisposed && (!HasEnded || RewindAtEnd)
-                && (_selectionAwaitingSeek || _selectionEndMilliseconds is null
-                    || milliseconds >= _selectionStartMilliseconds - 100))
+                && (_selectionEndMilliseconds is null
+                    || (!_selectionAwaitingSeek && milliseconds >= _selectionStartMilliseconds - 100)))
             {
                 _timeMilliseconds = Math.Max(0, milliseconds);
                 if (_selectionEndMilliseconds is not null
