@@ -25,7 +25,8 @@ public sealed class MediaTranscoder
         var hasAudio = Ffmpeg.Stream(probe, "audio") is not null;
         var can = profile.Video is not null ? hasVideo : hasAudio;
         var start = TrimStartTime.TotalSeconds;
-        var stop = TrimStopTime > TimeSpan.Zero ? Math.Min(TrimStopTime.TotalSeconds, duration > 0 ? duration : double.MaxValue) : duration;
+        // TrimStopTime is the interval cut from the end of the source, as in WinRT.
+        var stop = Math.Max(0, duration - TrimStopTime.TotalSeconds);
         return new PrepareTranscodeResult(can, source.Path, destination.Path, profile, start, stop, hasAudio);
     }));
 }

@@ -60,7 +60,9 @@ public static class WindowsAudioInputPreparer
                 try
                 {
                 var transcoder = new MediaTranscoder { AlwaysReencode = true };
-                if (selection is not null) { transcoder.TrimStartTime = TimeSpan.FromSeconds(selection.StartSeconds); transcoder.TrimStopTime = TimeSpan.FromSeconds(selection.EndSeconds); }
+                // TrimStopTime is the amount cut from the end, so the source duration is needed.
+                double? sourceSeconds = selection is null ? null : (await WindowsInputMetadataReader.AudioAsync(sourcePath, cancellationToken))?.DurationSeconds;
+                if (selection is not null) { transcoder.TrimStartTime = TimeSpan.FromSeconds(selection.StartSeconds); transcoder.TrimStopTime = TimeSpan.FromSeconds(Math.Max(0, (sourceSeconds ?? selection.EndSeconds) - selection.EndSeconds)); }
                 var profile = requireMP3 ? MediaEncodingProfile.CreateMp3(AudioEncodingQuality.High) : MediaEncodingProfile.CreateWav(AudioEncodingQuality.High);
                 var sourceProfile = await MediaEncodingProfile.CreateFromFileAsync(source);
                 if (!requireMP3) {
@@ -76,7 +78,7 @@ public static class WindowsAudioInputPreparer
                     }
                 }
                 var prepareResult = await transcoder.PrepareFileTranscodeAsync(source, stagedOutput, profile);
-                if (prepareResult.CanTranscode)
+                if (prepareResult.CanTranscode && (selection is null || sourceSeconds is not null))
                 {
 		                    var operation = prepareResult.TranscodeAsync();
 		                    // Cancelling the token cancels the running transcode; the registration

@@ -59,7 +59,7 @@ public sealed class WindowsMediaTrimService : IMediaTrimService
                     AlwaysReencode = true,
                     HardwareAccelerationEnabled = true,
                     TrimStartTime = request.Start,
-                    TrimStopTime = request.End
+                    TrimStopTime = request.SourceDuration - request.End
                 };
 
                 var prepareResult = await transcoder.PrepareFileTranscodeAsync(source, destination, encodingProfile);
