@@ -112,7 +112,12 @@ namespace TalnoVel.Windows.ViewModels
                 // The duplicate and capacity checks run again after the awaits, because _kling4
                 // may have changed while the file was copied and probed. Passing the first check
                 // says nothing about the state now.
-                if (skipDuplicate && _kling4.Assets(SelectedVideoModelId ?? VideoModelId.Kling3).Any(a => string.Equals(a.Path, stored, System.StringComparison.OrdinalIgnoreCase))) return true;
+                if (skipDuplicate && (slot switch
+                {
+                    "first" => _kling4.First is { } currentFirst ? new[] { currentFirst } : System.Array.Empty<Kling4Asset>(),
+                    "last" => _kling4.Last is { } currentLast ? new[] { currentLast } : System.Array.Empty<Kling4Asset>(),
+                    _ => _kling4.Assets(SelectedVideoModelId ?? VideoModelId.Kling3)
+                }).Any(a => string.Equals(a.Path, stored, System.StringComparison.OrdinalIgnoreCase))) return true;
                 if (!Kling4InputArrangement.CanImport(_kling4, slot, VideoDuration, elementId)) throw new System.ArgumentException("This reference input is full.");
                 if (kind == "image") AddImportedImage(stored, System.IO.Path.GetFileName(path)).Record.ImportedSourcePath = originalPath ?? path;
                 else if (kind == "video") AddImportedVideo(stored, System.IO.Path.GetFileName(path), originalPath ?? path).Record.ImportedSourcePath = originalPath ?? path;
