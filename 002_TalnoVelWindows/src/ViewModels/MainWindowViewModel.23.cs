@@ -55,7 +55,7 @@ public sealed partial class MainWindowViewModel
         // 1. For tracks B, C this inserts C and then B, leaving B, C in their original order
         // directly after position 0.
         foreach (var outcome in outcomes
-                     .Where(static candidate => !candidate.IsPrimary)
+                     .Where(candidate => !candidate.IsPrimary && !ReferenceEquals(candidate, primary))
                      .Reverse())
         {
             var existing = GalleryItems.FirstOrDefault(candidate =>
