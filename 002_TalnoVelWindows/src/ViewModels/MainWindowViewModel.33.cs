@@ -40,14 +40,14 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         if (Kling4Contract.IsFlash(o.Model))
         {
             // Flash models take no shots, voices or last frame, so they are cleared from the draft
-            // before resolving; the output draft starts from NoSpeech, KeepOriginalSound and the
-            // unmodified Shots, so this clearing affects only what is resolved below.
+            // before resolving; the shots already copied into the output draft are cleared too.
             draft = draft with
             {
                 Shots = null,
                 Voices = Array.Empty<Kling4Asset>(),
                 Last = null
             };
+            kling4 = kling4 with { Shots = null };
         }
         if (mode is VideoModelId.Kling30Hd or VideoModelId.Kling30SHd)
         {
