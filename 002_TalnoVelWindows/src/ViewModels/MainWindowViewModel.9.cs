@@ -157,12 +157,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
     }
 
     /// <summary>
-    /// Returns the first token ending in p/k or containing x. "Seedance 2.0 · 5s · 1080p" gives
+    /// Returns the last token ending in p/k or containing x. "Seedance 2.0 · 5s · 1080p" gives
     /// "1080p" and "Nano Banana Pro · 2K" gives "2K". Returns "" when none matches.
     /// </summary>
     private static string ExtractResolution(string model) =>
         model.Split(new[] { ' ', '·' }, StringSplitOptions.RemoveEmptyEntries)
-            .FirstOrDefault(token => token.EndsWith("p", StringComparison.OrdinalIgnoreCase)
+            .LastOrDefault(token => token.EndsWith("p", StringComparison.OrdinalIgnoreCase)
                 || token.EndsWith("k", StringComparison.OrdinalIgnoreCase)
                 || token.Contains('x') || token.Contains('X')) ?? "";
 
