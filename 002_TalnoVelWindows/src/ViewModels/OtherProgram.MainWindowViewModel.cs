@@ -1,5 +1,5 @@
-// Fragments of another program's view model, moved here from MainWindowViewModel.23.cs and
-// MainWindowViewModel.36.cs: they use that program's types (ProviderCatalog, FalMediaClient,
+// Fragments of another program's view model, moved here from MainWindowViewModel.ProviderJobs.cs and
+// MainWindowViewModel.VideoInputResolution.cs: they use that program's types (ProviderCatalog, FalMediaClient,
 // KieAIClient, transitions, storyboard planner, composed previews), no job of this program reaches
 // them, and they can't compile without writing that program. Kept out of the build (see README).
 using System;
