@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Headless;
 using TalnoVel.Windows.Controls;
 using TalnoVel.Windows.Models;
 using TalnoVel.Windows.Services;
@@ -399,6 +400,20 @@ public class VideoJobTests(StandInFixture standIn)
             }
             await GenerateVideoAsync(window, family.ToString());
             model.RemoveKling4(slot, 0);
+        }
+        if (!edits)
+        {
+            // Typing into an element and then adding another keeps what was typed.
+            Choose(window, model, "KIE.ai", VideoModelId.Kling4References);
+            await Generation.PriceSettledAsync(model);
+            Button AddElement() => Ui.Visible<Button>(Assert.Single(Ui.Visible<Kling4InputPanel>(window))).Single(button => button.Parent is DockPanel header && header.Children.OfType<TextBlock>().Any(text => text.Text!.StartsWith("Elements")));
+            Ui.Click(AddElement());
+            Ui.Visible<Expander>(Assert.Single(Ui.Visible<Kling4InputPanel>(window))).Single().IsExpanded = true;
+            Ui.Visible<TextBox>(Assert.Single(Ui.Visible<Kling4InputPanel>(window))).Single(box => box.PlaceholderText == "Description · optional").Focus();
+            window.KeyTextInput("A red kite");
+            Assert.True(await AppRuntime.Until(() => model.Kling4Inputs.Elements[0].Description == "A red kite", 5));
+            Ui.Click(AddElement());
+            Assert.Equal(["A red kite", ""], model.Kling4Inputs.Elements.Select(element => element.Description));
         }
         Choose(window, model, "fal.ai", VideoModelId.Kling4Text);
         Assert.True(await AppRuntime.Until(() => model.GenerationPriceDisplayText != "—"), model.GenerationValidationMessage);
