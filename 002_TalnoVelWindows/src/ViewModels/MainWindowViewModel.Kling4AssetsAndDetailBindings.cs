@@ -77,7 +77,7 @@ namespace TalnoVel.Windows.ViewModels
                 // those stored paths case-insensitively, so the same content imported from two
                 // places counts as one.
                 var stored = await ContentAddressedReferenceStore.ImportAsync(path, ReferencesDirectory);
-                var existingAssets = slot switch
+                System.Collections.Generic.IReadOnlyList<Kling4Asset> ExistingAssets() => slot switch
                 {
                     "first" => _kling4.First is { } first ? new[] { first } : System.Array.Empty<Kling4Asset>(),
                     "last" => _kling4.Last is { } last ? new[] { last } : System.Array.Empty<Kling4Asset>(),
@@ -86,7 +86,7 @@ namespace TalnoVel.Windows.ViewModels
                 // This early duplicate test avoids reading metadata for a file already attached.
                 // For "first" and "last" it looks only at that single slot; elsewhere it looks at
                 // every asset of the current model, defaulting to Kling3.
-                if (skipDuplicate && existingAssets.Any(a => string.Equals(a.Path, stored, System.StringComparison.OrdinalIgnoreCase))) return true;
+                if (skipDuplicate && ExistingAssets().Any(a => string.Equals(a.Path, stored, System.StringComparison.OrdinalIgnoreCase))) return true;
                 if (!Kling4InputArrangement.CanImport(_kling4, slot, VideoDuration, elementId)) throw new System.ArgumentException("This reference input is full. Remove an input or increase the keyframe duration.");
                 Kling4Asset asset;
                 if (kind == "image")
@@ -112,12 +112,7 @@ namespace TalnoVel.Windows.ViewModels
                 // The duplicate and capacity checks run again after the awaits, because _kling4
                 // may have changed while the file was copied and probed. Passing the first check
                 // says nothing about the state now.
-                if (skipDuplicate && (slot switch
-                {
-                    "first" => _kling4.First is { } currentFirst ? new[] { currentFirst } : System.Array.Empty<Kling4Asset>(),
-                    "last" => _kling4.Last is { } currentLast ? new[] { currentLast } : System.Array.Empty<Kling4Asset>(),
-                    _ => _kling4.Assets(SelectedVideoModelId ?? VideoModelId.Kling3)
-                }).Any(a => string.Equals(a.Path, stored, System.StringComparison.OrdinalIgnoreCase))) return true;
+                if (skipDuplicate && ExistingAssets().Any(a => string.Equals(a.Path, stored, System.StringComparison.OrdinalIgnoreCase))) return true;
                 if (!Kling4InputArrangement.CanImport(_kling4, slot, VideoDuration, elementId)) throw new System.ArgumentException("This reference input is full.");
                 if (kind == "image") AddImportedImage(stored, System.IO.Path.GetFileName(path)).Record.ImportedSourcePath = originalPath ?? path;
                 else if (kind == "video") AddImportedVideo(stored, System.IO.Path.GetFileName(path), originalPath ?? path).Record.ImportedSourcePath = originalPath ?? path;
