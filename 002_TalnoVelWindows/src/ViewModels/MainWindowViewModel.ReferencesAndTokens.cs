@@ -180,9 +180,16 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         }
         catch
         {
-            // Any failure after import, including cancellation or a failed limit check, deletes
-            // the stored copy before rethrowing. CancellationToken.None lets this cleanup run even
-            // when ct is already cancelled.
+            // Any failure after import, including cancellation, a failed limit check or a failed
+            // save, takes an item already added back out of the references and the gallery and
+            // deletes the stored copy before rethrowing. CancellationToken.None lets this cleanup
+            // run even when ct is already cancelled.
+            foreach (var added in GalleryItems.Where(item => item.Record.LocalPath == imported.StoredPath).ToArray())
+            {
+                RemoveSunoReference(added);
+                GalleryItems.Remove(added);
+            }
+            RefreshGalleryFilter();
             await _mediaLibrary.DeleteManagedFileAsync(imported.StoredPath, CancellationToken.None);
             throw;
         }

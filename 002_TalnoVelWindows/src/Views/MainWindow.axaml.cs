@@ -166,7 +166,10 @@ public partial class MainWindow : Window
     {
         var target = sender is Control { Tag: string name } && Enum.TryParse<MediaInputTarget>(name, out var parsed) ? parsed : MediaInputTarget.Automatic;
         var paths = await _dialogs.PickMediaFilesAsync(this, "Add media");
-        if (paths.Count > 0) await _model.ImportMediaFilesAsync(target, paths);
+        // A file the slot refuses, or one that can't be stored, is reported as a drop reports it,
+        // rather than ending the program from an event handler.
+        try { if (paths.Count > 0) await _model.ImportMediaFilesAsync(target, paths); }
+        catch (Exception exception) { _model.ReportActivity("Could not import media: " + exception.Message); }
     }
 
     /// <summary>

@@ -167,6 +167,14 @@ public class AudioJobTests(StandInFixture standIn)
         await Ui.DropAsync(window, MediaInputTarget.SunoAudioReferences, MediaFiles.Tone(workspace.Paths.DataDirectory, 7, 220, "second.flac"));
         Assert.True(await AppRuntime.Until(() => model.SunoAudioReferences.Count == 2), model.ActivityText);
         Ui.Click(window, model.RemoveSunoReferenceCommand, model.SunoAudioReferences[1]);
+        // One that can't be saved is taken back out of the list and the gallery.
+        File.Delete(workspace.Paths.StateFilePath);
+        Directory.CreateDirectory(workspace.Paths.StateFilePath);
+        await Ui.DropAsync(window, MediaInputTarget.SunoAudioReferences, MediaFiles.Tone(workspace.Paths.DataDirectory, 6, 330, "third.flac"));
+        Assert.True(await AppRuntime.Until(() => model.ActivityText.StartsWith("Could not import media")), model.ActivityText);
+        Directory.Delete(workspace.Paths.StateFilePath);
+        Assert.Single(model.SunoAudioReferences);
+        Assert.DoesNotContain(model.GalleryItems, item => item.Record.Prompt == "third.flac");
         var described = (await GenerateTrackAsync(window, "references")).GetProperty("input");
         Assert.Equal((1, 1, 1), (described.GetProperty("image_urls").GetArrayLength(), described.GetProperty("video_urls").GetArrayLength(), described.GetProperty("audio_urls").GetArrayLength()));
         model.Shutdown();
