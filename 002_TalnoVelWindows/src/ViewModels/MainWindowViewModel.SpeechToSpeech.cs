@@ -215,6 +215,8 @@ public sealed partial class MainWindowViewModel
         // Only one cleanup runs at a time; the flag is cleared in the finally block.
         if (IsSpeechCleaning) throw new InvalidOperationException(Localized("Wait for audio cleanup to finish.", "Дождитесь завершения очистки аудио."));
         IsSpeechCleaning = true;
+        // The checkpoint whose request this call sends, until its result is kept.
+        SpeechCleanupJobState? sent = null;
         try
         {
             if (!_speechCleanupJobs.TryGetValue(identity, out var checkpoint))
@@ -242,6 +244,7 @@ public sealed partial class MainWindowViewModel
                 // Submitted is saved before the request goes out, so a crash mid-request leaves a
                 // checkpoint that blocks a blind resubmit.
                 checkpoint.Submitted = true;
+                sent = checkpoint;
                 await SaveNowAsync(token);
                 outcome = await router.GenerateRequestAsync(AIProvider.Fal, request, async progress => await RunOnUiThreadAsync(() => { SpeechProgress = Math.Clamp(0.2 + (progress.Progress ?? 0) * 0.75, 0, 0.95); SpeechStatus = AIGenerationService.FalProgressMessage(progress.Status, progress.QueuePosition); }), token);
             }
@@ -267,6 +270,14 @@ public sealed partial class MainWindowViewModel
             SpeechStatus = Localized("Cleaned audio is ready", "Очищенная запись готова");
             QueueSave();
             return new PreparedAudioInput(outcome.LocalPath, metadata);
+        }
+        // A request that came back failed, or a result refused for its length, leaves no job of
+        // it running, so the next cleanup may ask again; a cancelled one may still be running.
+        catch when (sent is { Path: null } && !token.IsCancellationRequested)
+        {
+            sent.Submitted = false;
+            QueueSave();
+            throw;
         }
         finally { IsSpeechCleaning = false; RaiseSpeechProperties(); RefreshCostEstimateAsync(); }
     }

@@ -18,7 +18,9 @@ public sealed class StandInFixture : IAsyncLifetime
 
     public async Task DisposeAsync() => await Host.DisposeAsync();
 
-    public HttpClient Http() => new(new HttpClientHandler
+    public HttpClient Http() => new(Handler());
+
+    public HttpClientHandler Handler() => new()
     {
         Proxy = new WebProxy($"http://127.0.0.1:{Host.ProxyPort}"),
         UseProxy = true,
@@ -30,7 +32,7 @@ public sealed class StandInFixture : IAsyncLifetime
             chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
             return certificate is not null && chain.Build(certificate);
         },
-    });
+    };
 }
 
 [CollectionDefinition("stand-in")]

@@ -183,7 +183,7 @@ public class AudioJobTests(StandInFixture standIn)
     [Fact]
     public Task APerformanceIsCleanedAndRevoicedAndTheMicrophoneSaysWhyNot() => HeadlessApp.Run(async () =>
     {
-        using var workspace = new ViewModelWorkspace(standIn.Http());
+        using var workspace = new ViewModelWorkspace(new HttpClient(new LoseFirstCleanup { InnerHandler = standIn.Handler() }));
         var (window, model) = await AudioWindowAsync(workspace);
         Ui.Choose(window, model.AudioGenerationModeOptions, "Voice Clone");
         window.PromptBox.Text = "Good evening, and welcome to the show.";
@@ -193,6 +193,9 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.True(await AppRuntime.Until(() => Ui.TextShowing(window, "Microphone: Microphone recording requires Windows.") is not null), model.SpeechStatus);
 
         await Ui.DropAsync(window, MediaInputTarget.S2sSourceAudio, MediaFiles.Tone(workspace.Paths.DataDirectory, 4, 220, "performance.flac"));
+        // The first cleanup request is lost on the way; asking again is not refused.
+        Ui.Click(window, model.CleanSpeechSourceCommand);
+        Assert.True(await AppRuntime.Until(() => model.SpeechStatus == "Connection lost."), model.SpeechStatus);
         Ui.Click(window, model.CleanSpeechSourceCommand);
         Assert.True(await AppRuntime.Until(() => model.HasValidSpeechCleanup, 30), model.SpeechStatus);
         Assert.False(window.FindControl<Button>("GenerateButton")!.IsEffectivelyEnabled);
@@ -203,6 +206,16 @@ public class AudioJobTests(StandInFixture standIn)
         Assert.Single(standIn.Host.State.Spending("fal"), entry => entry.Endpoint == "veed/clean-audio");
         model.Shutdown();
     });
+
+    /// <summary>Loses the first cleanup request, as a dropped connection does.</summary>
+    private sealed class LoseFirstCleanup : DelegatingHandler
+    {
+        private bool _lost;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken) =>
+            !_lost && request.RequestUri!.AbsolutePath.Contains("veed/clean-audio") && (_lost = true)
+                ? throw new HttpRequestException("Connection lost.") : base.SendAsync(request, cancellationToken);
+    }
 
     [Fact]
     public Task LyricsAreWrittenOnKieAndAppliedAndAVoicePreviewIsPaidOnce() => HeadlessApp.Run(async () =>
