@@ -136,6 +136,8 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             ActivityText = imported.Error ?? "Could not import Suno reference.";
             return false;
         }
+        // The item this import adds, taken back out when a later step fails.
+        GalleryItemViewModel? added = null;
         try
         {
             if (target == MediaInputTarget.SunoImageReferences)
@@ -145,7 +147,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     throw new ArgumentException("Suno image references accept up to 10 MB.");
                 var prepared = await WindowsImageInputPreparer.PrepareReferenceAsync(
                     imported.StoredPath, PreparedImagesDirectory, ct);
-                var item = AddImportedImage(imported.StoredPath, Path.GetFileName(path), false, prepared.Path);
+                var item = added = AddImportedImage(imported.StoredPath, Path.GetFileName(path), false, prepared.Path);
                 SunoImageReferences.Add(item);
             }
             else if (target == MediaInputTarget.SunoVideoReferences)
@@ -159,7 +161,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                     || info is null
                     || info.Metadata.DurationSeconds is not (> 0d and <= 241d))
                     throw new ArgumentException("Suno video references accept up to 100 MB and 241 seconds.");
-                var item = AddImportedVideo(imported.StoredPath, Path.GetFileName(path), path);
+                var item = added = AddImportedVideo(imported.StoredPath, Path.GetFileName(path), path);
                 SunoVideoReferences.Add(item);
             }
             else
@@ -171,7 +173,7 @@ public sealed partial class MainWindowViewModel : ViewModelBase
                 if (new FileInfo(imported.StoredPath).Length > 500 * 1_048_576L
                     || meta?.DurationSeconds is not (>= 6d and <= 1800d))
                     throw new ArgumentException("Suno audio references require 6 seconds–30 minutes and up to 500 MB.");
-                var item = AddImportedAudio(imported.StoredPath, Path.GetFileName(path), path);
+                var item = added = AddImportedAudio(imported.StoredPath, Path.GetFileName(path), path);
                 SunoAudioReferences.Add(item);
             }
             RaiseSunoReferenceProperties();
@@ -184,12 +186,12 @@ public sealed partial class MainWindowViewModel : ViewModelBase
             // save, takes an item already added back out of the references and the gallery and
             // deletes the stored copy before rethrowing. CancellationToken.None lets this cleanup
             // run even when ct is already cancelled.
-            foreach (var added in GalleryItems.Where(item => item.Record.LocalPath == imported.StoredPath).ToArray())
+            if (added is not null)
             {
                 RemoveSunoReference(added);
                 GalleryItems.Remove(added);
+                RefreshGalleryFilter();
             }
-            RefreshGalleryFilter();
             await _mediaLibrary.DeleteManagedFileAsync(imported.StoredPath, CancellationToken.None);
             throw;
         }
