@@ -183,9 +183,10 @@ public sealed partial class MainWindowViewModel : ViewModelBase
         catch
         {
             // Any failure after import, including cancellation, a failed limit check or a failed
-            // save, takes an item already added back out of the references and the gallery and
-            // deletes the stored copy before rethrowing. CancellationToken.None lets this cleanup
-            // run even when ct is already cancelled.
+            // save, takes an item already added back out of the references and the gallery, then
+            // hands the stored copy to DeleteManagedFileAsync (which keeps files of the shared
+            // reference folder) before rethrowing. CancellationToken.None lets this cleanup run
+            // even when ct is already cancelled.
             if (added is not null)
             {
                 RemoveSunoReference(added);
